@@ -6,9 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using ThermReport.App.Design;
 using ThermReport.Core.Drawing;
-using Geo = ThermReport.Core.Thm.Geometry;
 using ThermReport.Core.Report;
 using ThermReport.Core.Thm;
 

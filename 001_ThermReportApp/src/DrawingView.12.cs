@@ -19,10 +19,8 @@ using ThermReport.Core;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Phpp;
 using ThermReport.Core.Engine;
-using ThermReport.Core.Library;
 using ThermReport.Core.Moisture;
 using ThermReport.Core.Report;
-using Shape = ThermReport.Core.Drawing.Shape;
 
 namespace ThermReport.App;
 

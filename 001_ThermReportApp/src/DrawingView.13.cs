@@ -16,7 +16,6 @@ using Avalonia.Styling;
 using ThermReport.Core.Engine;
 using ThermReport.Core.Report;
 using ThermReport.Core.Project;
-using ThermReport.Core.Tinh;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Phpp;
 using ThermReport.Core.Moisture;

@@ -14,6 +14,7 @@ using ThermReport.Core.Moisture;
 using ThermReport.Core.Phpp;
 using ThermReport.Core.Project;
 using ThermReport.Core.Report;
+using OneDElement = ThermReport.Core.Project.OneDElement;
 
 namespace ThermReport.App;
 

@@ -32,8 +32,6 @@ public sealed partial class DrawingView : UserControl
         HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
     readonly TextBlock _toastText = new() { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, MaxWidth = 700 };
 
-    /// <summary>Host title.</summary>
-    public string HostTitle = "LANVITOR Junction — drawing";
     readonly TextBox _cmd = new()
     {
         Watermark = "Command: L line · REC rectangle · C circle · A arc · CL construction · E erase · U undo · then click or type x,y  @dx,dy  @length<angle  or a length",

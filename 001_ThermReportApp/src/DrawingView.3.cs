@@ -13,7 +13,6 @@ using SkiaSharp;
 using ThermReport.Core;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Engine;
-using ThermReport.Core.IO;
 using ThermReport.Core.Moisture;
 using ThermReport.Core.Report;
 

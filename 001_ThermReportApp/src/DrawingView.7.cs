@@ -8,7 +8,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using ThermReport.Core;
 using ThermReport.Core.Drawing;
-using ThermReport.Core.Drawing.Edit;
+using static ThermReport.Core.Drawing.Edit;
 using ThermReport.Core.Moisture;
 
 namespace ThermReport.App;

@@ -8,7 +8,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using ThermReport.Core.Drawing;
-using ThermReport.Core.Drawing.Edit;
+using static ThermReport.Core.Drawing.Edit;
 using ThermReport.Core.Engine;
 using ThermReport.Core.Licensing;
 using ThermReport.Core.Moisture;

@@ -8,13 +8,8 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using ThermReport.Core.Checks;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Engine;
-using ThermReport.Core.Geometry;
-using ThermReport.Core.Materials;
-using ThermReport.Core.Membranes;
-using ThermReport.Core.Mesh;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using System.Threading;
@@ -28,26 +23,7 @@ namespace ThermReport.App;
 /// straight from that drawing, so ψ / RSI / θsi / the isotherm recompute the moment the drawing changes.</summary>
 public sealed partial class DrawingView : UserControl
 {
-    readonly DrawingCanvas _canvas = new();
-    readonly TextBlock _status = new() { Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap };
-    readonly ListBox _materials = new() { SelectionMode = SelectionMode.Single, Width = 150, Background = SynthSwatch.PanelGrey, BorderBrush = SynthSwatch.Hairline, BorderThickness = new Thickness(1), Foreground = SynthSwatch.Ink };
-    readonly ToggleButton _bucket = new() { Content = "● Fill", FontWeight = FontWeight.SemiBold, FontSize = 12, Padding = new Thickness(8, 4), Height = 26, BorderBrush = SynthSwatch.Hairline, BorderThickness = new Thickness(1) };
-    readonly ToggleButton _bounds = new() { Content = "Bounds", FontSize = 12, Padding = new Thickness(8, 4), Height = 26, BorderBrush = SynthSwatch.Hairline, BorderThickness = new Thickness(1) };
-    readonly ToggleButton _membranes = new() { Content = "Membranes", FontSize = 12, Padding = new Thickness(8, 4), Height = 26, BorderBrush = SynthSwatch.Hairline, BorderThickness = new Thickness(1), IsVisible = ProductFamilies.MembraneFamily.ShowsMembranes };
-    readonly ComboBox _memPick = new() { FontSize = 11.5, Background = SynthSwatch.PanelGrey, BorderBrush = SynthSwatch.Hairline, BorderThickness = new Thickness(1), Foreground = SynthSwatch.Ink, MinWidth = 150, IsVisible = ProductFamilies.MembraneFamily.ShowsMembranes };
-    readonly ToggleButton _temps = new() { Content = "Temps", FontSize = 12, Padding = new Thickness(8, 4), Height = 26, BorderBrush = SynthSwatch.Hairline, BorderThickness = new Thickness(1), IsChecked = true };
-    readonly ComboBox _bcPick = new() { FontSize = 11.5, Background = SynthSwatch.PanelGrey, BorderBrush = SynthSwatch.Hairline, BorderThickness = new Thickness(1), Foreground = SynthSwatch.Ink, MinWidth = 150 };
-    readonly TextBlock _results = new() { Foreground = Muted, FontSize = 11.5, TextWrapping = TextWrapping.Wrap };
-    readonly Border _toast = new() { IsVisible = false, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top, Margin = new Thickness(0, 14, 0, 0), Padding = new Thickness(14, 8), CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(1), BoxShadow = new BoxShadows(new BoxShadow { Blur = 10, OffsetY = 3, Color = new Color(90, 0, 0, 0) }) };
-    readonly TextBlock _toastText = new() { TextWrapping = TextWrapping.Wrap, MaxWidth = 520 };
     DrawingDoc _doc;
-    readonly TextBox _cmd = new() { FontSize = 13, MinWidth = 140 };
-    readonly TextBlock _prompt = new() { Foreground = Muted, FontSize = 12, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
-    readonly TextBlock _coords = new() { Foreground = SynthSwatch.Ink, FontSize = 12, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
-    readonly ToggleButton _ortho = new() { Content = "Ortho", FontSize = 12.5, Padding = new Thickness(10, 5), Height = 26, ToolTip = "Constrain new picks to horizontal / vertical (or set an angle in the command line)" };
-    readonly Stack<(string step, string pick)> _undo = new();
-    readonly Stack<(string step, string pick)> _redo = new();
-    readonly CheckBox _fillNew = new() { Content = "Auto-hatch new closed shapes", FontSize = 11.5, ToolTip = "When you finish a closed contour, give it the current layer's hatch (concrete / EPS / membrane / …) — off leaves new shapes unfilled until you pick a fill." };
     /// <summary>
     /// Stores the whole document state as text before an edit. Any new edit clears the redo stack,
     /// because redo states taken from the old branch no longer follow on from the current drawing.
@@ -67,25 +43,13 @@ public sealed partial class DrawingView : UserControl
         _redo.Clear();
     }
     double? _offsetDist;
-    string _stage = "";
     Vec _base, _mirrorA; (Seg s, Vec p)? _fillet1, _cham1;
-    double _filletR, _chamD1, _chamD2;
+    double _filletR;
     (Vec a, Vec b)? _stretchBox;
     int _arrRows, _arrCols;
-    readonly ToggleButton _osnap = new() { Content = "OSnap", FontSize = 12.5, Padding = new Thickness(10, 5), Height = 26, ToolTip = "Object snap: endpoints / midpoints / intersections (F3). Classic AutoCAD keeps it on — additive with the grid & nudge helpers." };
-    readonly ToggleButton _grid = new() { Content = "Grid", FontSize = 12.5, Padding = new Thickness(10, 5), Height = 26, ToolTip = "Faint drawing grid at the GridStep spacing (F7)" };
-    readonly ToggleButton _constr = new() { Content = "Constr ⌗", FontSize = 12.5, Padding = new Thickness(10, 5), Height = 26, ToolTip = "Set the grid snap increment — type a length or a fraction like ½ 1/4 0.125 ft (same as pressing GRID)" };
-    readonly ToggleButton _rulers = new() { Content = "Rulers", FontSize = 12.5, Padding = new Thickness(10, 5), Height = 26, ToolTip = "Metric rulers along the paper's top and left edges (world coordinates)" };
-    readonly ToggleButton _gridSnap = new() { Content = "Snap", FontSize = 12.5, Padding = new Thickness(10, 5), Height = 26, ToolTip = "Snap picked points to the grid (F9)" };
     object _offsetSource;
-    readonly WrapPanel _summary = new() { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(10, 8) };
-    readonly List<(Border box, TextBlock title, TextBlock body)> _boxes = new();
-    readonly Button _reportBtn = new() { Content = "Build report", FontWeight = FontWeight.SemiBold, FontSize = 12, Padding = new Thickness(10, 4), Height = 26, BorderBrush = SynthSwatch.Hairline, BorderThickness = new Thickness(1), Background = SynthSwatch.Tool };
     bool _solvedOnce;
     bool? _moistOnLocal;
-    readonly CheckBox _moistTick = new() { Content = "moisture study", FontSize = 11.5, Foreground = Muted,
-        Background = SynthSwatch.Tool, BorderBrush = SynthSwatch.Hairline,
-        ToolTip = "Include step 4 in this detail's report (also in Project overview)" };
     bool _moistTickSync;
     JunctionMoistureResult _moist;
     CancellationTokenSource _moistCts;
@@ -94,25 +58,17 @@ public sealed partial class DrawingView : UserControl
     bool _oneDRunning;
     int _modelGen, _flankGen;
     bool _moistStale;
-    readonly ToggleButton _mould = new() { Content = "■ Mould friendly", FontWeight = FontWeight.SemiBold, FontSize = 12, Padding = new Thickness(8, 4), Height = 26 };
-    Action? _restyle;
-    /// <summary>
-    /// Each entry keeps a key handler together with whether it was attached in the tunnel phase, so
-    /// the same handler can later be removed with the matching routing.
-    /// </summary>
-    string _title; bool _opened; readonly List<(EventHandler<KeyEventArgs> h, bool tunnel)> _keys = new();
+    string _title; bool _opened;
     (List<Seg> segs, Vec origin, List<(Vec at, string text)> labels)? _clip;
     GroundSetup _groundPending;
     (Vec a, Vec b)? _tapeLine;
     Vec _tapeBase, _tapeClick;
     Vec _protBase, _protRef;
     bool _tapeFromPoint;
-    readonly Dictionary<string, int> _stepsCache = new();
     SurfaceMouldResult _surface;
     bool _cavityRunning;
     TextBox _measureInto;
     Vec _measureFrom;
-    string _measureFor;
     Func<double, (string, double, string, string)?>? _pickOneDForTest;
     /// <summary>Optional live source of the PHPP project this detail belongs to.</summary>
     public Func<PhppProject?>? PhppSource { get; set; }
@@ -180,7 +136,6 @@ public sealed partial class DrawingView : UserControl
     void FlanksChanged() { _flankGen++; _oneD = null; if (_doc is not null) _doc.OneDResultText = null; }
     public event Action<HeatResult, DrawingDoc>? ResultsChanged;
 
-    public readonly List<string> KeyLog = [];
 
     /// <summary>
     /// Runs the other constructor first to build the controls, then attaches the document; SetDoc

@@ -12,14 +12,6 @@ namespace ThermReport.App;
 
 public sealed partial class MainWindow : Window
 {
-    private ReportProject? _project;
-    private PhppProject? _phpp;
-    private List<TbGroup> _tbs = new();
-    private readonly ListBox _tbList = new()
-    {
-        Background = Brushes.White, BorderBrush = Ui.Border, Width = 250,
-        Margin = new Thickness(0, 0, 12, 0)
-    };
     private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
     private static readonly IBrush Navy = new SolidColorBrush(Color.Parse("#12324A"));
     private static readonly string[] Sides = { "Sill", "Head", "Jambs" };
@@ -40,7 +32,6 @@ public sealed partial class MainWindow : Window
     /// Static, so one lock object is shared by every window.
     /// </summary>
     private static readonly object OpenLock = new();
-    private static IBrush Muted => Ui.Muted;
 
     // Walks unattended through every state the user sees: a new own project via the wizard,
     // the project overview, a detail, and the whole file reopened. On screen throughout.

@@ -7,7 +7,6 @@ using ThermReport.Core.Engine;
 using ThermReport.Core.Phpp;
 using ThermReport.Core.Project;
 using ThermReport.Core.Report;
-using Ui = ThermReport.App.Theme;
 
 namespace ThermReport.App;
 

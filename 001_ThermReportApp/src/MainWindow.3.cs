@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using ThermReport.App.Therm;
 using ThermReport.Core.Licensing;
 using ThermReport.Core.Project;
 using ThermReport.Core.Phpp;

@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using ThermReport.Core.Project;
-using ThermReport.Core.Therm;
 using ThermReport.Core.Phpp;
 using ThermReport.Core.Moisture;
 

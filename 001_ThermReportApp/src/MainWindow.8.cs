@@ -8,13 +8,10 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ThermReport.Core.Drawing;
-using ThermReport.Core.Geometry;
 using ThermReport.Core.Moisture;
 using ThermReport.Core.Phpp;
 using ThermReport.Core.Project;
 using ThermReport.Core.Report;
-using ThermReport.Core.Thermal;
-using ThermReport.Core.Therm;
 
 namespace ThermReport.App;
 

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using ThermReport.Core.Catalogue;
 using ThermReport.Core.Project;
-using ThermReport.Core.Psi;
 using ThermReport.Core.Report;
 using ThermReport.Core.Thm;
 

@@ -74,6 +74,27 @@ public static partial class Calcs
         return new DesignTemps(i, ti, e, te);
     }
 
+    /// <summary>The coolest surface node on the tags that contain <paramref name="tagWord"/>
+    /// (case-insensitive), with the materials it touches. A node whose materials are all in
+    /// <paramref name="exclude"/> is left out. Null when no node qualifies.</summary>
+    public static (SurfaceNode Node, IReadOnlyList<string> Materials)? MinSurfaceTemperature(ThmModel m, string tagWord,
+        IReadOnlyCollection<string>? exclude = null)
+    {
+        (SurfaceNode Node, IReadOnlyList<string> Materials)? best = null;
+        foreach (var (tag, nodes) in m.SurfaceNodes)
+        {
+            if (!tag.Contains(tagWord, StringComparison.OrdinalIgnoreCase)) continue;
+            foreach (var n in nodes)
+            {
+                if (best is { } b && n.Temperature >= b.Node.Temperature) continue;
+                var mats = MaterialsAt(m, new Pt(n.X, n.Y));
+                if (exclude is { Count: > 0 } && mats.Count > 0 && mats.All(exclude.Contains)) continue;
+                best = (n, [.. mats]);
+            }
+        }
+        return best;
+    }
+
     /// <summary>EN ISO 13788 fRsi. Temperatures in °C.</summary>
     public static double Frsi(double thetaSiMin, double thetaI, double thetaE) =>
         (thetaSiMin - thetaE) / (thetaI - thetaE);

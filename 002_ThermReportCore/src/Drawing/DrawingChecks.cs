@@ -122,7 +122,7 @@ public static class DrawingChecks
             var key = bc0.Name + "→" + want.Name;
             // The first edge of each mismatch kind fixes the position shown in the message; later
             // edges only add count and length.
-            var old = outRegion.GetValueOrDefault(key, (0, 0.0, (a + b) * 0.5, want));
+            var old = outRegion.GetValueOrDefault(key, (n: 0, mm: 0.0, at: (a + b) * 0.5, want));
             outRegion[key] = (old.n + 1, old.mm + len, old.at, want);
         }
         // Cap is true also when there are no interior edges at all, but outRegion is then empty.

@@ -28,12 +28,12 @@ public sealed record JMembrane(string Name, string LibraryKey, string Colour, st
             Lambda = 0.2,
             Mu = sd / FilmThickness,
             Thickness = FilmThickness,
+            Notes = new List<string> { Note },
         };
         material.MuPhi = SdOfPhi?.Select(r => r[0]).ToArray();
         // The table is stored as the log of mu against humidity, e.g. sd 0.15 m becomes ln(750) ≈
         // 6.62.
         material.MuLog = SdOfPhi?.Select(r => Math.Log(r[1] / FilmThickness)).ToArray();
-        material.Notes = new List<string> { Note };
         return material;
     }
 }

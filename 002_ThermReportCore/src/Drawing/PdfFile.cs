@@ -1,9 +1,9 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
 using SkiaSharp;
 
 namespace ThermReport.Core.Drawing;
@@ -147,7 +147,7 @@ public sealed class PdfFile : IDisposable
         page.Width = XUnit.FromPoint(src.Width);
         page.Height = XUnit.FromPoint(src.Height);
         using (var g = XGraphics.FromPdfPage(page))
-        using (var img = XImage.FromStream(msIn))
+        using (var img = XImage.FromStream(() => msIn))
             g.DrawImage(img, 0, 0, src.Width, src.Height);
         doc.Save(pdf);
         return pdf;
@@ -245,7 +245,7 @@ public sealed class PdfFile : IDisposable
                 ? (R(a.X), R(a.Y), R(b.X), R(b.Y))
                 : (R(b.X), R(b.Y), R(a.X), R(a.Y));
             if (!seen.Add(k)) { dups++; continue; }                         // traced along two paths
-            res.Segments.Add(new Seg(a, b, 0, Source: "PDF", Layer: ""));
+            res.Segments.Add(new Seg(a, b, 0, Layer: "", Part: ""));
         }
 
         if (dups > 0) res.Skip("drawn twice in the PDF");

@@ -106,7 +106,7 @@ public static class CavitySuggest
                 s.Existing = s0.Existing;
                 var wall = depth == null ? cut : Insert(cut, depth.Value);
                 var res = MoistureRun.RunCut($"{wallName} {name} {(depth == null ? "no cavity" : $"{depth:0} mm")}",
-                    wall, s);
+                    wall, s, null, null);
                 // The cladding's weather face is in the weather whatever the cavity, so it is left
                 // out of the score.
                 var scored = res.Faces.Where(x => !WeatherFace(x, outer)).ToList();

@@ -176,7 +176,7 @@ if (m.GetProperty("kind").GetString() == "membrane")
                 var mat = new HygroMaterial
                 {
                     Key = m.GetProperty("key").GetString()!, Name = m.GetProperty("name").GetString()!,
-                    Rho = Val("rho") ?? 0, C = Val("c") ?? 0, Mu = Val("mu") ?? 1,
+                    Rho = Val("rho") ?? 0, C = Val("c") ?? 0, Mu = Val("mu") ?? 1, Lambda = Val("lambda") ?? 0,
                     Porosity = Val("porosity") ?? 0, W80 = Val("w80") ?? 0, Wf = Val("wf") ?? 0,
                     A = Val("A") ?? 0, LamB = Val("lam_b") ?? 0, Notes = notes,
                     SorpPhi = phi, SorpW = w,

@@ -149,7 +149,7 @@ public static class Junction2D
                 // Each interior edge appears in two triangles. The set keeps it once, and only
                 // edges on an input boundary edge with a non-adiabatic condition are kept.
                 if (!done.Add(key) || !mesh.OnInputEdge.TryGetValue(key, out int p) || !bcs.TryGetValue(p, out var bc)) continue;
-                ti.BoundaryEdges.Add(new BoundaryEdge(newId[a], newId[b], bc.H, bc.TempC));
+                ti.BoundaryEdges.Add(new BoundaryEdge(newId[a], newId[b], bc.H, bc.TempC, p));
             }
         // The model needs at least one warm (> 10 °C) and one cold (≤ 10 °C) surface. Otherwise
         // the interior or exterior was dropped by meshing.

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Phpp;
-using ThermReport.Core.Serviceability;
 
 namespace ThermReport.Core.Moisture;
 
@@ -161,11 +160,11 @@ public static class MoistureRun
         // The surface heat coefficients are the inverses of the resistances: Rsi 0.13 gives about
         // 7.7 W/(m²·K).
         double hi = 1 / rsi, he = 1 / rse;
-        var model = new Model1D(layers.Select(l => (l.Mat, l.D)).ToList(), startW: 0.8, soilTemp: 22, liquidBreaks: liquidBreaks);
+        var model = new Model1D(layers.Select(l => (l.Mat, l.D)).ToList(), phi0: 0.8, theta0: 22, liquidBreaks: liquidBreaks);
         // Install water: each cell starts at StartFactor × its material's water content at 80 % RH (90 % for concrete).
         for (int i = 0; i < model.Cells.Count; i++)
         {
-            var m = layers[model.Cells[i].Layer].Mat;
+            var m = layers[model.Cells[i].L].Mat;
             // With StartFactor 1.5, a cell starts at 1.5 times its 80 % RH water content, or its
             // 90 % RH content for concrete.
             double w = s.StartFactor * m.W(m.Key == "concrete" ? 0.9 : 0.8);
@@ -182,7 +181,7 @@ public static class MoistureRun
             // In a drawn cut, an empty class marks a non-hygroscopic layer, and it gets no
             // station. The classes list must line up index for index with layers.
             if (key == "air_layer" || key == "tight" || classes != null && classes[li] == "") continue;
-            var members = Enumerable.Range(0, model.Cells.Count).Where(i => model.Cells[i].Layer == li).ToList();
+            var members = Enumerable.Range(0, model.Cells.Count).Where(i => model.Cells[i].L == li).ToList();
             stations.Add((li, "inner", members[0]));
             stations.Add((li, "outer", members[^1]));
         }
@@ -190,7 +189,7 @@ public static class MoistureRun
         Dictionary<int, (double rho, double de)>? vent = null;
         var ventCells = Enumerable.Range(0, model.Cells.Count).Where(i =>
         {
-            string nm = layers[model.Cells[i].Layer].PhppName;
+            string nm = layers[model.Cells[i].L].PhppName;
             return nm.Contains("ventilated cavity") || nm == "Air cavity, ventilated (to outside)";
         }).ToList();
         bool hasWind = MoistureSettings.HasWind(epw);
@@ -203,7 +202,7 @@ public static class MoistureRun
         }
 
         // The slot width comes from the first ventilated cavity's thickness; 50 mm gives 50 here.
-        double ventSlotMm = ventCells.Count > 0 ? layers[model.Cells[ventCells[0]].Layer].D * 1000 : 0;
+        double ventSlotMm = ventCells.Count > 0 ? layers[model.Cells[ventCells[0]].L].D * 1000 : 0;
         var trace = stations.Select(_ => new List<double>()).ToList(); // per station, hourly
         var phiTrace = stations.Select(_ => new List<double>()).ToList();
         if (s.Existing) res.Notes.Add("Existing materials: a settling year in this climate was run first and isn't counted");

@@ -109,9 +109,9 @@ public static class SurfaceMould
         double airAh = (airPerH ?? 60) / 3600, moist = Ncc.MoistureGeneration(s.Bedrooms);
         var (idb, rh) = s.IndoorTemp switch
         {
-            "custom" => Ncc.Interior(weather, moist, airAh, adaptive: true, 20, 25, s.IndoorMinC, s.IndoorMaxC),
-            "phpp" => Ncc.Interior(weather, moist, airAh, adaptive: false, s.IndoorMinC, s.IndoorMaxC, 21.1, 23.9),
-            _ => Ncc.Interior(weather, moist, airAh, adaptive: true, 20, 25, 21.1, 23.9),
+            "custom" => Ncc.Interior(weather, moist, airAh, ncc: true, 20, 25, s.IndoorMinC, s.IndoorMaxC),
+            "phpp" => Ncc.Interior(weather, moist, airAh, ncc: false, s.IndoorMinC, s.IndoorMaxC, 21.1, 23.9),
+            _ => Ncc.Interior(weather, moist, airAh, ncc: true, 20, 25, 21.1, 23.9),
         };
         result.Indoor = $"{s.IndoorTemp switch { "custom" => "own band", "phpp" => "PHPP comfort band", _ => "DA07 (NCC)" }}, {s.Bedrooms} bedrooms";
 

@@ -140,14 +140,31 @@ public static class PhppReader
         return new PhppProject
         {
             Frames = frames, MonthlyClimate = monthlyClimate,
-            Ventilation = new PhppVentilation(Xlsx.Num(ventSheet, "M8"), Xlsx.Num(ventSheet, "I32"),
-                Xlsx.Num(ventSheet, "M27"), Xlsx.Num(ver, "K28"), Xlsx.Num(ver, "N28"), Xlsx.Num(ver, "F30")),
+            Ventilation = VentilationOf(ventSheet, ver),
             File = path, Building = Xlsx.Str(ver, "K5"), Street = Xlsx.Str(ver, "K6"), City = Xlsx.Str(ver, "L7"),
             Client = Xlsx.Str(ver, "K13"),
             Climate = new PhppClimate(pos, posFlag, Xlsx.Num(ver, "K46"), qh50, Xlsx.Str(ver, "K10")),
             Ground = new PhppGround(Xlsx.Num(gro, "H18"), Xlsx.Num(gro, "H19"), Xlsx.Num(gro, "H20"),
                 Xlsx.Num(gro, "P18"), Xlsx.Num(gro, "J114")),
             ThermalBridges = tb, Assemblies = asm
+        };
+    }
+
+    /// <summary>
+    /// Ventilation sheet: M8 the ventilated volume V_V (m³), J32 the ventilation system's average air
+    /// change (1/h, the average airflow over M8), L32 the heat-recovery efficiency, M27 the
+    /// infiltration air change n_V,Res (1/h). Verification sheet: K28 and N28 the interior
+    /// temperatures winter and summer (°C), F30 the number of occupants.
+    /// </summary>
+    static PhppVentilation VentilationOf(Dictionary<string, object?> vent, Dictionary<string, object?> ver)
+    {
+        var volume = Xlsx.Num(vent, "M8");
+        // The airflow is the air change times the volume it was taken over; either missing gives null.
+        var airflow = Xlsx.Num(vent, "J32") * volume;
+        return new PhppVentilation(volume, airflow, Xlsx.Num(vent, "M27"),
+            Xlsx.Num(ver, "K28"), Xlsx.Num(ver, "N28"), Xlsx.Num(ver, "F30"))
+        {
+            EfficiencySupply = Xlsx.Num(vent, "L32")
         };
     }
 }

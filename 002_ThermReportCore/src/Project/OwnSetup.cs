@@ -84,7 +84,7 @@ public sealed class OwnSetup
 
     public ThermReport.Core.Phpp.PhppProject ToPhpp(string file, IEnumerable<OneDElement>? library = null)
     {
-        string? zoneText = Zone is int z && FrsiLimits.Zones.TryGetValue(z, out var e) ? $"{z}: {e.Climate}" : null;
+        string? zoneText = Zone is int z && FrsiLimits.Zones.TryGetValue(z, out var e) ? $"{z}: {e.Name}" : null;
         // Project elements come first; a library element is added only when no project element
         // shares its Id, so a project entry with the same Id overrides it.
         var all = Elements.Concat((library ?? []).Where(l => Elements.All(e => e.Id != l.Id))).ToList();
@@ -94,7 +94,7 @@ public sealed class OwnSetup
             Building = Building, City = City,
             Climate = new PhppClimate(Zone, zoneText, Limit, FtFsBc, LimitSource),
             Ground = new PhppGround(HasGround ? GroundArea : null, HasGround ? GroundPerimeter : null, HasGround ? BDash : null, HasGround ? SlabU : null, HasGround ? DesignGroundTemp : null),
-            ThermalBridges = Details.Where(d => d.Kind == "tb").Select(d => new PhppThermalBridge(++row, row, d.Name, d.Group, GroupName(d.Group), 1, d.Length)).ToList(),
+            ThermalBridges = Details.Where(d => d.Kind == "tb").Select(d => new PhppThermalBridge(++row, row, d.Name, d.Group, GroupName(d.Group), 1, d.Length, null, null)).ToList(),
             Frames = Details.Where(d => d.Kind != "tb").Select(d => new PhppFrame(0, d.Key["frame:".Length..], d.Name, null, d.FrameWidthMm, null, null, null, null, null, null, 1, d.SidesLength, d.TopLength, d.BottomLength)).ToList(),
             Assemblies = all.Select((e, i) => new PhppAssembly(i + 1, e.Id, e.Name, e.U, null, null, e.ThicknessMm, [], true)).ToList(),
         };

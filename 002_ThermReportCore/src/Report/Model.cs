@@ -89,10 +89,14 @@ public sealed class OneDElement
     /// absent from the JSON load as zero.
     /// </summary>
     public string Name { get; set; } = "";
-    /// <summary>U-value [W/m²·K].</summary>                                                       public double U       { get; set; }
-    /// <summary>Internal surface resistance [m²·K/W].</summary>                                   public double Rsi     { get; set; }
-    /// <summary>External surface resistance [m²·K/W].</summary>                                   public double Rse     { get; set; }
-    /// <summary>Construction thickness [mm].</summary>                                            public double ThicknessMm { get; set; }
+    /// <summary>U-value [W/m²·K].</summary>
+    public double U       { get; set; }
+    /// <summary>Internal surface resistance [m²·K/W].</summary>
+    public double Rsi     { get; set; }
+    /// <summary>External surface resistance [m²·K/W].</summary>
+    public double Rse     { get; set; }
+    /// <summary>Construction thickness [mm].</summary>
+    public double ThicknessMm { get; set; }
 }
 
 /// <summary>
@@ -136,8 +140,10 @@ public sealed class Side
     /// </summary>
     public double? WindowComponent { get; set; }
 
-    /// <summary>Frame width [mm].</summary> public double? FrameWidthMm { get; set; }
-    /// <summary>Window material names.</summary> public List<string>? WindowMaterials { get; set; }
+    /// <summary>Frame width [mm].</summary>
+    public double? FrameWidthMm { get; set; }
+    /// <summary>Window material names.</summary>
+    public List<string>? WindowMaterials { get; set; }
     /// <summary>PHPP Therm-row group (1–5). Null when the file has no Therm row.</summary>
     public int? PhppGroup { get; set; }
     /// <summary>Per-calc FRSi limit; null → no bullet.</summary>

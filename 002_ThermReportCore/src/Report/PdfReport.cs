@@ -1,8 +1,8 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using ThermReport.Core.Calc;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Engine;
@@ -825,7 +825,7 @@ static void Img(Section sec, byte[] png, double maxWmm, double maxHmm, Paragraph
     }
     var p = into ?? sec.AddParagraph();
     p.Format.Alignment = ParagraphAlignment.Center;
-    var img = p.AddImage("base64:" + Convert.ToBase64String(png));
+    var img = p.AddImage(MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.FromBinary("png", () => png));
     img.Width = Unit.FromMillimeter(wMm);
     img.Height = Unit.FromMillimeter(hMm);
 }
@@ -1136,6 +1136,9 @@ static void MoisturePages(Section sec, IReadOnlyList<Moisture.MoistureResult> re
 
 static string Compass(double az) =>
     new[] { "north", "north-east", "east", "south-east", "south", "south-west", "west", "north-west" }[(int)Math.Round((az % 360 + 360) % 360 / 45) % 8];
+
+/// <summary>A window or door installation: the side takes the window unit off as a 1D component.</summary>
+public static bool IsWindowInstall(SideResult s) => s.Input.WindowComponent is not null;
 
 static void Method(Section sec, IReadOnlyList<SideResult> sides, bool moisture = false)
 {

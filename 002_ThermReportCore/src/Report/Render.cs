@@ -81,11 +81,11 @@ public static class Render
             // three nodes produce no triangles.
             var pts = e.Where(mesh.Nodes.ContainsKey).Select(n => mesh.Nodes[n]).ToList();
             if (pts.Count < 3) continue;
-            double cx = pts.Average(p => p.x), cy = pts.Average(p => p.y);
+            double cx = pts.Average(p => p.X), cy = pts.Average(p => p.Y);
             // Nodes are sorted by angle round their centroid so the fan below yields non-crossing
             // triangles whatever order the element lists them in. This holds only for convex
             // elements.
-            pts.Sort((a, b) => Math.Atan2(a.y - cy, a.x - cx).CompareTo(Math.Atan2(b.y - cy, b.x - cx)));
+            pts.Sort((a, b) => Math.Atan2(a.Y - cy, a.X - cx).CompareTo(Math.Atan2(b.Y - cy, b.X - cx)));
             for (int i = 1; i < pts.Count - 1; i++) yield return (pts[0], pts[i], pts[i + 1]);   // fan (handles quads)
         }
     }
@@ -122,7 +122,7 @@ public static class Render
     }
 
     private static (double lo, double hi) TempRange(Mesh mesh) =>
-        (mesh.Nodes.Values.Min(n => n.t), mesh.Nodes.Values.Max(n => n.t));
+        (mesh.Nodes.Values.Min(n => n.T), mesh.Nodes.Values.Max(n => n.T));
 
     /// <summary>WUFI-style 3D/flood-plot surface (blue → red → light red), as 0–255 RGB.</summary>
     public static SKColor FloodColour(double t, double lo, double hi)

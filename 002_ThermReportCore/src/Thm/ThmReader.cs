@@ -358,7 +358,7 @@ public static class ThmReader
     private static uint U32(byte[] d, int i) => BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(i, 4));
     private static int U16(byte[] d, int i) => BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(i, 2));
 
-    private static int Find(byte[] d, byte[] pat, int from, int to = -1)
+    private static int Find(byte[] d, byte[] pat, int from = 0, int to = -1)
     {
         int end = to < 0 ? d.Length : to;
         if (from < 0) from = 0;
