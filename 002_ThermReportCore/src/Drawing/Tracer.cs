@@ -37,14 +37,16 @@ public static class Tracer
                 ink[(y + 1) * W + x + 1] = true;
                 on.Add((y + 1) * W + x + 1);
             }
-        int area = on.Count;
         var stroke = (bool[])ink.Clone();                     // the ink as drawn, for the free ends
         // The eight neighbours clockwise from north: N, NE, E, SE, S, SW, W, NW.
         int[] nb = { -W, -W + 1, 1, W + 1, W, W - 1, -1, -W - 1 };
         Thin(ink, nb, on);
-        // The stroke's mean width is its area over its centre line's length; a crossing's pieces
-        // end up to about two widths apart once their stubs are left out.
-        double width = area / (double)Math.Max(1, on.Count);
+        // The strokes' usual width: the median, along the centre lines, of the shorter of the ink's
+        // runs across and down through them (a median, so a filled area doesn't count for much).
+        // A crossing's pieces end up to about two widths apart once their stubs are left out.
+        int Run(int p, int step) { int n = 1; for (int q = p + step; stroke[q]; q += step) n++; for (int q = p - step; stroke[q]; q -= step) n++; return n; }
+        var runs = on.Select(p => Math.Min(Run(p, 1), Run(p, W))).Order().ToList();
+        double width = runs.Count > 0 ? runs[runs.Count / 2] : 1;
         double gap = 2 * width + 2 * o.Tolerance;
 
         int Deg(int p) { int n = 0; foreach (int d in nb) if (ink[p + d]) n++; return n; }
@@ -86,7 +88,8 @@ public static class Tracer
         // direction of the stretch before it for as long as the ink does.
         void Reach(List<Vec> path)
         {
-            path.RemoveRange(path.Count - Math.Min(path.Count - 2, (int)width), Math.Min(path.Count - 2, (int)width));
+            int bent = Math.Min(path.Count - 2, (int)width);
+            path.RemoveRange(path.Count - bent, bent);
             Vec e = path[^1], d = e - path[Math.Max(0, path.Count - 1 - (int)(2 * width + 3))];
             if (d.Len < 1) return;
             d *= 1 / d.Len;
@@ -183,9 +186,8 @@ public static class Tracer
         Straighten(path, at, b, tol, outp);
     }
 
-    /// <summary>Two segments with ends within gap of each other become one when both ends of the shorter
-    /// lie within tol of the longer's line; the joined segment spans the two farthest of the four ends.
-    /// Repeats until nothing joins.</summary>
+    /// <summary>Two segments with ends within gap of each other become one, spanning the two farthest of
+    /// their four ends, when the other two ends lie within tol of it. Repeats until nothing joins.</summary>
     private static List<(Vec A, Vec B)> Join(List<(Vec A, Vec B)> segs, double gap, double tol)
     {
         var alive = Enumerable.Repeat(true, segs.Count).ToArray();
@@ -212,18 +214,16 @@ public static class Tracer
                             if (grid.TryGetValue((cx + dx, cy + dy), out var l))
                                 foreach (int j in l)
                                 {
-                                    if (j == i || !alive[j] || !alive[i]) continue;
+                                    if (j == i || !alive[j]) continue;
                                     var (s, t) = (segs[i], segs[j]);
                                     if (Math.Min(Vec.Dist(e, t.A), Vec.Dist(e, t.B)) > gap) continue;
-                                    var (lng, sht) = Vec.Dist(s.A, s.B) >= Vec.Dist(t.A, t.B) ? (s, t) : (t, s);
-                                    Vec d = lng.B - lng.A;
-                                    if (Math.Abs(Vec.Cross(d, sht.A - lng.A)) / d.Len > tol
-                                        || Math.Abs(Vec.Cross(d, sht.B - lng.A)) / d.Len > tol) continue;
                                     Vec[] p = { s.A, s.B, t.A, t.B };
                                     var best = (s.A, s.B);
                                     for (int m = 0; m < 4; m++)
                                         for (int n = m + 1; n < 4; n++)
                                             if (Vec.Dist(p[m], p[n]) > Vec.Dist(best.Item1, best.Item2)) best = (p[m], p[n]);
+                                    Vec d = best.Item2 - best.Item1;
+                                    if (p.Any(q => Math.Abs(Vec.Cross(d, q - best.Item1)) / d.Len > tol)) continue;
                                     segs[i] = best;
                                     alive[j] = false;
                                     changed = true;

@@ -9,7 +9,13 @@ namespace ThermReport.Core.Moisture;
 /// wind, rain, pressure and the sky's beam/diffuse split.</summary>
 public static class WeatherDownload
 {
-    private const string Api = "https://power.larc.nasa.gov/api/temporal/hourly/point";
+    /// <summary>
+    /// An environment override replaces the service address (as LANVITOR_LICENCE_URL does the
+    /// licence server's); the trailing slash is trimmed so the query joins with "?".
+    /// </summary>
+    private static string Api =>
+        (Environment.GetEnvironmentVariable("LANVITOR_WEATHER_URL")
+         ?? "https://power.larc.nasa.gov/api/temporal/hourly/point").TrimEnd('/');
     private const string Params =
         "T2M,RH2M,WS10M,WD10M,PRECTOTCORR,PS,ALLSKY_SFC_SW_DWN,ALLSKY_SFC_SW_DNI,ALLSKY_SFC_SW_DIFF";
 

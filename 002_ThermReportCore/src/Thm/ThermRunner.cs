@@ -11,12 +11,17 @@ public static class ThermRunner
     /// <summary>The command-line password THERM expects.</summary>
     private const string Password = "thmCLA";
 
-    public static string? Exe => new[] { "C:\\Program Files (x86)\\lbnl\\THERM7.8\\THERM7.exe",
-                                         "C:\\Program Files\\lbnl\\THERM7.8\\THERM7.exe" }.FirstOrDefault(File.Exists);
-    public static string SimDir => "C:\\Users\\Public\\LBNL\\THERM7.8\\Sim";
-    public static string Ini => "C:\\Users\\Public\\LBNL\\Settings\\therm7.8.ini";
+    /// <summary>A THERM folder set by LANVITOR_THERM_DIR (THERM7.exe, Sim and therm7.8.ini in it) replaces the
+    /// installed paths, on any system; unset, the fixed Windows paths below are used.</summary>
+    static string? Dir => Environment.GetEnvironmentVariable("LANVITOR_THERM_DIR");
 
-    public static bool Available => OperatingSystem.IsWindows() && Exe != null && Directory.Exists(SimDir) && File.Exists(Ini);
+    public static string? Exe => (Dir != null ? new[] { Path.Combine(Dir, "THERM7.exe") }
+                                  : new[] { "C:\\Program Files (x86)\\lbnl\\THERM7.8\\THERM7.exe",
+                                            "C:\\Program Files\\lbnl\\THERM7.8\\THERM7.exe" }).FirstOrDefault(File.Exists);
+    public static string SimDir => Dir != null ? Path.Combine(Dir, "Sim") : "C:\\Users\\Public\\LBNL\\THERM7.8\\Sim";
+    public static string Ini => Dir != null ? Path.Combine(Dir, "therm7.8.ini") : "C:\\Users\\Public\\LBNL\\Settings\\therm7.8.ini";
+
+    public static bool Available => (OperatingSystem.IsWindows() || Dir != null) && Exe != null && Directory.Exists(SimDir) && File.Exists(Ini);
 
     /// <summary>THERM.exe with the args; the GUI solve can take a few minutes.</summary>
     /// <remarks>A THERM error box blocks the solve until someone clicks it, so we wait with a limit and,
