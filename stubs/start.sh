@@ -2,6 +2,7 @@
 # Builds and starts the two stand-ins in the background on 127.0.0.1:
 #   LicenceServer  - for the licence server (refuses every key)      port 5731 (LICENCE_PORT)
 #   WeatherServer  - for NASA POWER's hourly point service (computed) port 5732 (WEATHER_PORT)
+# and lays out the THERM 7.8 stand-in (stubs/Therm) in $LANVITOR_STUBS_RUN/therm.
 # Their builds, logs and PIDs go to $LANVITOR_STUBS_RUN (default /tmp/lanvitor-stubs); a stand-in
 # already running from there is stopped first. Only the exports go to stdout, so
 #   eval "$(stubs/start.sh)"
@@ -35,5 +36,6 @@ start() {
 
 start LicenceServer "$licence_port"
 start WeatherServer "$weather_port"
+"$here/Therm/install.sh" "$run/therm"
 echo "export LANVITOR_LICENCE_URL=http://127.0.0.1:$licence_port"
 echo "export LANVITOR_WEATHER_URL=http://127.0.0.1:$weather_port/api/temporal/hourly/point"
