@@ -443,6 +443,15 @@ internal sealed partial class DrawingCanvas : Control {
 
     public bool GridSnap { get; set; }
 
+    /// <summary>What a pick snaps to when no geometry is in reach: nothing more, or the grid.</summary>
+    public SnapMode Snap { get => GridSnap ? SnapMode.Grid : SnapMode.Object; set => GridSnap = value == SnapMode.Grid; }
+
+    /// <summary>A fixed grid-snap spacing in mm; 0 takes the spacing of the grid shown at this zoom.</summary>
+    public double Grid { get; set; }
+
+    /// <summary>Which way is down: the drawing's own setting, shown by the gravity control.</summary>
+    public string Gravity { get => Doc?.Gravity; set { if (Doc != null) Doc.Gravity = value; InvalidateVisual(); } }
+
     /// <summary>Major grid spacing that keeps major lines at least 70 px apart, snapped to 1 2 5 and its decades,
     /// and the minor step that divides it into 4 or 5 spaces.  Keeping every spacing on this fixed list is what stops the
     /// grid from rescaling itself as you zoom.</summary>
@@ -484,7 +493,9 @@ internal sealed partial class DrawingCanvas : Control {
         if (!ShowRulers) return;
         var (step, major) = GridStep();
         bool Is(double v, double step) => Math.Abs(v / step - Math.Round(v / step)) < 1e-6;
-        var bg = new SolidColorBrush(Ui.RulerBg), pen = new Pen(new SolidColorBrush(Ui.RulerLine)), ink = new SolidColorBrush(Ui.RulerInk);
+        var bg = new SolidColorBrush(Ui.RulerBg);
+        var pen = new Pen(new SolidColorBrush(Ui.RulerLine));
+        var ink = new SolidColorBrush(Ui.RulerInk);
         dc.FillRectangle(bg, new Rect(0, 0, Bounds.Width, Ruler));
         dc.FillRectangle(bg, new Rect(0, 0, Ruler, Bounds.Height));
         dc.DrawLine(pen, new Point(Ruler, 19.5), new Point(Bounds.Width, 19.5));            // band edges
@@ -646,7 +657,8 @@ internal sealed partial class DrawingCanvas : Control {
             int li = 0; var cardRects = new List<Rect>();                          // stagger overlapping cards
             foreach (var (name, segs) in OneDLines) {
                 var tea = new SolidColorBrush(Color.Parse("#0E8C7F"));
-                var channel = new Pen(tea, 2), exit = new Pen(tea, .8) { DashStyle = new DashStyle(new[] { 3.0, 3.0 }, 0) };
+                var channel = new Pen(tea, 2);
+                var exit = new Pen(tea, .8) { DashStyle = new DashStyle(new[] { 3.0, 3.0 }, 0) };
                 // Flaps of successive lines sit 26, 44 or 62 px out in turn, so neighbouring lines
                 // do not draw over one another.
                 double off = 26 + 18 * (li++ % 3);
@@ -816,6 +828,18 @@ internal sealed partial class DrawingCanvas : Control {
         }
     }
 
+    /// <summary>The crosshair that stands in for the pointer while it is hidden: hairlines across the whole
+    /// canvas through the point under it (the snap point when there is one), with a small pick box.</summary>
+    void DrawCrosshair(DrawingContext dc) {
+        if (!CrossOn || !_over) return;
+        var p = S(SnapPoint ?? CursorWorld);
+        double x = Math.Round(p.X) + .5, y = Math.Round(p.Y) + .5;
+        var pen = new Pen(new SolidColorBrush(Ui.C("#12324A", "#C8CDD3"), .8), 1);
+        dc.DrawLine(pen, new Point(x, 0), new Point(x, Bounds.Height));
+        dc.DrawLine(pen, new Point(0, y), new Point(Bounds.Width, y));
+        dc.DrawRectangle(null, pen, new Rect(x - 4, y - 4, 8, 8));
+    }
+
     // The gravity navigation cube is drawn at the top-right, to keep it clear of the rulers and
     // of the legend, which lives at the bottom.
     Point NavCentre => new(Bounds.Width - NavR - 14, 60);
@@ -921,7 +945,7 @@ internal sealed partial class DrawingCanvas : Control {
         if (Tool != "" && !PickMode) {
             var s = FindSnap(p);                       // OSNAP: geometry already in the drawing wins...
             if (s == null && GridSnap) {               // ...then the grid, which snaps while it is on
-                double g = GridStep().Step;
+                double g = Grid > 0 ? Grid : GridStep().Step;
                 // The grid snaps the constrained point, so ortho and inference still hold before
                 // rounding.
                 var q = Constrain(CursorWorld);
@@ -932,7 +956,7 @@ internal sealed partial class DrawingCanvas : Control {
             InvalidateVisual();
         } else if (Tool == "" && GridSnap && !Bucket && !BoundaryMode) {
             // Plain selection: the pointer marker snaps to the grid when it is on.
-            double g = GridStep().Step;
+            double g = Grid > 0 ? Grid : GridStep().Step;
             _snap = new Vec(Math.Round(CursorWorld.X / g) * g, Math.Round(CursorWorld.Y / g) * g);
             SnapKind = "grid";
             InvalidateVisual();
@@ -1112,3 +1136,6 @@ internal sealed partial class DrawingCanvas : Control {
         InvalidateVisual();
     }
 }
+
+/// <summary>What a pick snaps to besides the drawing's own geometry.</summary>
+internal enum SnapMode { Object, Grid }

@@ -91,7 +91,7 @@ public sealed partial class DrawingView : UserControl
             // The moisture key decides both the third argument and the moisture behaviour. A null
             // key falls back to "tight", vapour-tight. Both emissivities are fixed at 0.9 because
             // the PHPP supplies no emissivity.
-            var made = chosen.Select(r => new JMaterial(r.name, r.m.Lambda, sv(r.m.MoistureKey),
+            var made = chosen.Select(r => new JMaterial(r.name, r.m.Lambda, MaterialColour(r.m.MoistureKey),
                 "PHPP U-values (" + string.Join(", ", r.m.UsedIn) + ")", "",
                 0.9, 0.9, r.m.MoistureKey ?? "tight", true)).ToList();
             // Registering comes before saving so that the imports work in this session even if the

@@ -29,6 +29,8 @@ public sealed partial class DrawingView : UserControl
         if (!MoistOn) { TurnMoisture(true, true); Toast("Moisture study turned on for this detail"); }
         var doc = _doc; var s = doc.MoistureSettings;
         var inv = System.Globalization.CultureInfo.InvariantCulture;
+        // The dialog's checks, estimate and runs (the settings card) share its fields.
+        var card = new MoistureSettingsCard { view = this, doc = doc, s = s, inv = inv };
         var proj = ProjectMoisture?.Invoke();
 
         // weather + PHPP climate source
@@ -56,36 +58,37 @@ public sealed partial class DrawingView : UserControl
         usePhpp.IsCheckedChanged += (_, __) => phppNote.IsVisible = usePhpp.IsChecked == true;
         phppNote.IsVisible = usePhpp.IsChecked == true;
 
-        var years = Num(s.Years, "years"); var beds = Num(s.Bedrooms, "bedrooms");
+        var years = card.Num(s.Years, "years"); var beds = card.Num(s.Bedrooms, "bedrooms");
         // When no PHPP is open these defaults of 20 and 25 °C only fill in the combo text.
         double phppLo = phpp?.Ventilation?.InteriorWinter ?? 20.0, phppHi = phpp?.Ventilation?.InteriorSummer ?? 25.0;   // the PHPP's comfort band, read once for the default's text
         // Outdoor air comes from the detail's setting first, then the project's, then the PHPP's
         // total air flow. The PHPP figure is in m³/s, so it is converted to m³/h and rounded, e.g.
         // 0.0167 × 3600 ≈ 60.
-        var air = Num(s.AirM3h ?? proj?.AirM3h ?? (phpp?.Ventilation?.TotalAirM3s is double ta
+        var air = card.Num(s.AirM3h ?? proj?.AirM3h ?? (phpp?.Ventilation?.TotalAirM3s is double ta
             ? Math.Round(ta * 3600) : (double?)null), "60 assumed");
 
         var indoor = new ComboBox { ItemsSource = new[] { "DA07 intermediate (NCC): 24 h mean outdoor + 2.8 °C, 21.1–23.9 °C (more conservative)",
             phpp == null ? "PHPP comfort band (open the PHPP in the main window)" : $"PHPP comfort band: 24 h mean outdoor, held to {phppLo:0.#}–{phppHi:0.#} °C",
             "Own band (e.g. an under-heated house)" },
             SelectedIndex = s.IndoorTemp == "phpp" ? 1 : s.IndoorTemp == "custom" ? 2 : 0, Width = 560 };
-        var tMin = Num(s.IndoorMinC, "min °C"); var tMax = Num(s.IndoorMaxC, "max °C");
-        var az = Num(s.Azimuth, "worst for rain");
+        var tMin = card.Num(s.IndoorMinC, "min °C"); var tMax = card.Num(s.IndoorMaxC, "max °C");
+        var az = card.Num(s.Azimuth, "worst for rain");
         var expo = new ComboBox { ItemsSource = new[] { "sheltered", "medium", "severe" }, SelectedItem = s.Exposure, Width = 140 };
-        var height = Num(s.HeightM, "m");
-        var ventAch = Num(s.VentAch, "20");   // ventilated cavities without wind
-        var ventSlot = Num(s.VentSlotMm, "10");  // each slot, both ends
+        var height = card.Num(s.HeightM, "m");
+        var ventAch = card.Num(s.VentAch, "20");   // ventilated cavities without wind
+        var ventSlot = card.Num(s.VentSlotMm, "10");  // each slot, both ends
         var ventSpeed = new TextBlock { Foreground = Ui.Muted, FontSize = 12, TextWrapping = TextWrapping.Wrap, MaxWidth = 520 };
         // The cavity air-speed text follows the fixed air-change value and is filled in once at
         // start.
-        ventAch.TextChanged += (_, __) => RefreshCavitySpeed(ventAch, ventSpeed);
-        RefreshCavitySpeed(ventAch, ventSpeed);
+        card.ventAch = ventAch; card.ventSpeed = ventSpeed;
+        ventAch.TextChanged += card.OnVentAch;
+        card.UpdateVentSpeed();
         // rain deposition factor on the wall
         var fdItems = new[] { (0.35, "0.35 below a steep roof"), (0.5, "0.5 below a low-slope roof"), (1.0, "1.0 wall with run-off from above") };
         // The stored deposition factor is matched to a list entry within 0.01. A value that
         // matches nothing selects the first entry, 0.35.
         var fd = new ComboBox { ItemsSource = fdItems.Select(x => x.Item2).ToArray(),
-            SelectedIndex = Math.Max(0, Array.FindIndex(fdItems, x => Math.Abs(x.Item1 - s.DepositionFactor) < 0.01)), Width = 260 };
+            SelectedIndex = Math.Max(0, Array.FindIndex(fdItems, x => Math.Abs(x.Item1 - s.Fd) < 0.01)), Width = 260 };
         // time-step choices for the 2D run
         var stepItems = new[] { 1, 3, 6, 12 };
         // A stored step that isn't 1, 3, 6 or 12 hours falls back to the first entry, 1 h.
@@ -107,7 +110,7 @@ public sealed partial class DrawingView : UserControl
         var classPanel = new StackPanel { Spacing = 4 };
         // Regions with different codes can map to the same hygro material. The key check below
         // keeps one box per material. Materials with no hygro data get no mould class.
-        foreach (var code in doc.LastRegions.Select(DrawingToCalc.CodeKey).Distinct())
+        foreach (var code in doc.LastRegions.Select(card.MaterialAt).Distinct())
         { var (mat, known, _) = Junction2D.Hygro(Materials.Find(code), hygroLib);
           if (!known || classBoxes.Any(c => c.Key == mat.Key)) continue;
           // A class stored for this material wins. Otherwise the material's default sensitivity
@@ -129,31 +132,13 @@ public sealed partial class DrawingView : UserControl
         ToolTip.SetTip(run1d, "Each 1D element's build-up on its own (a PHPP assembly, or \"From this drawing\"), as most hygrothermal tools run a wall: a minute or two each, several at once");
         var quick2dText = new TextBlock { Text = "Full run now" };    // its label follows the years chosen and the cache that run left
         var quick2d = new Button { Content = quick2dText };
-        Action syncQuick = () =>
-        {
-            // Points are mesh points × hours ÷ step hours, so the estimate scales with mesh, years
-            // and step. Example: 2,000 points over 5 years at 6 h steps gives 2,000 × 5 × 24 / 6 =
-            // 40,000. A blank years box counts as 5 years, and a step box with no selection falls
-            // back to the first step, 1 h.
-            int y = (int)(years.Value ?? 5), pts = (int)(meshPts * y * 24.0 / stepItems[Math.Max(0, step.SelectedIndex)]);
-            // Without a cache the estimate covers the whole run and the method returns here, so it
-            // never tries to load a file that isn't there.
-            if (!Junction2D.Cached(doc, s))
-            { quick2dText.Text = $"Full run now (about {Durn(pts)} on {Environment.ProcessorCount} cores)"; return; }
-            try { var keep = Run.Load(ThermReport.Core.Json.JObject.Parse(File.ReadAllText(Junction2D.RunCacheFile(doc))))!;
-                // The label depends on the cache the last full run left. When the chosen years are
-                // no more than the kept run's years, the result comes from the cache. Otherwise
-                // only the extra years are estimated, divided by a further 4 and floored at 1. If
-                // the cache can't be read, the catch keeps the label set earlier.
-                quick2dText.Text = y <= keep.Years ? "Shorter run now: from the run that is kept"
-                    : $"Extend by {y - keep.Years} {(y - keep.Years == 1 ? "year" : "years")} ({Durn(Math.Max(1, meshPts * (y - keep.Years) * 24 / (stepItems[Math.Max(0, step.SelectedIndex)] * 4)))}) on {Environment.ProcessorCount} cores"; }
-            catch { }
-        };
         // The duration estimate is refreshed whenever the years or the time step change, and once
         // straight away so the label is right when the dialog opens.
-        years.TextChanged += (_, __) => syncQuick();
-        step.SelectionChanged += (_, __) => syncQuick();
-        syncQuick();
+        card.epw = epw; card.usePhpp = usePhpp; card.pclim = pclim; card.years = years; card.step = step;
+        card.stepItems = stepItems; card.meshPts = meshPts; card.estimate = estimate; card.quick2dText = quick2dText;
+        years.TextChanged += card.OnYearsChanged;
+        step.SelectionChanged += card.OnStepChanged;
+        card.StepsChanged();
         ToolTip.SetTip(quick2d, "The full 2D run (all the years set, full mesh) — what the report rests on; it can take a while: it runs in the background");
         var surface = new Button { Content = new TextBlock { Text = "Surface check (seconds)" } };
         ToolTip.SetTip(surface, "Mould and RH on the interior surfaces only, hour by hour: one heat solve gives each surface point its temperature factor, so it takes seconds. Mould inside the build-up needs the full run.");
@@ -165,20 +150,20 @@ public sealed partial class DrawingView : UserControl
                     Text = "Every moisture calculation runs in the background: keep working on other details while it goes. Progress shows in the summary bar, and a message says when each one is done." },
                 new TextBlock { TextWrapping = TextWrapping.Wrap,
                     Text = "Heat and moisture over years on the whole junction, as the NCC 1D runs (ASHRAE 160 / AIRAH DA07 set-up): the weather file outside, DA07 indoor air, driving rain on the exterior surfaces, mould index (VTT) at every point of timber or insulation. Metals, glass, plastics and seals are taken as vapour-tight. The 2D run steps through the weather in steps of the time step below (the mould index still hour by hour); the 1D runs step hourly." },
-                sw("Weather file", epw, browse), sw("", usePhpp), phppNote, sw("Years", years), sw("Time step (2D)", step), sw("Bedrooms", beds), sw("Outdoor air (m³/h)", air, new TextBlock { Text = "ventilation + infiltration; blank = 0.2/h × 300 m³", Foreground = Ui.Muted, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }),
-                sw("Indoor temperature", indoor), sw("   own band", tMin, tMax),
-                sw("Wall faces (° from N)", az, new TextBlock { Text = "blank = the direction with the most driving rain", Foreground = Ui.Muted, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }),
-                sw("Rain exposure", expo, new TextBlock { Text = "height", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, height),
-                sw("Rain deposition", fd),
-                sw("Ventilated cavities",
+                WideRow("Weather file", epw, browse), WideRow("", usePhpp), phppNote, WideRow("Years", years), WideRow("Time step (2D)", step), WideRow("Bedrooms", beds), WideRow("Outdoor air (m³/h)", air, new TextBlock { Text = "ventilation + infiltration; blank = 0.2/h × 300 m³", Foreground = Ui.Muted, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }),
+                WideRow("Indoor temperature", indoor), WideRow("   own band", tMin, tMax),
+                WideRow("Wall faces (° from N)", az, new TextBlock { Text = "blank = the direction with the most driving rain", Foreground = Ui.Muted, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }),
+                WideRow("Rain exposure", expo, new TextBlock { Text = "height", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, height),
+                WideRow("Rain deposition", fd),
+                WideRow("Ventilated cavities",
                     new TextBlock { Text = "vents top and bottom:", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, ventSlot,
                     new TextBlock { Text = "mm slots. The air changes follow the weather file's wind on this wall, hour by hour (regions painted \"Air cavity, ventilated (to outside)\")",
                         Foreground = Ui.Muted, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, MaxWidth = 300 }),
-                sw("   no wind in the weather",
+                WideRow("   no wind in the weather",
                     ventAch, new TextBlock { Text = "air changes per hour, fixed (the PHPP climate has no wind)", Foreground = Ui.Muted,
                         VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }),
-                sw("", ventSpeed),
-                sw("Starting moisture", init),
+                WideRow("", ventSpeed),
+                WideRow("Starting moisture", init),
                 new TextBlock { Text = "Mould sensitivity", FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 6, 0, 0) }, classPanel,
                 new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Ui.Muted, FontSize = 12,
                     Text = "Two methods, the same set-up: 1D runs each build-up on its own (the 1D elements with a PHPP assembly or \"From this drawing\"); 2D runs the whole junction. The report sets them side by side: the difference is what the junction adds." },
@@ -196,10 +181,14 @@ public sealed partial class DrawingView : UserControl
             // When the picked file has no local path, the URI's local path is used. Picker errors
             // are swallowed, which leaves the box unchanged.
             if (r.Count > 0) epw.Text = r[0].TryGetLocalPath() ?? r[0].Path.LocalPath; } catch { } };
-        run.Click += (_, __) => Run(false);
-        quick2d.Click += (_, __) => RunQuick();
-        surface.Click += (_, __) => RunSurface();
-        run1d.Click += (_, __) => Run1DOnly();
+        card.w = w; card.browse = browse; card.phppNote = phppNote; card.beds = beds; card.tMin = tMin; card.tMax = tMax;
+        card.az = az; card.height = height; card.ventSlot = ventSlot; card.expo = expo; card.indoor = indoor; card.fd = fd;
+        card.init = init; card.phpp = phpp; card.air = air; card.phppLo = phppLo; card.phppHi = phppHi;
+        card.classBoxes = classBoxes; card.fdItems = fdItems;
+        run.Click += card.OnQuick2D;
+        quick2d.Click += card.OnFull2D;
+        surface.Click += card.OnSurface;
+        run1d.Click += card.On1D;
         // The dialog is modeless, so the user can keep working on other details while runs go on
         // in the background.
         w.Show(Host);

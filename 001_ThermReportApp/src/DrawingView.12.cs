@@ -133,11 +133,11 @@ public sealed partial class DrawingView : UserControl
         if (worst is not null)
         {
             // The banner background takes the colour the mould scale uses for the same index.
-            var kc = Render.MouldColour(worst.MaxMould);
+            var kc = ThermReport.Core.Report.Render.MouldColour(worst.MaxMould);
             var bg = Avalonia.Media.Color.FromRgb(kc.Red, kc.Green, kc.Blue);
             panel.Children.Add(new Image
             {
-                Source = new Bitmap(new MemoryStream(Render.MouldScale(worst.MaxMould, 640f, 64f))),
+                Source = new Bitmap(new MemoryStream(ThermReport.Core.Report.Render.MouldScale(worst.MaxMould, 640f, 64f))),
                 MaxWidth = 640, HorizontalAlignment = HorizontalAlignment.Left
             });
             panel.Children.Add(new Border { Background = new SolidColorBrush(bg), CornerRadius = new CornerRadius(4), Padding = new Avalonia.Thickness(10, 6),
@@ -150,7 +150,7 @@ public sealed partial class DrawingView : UserControl
         }
         foreach (var n in res.Notes) panel.Children.Add(new TextBlock { Text = n, Foreground = Ui.Muted, FontSize = 12, TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(new TextBlock { Text = "Hours of the weather year per 0.1 °C of outdoor temperature", FontWeight = FontWeight.SemiBold, Margin = new Avalonia.Thickness(0, 8, 0, 0) });
-        panel.Children.Add(new Image { Source = new Bitmap(new MemoryStream(Render.HoursChart(res.BandStart, res.HoursPerBand, 720f, 220f))), MaxWidth = 720, HorizontalAlignment = HorizontalAlignment.Left });
+        panel.Children.Add(new Image { Source = new Bitmap(new MemoryStream(ThermReport.Core.Report.Render.HoursChart(res.BandStart, res.HoursPerBand, 720f, 220f))), MaxWidth = 720, HorizontalAlignment = HorizontalAlignment.Left });
         // An empty table leaves out both the heading and the text box.
         if (res.Table.Count > 0)
         {

@@ -58,12 +58,8 @@ namespace ThermReport.App
             try
             {
                 string stepTag = s.StepHours > 1 ? $" · {s.StepHours}-h steps (1 h when humid)" : "";
-                var result = await Task.Run(() =>
-                {
-                    var bc = doc.BuildBc();
-                    return Tinh.SolveMoisture(bc, doc.TinhModel(), s, quick,
-                        (p, tt, t) => _moistProgress = QuickProgress(p, tt, t) + stepTag, cts.Token);
-                });
+                var scope = new MoistureRunScope { view = this, cts = cts, quick = quick, doc = doc, settings = s, stepTag = stepTag };
+                var result = await Task.Run(scope.Run);
                 // The token is checked again after the await: a run cancelled while Task.Run
                 // finished still ends here as "stopped" and its result is dropped instead of
                 // shown.
@@ -146,7 +142,7 @@ namespace ThermReport.App
             {
                 panel.Children.Add(new Image
                 {
-                    Source = new Bitmap(new MemoryStream(Render.MouldScale(ms.HighestMould, 640f, 64f))),
+                    Source = new Bitmap(new MemoryStream(ThermReport.Core.Report.Render.MouldScale(ms.HighestMould, 640f, 64f))),
                     MaxWidth = 640,
                     HorizontalAlignment = HorizontalAlignment.Left,
                 });
@@ -159,16 +155,16 @@ namespace ThermReport.App
                 // 2.40 against a 1D worst of 1.90 reads "adds 0.50".
                 double oneDMax = loi1.Runs.Max(x => x.HighestMould);
                 var pan = new StackPanel { Spacing = 2 };
-                pan.Children.Add(Line("1D (each build-up on its own) and 2D (the whole junction)", bold: true));
+                pan.Children.Add(Para("1D (each build-up on its own) and 2D (the whole junction)", bold: true));
                 foreach (var r in loi1.Runs.OrderByDescending(x => x.HighestMould))
-                    pan.Children.Add(Line($"1D  {RunName(r)}: mould {r.HighestMould:0.00} at {r.HighestAt}"));
-                foreach (var n in loi1.NotRun) pan.Children.Add(Line("1D  not run: " + n, color: Ui.Muted));
-                pan.Children.Add(Line($"2D  the junction{(jm.Quick ? " (quick run)" : "")}: mould {ms.HighestMould:0.00} at {ms.HighestAt}"));
+                    pan.Children.Add(Para($"1D  {RunName(r)}: mould {r.HighestMould:0.00} at {r.HighestAt}"));
+                foreach (var n in loi1.NotRun) pan.Children.Add(Para("1D  not run: " + n, fg: Ui.Muted));
+                pan.Children.Add(Para($"2D  the junction{(jm.Quick ? " (quick run)" : "")}: mould {ms.HighestMould:0.00} at {ms.HighestAt}"));
                 if (ms.Faces.Count > 0)
                 {
                     // Comparing against zero faces would be meaningless, since the 2D mould index
                     // then comes from no timber or insulation.
-                    pan.Children.Add(Line(ms.HighestMould >= oneDMax
+                    pan.Children.Add(Para(ms.HighestMould >= oneDMax
                         ? $"The junction adds {ms.HighestMould - oneDMax:0.00} to the worst build-up."
                         : $"The junction is {oneDMax - ms.HighestMould:0.00} below the worst build-up's 1D result.", true));
                 }
@@ -209,18 +205,18 @@ namespace ThermReport.App
                         Spacing = 6,
                         Children =
                         {
-                            Line("Quick run: screening (1 year, coarser mesh). The report shows it as screening until the full run is done.", bold: true),
-                            Line($"The full run ({jm.FullYears} years, full mesh) takes about {jm.FullMinutesEstimate:0} minutes on this computer: start it and let it run (the project page can run every detail's at once)."),
+                            Para("Quick run: screening (1 year, coarser mesh). The report shows it as screening until the full run is done.", bold: true),
+                            Para($"The full run ({jm.FullYears} years, full mesh) takes about {jm.FullMinutesEstimate:0} minutes on this computer: start it and let it run (the project page can run every detail's at once)."),
                             full,
                         },
                     },
                 });
             }
-            panel.Children.Add(Line(ms.Faces.Count == 0
+            panel.Children.Add(Para(ms.Faces.Count == 0
                 ? "No timber or insulation in the section: water contents only."
                 : $"Highest mould index: {ms.HighestMould:0.00} at {ms.HighestAt}", bold: true));
             string rising = ms.StillRising;
-            if (rising != null) panel.Children.Add(Line(rising, color: new SolidColorBrush(Ui.C("#B35900", "#F0A64A"))));
+            if (rising != null) panel.Children.Add(Para(rising, fg: new SolidColorBrush(Ui.C("#B35900", "#F0A64A"))));
 
             // Per-face table.
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("2*,2*,1.4*,*,*,*,*"), Margin = new Thickness(0, 6) };
@@ -243,7 +239,7 @@ namespace ThermReport.App
                 var cells = r == 0 ? headers : rows[r - 1];
                 for (int c = 0; c < cells.Length; c++)
                 {
-                    var tb = Line(cells[c], bold: r == 0);
+                    var tb = Para(cells[c], bold: r == 0);
                     tb.Margin = new Thickness(0, 2, 10, 2);
                     // Only the max-mould column is coloured; it is parsed back from its own "0.00"
                     // text to pick the state colour.
@@ -259,19 +255,19 @@ namespace ThermReport.App
             if (rows.Count > 0)
             {
                 panel.Children.Add(grid);
-                panel.Children.Add(Line("RH figures are for the last year of the run, at each material's worst point.", color: Ui.Muted));
+                panel.Children.Add(Para("RH figures are for the last year of the run, at each material's worst point.", fg: Ui.Muted));
             }
 
             // Balance.
             var water = ms.WaterStartOfYear.Take(1).Concat(ms.WaterEndOfYear).Select(x => x.ToString("0.000")).ToList();
-            panel.Children.Add(Line("Water in the section (kg per m run), start and end of each year: " + string.Join(" → ", water)));
+            panel.Children.Add(Para("Water in the section (kg per m run), start and end of each year: " + string.Join(" → ", water)));
 
-            panel.Children.Add(Line("Set-up", bold: true));
-            panel.Children.Add(Line($"Weather: {ms.Weather}{(ms.WeatherHasRain ? "" : " (no rainfall in the file)")}; wall faces {ms.Azimuth:0}° from north; driving rain {ms.AnnualDrivingRain:0.#} kg/m² a year. {ms.WaterEndOfYear.Count} year{(ms.WaterEndOfYear.Count == 1 ? "" : "s")}, {jm.Nodes:N0} points."));
-            panel.Children.Add(Line("Indoor: " + ms.Indoor + "."));
-            panel.Children.Add(Line("Materials: " + string.Join("; ", ms.BuildUp) + "."));
-            foreach (var n in ms.Notes) panel.Children.Add(Line("Note: " + n, color: Ui.Muted));
-            panel.Children.Add(Line("Mould index (VTT, ASHRAE 160 Add. e): 0 none, 1 some growth under a microscope, 3 visible growth, 6 heavy growth. The NCC verification (F8V1/H4V5) looks for a mould index of 3 or less. Every result must be checked by a competent professional.", color: Ui.Muted));
+            panel.Children.Add(Para("Set-up", bold: true));
+            panel.Children.Add(Para($"Weather: {ms.Weather}{(ms.WeatherHasRain ? "" : " (no rainfall in the file)")}; wall faces {ms.Azimuth:0}° from north; driving rain {ms.AnnualDrivingRain:0.#} kg/m² a year. {ms.WaterEndOfYear.Count} year{(ms.WaterEndOfYear.Count == 1 ? "" : "s")}, {jm.Nodes:N0} points."));
+            panel.Children.Add(Para("Indoor: " + ms.Indoor + "."));
+            panel.Children.Add(Para("Materials: " + string.Join("; ", ms.BuildUp) + "."));
+            foreach (var n in ms.Notes) panel.Children.Add(Para("Note: " + n, fg: Ui.Muted));
+            panel.Children.Add(Para("Mould index (VTT, ASHRAE 160 Add. e): 0 none, 1 some growth under a microscope, 3 visible growth, 6 heavy growth. The NCC verification (F8V1/H4V5) looks for a mould index of 3 or less. Every result must be checked by a competent professional.", fg: Ui.Muted));
             var showMap = new Button { Content = new TextBlock { Text = "Show the mould map" } };
             showMap.Click += (_, _) => _mould.IsChecked = true;
             panel.Children.Add(showMap);
@@ -289,7 +285,7 @@ namespace ThermReport.App
         {
             if (_doc == null || _canvas.Result == null)
                 throw new InvalidOperationException("Solve first: the report shows the current solution.");
-            var toAsm = UserPrefs.Load();
+            var toAsm = ThermReport.Core.Project.UserPrefs.Load();
             var info = new EngineReportInfo
             {
                 Title = _doc.ReportInfo.Title,
@@ -364,94 +360,15 @@ namespace ThermReport.App
                 },
             });
             var inv = CultureInfo.InvariantCulture;
-            void AddRow(FlankElement e)
-            {
-                // Grid: [pick] name   u(W/m²K)  length(mm)  [Measure]
-                var rowGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("2.6*,5*,2.6*,*,auto") };
-                var pick = new ComboBox { ItemsSource = picks, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
-                var name = new TextBox { Text = e?.Name ?? "", Watermark = "name", Margin = new Thickness(3, 0) };
-                var u = new TextBox { Text = e is { U1d: not null }       ? e.U1d.Value.ToString("0.###", inv) : "", Watermark = "W/m²K" };
-                var len = new TextBox { Text = e?.LengthMm is > 0        ? e.LengthMm.Value.ToString("0.#", inv) : "", Watermark = "mm", Margin = new Thickness(3, 0) };
-                // A one-element array so the SetRow and SelectionChanged closures and the row
-                // tuple all share the same assembly-number text.
-                string[] amap = { "" };
-                void SetRow(string ams)
-                {
-                    if (string.IsNullOrWhiteSpace(ams)) return;
-                    // For a combined "a+b" number only the first assembly is picked in the box,
-                    // but the full text is kept in amap.
-                    var first = ams.Split('+')[0].Trim();
-                    int idx = asms.FindIndex(a => a.Number.ToString(inv) == first);
-                    if (idx >= 0) pick.SelectedIndex = idx + 1;
-                    amap[0] = ams;
-                }
-                pick.SelectionChanged += (_, _) =>
-                {
-                    // Choosing Custom clears the assembly number but keeps the typed name and U.
-                    if (pick.SelectedIndex <= 0) amap[0] = "";
-                    else
-                    {
-                        var a = asms[pick.SelectedIndex - 1];
-                        amap[0] = a.Number.ToString(inv);
-                        // The assembly label is written into the name only when the name is empty,
-                        // so a typed name is never overwritten.
-                        if (string.IsNullOrWhiteSpace(name.Text)) name.Text = AsmLabel(a);
-                        if (a.U != null)
-                            u.Text = a.U.Value.ToString("0.###", inv);
-                    }
-                };
-                var measurePanel = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 2 };
-                if (_doc != null)
-                {
-                    var btn = ToolButton("▭", "measure1d", "Measure the dimensions of this 1D element on the drawing, then sets its length. Two-click only (select the faces via Boundaries in the Detail group):");
-                    btn.Click += (_, _) => StartMeasure(len, name.Text);
-                    measurePanel.Children.Add(btn);
-                }
-                Grid.SetColumn(pick, 0);
-                Grid.SetColumn(name, 1);
-                Grid.SetColumn(u, 2);
-                Grid.SetColumn(len, 3);
-                Grid.SetColumn(measurePanel, 4);
-                rowGrid.Children.Add(pick);
-                rowGrid.Children.Add(name);
-                rowGrid.Children.Add(u);
-                rowGrid.Children.Add(len);
-                rowGrid.Children.Add(measurePanel);
-                grid.Children.Add(rowGrid);
-                rows.Add((pick, name, u, len, amap));
-                // A spreadsheet-loaded 1D element keeps its PHPP assembly number, so a
-                // refreshed PHPP's current U lands here instead of being forgotten.
-                if (e?.AssemblyNumber is not null)
-                    SetRow(e.AssemblyNumber + (e.AssemblyNumberTo is not null ? "+" + e.AssemblyNumberTo : ""));
-            }
-            List<FlankElement> Collect()
-            {
-                var list = new List<FlankElement>();
-                foreach (var (_, name, u, len, _) in rows)
-                {
-                    // A row with name, U and length all blank is skipped; a partly filled row is
-                    // kept, with unparsable numbers stored as null.
-                    if (string.IsNullOrWhiteSpace(name.Text) && string.IsNullOrWhiteSpace(u.Text) && string.IsNullOrWhiteSpace(len.Text)) continue;
-                    list.Add(new FlankElement
-                    {
-                        Name = name.Text?.Trim() ?? "",
-                        U1d = double.TryParse(u.Text, NumberStyles.Any, inv, out double uv) ? uv : null,
-                        LengthMm = double.TryParse(len.Text, NumberStyles.Any, inv, out double lv) ? lv : null,
-                    });
-                }
-                return list;
-            }
+            // The rows' own handlers: pick, measure, faces, the element's drawing, and reading them back.
+            var dialog = new FlankRowsDialog { asms = asms, phpp = phpp, view = this, picks = picks, rows = rows, inv0 = inv, grid = grid };
             var addBtn = new Button { Content = new TextBlock { Text = "+ Row" } };
-            addBtn.Click += AddRowCore;
+            addBtn.Click += dialog.OnAdd;
             grid.Children.Add(addBtn);
-            void AddRowCore(object _, Avalonia.Interactivity.RoutedEventArgs __)
-            {
-                AddRow(null);
-            }
             // At least three rows are shown, more when the drawing already holds more flanking
             // elements.
-            for (int i = 0; i < Math.Max(3, doc.ReportInfo.Flanks.Count); i++) AddRow(i < doc.ReportInfo.Flanks.Count ? doc.ReportInfo.Flanks[i] : null);
-            return (grid, Collect);
+            for (int i = 0; i < Math.Max(3, doc.ReportInfo.Flanks.Count); i++) dialog.AddRow(i < doc.ReportInfo.Flanks.Count ? doc.ReportInfo.Flanks[i] : null);
+            return (grid, dialog.Collect);
         }
 
         // Editing-aid: enter the two ends of a 1D element's measured dimension line,

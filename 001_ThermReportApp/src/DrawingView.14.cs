@@ -42,7 +42,7 @@ public sealed partial class DrawingView : UserControl
         var seg = new[] { start.X, start.Y, p.X, p.Y };
         var pick = _pickOneDForTest;
         // A test hook, when set, replaces the picker dialog and answers synchronously.
-        var el = await (pick is not null ? Task.FromResult(pick(lenMm)) : PickOneDElementAsync(lenMm, seg));
+        var el = await (pick is not null ? Task.FromResult(pick(lenMm)) : PickOneDLine(seg, lenMm));
         if (el is null) { Toast("1D line cancelled: nothing added", false); return; }
         var doc = _doc!;
         var (idHere, u, realPhppId, source) = el.Value;
@@ -54,7 +54,8 @@ public sealed partial class DrawingView : UserControl
         {
             // A "drawing" element needs its own drawing solved; without a U from it the element
             // isn't added.
-            var drawing = await DrawOneDAsync(idHere, null);
+            // The picker hands the drawing it made back in the PHPP id's place.
+            var drawing = await EditNamedDrawing(idHere, realPhppId);
             if (drawing is null || drawing.Value.Item1 is null)
             {
                 Toast("1D line not added: the drawing of " + idHere + " wasn't solved, so it has no U yet", error: true);
@@ -83,7 +84,7 @@ public sealed partial class DrawingView : UserControl
             ResultsChanged?.Invoke(_canvas.Result, doc);
 
         // name the resulting ψ, or say that a solve is needed to get it
-        var hn = _canvas.Result is null ? null : PdfReport.EngineNumbers(_canvas.Result, doc.ReportInfo.Flanks).psiExtraW;
+        var hn = _canvas.Result is null ? null : PdfReport.EngineNumbers(_canvas.Result, doc.ReportInfo.Flanks).Item6;
         Toast($"1D {idHere} ({lenMm:0.0} mm), U {u:0.###}{(realPhppId is null ? "" : " from the PHPP")} added" +
             (hn is double h ? $": ψ {h:0.0000} W/(m·K)" : " · solve to get ψ"), error: false);
     }
@@ -140,12 +141,12 @@ public sealed partial class DrawingView : UserControl
         {
             // An element whose PHPP id isn't found in this workbook is returned unchanged, as the
             // summary promises.
-            if (f.PhppId is null || phpp.FindUValue(f.PhppId) is not { } live) return f;
+            if (f.PhppId is null || phpp.Assemblies.FirstOrDefault(a => a.Id == f.PhppId) is not { U: { } liveU } live) return f;
             // Both U and name must match for an element to count as unchanged; a renamed
             // construction is also carried over.
-            if (Math.Abs(live.U - f.U) < 1e-9 && string.Equals(live.Name, f.Name, StringComparison.Ordinal)) return f;
-            changed.Add($"{f.Name} {f.U:0.###} → {live.U:0.###}");
-            return f with { U = live.U, Name = live.Name };
+            if (Math.Abs(liveU - f.U) < 1e-9 && string.Equals(live.Name, f.Name, StringComparison.Ordinal)) return f;
+            changed.Add($"{f.Name} {f.U:0.###} → {liveU:0.###}");
+            return f with { U = liveU, Name = live.Name };
         }).ToList();
         if (changed.Count == 0) return false;
         doc.ReportInfo = doc.ReportInfo with { Flanks = flanks };
@@ -190,7 +191,7 @@ public sealed partial class DrawingView : UserControl
             catch (Exception ex) { Toast("Couldn't save the 1D elements: " + ex.Message, error: true); return; }
             UpdateSummary();
             if (_canvas.Result is not null) ResultsChanged?.Invoke(_canvas.Result, doc);   // ψ moved
-            var psi = _canvas.Result is null ? null : PdfReport.EngineNumbers(_canvas.Result, elements).psiExtraW;
+            var psi = _canvas.Result is null ? null : PdfReport.EngineNumbers(_canvas.Result, elements).Item6;
             Toast(elements.Count == 0 ? "1D elements cleared: L2D only" :
                 $"{elements.Count} 1D element{(elements.Count == 1 ? "" : "s")} saved" + (psi is double p ? $": ψ {p:0.0000} W/(m·K)" : " · solve to get ψ"), error: false);
             win.Close();
@@ -212,6 +213,40 @@ public sealed partial class DrawingView : UserControl
             return;
         }
         await ReportAsync();
+    }
+
+    /// <summary>The drawing's PDF report, saved where the user picks.</summary>
+    private async Task ReportAsync()
+    {
+        if (_doc is null || _canvas.Result is null)
+        {
+            Toast("Solve the drawing first (Solve), then Report (PDF)…", error: true);
+            return;
+        }
+        if (!Licensed()) return;
+        var name = _doc.ReportInfo.Title.Length > 0 ? _doc.ReportInfo.Title
+            : Path.GetFileNameWithoutExtension(_doc.DxfPath.Length > 0 ? _doc.DxfPath : _doc.DocPath.Replace(".junction.json", ""));
+        if (name.Length == 0) name = "Drawing";
+        var file = await Host!.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = "Save the report (PDF)",
+            DefaultExtension = "pdf",
+            SuggestedFileName = string.Concat(name.Split(Path.GetInvalidFileNameChars())) + ".pdf",
+        });
+        var path = file?.TryGetLocalPath();
+        if (path is null) return;
+        Toast("Writing the report…", error: false);
+        try
+        {
+            await Task.Run(() => WriteReport(path));
+            var msg = "Report written: " + path;
+            Toast(msg, error: false);
+            ReportWritten?.Invoke(msg);
+        }
+        catch (Exception ex)
+        {
+            Toast("Couldn't write the report: " + ex.Message, error: true);
+        }
     }
 
     /// <summary>Write this drawing as a THERM package (a ZIP) — to keep, or to email to be solved elsewhere.</summary>

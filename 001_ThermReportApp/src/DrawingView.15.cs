@@ -148,6 +148,32 @@ public sealed partial class DrawingView : UserControl
         if (Host == null || !WindowCapture.Save(Host, Path.Combine(dir, name), src)) await Shot(dir, name);
     }
 
+    /// <summary>A picture of a whole window at its screen resolution, cut to a rectangle in pixels when one is given.
+    /// False when it couldn't be made.</summary>
+    private static class WindowCapture
+    {
+        internal static bool Save(Window w, string path, Rect? crop)
+        {
+            try
+            {
+                double scale = w.RenderScaling;
+                var size = new PixelSize((int)(w.Bounds.Width * scale), (int)(w.Bounds.Height * scale));
+                using var whole = new RenderTargetBitmap(size, new Vector(96 * scale, 96 * scale));
+                whole.Render(w);
+                if (crop is not { } c) { whole.Save(path); return true; }
+                var r = new PixelRect((int)c.X, (int)c.Y, (int)c.Width, (int)c.Height).Intersect(new PixelRect(size));
+                if (r.Width <= 0 || r.Height <= 0) return false;
+                using var cut = new RenderTargetBitmap(new PixelSize(r.Width, r.Height), new Vector(96 * scale, 96 * scale));
+                using (var dc = cut.CreateDrawingContext())
+                    dc.DrawImage(whole, new Rect(r.X / scale, r.Y / scale, r.Width / scale, r.Height / scale),
+                        new Rect(0, 0, r.Width / scale, r.Height / scale));
+                cut.Save(path);
+                return true;
+            }
+            catch { return false; }
+        }
+    }
+
     internal static TextBox Field(string text, string hint, double width = 110) =>
         new() { Text = text ?? "", Watermark = hint, Width = width };
 

@@ -179,7 +179,7 @@ public sealed partial class DrawingView : UserControl
     {
         // B′ must be above 0, but a wall thickness of 0 is accepted. Either value failing to parse
         // gives null.
-        if (ParseDim(bd.Text) is not double b || b <= 0 || ParseDim(wall.Text) is not double t || t < 0)
+        if (ParseNumber(bd.Text) is not double b || b <= 0 || ParseNumber(wall.Text) is not double t || t < 0)
             return null;
         // Side index 0 maps to true. With no ground materials, a fixed name is used, and an
         // unselected combo (-1) picks the first one.

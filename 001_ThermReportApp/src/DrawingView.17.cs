@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.Platform.Storage;
 
 using ThermReport.Core;
 using ThermReport.Core.Calc;
@@ -24,6 +25,18 @@ public sealed partial class DrawingView : UserControl
 {
     private sealed partial class cg
     {
+        public DrawingView ajb;
+        public JMaterial? existing;
+        public TextBox name, lam, eps, colour, source;
+        public ComboBox mode, likeBox, cls;
+        public (string, string)[] like;
+        public TextBlock check;
+        public TextBox rho, cap, por, mu, w80, wf, aval, moistSource;
+        public CheckBox estimated, libBox;
+        public Window w;
+        public System.Func<TextBox, double?> ajm;
+        public System.Action ajn;
+
         internal void OnSave(object sender, RoutedEventArgs args)
         {
             string n = (name.Text ?? "").Trim();
@@ -129,7 +142,7 @@ public sealed partial class DrawingView : UserControl
         }
     }
 
-    private sealed partial class cp
+    private sealed partial class MoistureSettingsCard
     {
         public System.Globalization.CultureInfo inv;
         public CheckBox usePhpp;
@@ -138,7 +151,7 @@ public sealed partial class DrawingView : UserControl
         public TextBlock phppNote;
         public TextBlock ventSpeed;
         public TextBox ventAch;
-        private TextBox Num(double? v, string hint) => new()
+        internal TextBox Num(double? v, string hint) => new()
         {
             Text = v?.ToString("0.###", inv) ?? "",
             Watermark = hint,
@@ -151,7 +164,7 @@ public sealed partial class DrawingView : UserControl
         public ComboBox step;
         public int meshPts;
         public DrawingView view;
-        private void StepsChanged()
+        internal void StepsChanged()
         {
             // the run's real size once a weather file is chosen; the rough per-node rate before that
             int a = int.TryParse((years.Text ?? "").Trim(), out var y) && y >= 1 ? y : s.Years;
@@ -184,14 +197,14 @@ public sealed partial class DrawingView : UserControl
             double quick = Junction2D.EstimateMinutes(Math.Min(meshPts, 1100), 1, st, spy);
             estimate.Text = "Time: the full 2D run (" + a + " years, " +
                 (st != 1 ? $"{st}-hour steps, 1 h when humid{(spy is double d ? $": {d:N0} steps a year" : "")}" : "1-hour steps") +
-                ", " + $"{meshPts:#,0}" + " points) takes " + sx(minutes) + "; the quick 2D run " + sx(quick) + ". " +
+                ", " + $"{meshPts:#,0}" + " points) takes " + Minutes(minutes) + "; the quick 2D run " + Minutes(quick) + ". " +
                 "A rough figure until the quick run has measured this computer. Both run in the background: keep working " +
                 "on other details (editing this drawing's section, materials or boundaries stops a run, since its result would " +
                 "no longer match)." + (st > 1 ? "\n" + StepWarning(st) : "");
-            quick2dText.Text = "Full run now (" + sx(minutes) + ")";
+            quick2dText.Text = "Full run now (" + Minutes(minutes) + ")";
         }
-        private void OnYearsChanged(object sender, Avalonia.Controls.TextChangedEventArgs e) => StepsChanged();
-        private void OnStepChanged(object sender, SelectionChangedEventArgs e) => StepsChanged();
+        internal void OnYearsChanged(object sender, Avalonia.Controls.TextChangedEventArgs e) => StepsChanged();
+        internal void OnStepChanged(object sender, SelectionChangedEventArgs e) => StepsChanged();
         public TextBox tMin, tMax, beds;
         public TextBox az, height;
         public TextBox ventSlot;
@@ -206,7 +219,7 @@ public sealed partial class DrawingView : UserControl
         public (double, string)[] fdItems;
         public System.Func<int, string> materialName;
         private bool IsCurrentFd((double, string) x) => Math.Abs(x.Item1 - s.Fd) < 1e-9;
-        private string MaterialAt(int i) => doc.Material[i];
+        internal string MaterialAt(int i) => doc.Material[i];
         private async void Epw_Browse(object sender, RoutedEventArgs e)
         {
             var files = await w.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
@@ -219,10 +232,10 @@ public sealed partial class DrawingView : UserControl
             if (files.Count > 0 && files[0].TryGetLocalPath() is { } p)
                 try { epw.Text = ThermReport.Core.Moisture.WeatherFiles.EpwFrom(p); } catch (Exception ex) { view.Toast(ex.Message, true); }
         }
-        private async void OnFull2D(object s, RoutedEventArgs e) => await Quick2D("full");
-        private async void OnQuick2D(object s, RoutedEventArgs e) => await Quick2D("standard");
-        private async void OnSurface(object s, RoutedEventArgs e) => await Quick2D("surface");
-        private async void On1D(object s, RoutedEventArgs e) => await Quick2D("1d");
+        internal async void OnFull2D(object s, RoutedEventArgs e) => await RunMoistureFromSettingsAsync("full");
+        internal async void OnQuick2D(object s, RoutedEventArgs e) => await RunMoistureFromSettingsAsync("standard");
+        internal async void OnSurface(object s, RoutedEventArgs e) => await RunMoistureFromSettingsAsync("surface");
+        internal async void On1D(object s, RoutedEventArgs e) => await RunMoistureFromSettingsAsync("1d");
         private double? Num(TextBox t)
         {
             // Both comma and dot are accepted as the decimal mark before parsing with the
@@ -239,7 +252,7 @@ public sealed partial class DrawingView : UserControl
             phppNote.IsVisible = p;
         }
         private void OnUsePhpp(object s, RoutedEventArgs e) => UpdatePhppState();
-        private void UpdateVentSpeed()
+        internal void UpdateVentSpeed()
         {
             // A negative or unparsable air-change rate blanks the speed text rather than showing a
             // figure.
@@ -247,7 +260,7 @@ public sealed partial class DrawingView : UserControl
                 System.Globalization.CultureInfo.InvariantCulture, out double ach) && ach >= 0
                 ? ThermReport.Core.Moisture.MoistureSettings.VentSpeedText(ach, s.HeightM) : "";
         }
-        private void OnVentAch(object s, Avalonia.Controls.TextChangedEventArgs e) => UpdateVentSpeed();
+        internal void OnVentAch(object s, Avalonia.Controls.TextChangedEventArgs e) => UpdateVentSpeed();
         public Window w;
     }
 }

@@ -188,7 +188,7 @@ public sealed partial class DrawingView : UserControl
 
         internal async void OnOwnDrawing(object? sender, RoutedEventArgs e)
         {
-            var res = await dialog.view.DrawOneDAsync((r.Item2.Text ?? "").Trim(), r.Item5[1]);
+            var res = await dialog.view.EditNamedDrawing((r.Item2.Text ?? "").Trim(), r.Item5[1]);
             // A null result means the drawing window was closed without a result, and the row is
             // left as it was.
             if (res is not { } got) return;

@@ -22,15 +22,15 @@ public sealed partial class DrawingView : UserControl
             var a = epw.Text?.Trim() ?? "";
             var b = usePhpp.IsChecked == true && pclim != null;
             if (!b && !File.Exists(a)) { view.Toast("Choose the site's weather file (.epw) first, or tick the PHPP's climate", true); return; }
-            var c = ReadNumber(years);
-            var d = ReadNumber(beds);
+            var c = Num(years);
+            var d = Num(beds);
             // The non-short-circuit | still works here: when c is null, the lifted comparisons
             // give false, so the test turns on !c.HasValue.
             if (!c.HasValue | c < 1 || c > 20) { view.Toast("Years: a whole number from 1 to 20", true); return; }
             if (!d.HasValue || d < 1) { view.Toast("Bedrooms: 1 or more", true); return; }
             if (indoor.SelectedIndex == 2)
             {
-                var tMin = ReadNumber(this.tMin); var tMax = ReadNumber(this.tMax);
+                var tMin = Num(this.tMin); var tMax = Num(this.tMax);
                 if (tMin == null || tMax == null || tMax < tMin) { view.Toast("Own band: a minimum and a maximum °C (max ≥ min)", true); return; }
             }
             if (indoor.SelectedIndex == 1 && phpp == null) { view.Toast("The PHPP comfort band needs the PHPP open in the main window", true); return; }
@@ -41,17 +41,17 @@ public sealed partial class DrawingView : UserControl
             // The weather file and the PHPP monthly climate rule each other out: exactly one of
             // the two is set.
             s.WeatherFile = b ? null : a; s.Monthly = b ? pclim : null; s.Years = (int)c.Value; s.Bedrooms = (int)d.Value;
-            s.AirM3h = ReadNumber(air);
+            s.AirM3h = Num(air);
             // Math.Max guards against SelectedIndex -1 when nothing is chosen.
             s.StepHours = stepItems[Math.Max(0, step.SelectedIndex)];
             s.IndoorTemp = indoor.SelectedIndex switch { 1 => "phpp", 2 => "custom", _ => "ncc" };
-            if (indoor.SelectedIndex == 2) { s.IndoorMinC = ReadNumber(this.tMin)!.Value; s.IndoorMaxC = ReadNumber(this.tMax)!.Value; }
+            if (indoor.SelectedIndex == 2) { s.IndoorMinC = Num(this.tMin)!.Value; s.IndoorMaxC = Num(this.tMax)!.Value; }
             // PHPP indoor = the PHPP's comfort band.
             if (indoor.SelectedIndex == 1) { s.IndoorMinC = phppLo; s.IndoorMaxC = phppHi; }
-            s.Azimuth = ReadNumber(az); s.Exposure = expo.SelectedItem as string ?? "medium"; s.HeightM = ReadNumber(height) ?? 6;
+            s.Azimuth = Num(az); s.Exposure = expo.SelectedItem as string ?? "medium"; s.HeightM = Num(height) ?? 6;
             // Blank or out-of-range entries fall back to 20 air changes and a 10 mm slot; zero is
             // allowed for air changes but not for the slot width.
-            s.VentAch = ReadNumber(ventAch) is { } a1 && a1 >= 0 ? a1 : 20; s.VentSlotMm = ReadNumber(ventSlot) is { } a2 && a2 > 0 ? a2 : 10;
+            s.VentAch = Num(ventAch) is { } a1 && a1 >= 0 ? a1 : 20; s.VentSlotMm = Num(ventSlot) is { } a2 && a2 > 0 ? a2 : 10;
             s.Fd = fdItems[Math.Max(0, fd.SelectedIndex)].Item1;
             // Initial condition: the third choice is an existing construction.
             s.Existing = init.SelectedIndex == 2;

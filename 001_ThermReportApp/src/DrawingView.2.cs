@@ -32,9 +32,11 @@ public sealed partial class DrawingView : UserControl
         HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
     readonly TextBlock _toastText = new() { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, MaxWidth = 700 };
 
+    /// <summary>The command box's tips while no command runs.</summary>
+    const string DefaultTips = "Command: L line · REC rectangle · C circle · A arc · CL construction · E erase · U undo · then click or type x,y  @dx,dy  @length<angle  or a length";
     readonly TextBox _cmd = new()
     {
-        Watermark = "Command: L line · REC rectangle · C circle · A arc · CL construction · E erase · U undo · then click or type x,y  @dx,dy  @length<angle  or a length",
+        Watermark = DefaultTips,
         MinWidth = 200,
     };
     readonly TextBlock _prompt = new()
@@ -122,7 +124,7 @@ public sealed partial class DrawingView : UserControl
                 Content = new TextBlock { Text = tool.Key, FontSize = 12 }, Width = 46,
                 HorizontalContentAlignment = HorizontalAlignment.Center, Padding = new Thickness(2, 4),
             };
-            button.Click += (_, _) => Start(tool.Cmd);
+            button.Click += (_, _) => StartTool(tool.Cmd);
             ToolTip.SetTip(button, $"{tool.Name} ({tool.Key})");
             return button;
         }
@@ -141,14 +143,14 @@ public sealed partial class DrawingView : UserControl
             // gives zero files and changes nothing. StartUntitled runs first so the import goes
             // into a fresh untitled drawing, not into the current one.
             if (file.Count > 0 && file[0].TryGetLocalPath() is { } path)
-            { StartUntitled(); ImportDxf(path); }
+            { StartUntitled(); await LoadAsync(path); }
         };
         var solveButton = new Button
         {
             Content = new TextBlock { Text = "Solve", FontWeight = FontWeight.SemiBold },
             Background = new SolidColorBrush(Color.Parse("#12324A")), Foreground = Brushes.White,
         };
-        solveButton.Click += (_, _) => Solve();
+        solveButton.Click += (_, _) => SolveAsync();
         _bucket.IsCheckedChanged += (_, _) =>
         {
             // Only the mode being switched on clears the other two. Turning a mode off leaves the
@@ -158,7 +160,7 @@ public sealed partial class DrawingView : UserControl
             // is picked so that a click with the bucket always has a material.
             if (_bucket.IsChecked == true && _materials.SelectedIndex < 0)
                 _materials.SelectedIndex = 0;
-            _canvas.PaintMode = _bucket.IsChecked == true;
+            _canvas.Bucket = _bucket.IsChecked == true;
             UpdateStatus();
         };
         _bounds.IsCheckedChanged += (_, _) =>
@@ -194,8 +196,8 @@ public sealed partial class DrawingView : UserControl
         _memPick.SelectedIndex = 0;
         ToolTip.SetTip(_memPick, "Membrane for the selected joints (Membranes mode): a vapour resistance in the 2D "
             + "moisture check; no effect on heat");
-        _temps.IsCheckedChanged += (_, _) => _canvas.Temperatures = _temps.IsChecked == true;
-        _mould.IsCheckedChanged += (_, _) => _canvas.MouldView = _mould.IsChecked == true;
+        _temps.IsCheckedChanged += (_, _) => _canvas.ShowTemps = _temps.IsChecked == true;
+        _mould.IsCheckedChanged += (_, _) => _canvas.ShowMould = _mould.IsChecked == true;
         FillBcPick();
         // Index 1 selects the second entry that FillBcPick adds, so FillBcPick must add at least
         // two rows or this assignment has nothing to select.
@@ -207,11 +209,11 @@ public sealed partial class DrawingView : UserControl
             + "line but never become part of the section");
         _constr.IsCheckedChanged += (_, _) =>
         {
-            _canvas.Construction = _constr.IsChecked == true;
+            _canvas.ConstructionMode = _constr.IsChecked == true;
             UpdateStatus();
         };
-        _rulers.IsCheckedChanged += (_, _) => _canvas.Rulers = _rulers.IsChecked == true;
-        _grid.IsCheckedChanged += (_, _) => _canvas.Grid = _grid.IsChecked == true;
+        _rulers.IsCheckedChanged += (_, _) => _canvas.ShowRulers = _rulers.IsChecked == true;
+        _grid.IsCheckedChanged += (_, _) => _canvas.ShowGrid = _grid.IsChecked == true;
         _gridSnap.IsCheckedChanged += (_, _) => _canvas.GridSnap = _gridSnap.IsChecked == true;
         var drawTools = new (string Name, string Key, string Cmd)[]
         {
@@ -244,122 +246,122 @@ public sealed partial class DrawingView : UserControl
             SyncFillItem();
         };
         var menu = new Menu { Background = Ui.Panel };
-        menu.Items.Add(rw("_File",
+        menu.Items.Add(SubMenu("_File",
         [
-            rv("New drawing", () => NewDrawing()),
-            rv("Open drawing…", () => OpenDrawing()),
-            rv("Import DXF…", () => ImportDxfDialog()),
-            rv("Import PDF or picture…", () => ImportUnderlay()),
-            rv("Import THERM file…", () => ImportThermFile()),
+            MenuEntry("New drawing", () => NewDrawingAsync()),
+            MenuEntry("Open drawing…", () => OpenDrawingAsync()),
+            MenuEntry("Import DXF…", () => ImportAsync()),
+            MenuEntry("Import PDF or picture…", () => ImportPdfAsync()),
+            MenuEntry("Import THERM file…", () => ImportThmAsync()),
             Sep(),
-            rv("Save (Ctrl+S)", () => Save()),
-            rv("Save as…", () => SaveAs()),
+            MenuEntry("Save (Ctrl+S)", () => SaveAsync()),
+            MenuEntry("Save as…", () => SaveAsync(true)),
             Sep(),
-            rv("Report (PDF)…", () => ReportToPdf()),
-            rv("Export for THERM (DXF R12)…", () => ExportForTherm()),
+            MenuEntry("Report (PDF)…", () => ReportAsync()),
+            MenuEntry("Export for THERM (DXF R12)…", () => ExportThermAsync()),
             Sep(),
-            rv("THERM package (ZIP)…", () => SaveThermPackage()),
-            rv("Email THERM package to LANVITOR…", () => EmailThermPackage()),
-            rv("Open THERM results (ZIP)…", () => OpenThermResults()),
-            rv("Process a THERM package (Windows with THERM 7.8)…", () => ProcessThermPackage()),
+            MenuEntry("THERM package (ZIP)…", () => ExportPackageAsync(false)),
+            MenuEntry("Email THERM package to LANVITOR…", () => ExportPackageAsync(true)),
+            MenuEntry("Open THERM results (ZIP)…", () => OpenThermResultsAsync()),
+            MenuEntry("Process a THERM package (Windows with THERM 7.8)…", () => ProcessPackageAsync()),
             Sep(),
-            rv("Close", () => CloseDrawing()),
+            MenuEntry("Close", () => CloseRequested?.Invoke()),
         ]));
-        menu.Items.Add(rw("_Edit",
+        menu.Items.Add(SubMenu("_Edit",
         [
-            rv("Undo (U, Ctrl+Z)", Undo),
-            rv("Redo (Ctrl+Y, Ctrl+Shift+Z)", Redo),
+            MenuEntry("Undo (U, Ctrl+Z)", Undo),
+            MenuEntry("Redo (Ctrl+Y, Ctrl+Shift+Z)", Redo),
             Sep(),
-            rv("Copy (Ctrl+C)", CopySelection),
-            rv("Paste (Ctrl+V)", StartPaste),
+            MenuEntry("Copy (Ctrl+C)", CopySelection),
+            MenuEntry("Paste (Ctrl+V)", StartPaste),
             Sep(),
-            rv("Select undefined regions", SelectUndefined),
-            rv("Select whole part (DXF block)", SelectWholePart),
+            MenuEntry("Select undefined regions", SelectUndefined),
+            MenuEntry("Select whole part (DXF block)", SelectWholePart),
             Sep(),
-            rv("Delete selected lines and regions (Delete)", DeleteSelected),
-            rv("Restore selected regions", RestoreSelected),
+            MenuEntry("Delete selected lines and regions (Delete)", DeleteSelected),
+            MenuEntry("Restore selected regions", RestoreSelected),
             Sep(),
-            rv("Clear construction (all guides and construction lines)", ClearConstruction),
+            MenuEntry("Clear construction (all guides and construction lines)", ClearConstruction),
         ]));
-        menu.Items.Add(rw("_Draw", drawTools
-            .Select(t => (Control)rv($"{t.Name} ({t.Key})", () => Start(t.Cmd)))
+        menu.Items.Add(SubMenu("_Draw", drawTools
+            .Select(t => (Control)MenuEntry($"{t.Name} ({t.Key})", () => StartTool(t.Cmd)))
             .Append(Sep())
-            .Append(rv("Ground model (B′, wall, top outer corner)…", ShowGroundDialog))
-            .Append(rw("Gravity (which way is down)",
+            .Append(MenuEntry("Ground model (B′, wall, top outer corner)…", ShowGroundDialog))
+            .Append(SubMenu("Gravity (which way is down)",
             [
-                rv("Down the page (a section drawn upright)", () => SetGravity("down")),
-                rv("Up the page", () => SetGravity("up")),
-                rv("To the left", () => SetGravity("left")),
-                rv("To the right", () => SetGravity("right")),
-                rv("Into the page (a plan section, e.g. a window jamb)", () => SetGravity("into")),
+                MenuEntry("Down the page (a section drawn upright)", () => SetGravity("down")),
+                MenuEntry("Up the page", () => SetGravity("up")),
+                MenuEntry("To the left", () => SetGravity("left")),
+                MenuEntry("To the right", () => SetGravity("right")),
+                MenuEntry("Into the page (a plan section, e.g. a window jamb)", () => SetGravity("into")),
             ]))
             .Append(Sep())
             .Append(fillItem)
             .ToArray()));
-        menu.Items.Add(rw("_Modify", modifyTools
-            .Select(t => (Control)rv($"{t.Name} ({t.Key})", () => Start(t.Cmd)))
+        menu.Items.Add(SubMenu("_Modify", modifyTools
+            .Select(t => (Control)MenuEntry($"{t.Name} ({t.Key})", () => StartTool(t.Cmd)))
             .ToArray()));
-        menu.Items.Add(rw("_Materials",
+        menu.Items.Add(SubMenu("_Materials",
         [
-            rv("Materials from hatches…", () => MaterialsFromHatches()),
-            rv("Paint bucket on/off", () => _bucket.IsChecked = _bucket.IsChecked != true),
-            rv("Paint selected regions", PaintSelected),
-            rv("Select undefined regions", SelectUndefined),
+            MenuEntry("Materials from hatches…", () => ShowHatchMaterials()),
+            MenuEntry("Paint bucket on/off", () => _bucket.IsChecked = _bucket.IsChecked != true),
+            MenuEntry("Paint selected regions", PaintSelected),
+            MenuEntry("Select undefined regions", SelectUndefined),
         ]));
-        menu.Items.Add(rw("_Boundaries",
+        menu.Items.Add(SubMenu("_Boundaries",
         [
-            rv("Boundaries mode on/off", () => _bounds.IsChecked = _bounds.IsChecked != true),
-            rv("Set selected boundaries", SetBoundaries),
+            MenuEntry("Boundaries mode on/off", () => _bounds.IsChecked = _bounds.IsChecked != true),
+            MenuEntry("Set selected boundaries", SetBoundaries),
             Sep(),
-            rv("Membranes mode on/off", () => _membranes.IsChecked = _membranes.IsChecked != true),
-            rv("Set membrane on selected joints", SetMembranes),
+            MenuEntry("Membranes mode on/off", () => _membranes.IsChecked = _membranes.IsChecked != true),
+            MenuEntry("Set membrane on selected joints", SetMembranes),
         ]));
-        menu.Items.Add(rw("_Analyse",
+        menu.Items.Add(SubMenu("_Analyse",
         [
-            rv("Solve", () => Solve()),
-            rv("Temperatures on/off", () => _temps.IsChecked = _temps.IsChecked != true),
-            rv("Isotherms on/off", () => _canvas.Isotherms = !_canvas.Isotherms),
-            rv("1D elements (for ψ)…", Show1DDialog),
-            rv("How it's calculated…", () => ShowCalculation()),
+            MenuEntry("Solve", () => SolveAsync()),
+            MenuEntry("Temperatures on/off", () => _temps.IsChecked = _temps.IsChecked != true),
+            MenuEntry("Isotherms on/off", () => _canvas.ShowIsotherms = !_canvas.ShowIsotherms),
+            MenuEntry("1D elements (for ψ)…", Show1DDialog),
+            MenuEntry("How it's calculated…", () => ShowExplanation()),
             Sep(),
-            rv("Moisture (2D, whole junction)…", ShowMoistureDialog),
-            rv("Stop the moisture run", () => StopMoisture()),
-            rv("Moisture results…", ShowMoistureResults),
-            rv("Suggest a cavity (by façade, from the wind)…", () => SuggestCavities()),
-            rv("Mould map on/off", () => _mould.IsChecked = _mould.IsChecked != true),
+            MenuEntry("Moisture (2D, whole junction)…", ShowMoistureDialog),
+            MenuEntry("Stop the moisture run", () => _moistCts?.Cancel()),
+            MenuEntry("Moisture results…", ShowMoistureResults),
+            MenuEntry("Suggest a cavity (by façade, from the wind)…", () => SuggestCavityAsync()),
+            MenuEntry("Mould map on/off", () => _mould.IsChecked = _mould.IsChecked != true),
             Sep(),
-            rv("Report (PDF)…", () => ReportToPdf()),
+            MenuEntry("Report (PDF)…", () => ReportAsync()),
         ]));
-        menu.Items.Add(rw("_View",
+        menu.Items.Add(SubMenu("_View",
         [
-            rv("Zoom to fit", () => _canvas.Frame()),
+            MenuEntry("Zoom to fit", () => _canvas.Fit()),
             Sep(),
-            rv("Grid on/off (F7)", () => _grid.IsChecked = _grid.IsChecked != true),
-            rv("Grid snap on/off (F9)", () => _gridSnap.IsChecked = _gridSnap.IsChecked != true),
-            rv("Rulers on/off", () => _rulers.IsChecked = _rulers.IsChecked != true),
-            rv("Crosshair: always / only while drawing", () => _canvas.CrosshairAlways = !_canvas.CrosshairAlways),
-            rv("PDF underlay on/off", () => _canvas.Underlay = !_canvas.Underlay),
+            MenuEntry("Grid on/off (F7)", () => _grid.IsChecked = _grid.IsChecked != true),
+            MenuEntry("Grid snap on/off (F9)", () => _gridSnap.IsChecked = _gridSnap.IsChecked != true),
+            MenuEntry("Rulers on/off", () => _rulers.IsChecked = _rulers.IsChecked != true),
+            MenuEntry("Crosshair: always / only while drawing", () => _canvas.CrosshairAlways = !_canvas.CrosshairAlways),
+            MenuEntry("PDF underlay on/off", () => _canvas.ShowUnderlay = !_canvas.ShowUnderlay),
             Sep(),
-            rv("Ortho on/off (F8)", () => _ortho.IsChecked = _ortho.IsChecked != true),
-            rv("Object snap on/off (F3)", () => _osnap.IsChecked = _osnap.IsChecked != true),
+            MenuEntry("Ortho on/off (F8)", () => _ortho.IsChecked = _ortho.IsChecked != true),
+            MenuEntry("Object snap on/off (F3)", () => _osnap.IsChecked = _osnap.IsChecked != true),
         ]));
         // The theme item's label names the theme it switches to. _restyle updates it after each
         // change.
-        var themeItem = rv(Ui.Dark ? "Light interface" : "Dark interface", () => Ui.Toggle());
+        var themeItem = MenuEntry(Ui.Dark ? "Light interface" : "Dark interface", () => Ui.Set(!Ui.Dark));
         ((MenuItem)menu.Items[^1]!).Items.Add(new Separator());
         ((MenuItem)menu.Items[^1]!).Items.Add(themeItem);
-        menu.Items.Add(rw("_Help", [rv("Commands and keys…", ShowHelp)]));
+        menu.Items.Add(SubMenu("_Help", [MenuEntry("Commands and keys…", ShowHelp)]));
         _restyle = () =>
         {
             menu.Background = Ui.Panel;
             themeItem.Header = Ui.Dark ? "Light interface" : "Dark interface";
         };
-        var oneDLine = B("1D line", () => LineStart());
+        var oneDLine = B("1D line", () => StartTool("line1d"));
         ToolTip.SetTip(oneDLine, "Draw a 1D element as a dimension line (1D): click its two ends, then pick the "
             + "PHPP assembly, one from your library, or Custom");
         var bar = new WrapPanel { Orientation = Orientation.Horizontal,
                                           Margin = new Thickness(10, 8, 10, 2) };
-        foreach (var control in new Control[] { import, B("Zoom to fit", () => _canvas.Frame()), Gap(),
+        foreach (var control in new Control[] { import, B("Zoom to fit", () => _canvas.Fit()), Gap(),
                      _bucket, Gap(), _bounds, _bcPick, B("Set", SetBoundaries), Gap(),
                      _membranes, _memPick, B("Set", SetMembranes), Gap(), solveButton, oneDLine,
                      B("1D elements…", Show1DDialog), _temps, _mould })
@@ -419,7 +421,7 @@ public sealed partial class DrawingView : UserControl
             // typed text are all reset together, so no half-entered command survives. Marking the
             // key handled stops it from reaching the window's key handler.
             if (e.Key != Avalonia.Input.Key.Escape) return;
-            SetPrompt("");
+            _prompt.Text = "";
             _stage = "";
             _cmd.Clear();
             e.Handled = true;
@@ -428,16 +430,16 @@ public sealed partial class DrawingView : UserControl
         var right = new DockPanel { Width = 330 };
         var addMat = new Button { Content = new TextBlock { Text = "+ Material…", FontSize = 12 },
                                           Padding = new Thickness(6, 2) };
-        addMat.Click += (_, _) => NewMaterial();
+        addMat.Click += (_, _) => ShowMaterialDialog(null);
         var editMat = new Button { Content = new TextBlock { Text = "Edit…", FontSize = 12 },
                                           Padding = new Thickness(6, 2) };
-        editMat.Click += (_, _) => EditMaterial();
+        editMat.Click += (_, _) => ShowMaterialDialog(Chosen);
         var matHeader = new DockPanel { Margin = new Thickness(12, 6, 8, 6) };
         var matLabel = new TextBlock { Text = "Materials", FontWeight = FontWeight.SemiBold,
                                            VerticalAlignment = VerticalAlignment.Center };
         var fromTherm = new Button { Content = new TextBlock { Text = "From THERM…", FontSize = 12 },
                                           Padding = new Thickness(6, 2) };
-        fromTherm.Click += (_, _) => ImportThermMaterials();
+        fromTherm.Click += (_, _) => ImportThermLibraryAsync();
         var fromPhpp = new Button { Content = new TextBlock { Text = "From PHPP…", FontSize = 12 },
                                           Padding = new Thickness(6, 2) };
         fromPhpp.Click += (_, _) => ImportPhppMaterials();
@@ -486,7 +488,7 @@ public sealed partial class DrawingView : UserControl
         ToolTip.SetTip(_moistTick, "Run a heat-and-moisture (mould) study on this detail. "
             + "Most junctions don't need one; off by default.");
         _moistTick.IsCheckedChanged += (_, _) => RefreshInsightBoxes();
-        _reportBtn.Click += (_, _) => ReportToPdf();
+        _reportBtn.Click += (_, _) => ReportAsync();
         _summary.Children.Add(_reportBtn);
         // _boxes follows the order of the heading array: index 3 is "L2D / ψ" and index 5 is "4 ·
         // Moisture (2D)". Reordering or inserting headings changes which box opens which dialog.
@@ -536,7 +538,7 @@ public sealed partial class DrawingView : UserControl
         _canvas.FinishRequested += () => Finish();
         _canvas.GravityPicked += (down) =>
         {
-            Gravity = down;
+            SetGravity(down);
             _canvas.Gravity = down;
             // The gravity pick finishes the Membranes-mode step that raised it. Both the toggle
             // and the canvas flag are cleared so that the next click is no longer read as a
@@ -563,7 +565,7 @@ public sealed partial class DrawingView : UserControl
         // DXF loading is deferred to OnOpen, so the import runs once the view is opened, not while
         // it is being built.
         if (dxf != null)
-            OnOpen += (_, _) => { StartUntitled(); ImportDxf(dxf); };
+            OnOpen += (_, _) => { StartUntitled(); LoadAsync(dxf); };
         else
         {
             // With no DXF, the view starts an untitled drawing right away and starts another each
@@ -573,9 +575,9 @@ public sealed partial class DrawingView : UserControl
         }
         // The window's KeyDown is hooked on every attach and unhooked on detach. Because of that
         // pairing, a reattached view handles each key only once.
-        AttachedToVisualTree += (_, _) => { Host = FindWindow(); Focusable = true; FindWindow()!.KeyDown += OnKey; };
+        AttachedToVisualTree += (_, _) => { Focusable = true; Host?.AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel); };
         // Live guides are stopped when the view leaves the tree.
-        DetachedFromVisualTree += (_, _) => { FindWindow()!.KeyDown -= OnKey; StopLiveGuides(); };
+        DetachedFromVisualTree += (_, e) => { (TopLevel.GetTopLevel(e.Parent) as Window)?.RemoveHandler(KeyDownEvent, OnKey); CancelTool(); };
         UpdateStatus();
     }
 }

@@ -43,8 +43,8 @@ public sealed partial class DrawingView : UserControl
         // the most recent solve.
         view.ResultsChanged += (r, d) =>
         {
-            u = r.UTotal;
-            latest = d.Serialize();
+            u = OneDFromDrawing.UFromSolve(d, r, out _);
+            latest = d.ToText();
         };
 
         var win = new DrawingWindow(view)
@@ -52,7 +52,7 @@ public sealed partial class DrawingView : UserControl
             Title = $"LANVITOR Junction — 1D element: {name} "
                 + "(draw, paint, set Interior + Exterior, Solve, then close)",
         };
-        win.Opened += (_, _) => view.FitToContent();
+        win.Opened += (_, _) => view._canvas.Fit();
         // Without a host window, show it non-modally and wait for it to close.
         var host = Host;
         if (host is not null) await win.ShowDialog(host);
@@ -198,18 +198,18 @@ public sealed partial class DrawingView : UserControl
                 var a = asms[i];
                 // A positive U is guaranteed by the filter above, so the fallback of zero is not
                 // reached for listed assemblies.
-                picked = (a.Name, a.U ?? 0, "", "phpp");
+                picked = (a.Name, a.U ?? 0, a.Id, "phpp");
             }
             else if (i < iCut)
             {
                 var e = lib[i - asms.Count];
-                picked = (e.Label, e.U is double eu ? eu : 0, "", "library");
+                picked = (e.Label, e.U is double eu ? eu : 0, null, "library");
             }
             else if (i == iCut)
             {
                 // Without a cut or a name the click does nothing and the dialog stays open.
                 if (cut is null || string.IsNullOrWhiteSpace(name2.Text)) return;
-                picked = (name2.Text.Trim(), cut.U, "", "cut");
+                picked = (name2.Text.Trim(), cut.U, null, "cut");
             }
             else if (i == iDraw)
             {
@@ -230,7 +230,7 @@ public sealed partial class DrawingView : UserControl
                     return;
                 // The kind string tells the caller whether to also store the custom value in the
                 // library.
-                picked = (name.Text.Trim(), uv, "", keep.IsChecked == true ? "custom+library" : "custom");
+                picked = (name.Text.Trim(), uv, null, keep.IsChecked == true ? "custom+library" : "custom");
             }
             w.Close();
         };

@@ -20,7 +20,7 @@ namespace ThermReport.App;
 
 public sealed partial class DrawingView
 {
-    async Task TestDrive(string docPath, string outDir)
+    public async Task TestDrive(string docPath, string outDir)
     {
         Directory.CreateDirectory(outDir);
         if (File.Exists(docPath)) File.Delete(docPath);
@@ -30,13 +30,13 @@ public sealed partial class DrawingView
         var log = new List<string>();
         // The three rectangles share the faces at x 20 and x 120, so the drawing splits into three
         // regions: softwood, mineral wool and softwood.
-        Run(new[] { "REC", "0,0", "@20,600", "REC", "20,0", "@100,600", "REC", "120,0", "@13,600" });
+        RunLines(log, new[] { "REC", "0,0", "@20,600", "REC", "20,0", "@100,600", "REC", "120,0", "@13,600" });
         _canvas.Fit();
         await Shot(outDir, "w1-drawn.png");
         // boundaries, as the hand calculation has them: exterior left, interior right
-        AddText(10, 300, "Softwood");
-        AddText(70, 300, "Mineral wool");
-        AddText(126, 300, "Softwood");
+        Paint(doc, 10, 300, "Softwood");
+        Paint(doc, 70, 300, "Mineral wool");
+        Paint(doc, 126, 300, "Softwood");
         foreach (var (e, va, vb) in doc.BoundaryEdges())
         {
             // The midpoint of a vertical edge equals either endpoint's X; x 0 is the exterior face
@@ -77,7 +77,7 @@ public sealed partial class DrawingView
             doc.ReportInfo = new DrawingDoc.SavedReport("Three-layer wall (test)", "Test drive", kT);
             UpdateSummary();
             var nums = PdfReport.EngineNumbers(wallResult, doc.ReportInfo.Flanks);
-            log.Add($"report: L2D {nums.l2DWmK:0.000000}, Σ U·l {nums.sumULWmK:0.000000}, ψ {nums.psiWmK:0.000000} W/(m·K) (should be ~0)");
+            log.Add($"report: L2D {nums.Item4:0.000000}, Σ U·l {nums.Item7:0.000000}, ψ {nums.Item6:0.000000} W/(m·K) (should be ~0)");
             // The cut runs along the interior face at x 133 from y 0 to y 600, which is the same
             // line as the element segment above.
             var cut = OneDFromDrawing.Cut(doc, new double[] { 133, 0, 133, 600 }, out var cutNote);
@@ -111,7 +111,7 @@ public sealed partial class DrawingView
             StartPaste();
             OnPointPicked(new Vec(300, 0));      // target: 300 to the right
             await Shot(outDir, "c1-pasted.png");
-            log.Add($"copy/paste: asked for a reference point {askedCopyPoint}; regions {beforePasteRegions} → {doc.Count}; at x 10/60/126: {MaterialAt(10, 300)}, {MaterialAt(60, 300)}, {MaterialAt(126, 300)} → pasted at x 310/360/426: {MaterialAt(310, 300)}, {MaterialAt(360, 300)}, {MaterialAt(426, 300)}; still pasting: {_canvas.Tool == "paste"}");
+            log.Add($"copy/paste: asked for a reference point {askedCopyPoint}; regions {beforePasteRegions} → {doc.Count}; at x 10/60/126: {WhatIs(doc, 10, 300)}, {WhatIs(doc, 60, 300)}, {WhatIs(doc, 126, 300)} → pasted at x 310/360/426: {WhatIs(doc, 310, 300)}, {WhatIs(doc, 360, 300)}, {WhatIs(doc, 426, 300)}; still pasting: {_canvas.Tool == "paste"}");
             CancelTool();
             // Undoing the paste restores the three-region wall that the later undo checks compare
             // against.
@@ -157,7 +157,7 @@ public sealed partial class DrawingView
                 log.Add($"1D length: measured {oneFace} mm, from the interior faces {both.Text} mm (both should be 600, after the corner move 650 for the faces)");
             }
             // 1D lines (RFC 00036): data picked at a test value, no dialog
-            _pickOneDForTest = v => v == 133 ? ("Wall", 600, null, null) : null;
+            _pickOneDForTest = v => v == 600 ? ("Wall", 600, null, null) : null;
             var flanksBefore = doc.ReportInfo.Flanks.Count;
             StartTool("line1d");
             OnPointPicked(new Vec(133, 0));
@@ -268,8 +268,8 @@ public sealed partial class DrawingView
         }
 
         // curves: a circle and an arc through the command line (RFC 00010)
-        Run(new[] { "C", "70,300", "10", "A", "40,100", "60,130", "80,100", "L", "40,100", "80,100", "0" });
-        AddText(70, 300, "Steel");
+        RunLines(log, new[] { "C", "70,300", "10", "A", "40,100", "60,130", "80,100", "L", "40,100", "80,100", "0" });
+        Paint(doc, 70, 300, "Steel");
         // If the hit test misses, it falls back to region 0, so the logged material may come from
         // a different region.
         log.Add($"after the circle and arc: {doc.Count} regions, undefined {doc.Undefined}; material at the insulation still {doc.Material[doc.HitTest(new Vec(70, 500)) ?? 0]}");
@@ -285,12 +285,12 @@ public sealed partial class DrawingView
         log.Add($"with the steel bar and the cavity: {_canvas.Result?.FlowByBc.GetValueOrDefault(Bc.Interior.Name):0.000000} W/m in; {_results.Text.Split('\n').FirstOrDefault(l => l.StartsWith("Mesh"))}");
         await Shot(outDir, "w4-solved.png");
         // erase: one half of the circle, by clicking
-        Run(new[] { "E" });
+        RunLines(log, new[] { "E" });
         // 1.0 is passed as the pick tolerance with the click point. The undo right after puts the
         // circle back before the drawing is reopened.
         OnErase(new Vec(70, 310), 1.0);
         log.Add($"after erasing one half of the circle: {doc.Count} regions");
-        Run(new[] { "U" });
+        RunLines(log, new[] { "U" });
         log.Add($"after undo: {doc.Count} regions, drawn lines {doc.UserSegs.Count}");
         // saved with the drawing: close it, open it again
         var reopened = DrawingDoc.Open(docPath);
@@ -302,7 +302,7 @@ public sealed partial class DrawingView
         var sdoc = DrawingDoc.New(sPath);
         sdoc.Save();
         SetDoc(sdoc, "setup.junction.json");
-        Run(new[] { "XL", "0,0", "H", "XL", "0,0", "V" });                // a horizontal and a vertical through the origin
+        RunLines(log, new[] { "XL", "0,0", "H", "XL", "0,0", "V" });                // a horizontal and a vertical through the origin
         RunCommand("O"); RunCommand("20");                      // 20 mm offset: an operand line to pick
         OnPointPicked(new Vec(0, 50));
         // The second pick chooses the side of the offset; since the first pick is far from any
@@ -319,7 +319,7 @@ public sealed partial class DrawingView
         RunCommand("O"); RunCommand("600");
         OnPointPicked(new Vec(50, 0));
         OnPointPicked(new Vec(50, 5));                          // near the horizontal
-        log.Add("construction lines: " + string.Join("; ", sdoc.XLines.Select(x => $"through ({x.Through.X:0.##}, {x.Through.Y:0.##}) dir ({x.Dir.X:0.##}, {x.Dir.Y:0.##})")));
+        log.Add("construction lines: " + string.Join("; ", sdoc.XLines.Select(x => $"through ({x.A.X:0.##}, {x.A.Y:0.##}) dir ({x.B.X:0.##}, {x.B.Y:0.##})")));
         _canvas.Fit();
         await Shot(outDir, "w5-setup-lines.png");
         // a real test: give the layers their materials by drawing rectangles
@@ -327,9 +327,9 @@ public sealed partial class DrawingView
         _materials.SelectedIndex = Materials.Builtin.FindIndex(m => m.Name == "Softwood");
         // The outer rectangle is drawn first and the insulation over it second, so the later
         // material wins in the middle, leaving softwood, mineral wool and softwood.
-        Run(new[] { "REC", "0,0", "133,600" });                       // over the existing wall
+        RunLines(log, new[] { "REC", "0,0", "133,600" });                       // over the existing wall
         _materials.SelectedIndex = Materials.Builtin.FindIndex(m => m.Name == "Mineral wool");
-        Run(new[] { "REC", "20,0", "120,600" });
+        RunLines(log, new[] { "REC", "20,0", "120,600" });
         log.Add($"shape on top: {sdoc.Count} regions; at x=10 {sdoc.Material[sdoc.HitTest(new Vec(10, 300)) ?? 0]}, x=70 {sdoc.Material[sdoc.HitTest(new Vec(70, 300)) ?? 0]}, x=126 {sdoc.Material[sdoc.HitTest(new Vec(126, 300)) ?? 0]}");
         foreach (var (e, va, vb) in sdoc.BoundaryEdges())
         {
@@ -353,7 +353,7 @@ public sealed partial class DrawingView
             log.Add($"offset a real line: drawn lines {sdoc.UserSegs.Count}, last from ({sdoc.UserSegs[^1].A.X:0.##}, {sdoc.UserSegs[^1].A.Y:0.##}) to ({sdoc.UserSegs[^1].B.X:0.##}, {sdoc.UserSegs[^1].B.Y:0.##})");
             // Undoes the offset line only; the construction lines should stay, which is what the
             // log records.
-            Run(new[] { "U" });
+            RunLines(log, new[] { "U" });
             log.Add($"after undo: drawn lines {sdoc.UserSegs.Count}, construction lines {sdoc.XLines.Count}");
         }
         var rel = DrawingDoc.Open(sPath);
@@ -365,91 +365,91 @@ public sealed partial class DrawingView
         edoc.Save();
         SetDoc(edoc, "edit.junction.json");
         _materials.SelectedIndex = Materials.Builtin.FindIndex(m => m.Name == "Softwood");
-        Run(new[] { "REC", "0,0", "100,100" });
+        RunLines(log, new[] { "REC", "0,0", "100,100" });
         // Ending the line with "0" finishes the command, the same way the line command was closed
         // earlier.
-        Run(new[] { "L", "50,-20", "50,120", "0" });                 // crosses the top and bottom edges
+        RunLines(log, new[] { "L", "50,-20", "50,120", "0" });                 // crosses the top and bottom edges
         log.Add($"rectangle + crossing line: {edoc.Count} regions");
         // trim (RFC 00022): remove the overhangs of the crossing line, both
         // sides at once, and check that nothing else moves
-        Run(new[] { "TR" });
+        RunLines(log, new[] { "TR" });
         OnPointPicked(new Vec(50, -10));
         OnPointPicked(new Vec(50, 110));
         // The empty entry works like Enter and ends the trim command; the later commands end the
         // same way.
-        Run(new[] { "" });
+        RunLines(log, new[] { "" });
         var trimKept = edoc.UserSegs.Where(x => !x.IsArc && Math.Abs(x.A.X - 50) < 1e-9 && Math.Abs(x.B.X - 50) < 1e-9).ToList();
         log.Add($"TRIM both overhangs: {edoc.Count} regions; middle line now {string.Join(", ", trimKept.Select(x => $"({x.A.X:0.##},{x.A.Y:0.##})-({x.B.X:0.##},{x.B.Y:0.##})"))}");
         // extend (RFC 00022): a line that stops short of the top edge
-        Run(new[] { "L", "20,30", "20,60", "" });
-        Run(new[] { "EX" });
+        RunLines(log, new[] { "L", "20,30", "20,60", "" });
+        RunLines(log, new[] { "EX" });
         OnPointPicked(new Vec(20, 58));
-        Run(new[] { "" });
+        RunLines(log, new[] { "" });
         var stub = edoc.UserSegs.FirstOrDefault(x => Math.Abs(x.A.X - 20) < 1e-9 && Math.Abs(x.B.X - 20) < 1e-9);
         log.Add($"EXTEND (20,30)-(20,60) upwards: now ({stub?.A.X:0.##},{stub?.A.Y:0.##})-({stub?.B.X:0.##},{stub?.B.Y:0.##}); {edoc.Count} regions");
         // fillet (RFC 00022): round the top-left corner of the wall at 10 mm
-        Run(new[] { "F", "10" });
+        RunLines(log, new[] { "F", "10" });
         OnPointPicked(new Vec(30, 100));                    // the two picks choose the corner
         OnPointPicked(new Vec(0, 80));
-        Run(new[] { "" });
+        RunLines(log, new[] { "" });
         var arcs = edoc.UserSegs.Where(x => x.IsArc).ToList();
-        log.Add($"FILLET r 10 top-left corner: {arcs.Count} arc(s); centre {(arcs.Count > 0 ? Geom.Arc(arcs[0]).center.ToString() : "-")}; {edoc.Count} regions");
+        log.Add($"FILLET r 10 top-left corner: {arcs.Count} arc(s); centre {(arcs.Count > 0 ? Geom.Arc(arcs[0]).c.ToString() : "-")}; {edoc.Count} regions");
         await Shot(outDir, "e1-trim-extend-fillet.png");
-        Run(new[] { "M" });
+        RunLines(log, new[] { "M" });
         OnPointPicked(new Vec(20, 70));                    // the middle line at x=20; base point anywhere
         // The first empty entry ends the selection. The base is then (20,0) and the target is 5 to
         // the right, which moves the line at x 20 to x 25.
-        Run(new[] { "", "20,0", "@5,0" });                 // relative to the base (RFC 00022)
+        RunLines(log, new[] { "", "20,0", "@5,0" });                 // relative to the base (RFC 00022)
         log.Add($"MOVE: line at x 25 now? {edoc.UserSegs.Any(x => Math.Abs(x.A.X - 25) < 1e-9 && Math.Abs(x.B.X - 25) < 1e-9)}; {edoc.Count} regions");
-        Run(new[] { "CO" });                                // copy, filtered to a selection first
+        RunLines(log, new[] { "CO" });                                // copy, filtered to a selection first
         _canvas.SelectedSegs.Clear();
         OnSegBox(new Vec(45, -5), new Vec(55, 105), false);   // a window around that line
         log.Add($"window box around the middle line selected {_canvas.SelectedSegs.Count} object(s)");
         // Both targets are relative to the base at (0,0), so the copies of the line at x 50 land
         // at x 30 and x 15.
-        Run(new[] { "", "0,0", "@-20,0", "@-35,0", "" });  // copy twice, relative (RFC 00022)
+        RunLines(log, new[] { "", "0,0", "@-20,0", "@-35,0", "" });  // copy twice, relative (RFC 00022)
         log.Add($"COPY twice: vertical lines at x 30 and 15: {edoc.UserSegs.Any(x => Math.Abs(x.A.X - 30) < 1e-9 && Math.Abs(x.B.X - 30) < 1e-9)}, {edoc.UserSegs.Any(x => Math.Abs(x.A.X - 15) < 1e-9 && Math.Abs(x.B.X - 15) < 1e-9)}; {edoc.Count} regions");
-        Run(new[] { "RO" });
+        RunLines(log, new[] { "RO" });
         OnPointPicked(new Vec(15, 50));                     // the copy at x=15
-        Run(new[] { "", "15,50", "45" });
+        RunLines(log, new[] { "", "15,50", "45" });
         // A 45° line has equal X and Y spans, and a rotation about (15,50) keeps its midpoint at x
         // 15.
         var rotated = edoc.UserSegs.FirstOrDefault(x => !x.IsArc && Math.Abs(Math.Abs(x.B.X - x.A.X) - Math.Abs(x.B.Y - x.A.Y)) < 1e-6 && Math.Abs((x.A.X + x.B.X) / 2 - 15) < 1e-6);
         log.Add($"ROTATE 45° about (15,50): " + (rotated != null ? $"({rotated.A.X:0.##},{rotated.A.Y:0.##})-({rotated.B.X:0.##},{rotated.B.Y:0.##})" : "not found"));
-        Run(new[] { "MI" });
+        RunLines(log, new[] { "MI" });
         if (rotated != null) { _canvas.SelectedSegs.Clear(); _canvas.SelectedSegs.Add(rotated); }    // mirror the rotated diagonal
         // The mirror axis is x 50, so a midpoint at x 15 maps to 85; "N" answers no to erasing the
         // source.
-        Run(new[] { "", "50,0", "50,100", "N" });         // keep the original (RFC 00024)
+        RunLines(log, new[] { "", "50,0", "50,100", "N" });         // keep the original (RFC 00024)
         var mirrored = edoc.UserSegs.FirstOrDefault(x => !x.IsArc && Math.Abs((x.A.X + x.B.X) / 2 - 85) < 1e-6);
         log.Add($"MIRROR about x 50 (keep original): {(mirrored != null ? $"({mirrored.A.X:0.##},{mirrored.A.Y:0.##})-({mirrored.B.X:0.##},{mirrored.B.Y:0.##})" : "not found")}; original still there: {(rotated != null ? edoc.UserSegs.Contains(rotated) : false)}; {edoc.Count} regions");
-        Run(new[] { "CHA", "5,10" });
+        RunLines(log, new[] { "CHA", "5,10" });
         OnPointPicked(new Vec(80, 0));
         OnPointPicked(new Vec(100, 20));
-        Run(new[] { "" });
+        RunLines(log, new[] { "" });
         log.Add($"CHAMFER 5 × 10: cut line {(edoc.UserSegs.Any(x => (Vec.Dist(x.A, new Vec(95, 0)) < 1e-6 && Vec.Dist(x.B, new Vec(100, 10)) < 1e-6) || (Vec.Dist(x.B, new Vec(95, 0)) < 1e-6 && Vec.Dist(x.A, new Vec(100, 10)) < 1e-6)) ? "(95,0)-(100,10)" : "missing")}; {edoc.Count} regions");
-        Run(new[] { "S" });
+        RunLines(log, new[] { "S" });
         // A crossing box containing the right edge's endpoints. It is picked from right to left,
         // corners (110,120) to (90,-10).
         OnSegBox(new Vec(110, 120), new Vec(90, -10), true);   // window containing the right edge's corners
-        Run(new[] { "", "100,50", "@20,0" });
+        RunLines(log, new[] { "", "100,50", "@20,0" });
         log.Add($"STRETCH right side +20: right edge now at x 120? {edoc.UserSegs.Any(x => Math.Abs(x.A.X - 120) < 1e-6 && Math.Abs(x.B.X - 120) < 1e-6)}; {edoc.Count} regions");
-        Run(new[] { "SC" });
+        RunLines(log, new[] { "SC" });
         OnPointPicked(new Vec(25, 70));
         // Scaling by 0.5 about (25,50) takes y 30 to 40 and y 100 to 75, the span the check
         // expects.
-        Run(new[] { "", "25,50", "0.5" });
+        RunLines(log, new[] { "", "25,50", "0.5" });
         log.Add($"SCALE 0.5: line now (25,40)-(25,75)? {edoc.UserSegs.Any(x => Math.Abs(x.A.X - 25) < 1e-6 && Math.Abs(x.B.X - 25) < 1e-6 && Math.Abs(Math.Min(x.A.Y, x.B.Y) - 40) < 1e-6 && Math.Abs(Math.Max(x.A.Y, x.B.Y) - 75) < 1e-6)}");
-        Run(new[] { "AR" });
+        RunLines(log, new[] { "AR" });
         OnPointPicked(new Vec(25, 60));
         // One row of three copies spaced 8 mm in x: from x 25 that gives x 33 and x 41.
-        Run(new[] { "", "1,3", "0,8" });                    // 1 × 3, 8 apart (RFC 00025)
+        RunLines(log, new[] { "", "1,3", "0,8" });                    // 1 × 3, 8 apart (RFC 00025)
         log.Add($"ARRAY 1 × 3 at 8 mm: lines at x 33 and 41? {edoc.UserSegs.Any(x => Math.Abs(x.A.X - 33) < 1e-6)}, {edoc.UserSegs.Any(x => Math.Abs(x.A.X - 41) < 1e-6)}; {edoc.Count} regions");
-        Run(new[] { "M" });
+        RunLines(log, new[] { "M" });
         _canvas.SelectedSegs.Clear();
         OnSegBox(new Vec(60, 95), new Vec(40, 105), true);   // crossing window over the top edge
         log.Add($"crossing box over the top edge selected {_canvas.SelectedSegs.Count} object(s) (top edge + middle line touching it)");
-        Run(new[] { "" });
+        RunLines(log, new[] { "" });
         CancelTool();
         await Shot(outDir, "e2-move-copy-rotate-mirror.png");
         // give every region a material, as a real test would, then solve again
@@ -465,7 +465,7 @@ public sealed partial class DrawingView
         await SolveAsync();
         log.Add($"solved the edited drawing: {_canvas.Result?.FlowByBc.GetValueOrDefault(Bc.Interior.Name):0.0000} W/m in, settled {_canvas.Result?.Converged}");
         await Shot(outDir, "e3-solved.png");
-        Run(new[] { "U", "U" });
+        RunLines(log, new[] { "U", "U" });
         log.Add($"two undos: {edoc.UserSegs.Count} drawn lines, {edoc.Count} regions");
         var edoc2 = DrawingDoc.Open(ePath);
         log.Add($"re-opened: {edoc2.Count} regions, {edoc2.UserSegs.Count} drawn lines");
@@ -473,8 +473,8 @@ public sealed partial class DrawingView
         // deleting regions and moving a corner (RFC 00016, 00018, 00019)
         StartUntitled();
         var sdoc2 = _doc;
-        Run(new[] { "REC", "0,0", "100,100" });
-        Run(new[] { "REC", "100,0", "200,100" });
+        RunLines(log, new[] { "REC", "0,0", "100,100" });
+        RunLines(log, new[] { "REC", "100,0", "200,100" });
         log.Add($"two rectangles side by side: {sdoc2.Count} regions, {sdoc2.UserSegs.Count} lines");
         var pickLeft = sdoc2.HitTest(new Vec(50, 50));
         if (pickLeft is { } ri) foreach (var i in sdoc2.Group(ri)) _canvas.Selected.Add(i);
@@ -530,10 +530,10 @@ public sealed partial class DrawingView
         CancelTool();
         // a construction line by command, through a point at a typed angle (RFC 00028):
         var xBefore = sdoc2.XLines.Count;
-        Run(new[] { "CL", "300,300", "30" });                                   // from (300,300), 30 degrees
+        RunLines(log, new[] { "CL", "300,300", "30" });                                   // from (300,300), 30 degrees
         // default is used when no guide was added, so the angle logged is then meaningless.
         var xAdded = sdoc2.XLines.Count > xBefore ? sdoc2.XLines[^1] : default;
-        log.Add($"CL from (300,300), typed 30: {sdoc2.XLines.Count - xBefore} guide, at {Math.Atan2(xAdded.Dir.Y, xAdded.Dir.X) * 180 / Math.PI:0.##}° through ({xAdded.Through.X:0.##}, {xAdded.Through.Y:0.##})");
+        log.Add($"CL from (300,300), typed 30: {sdoc2.XLines.Count - xBefore} guide, at {Math.Atan2(xAdded.B.Y, xAdded.B.X) * 180 / Math.PI:0.##}° through ({xAdded.A.X:0.##}, {xAdded.A.Y:0.##})");
         CancelTool();
         // custom materials (RFC 00032): add a material and open its edit dialog
         var cork = new JMaterial("Cork board (test)", 0.042, "#B38F6A", "test data sheet", "", 0.9, 0.9, "own", true,

@@ -47,10 +47,75 @@ public sealed partial class DrawingView : UserControl
 
     public event EventHandler? OnOpen;
 
+    /// <summary>The view's own window has opened: OnOpen runs, once.</summary>
+    internal void Open()
+    {
+        if (_opened) return;
+        _opened = true;
+        OnOpen?.Invoke(this, EventArgs.Empty);
+    }
+
     /// <summary>Raised when the view wants its window closed.</summary>
     public event Action? CloseRequested;
 
     private void HostKey(EventHandler<KeyEventArgs> handler, bool both = false) => _keys.Add((handler, both));
+
+    /// <summary>The host window's keys, ahead of the focused control: the handlers run in the order they were
+    /// hooked until one takes the key; a bubble-phase handler sees every key, taken or not.</summary>
+    private void OnKey(object? sender, KeyEventArgs e)
+    {
+        foreach (var (handler, bubble) in _keys.ToList())
+            if (bubble || !e.Handled) handler(sender, e);
+    }
+
+    /// <summary>The drawing's shortcuts: F3 snap, F7 grid, F8 ortho, F9 grid snap, Ctrl+Z / Ctrl+Y undo and redo,
+    /// Ctrl+C / Ctrl+V copy and paste, Ctrl+S save, Delete the selection, Esc ends the command.</summary>
+    private void OnHostKey(object? sender, KeyEventArgs e)
+    {
+        // Another text box (a field of the host window) keeps its own keys; the command box shares them.
+        var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
+        if (focused is TextBox other && other != _cmd) return;
+        bool ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
+        bool shift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
+        bool typing = !string.IsNullOrEmpty(_cmd.Text);
+        switch (e.Key)
+        {
+            case Key.F3: _osnap.IsChecked = _osnap.IsChecked != true; break;
+            case Key.F7: _grid.IsChecked = _grid.IsChecked != true; break;
+            case Key.F8: _ortho.IsChecked = _ortho.IsChecked != true; break;
+            case Key.F9: _gridSnap.IsChecked = _gridSnap.IsChecked != true; break;
+            case Key.Z when ctrl && shift: Redo(); break;
+            case Key.Y when ctrl: Redo(); break;
+            case Key.Z when ctrl: Undo(); break;
+            case Key.C when ctrl && !typing: CopySelection(); break;
+            case Key.V when ctrl && !typing: StartPaste(); break;
+            case Key.S when ctrl: _ = SaveAsync(); break;
+            case Key.Delete when !typing: DeleteSelected(); break;
+            case Key.Escape: CancelTool(); _cmd.Clear(); break;
+            default: return;
+        }
+        e.Handled = true;
+    }
+
+    /// <summary>The command line: Enter runs what is typed (an empty line finishes the command), and typing
+    /// anywhere in the drawing goes to the command box.</summary>
+    private void OnHostKeyBubble(object? sender, KeyEventArgs e)
+    {
+        var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
+        if (focused is TextBox other && other != _cmd) return;
+        if (e.Key == Key.Enter)
+        {
+            var text = _cmd.Text ?? "";
+            _cmd.Clear();
+            RunCommand(text);
+            e.Handled = true;
+            return;
+        }
+        // The character itself arrives as text input, which follows the focus into the command box.
+        if (focused != _cmd && (e.KeyModifiers & ~KeyModifiers.Shift) == KeyModifiers.None
+            && e.KeySymbol is { Length: 1 } ch && !char.IsControl(ch[0]) && !char.IsWhiteSpace(ch[0]))
+            _cmd.Focus();
+    }
 
     // ------------------------------------------------- screenshot test drive
 
@@ -85,11 +150,11 @@ public sealed partial class DrawingView : UserControl
         double minx = pts.Min(p => p.X), maxx = pts.Max(p => p.X), span = maxx - minx;
         foreach (var b in doc.BoundaryEdges())
         {
-            double cx = (pts[b.v0].X + pts[b.v1].X) / 2;
+            double cx = (pts[b.A].X + pts[b.B].X) / 2;
             // The left side is exterior and the right side is interior. Edges in between keep
             // whatever boundary they had.
-            if (cx < minx + 0.03 * span) doc.BcOf[b.edge] = Bc.Exterior.Name;
-            if (cx > maxx - 0.03 * span) doc.BcOf[b.edge] = Bc.Interior.Name;
+            if (cx < minx + 0.03 * span) doc.BcOf[b.Key] = Bc.Exterior.Name;
+            if (cx > maxx - 0.03 * span) doc.BcOf[b.Key] = Bc.Interior.Name;
         }
 
         SaveAndRefresh("Test drive: painted, boundaries set");
@@ -370,14 +435,14 @@ public sealed partial class DrawingView : UserControl
         await ImportPdfAsync(vectorPdf);
         _canvas.Fit();
         await Shot(outDir, "p2-vector-imported.png");
-        log.Add($"vector: regions {_doc?.Count}, undefined {_doc?.Undefined}, underlay {(_canvas.Underlay is { } u ? $"{u.mW:0} × {u.mH:0} mm" : "none")}, source '{_doc?.Import.Version}'");
+        log.Add($"vector: regions {_doc?.Count}, undefined {_doc?.Undefined}, underlay {(_canvas.Underlay is { } u ? $"{u.W:0} × {u.H:0} mm" : "none")}, source '{_doc?.Import.Version}'");
 
         // (2) image-based
         PdfImportWindow.TestHook = w => { w.Accept(); return Task.CompletedTask; };   // show the honest message, click OK
         await ImportPdfAsync(imagePdf);
         _canvas.Fit();
         await Shot(outDir, "p4-underlay.png");
-        log.Add($"image: regions {_doc?.Count}, underlay {(_canvas.Underlay is { } u2 ? $"{u2.mW:0} × {u2.mH:0} mm, {u2.Bmp.PixelSize.Width} × {u2.Bmp.PixelSize.Height} px" : "none")}");
+        log.Add($"image: regions {_doc?.Count}, underlay {(_canvas.Underlay is { } u2 ? $"{u2.W:0} × {u2.H:0} mm, {u2.Image.PixelSize.Width} × {u2.Image.PixelSize.Height} px" : "none")}");
 
         // (2b) a PICTURE (screenshot): bytes → a real PDF → tracing tools offered
         if (picture != null)

@@ -308,7 +308,7 @@ public sealed partial class DrawingView : UserControl
                 if (Math.Abs(p.X - a.X) < 1e-6 || Math.Abs(p.Y - a.Y) < 1e-6) { Toast("A rectangle needs width and height", true); return; }
                 Vec[] corners = { a, new Vec(p.X, a.Y), p, new Vec(a.X, p.Y) };
                 Commit(Enumerable.Range(0, 4)
-                    .Select(i => new Seg(corners[i], corners[(i + 1) % 4], 0, "DRAWN")).ToList(),
+                    .Select(i => new Seg(corners[i], corners[(i + 1) % 4], 0, "DRAWN", "")).ToList(),
                     $"Rectangle {Math.Abs(p.X - a.X):0.##} × {Math.Abs(p.Y - a.Y):0.##} mm", true);
                 pend.Clear();
                 break;
@@ -339,7 +339,7 @@ public sealed partial class DrawingView : UserControl
         if (r <= 1e-6) { Toast("The radius must be more than 0", true); return; }
         // A circle is stored as two half-circle segments with bulge 1 (a 180° sweep each), from
         // the rightmost point to the leftmost point and back.
-        Commit(new List<Seg> { new(c + new Vec(r, 0), c - new Vec(r, 0), 1, "DRAWN"), new(c - new Vec(r, 0), c + new Vec(r, 0), 1, "DRAWN") },
+        Commit(new List<Seg> { new(c + new Vec(r, 0), c - new Vec(r, 0), 1, "DRAWN", ""), new(c - new Vec(r, 0), c + new Vec(r, 0), 1, "DRAWN", "") },
                $"Circle radius {r:0.##} mm", true);
         Prompt();
         // Stay in circle mode — pick again, or type a radius / coordinates.
@@ -380,7 +380,7 @@ public sealed partial class DrawingView : UserControl
             // ends exactly on the picked points without rounding drift from cos and sin.
             Vec p1 = i == n - 1 ? c : centre + new Vec(Math.Cos(ae), Math.Sin(ae)) * r;
             if (i == 0) p0 = a;
-            segs.Add(new Seg(p0, p1, Math.Tan((ae - as_) / 4), "DRAWN"));
+            segs.Add(new Seg(p0, p1, Math.Tan((ae - as_) / 4), "DRAWN", ""));
         }
         return segs;
     }
@@ -403,7 +403,7 @@ public sealed partial class DrawingView : UserControl
         { CancelTool(); return; }
         if (_canvas.Tool == "line" && pend.Count >= 2)
         {
-            List<Seg> segs = Enumerable.Range(0, pend.Count - 1).Select(i => new Seg(pend[i], pend[i + 1], 0, "DRAWN"))
+            List<Seg> segs = Enumerable.Range(0, pend.Count - 1).Select(i => new Seg(pend[i], pend[i + 1], 0, "DRAWN", ""))
                 .Where(x => Vec.Dist(x.A, x.B) > 1e-6).ToList();
             bool closed = Vec.Dist(pend[0], pend[^1]) < 1e-6;   // joined back onto the start → a closed outline
             pend.Clear();

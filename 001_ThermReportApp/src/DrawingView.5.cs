@@ -141,7 +141,7 @@ namespace ThermReport.App
                 if (!(double.TryParse(bd.Text, System.Globalization.CultureInfo.InvariantCulture, out var b) && double.TryParse(wall.Text, System.Globalization.CultureInfo.InvariantCulture, out var wm) && wm > 0
                         && mat.SelectedItem is string m && !string.IsNullOrWhiteSpace(m) && side.SelectedIndex is 0 or 1)) { Toast("Check the ground inputs", true); return; }
                 // The corner is left as 0,0 here; GroundClick fills it in from the picked point.
-                _groundPending = new GroundSetup(b, wm, m, side.SelectedIndex == 0, 0, 0);
+                _groundPending = new GroundSetup(b, wm, 0, 0, side.SelectedIndex == 0, m);
                 // A 10 mm grid snap keeps the picked corner on whole millimetres.
                 _canvas.Snap = SnapMode.Grid; _canvas.Grid = 10;   // whole-mm hand picks, like every build-from
                 Ui.FitOwner(w, Host);

@@ -272,6 +272,8 @@ public sealed partial class DrawingView : UserControl
             Height = 620,
             Content = new ScrollViewer { Content = panel },
         };
+        void Apply() => ApplyHatchMaterials(doc, rows, choice, names, onlyUndefined);
+        void ApplyClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) { Apply(); w.Close(); }
         apply.Click += ApplyClicked;
         if (applyDefaultsNow)
         {
@@ -339,17 +341,17 @@ public sealed partial class DrawingView : UserControl
         _cmd.Focus(); // input like a real person's first move: click the command box
         var state = new List<string>();
         File.WriteAllText(Path.Combine(outDir, "ready.txt"), "ready");
-        state.Add("start: " + Finish());
+        state.Add("start: " + StatusLine(d));
         var seen = 0;
         var focusTargets = new List<(string where, Action to)>
         {
-            ("material list", () => _hatchMaterials.Focus()),
+            ("material list", FocusMaterials),
             ("status-bar toggle", () => _bounds.Focus()),
-            ("toolbar button", () => _materialBtn.Focus()),
-            ("nothing (canvas clicked)", () => { _canvas.Focus(); KeyTarget.Focus(global::Avalonia.Input.NavigationMethod.Pointer); }),
+            ("toolbar button", FocusBucket),
+            ("nothing (canvas clicked)", () => { _canvas.Focus(); FocusSelf(); }),
             ("command box", () => _cmd.Focus()),
-            ("command box holding 'e', Line tool running", () => { _cmd.Text = "e"; RunAction("draw.line"); }),
-            ("Erase tool running", () => { RunAction("draw.erase"); }),
+            ("command box holding 'e', Line tool running", StartLineFromSelection),
+            ("Erase tool running", EraseSelection),
         };
         var fi = 0;
         for (var i = 0; i < 300 && !File.Exists(Path.Combine(outDir, "done.txt")); i++)
@@ -359,7 +361,7 @@ public sealed partial class DrawingView : UserControl
             {
                 await Task.Delay(150);
                 seen = KeyLog.Count;
-                state.Add($"after {KeyLog[^1].Split(' ')[0]}: " + Finish());
+                state.Add($"after {KeyLog[^1].Split(' ')[0]}: " + StatusLine(d));
                 // Keep a line selected before each key, so every key is tested against the same state.
                 if (d.UserSegs.Count > 0 && _canvas.SelectedSegs.Count == 0)
                 {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using ThermReport.Core.Drawing;
@@ -68,7 +69,7 @@ public sealed partial class DrawingView : UserControl
                 // along a shared edge therefore stays whole.
                 var pts = s.Points(0.05);
                 if (pts.Concat(pts.Zip(pts.Skip(1), (a, b) => new Vec((a.X + b.X) / 2, (a.Y + b.Y) / 2))).All(m =>
-                        free.Any(f => SegDist(m, f.Item1, f.Item2) < 0.1)))
+                        free.Any(f => Geom.Dist(new Seg(f.Item1, f.Item2, 0, "", ""), m) < 0.1)))
                     remove.Add(s);
             }
             foreach (int i in dying)
@@ -298,14 +299,14 @@ public sealed partial class DrawingView : UserControl
             // Model checks (against the project's B'): failures tint the solve message and show in
             // the left readout.
             Explain.BDashM = PhppSource?.Invoke()?.Ground.BDash;
-            var issues = DrawingChecks.Run(doc, Explain.BDashM, 0).Where(c => !c.Ok).ToList();
+            var issues = DrawingChecks.Run(doc, Explain.BDashM, 0).Where(c => !c.ok).ToList();
             if (issues.Count > 0)
-                _results.Text += "\nModel checks:\n" + string.Join("\n", issues.Select(c => "✗ " + c.Message));
+                _results.Text += "\nModel checks:\n" + string.Join("\n", issues.Select(c => "✗ " + c.msg));
 
             Toast($"Solved{(res.Converged ? "" : " (not settled — approximate)")}: {inside:0.000} W/m in, " +
                   $"L2D {inside / dT:0.0000} W/(m·K), lowest interior surface {res.MinInteriorT:0.00} °C, fRsi {fRsi:0.000} · " +
                   $"{res.Mesh.Tri.Count:N0} triangles in {res.Ms / 1000.0:0.0} s" +
-                  (issues.Count > 0 ? $" — model check: {issues[0].Message}" + (issues.Count > 1 ? $" (+{issues.Count - 1} more, see the left panel)" : "") : ""),
+                  (issues.Count > 0 ? $" — model check: {issues[0].msg}" + (issues.Count > 1 ? $" (+{issues.Count - 1} more, see the left panel)" : "") : ""),
                   !res.Converged || issues.Count > 0);
         }
         catch (Exception ex)

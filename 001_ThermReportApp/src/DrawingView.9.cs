@@ -20,12 +20,12 @@ public sealed partial class DrawingView : UserControl
         TextBlock Hint(string v) => new TextBlock { Text = v, Foreground = Ui.Muted, FontSize = 12, TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center, MaxWidth = 470 };
         var inv = CultureInfo.InvariantCulture;
-        var name = Ss(existing?.Name, "e.g. Cork board, Hempcrete, Composite sill", 360);
-        var lam = Ss(existing == null ? "" : existing.Lambda.ToString("0.####", inv), "λ W/(m·K)", 120);
+        var name = Field(existing?.Name, "e.g. Cork board, Hempcrete, Composite sill", 360);
+        var lam = Field(existing == null ? "" : existing.Lambda.ToString("0.####", inv), "λ W/(m·K)", 120);
         var palette = new[] { "#C9B18A", "#8FB3D9", "#D98F8F", "#9FD98F", "#D9C78F", "#B38FD9", "#8FD9C9", "#7A7A7A", "#E8E1D0", "#5B6B7A" };
         // A new material's default colour cycles through the palette by how many custom materials
         // exist, e.g. with 12 custom materials it takes palette[12 % 10] = "#D98F8F".
-        var colour = Ss(existing?.Colour ?? palette[Materials.Custom.Count % palette.Length], "#RRGGBB", 100);
+        var colour = Field(existing?.Colour ?? palette[Materials.Custom.Count % palette.Length], "#RRGGBB", 100);
         var preview = new Border { Width = 28, Height = 22, CornerRadius = new CornerRadius(3), BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1) };
         void UpdatePreview()
         {
@@ -45,8 +45,8 @@ public sealed partial class DrawingView : UserControl
             sw.Click += (_, _) => { colour.Text = c; };
             swatches.Children.Add(sw);
         }
-        var source = Ss(existing?.Source, "Where λ comes from (product data sheet, EN ISO 10456, …)", 520);
-        var eps = Ss(((existing?.Eps1 ?? 0.9)).ToString("0.###", inv), "ε", 70);
+        var source = Field(existing?.Source, "Where λ comes from (product data sheet, EN ISO 10456, …)", 520);
+        var eps = Field(((existing?.Eps1 ?? 0.9)).ToString("0.###", inv), "ε", 70);
         var eps09 = new Button { Content = new TextBlock { Text = "0.9 ordinary", FontSize = 12 }, Padding = new Thickness(6, 2) };
         var eps05 = new Button { Content = new TextBlock { Text = "0.05 foil / low-e", FontSize = 12 }, Padding = new Thickness(6, 2) };
         eps09.Click += (_, _) => eps.Text = "0.9";
@@ -68,70 +68,33 @@ public sealed partial class DrawingView : UserControl
         var modeSel = existing?.Hygro switch { "tight" or null => 0, "own" => 2, _ => 1 };
         var mode = new ComboBox { ItemsSource = modes, SelectedIndex = modeSel, Width = 360 };
         var likeBox = new ComboBox { ItemsSource = like.Select(l => l.Item2).ToList(),
-            SelectedIndex = Math.Max(0, System.Array.FindIndex(like, l => l.Item1 == existing?.Like)), Width = 360 };
+            SelectedIndex = Math.Max(0, System.Array.FindIndex(like, l => IsCurrent(l, existing))), Width = 360 };
         var hp = existing?.Props;
-        var rho = Ss(hp == null ? "" : hp.Rho.ToString("0.#", inv), "kg/m³", 110);
-        var cap = Ss(hp == null ? "" : hp.C.ToString("0", inv), "J/(kg·K)", 110);
-        var por = Ss(hp == null ? "" : hp.Porosity.ToString("0.###", inv), "m³/m³", 110);
-        var mu = Ss(hp == null ? "" : hp.Mu.ToString("0.##", inv), "μ", 110);
-        var w80 = Ss(hp == null ? "" : hp.W80.ToString("0.##", inv), "kg/m³", 110);
-        var wf = Ss(hp == null ? "" : hp.Wf.ToString("0.#", inv), "kg/m³", 110);
-        var aval = Ss(hp == null ? "" : hp.A.ToString("0.#####", inv), "kg/(m²·s½)", 110);
+        var rho = Field(hp == null ? "" : hp.Rho.ToString("0.#", inv), "kg/m³", 110);
+        var cap = Field(hp == null ? "" : hp.C.ToString("0", inv), "J/(kg·K)", 110);
+        var por = Field(hp == null ? "" : hp.Porosity.ToString("0.###", inv), "m³/m³", 110);
+        var mu = Field(hp == null ? "" : hp.Mu.ToString("0.##", inv), "μ", 110);
+        var w80 = Field(hp == null ? "" : hp.W80.ToString("0.##", inv), "kg/m³", 110);
+        var wf = Field(hp == null ? "" : hp.Wf.ToString("0.#", inv), "kg/m³", 110);
+        var aval = Field(hp == null ? "" : hp.A.ToString("0.#####", inv), "kg/(m²·s½)", 110);
         var cls = new ComboBox { ItemsSource = ClassNames.Append("Not assessed (no mould growth on it)").ToList(), Width = 360,
             SelectedIndex = hp == null ? 2 : (hp.Class == "none" ? ClassKeys.Length : Math.Max(0, System.Array.IndexOf(ClassKeys, hp.Class))) };
-        var moistSource = Ss(hp?.Source, "Where these come from (data sheet, EN ISO 10456, MASEA, test report…)", 520);
+        var moistSource = Field(hp?.Source, "Where these come from (data sheet, EN ISO 10456, MASEA, test report…)", 520);
         var estimated = new CheckBox { Content = new TextBlock { Text = "Some of these are estimated (the report says so)" },
             IsChecked = hp?.Estimated ?? false };
         // "Start from": fill the ownPanel with a library material's full property set
         var startFrom = new ComboBox { ItemsSource = like.Select(l => l.Item2).ToList(), SelectedIndex = 0, Width = 220 };
         var fillBtn = new Button { Content = new TextBlock { Text = "Fill from it" } };
-        fillBtn.Click += (_, _) =>
-        {
-            // SelectedIndex can be -1, so it is clamped to 0 before indexing like.
-            var k = like[Math.Max(0, startFrom.SelectedIndex)].Item1;
-            if (!lib.TryGetValue(k, out var s)) return;
-            rho.Text = s.Rho.ToString("0.#", inv); cap.Text = s.C.ToString("0", inv);
-            por.Text = s.Porosity.ToString("0.###", inv); mu.Text = s.Mu.ToString("0.##", inv);
-            w80.Text = s.W80.ToString("0.##", inv); wf.Text = s.Wf.ToString("0.#", inv);
-            aval.Text = s.A.ToString("0.#####", inv);
-            // Same class-to-index mapping as the initial selection of cls, so filling from a
-            // library entry and reopening a saved material pick the same entry.
-            cls.SelectedIndex = s.Class == "none" ? ClassKeys.Length : Math.Max(0, Array.IndexOf(ClassKeys, s.Class));
-            estimated.IsChecked = s.Estimated;
-        };
+        fillBtn.Click += (_, _) => FillFromLibrary(inv, lib, like, startFrom, rho, cap, por, mu, w80, wf, aval, cls, estimated, moistSource);
         // the reachability check, live
         var check = new TextBlock { FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MaxWidth = 620 };
         EventHandler<Avalonia.Controls.TextChangedEventArgs>? upd = null;
-        HygroProps? ReadProps()
-        {
-            // Any blank or unparsable field makes the whole set null, so the reachability check
-            // and saving only ever see a complete set of seven numbers.
-            if (!Dbl(rho.Text?.Trim(), out var r) || !Dbl(cap.Text?.Trim(), out var cv) || !Dbl(por.Text?.Trim(), out var p)
-                || !Dbl(mu.Text?.Trim(), out var muv) || !Dbl(w80.Text?.Trim(), out var w8) || !Dbl(wf.Text?.Trim(), out var wfv)
-                || !Dbl(aval.Text?.Trim(), out var av))
-                return null;
-            // Combo indices below ClassKeys.Length map to a class key, the extra appended entry
-            // (index ClassKeys.Length) maps to "none", and anything else, such as no selection
-            // (-1), falls back to "P2".
-            var raw = cls.SelectedIndex >= 0 && cls.SelectedIndex < ClassKeys.Length ? ClassKeys[cls.SelectedIndex]
-                : cls.SelectedIndex == ClassKeys.Length ? "none" : "P2";
-            var src = moistSource.Text?.Trim();
-            return new HygroProps { Rho = r, C = cv, Porosity = p, Mu = muv, W80 = w8, Wf = wfv, A = av, Class = raw,
-                Source = string.IsNullOrEmpty(src) ? null : src, Estimated = estimated.IsChecked == true };
-        }
         void UpdateCheck()
         {
             // The check only applies to "My own properties"; for the other modes the message is
             // cleared.
             if (mode.SelectedIndex != 2) { check.Text = ""; return; }
-            var props = ReadProps();
-            if (props == null)
-            { check.Text = "Fill the numbers to check they are mutually reachable."; return; }
-            var d = ThermReport.Core.Moisture.HygroMaterial.CheckReach(props);
-            check.Foreground = d.Length == 0 ? Inspector.FlowBrush : Brushes.Firebrick;
-            check.Text = d.Length == 0
-                ? "Reachable (not measured: moisture transport is checked on the finished section, after its air gaps are known)."
-                : "These don't agree: loosen them by dragging the earliest one along: " + string.Join(" ", d.SelectMany(x => new[] { x.Early, x.Late }).Distinct()) + "\n" + string.Join(" / ", d.Select(x => x.Problem));
+            CheckHygro(inv, check, rho, cap, por, mu, w80, wf, aval);
         }
         // One handler instance is created on first use and shared by all seven boxes, so each edit
         // reruns UpdateCheck; UpdateCheck is also called once straight after so the message is
@@ -139,22 +102,22 @@ public sealed partial class DrawingView : UserControl
         foreach (var tb in new TextBox[] { rho, cap, por, mu, w80, wf, aval }) tb.TextChanged += upd ?? (upd = (_, _) => UpdateCheck());
         UpdateCheck();
         var ownPanel = new StackPanel { Spacing = 6, Margin = new Thickness(0, 4, 0, 0), Children = {
-            Su("Start from", startFrom, fillBtn, Hint("a similar library material, then change what you know")),
-            Su("Density ρ", rho, Hint("kg/m³ — data sheet; EN ISO 10456 tables give typical values")),
-            Su("Specific heat c", cap, Hint("J/(kg·K) — EN ISO 10456 (timber ≈ 1600, mineral ≈ 840–1000, plastics ≈ 1300–1500)")),
-            Su("Porosity", por, Hint("m³/m³, 0–1 — open pore volume; insulation ≈ 0.9+, timber ≈ 0.6, concrete ≈ 0.15")),
-            Su("μ (vapour)", mu, Hint("vapour resistance factor — data sheet or EN ISO 10456; from an sd value: μ = sd ÷ thickness (m). 1 = air, mineral wool ≈ 1, timber ≈ 20–50, XPS ≈ 100+")),
-            Su("w80", w80, Hint("kg/m³ of water held at 80 % RH — the 'practical moisture content'; from mass %: w80 = mass % × ρ ÷ 100")),
-            Su("wf", wf, Hint("kg/m³ at free water saturation (soaked) — test report or database; never above porosity × 1000")),
-            Su("A (water absorption)", aval, Hint("kg/(m²·s½), EN ISO 15148 — 0 for non-absorbent; timber ≈ 0.005, plasters/brick ≈ 0.05–0.4")),
-            Su("Mould sensitivity", cls),
-            Su("Moisture data from", moistSource),
+            Row("Start from", startFrom, fillBtn, Hint("a similar library material, then change what you know")),
+            Row("Density ρ", rho, Hint("kg/m³ — data sheet; EN ISO 10456 tables give typical values")),
+            Row("Specific heat c", cap, Hint("J/(kg·K) — EN ISO 10456 (timber ≈ 1600, mineral ≈ 840–1000, plastics ≈ 1300–1500)")),
+            Row("Porosity", por, Hint("m³/m³, 0–1 — open pore volume; insulation ≈ 0.9+, timber ≈ 0.6, concrete ≈ 0.15")),
+            Row("μ (vapour)", mu, Hint("vapour resistance factor — data sheet or EN ISO 10456; from an sd value: μ = sd ÷ thickness (m). 1 = air, mineral wool ≈ 1, timber ≈ 20–50, XPS ≈ 100+")),
+            Row("w80", w80, Hint("kg/m³ of water held at 80 % RH — the 'practical moisture content'; from mass %: w80 = mass % × ρ ÷ 100")),
+            Row("wf", wf, Hint("kg/m³ at free water saturation (soaked) — test report or database; never above porosity × 1000")),
+            Row("A (water absorption)", aval, Hint("kg/(m²·s½), EN ISO 15148 — 0 for non-absorbent; timber ≈ 0.005, plasters/brick ≈ 0.05–0.4")),
+            Row("Mould sensitivity", cls),
+            Row("Moisture data from", moistSource),
             estimated,
             check,
             new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 12, Foreground = Ui.Muted, MaxWidth = 640, Text =
                 "Where to find them: the product's data sheet or EPD (λ, ρ, μ or sd, sometimes w80); EN ISO 10456 tables (ρ, c, μ for generic materials); hygrothermal databases with full sets (w80, wf, A), e.g. the Fraunhofer IBP / WUFI database or MASEA; test reports to EN ISO 12571 (sorption), 12572 (μ) and 15148 (A). If you only know some: start from a similar material, change ρ and μ first (they matter most), and tick 'estimated'." },
         } };
-        var likePanel = new StackPanel { Children = { Su("Behaves like", likeBox) } };
+        var likePanel = new StackPanel { Children = { Row("Behaves like", likeBox) } };
         void Update()
         {
             // Index 2 is "My own properties"; index 1 shows the "Behaves like" picker, and index 0
@@ -178,15 +141,15 @@ public sealed partial class DrawingView : UserControl
             Spacing = 10, Margin = new Thickness(20),
             Children =
             {
-                Su("Name", name),
-                Su("λ W/(m·K)", lam),
-                Su("Colour", colour, preview),
-                Su("", swatches),
-                Su("Source", source),
-                Su("Surface emissivity", eps, eps09, eps05),
+                Row("Name", name),
+                Row("λ W/(m·K)", lam),
+                Row("Colour", colour, preview),
+                Row("", swatches),
+                Row("Source", source),
+                Row("Surface emissivity", eps, eps09, eps05),
                 Hint("Long-wave emissivity of its surface: what a neighbouring air cavity radiates with. 0.9 for ordinary surfaces (timber, paint, plaster, anodised or painted metal); about 0.05 for bright foil or a low-e coating."),
                 new TextBlock { Text = "Moisture (for the 2D moisture check)", FontWeight = Avalonia.Media.FontWeight.SemiBold, Margin = new Thickness(0, 6, 0, 0) },
-                Su("Behaviour", mode),
+                Row("Behaviour", mode),
                 likePanel, ownPanel, libBox,
                 save,
                 new TextBlock { Text = "Your materials travel with each drawing that uses them, so a project opens the same on another computer.", Foreground = Ui.Muted, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
@@ -198,50 +161,12 @@ public sealed partial class DrawingView : UserControl
             Width = 820, Height = 760,
             Content = new ScrollViewer { Content = content },
         };
-        save.Click += (_, _) => Apply();
-        void Apply()
-        {
-            // λ must parse and be strictly positive; zero or negative conductivity is rejected
-            // before anything else is checked.
-            if (!Dbl(lam.Text, out var l) || l <= 0)
-            { Modals.Show(Host, "This material", "λ has to be a positive number (W/(m·K)).", "OK"); return; }
-            var col = colour.Text?.Trim() ?? "";
-            // Only the exact form #RRGGBB with hex digits is accepted; shorter or alpha forms that
-            // Color.Parse would take for the preview are refused here.
-            if (!(col.Length == 7 && col[0] == '#' && col.Skip(1).All(c => "0123456789abcdefABCDEF".Contains(c))))
-            { Modals.Show(Host, "This material", "Colour should look like #C9B18A.", "OK"); return; }
-            // An empty or whitespace name is saved as "Material".
-            var n = name.Text?.Trim() is { Length: > 0 } t ? t : "Material";
-            var big = mode.SelectedIndex == 2;
-            var modeStr = mode.SelectedIndex == 0 ? "tight" : (big ? "own" : "like");
-            // own properties: must all be filled and mutually reachable before the button works
-            HygroProps? props = null;
-            // Own properties must be complete and mutually reachable before saving; the other
-            // modes save with Props left null.
-            if (big)
-            {
-                props = ReadProps();
-                if (props == null)
-                { Modals.Show(Host, "This material", "Fill all the moisture numbers, or pick another behaviour.", "OK"); return; }
-                var probs = ThermReport.Core.Moisture.HygroMaterial.CheckReach(props);
-                if (probs.Length > 0)
-                { Modals.Show(Host, "This material", "Loosen these to match (drag the earliest one along):\n" + string.Join("\n\n", probs.Select(d => $"{string.Join(" → ", new[] { d.Early, d.Late }.Distinct())}\n{d.Problem}")), "OK"); return; }
-            }
-            // Unparsable emissivity falls back to 0.9, and so does a parsed value outside (0, 1]
-            // when Eps1 is set.
-            var emis = eps.Text == null || !Dbl(eps.Text, out var ep) ? 0.9 : ep;
-            var jm = new JMaterial { Name = n, Lambda = l, Colour = col, Source = string.IsNullOrWhiteSpace(source.Text) ? null : source.Text.Trim(),
-                Like = modeStr == "like" ? like[likeBox.SelectedIndex >= 0 && likeBox.SelectedIndex < like.Length ? likeBox.SelectedIndex : 0].Item1 : modeStr == "own" ? "softwood" : null,
-                Eps1 = emis > 0 && emis <= 1 ? emis : 0.9,
-                Hygro = modeStr,
-                Props = props };
-            // The window is closed before the library is updated and the palette refreshed.
-            w.Close();
-            // Upsert replaces or adds the material in the open drawing's library; with no drawing
-            // open only the column restyle and palette refresh run.
-            if (doc != null) ApplyLibrary(doc.Library.Upsert(jm));
-            RestyleColumns(); RefreshPalette(colour.Text?.Trim() ?? "#9E9E9E");
-        }
+        // The save: checks what was entered, registers the material and keeps it in the library.
+        var saver = new cg { ajb = this, existing = existing, name = name, lam = lam, eps = eps, colour = colour, source = source,
+            mode = mode, like = like, likeBox = likeBox, check = check, cls = cls, rho = rho, cap = cap, por = por, mu = mu,
+            w80 = w80, wf = wf, aval = aval, moistSource = moistSource, estimated = estimated, libBox = libBox, w = w,
+            ajm = t => ReadNum(inv, t), ajn = UpdateCheck };
+        save.Click += saver.OnSave;
         w.Show(Host);
     }
     private static ThermReport.Core.Project.UserPrefs UserPrefs() => ThermReport.Core.Project.UserPrefs.Load();

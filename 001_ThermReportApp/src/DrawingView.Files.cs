@@ -80,7 +80,7 @@ public sealed partial class DrawingView
     }
 
     /// we start an empty drawing detached from a file (no file, so no dialogue either)
-    private void StartUntitled() => SetDoc(DrawingDoc.New(), "Untitled drawing (not saved)");
+    private void StartUntitled() => SetDoc(DrawingDoc.New(""), "Untitled drawing (not saved)");
 
     /// where a drawing that hasn't been saved yet goes when you press Save and the
     /// window put a hook on: it saves the drawing into the project and says whether

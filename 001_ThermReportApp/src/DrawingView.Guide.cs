@@ -29,7 +29,7 @@ public sealed partial class DrawingView
         RunCommand("800,200");
         CancelTool();
         _canvas.Fit();
-        await CaptureShot(outDir, "guide-1-unpainted.png", true);
+        await CaptureAsync(outDir, "guide-1-unpainted.png", true);
 
         // Paint the materials; outer faces exterior, room faces interior.
         for (int i = 0; i < doc.Count; i++)
@@ -56,7 +56,7 @@ public sealed partial class DrawingView
         }
         SaveAndRefresh("Guide: painted, boundaries set");
         _bounds.IsChecked = true;
-        await CaptureShot(outDir, "guide-2-boundaries.png", true);
+        await CaptureAsync(outDir, "guide-2-boundaries.png", true);
         // The boundary overlay is turned off again so the later captures don't show it.
         _bounds.IsChecked = false;
 
@@ -71,7 +71,7 @@ public sealed partial class DrawingView
             }
         };
         await SolveAsync();
-        await CaptureShot(outDir, "guide-3-checks.png", false);
+        await CaptureAsync(outDir, "guide-3-checks.png", false);
 
         // External wall corner, viewed in plan.
         StartUntitled();
@@ -89,7 +89,7 @@ public sealed partial class DrawingView
         _doc.Gravity = "into";                 // keep the geometry, plan view
         _canvas.Fit();
         _canvas.InvalidateVisual();
-        await CaptureShot(outDir, "guide-4-plan-gravity.png", true);
+        await CaptureAsync(outDir, "guide-4-plan-gravity.png", true);
 
         var scale = ThermReport.Core.Report.Render.MouldScale(2.4, 640, 64);
         // The mould scale image is written directly as bytes, with no capture of the window.

@@ -115,6 +115,14 @@ public sealed partial class DrawingView : UserControl
         UpdateSummary();
     }
 
+    /// <summary>The moisture tick in the summary bar: the user's click turns the study on or off; the bar's own
+    /// refresh of the tick (UpdateSummary) is not a click.</summary>
+    void RefreshInsightBoxes()
+    {
+        if (_moistTickSync) return;
+        TurnMoisture(_moistTick.IsChecked == true);
+    }
+
     /// <summary>Close this tab's work as if the question had been answered no: any still-running moisture pass wins (stops, its
     /// result is discarded), and any pass that starts AFTER the settle fires is refused. App exit calls this per tab before the
     /// remaining dialogs, so quitting never queues a second question from a junction that was already mid-run.</summary>

@@ -182,7 +182,7 @@ public sealed partial class DrawingView
             {
                 // The cross product with a unit direction is the perpendicular distance to the
                 // infinite guide.
-                double dd = Math.Abs(Vec.Cross(l.Dir, at - l.P));
+                double dd = Math.Abs(Vec.Cross(l.B, at - l.A));
                 if (dd < bd) { bd = dd; best = l; }
             }
             foreach (var s in _doc.SourceSegments())
@@ -227,7 +227,7 @@ public sealed partial class DrawingView
                     var e = s.B - s.A; var n = new Vec(-e.Y, e.X) * (1.0 / e.Len);
                     int side = Math.Sign(Vec.Dot(at - s.A, n)); if (side == 0) side = 1;
                     copy = new Seg(s.A + n * (d * side), s.B + n * (d * side), 0,
-                                   s.Layer == "CONSTRUCTION" ? "CONSTRUCTION" : "DRAWN");
+                                   s.Layer == "CONSTRUCTION" ? "CONSTRUCTION" : "DRAWN", "");
                 }
                 else
                 {
@@ -253,9 +253,9 @@ public sealed partial class DrawingView
                     // committed and the source choice is already cleared.
                     if (R2 <= 1e-6) { Toast("That offset would shrink the arc to nothing", true); Prompt(); return; }
                     copy = new Seg(Move(s.A), Move(s.B), s.Bulge,
-                                   s.Layer == "CONSTRUCTION" ? "CONSTRUCTION" : "DRAWN");
+                                   s.Layer == "CONSTRUCTION" ? "CONSTRUCTION" : "DRAWN", "");
                 }
-                Commit([copy], $"an offset copy {d:0.##} mm away", select: false);
+                Commit([copy], $"an offset copy {d:0.##} mm away", false);
             }
             Prompt();
         }
@@ -286,7 +286,7 @@ public sealed partial class DrawingView
         for (int i = 0; i < _doc.XLines.Count; i++)
         {
             var l = _doc.XLines[i];
-            double dd = Math.Abs(Vec.Cross(l.Dir, at - l.P));
+            double dd = Math.Abs(Vec.Cross(l.B, at - l.A));
             if (dd < bd) { bd = dd; xi = i; }
         }
         if (xi >= 0)
@@ -394,7 +394,7 @@ public sealed partial class DrawingView
         void Set(int i, string text, string state)
         {
             var (box, title, value) = _boxes[i];
-            var (bd, bg, fg) = Ui.State(state);
+            var (fg, bg, bd) = Ui.State(state);
             title.Foreground = Ui.Muted;
             value.Text = text; value.Foreground = new SolidColorBrush(Color.Parse(fg));
             box.Background = new SolidColorBrush(Color.Parse(bg));
@@ -406,7 +406,7 @@ public sealed partial class DrawingView
 
         // The moisture tick and box follow whether the moisture overlay can show.
         _moistTickSync = true; _moistTick.IsChecked = MoistOn; _moistTickSync = false;
-        _boxes[5].Box.IsVisible = MoistOn;
+        _boxes[5].Border.IsVisible = MoistOn;
         _reportBtn.IsEnabled = _doc is not null && result is not null;
         _reportBtn.Background = _reportBtn.IsEnabled ? new SolidColorBrush(Color.Parse("#12324A")) : null;
         _reportBtn.Foreground = _reportBtn.IsEnabled ? Brushes.White : null;
@@ -427,7 +427,7 @@ public sealed partial class DrawingView
 
         // With a 2D run shown, the highest 1D mould index goes beside it.
         if (_moistCts is null && _moist is not null && !_oneDRunning && _oneD is { Runs: { Count: > 0 } } d1)
-        { _boxes[5].Value.Text += $" · 1D {d1.Runs.Max(x => x.HighestMould):0.00}"; }
+        { _boxes[5].Val.Text += $" · 1D {d1.Runs.Max(x => x.HighestMould):0.00}"; }
 
         if (_doc is null)
         {

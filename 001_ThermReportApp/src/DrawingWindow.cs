@@ -8,7 +8,7 @@ public sealed class DrawingWindow : Window
 {
     public DrawingView View { get; }
 
-    public DrawingWindow(string? dxf = null) : this(new DrawingView(dxf)) { }
+    public DrawingWindow(string? dxf = null) : this(new DrawingView(dxf)) { Opened += (_, _) => View.Open(); }
 
     public DrawingWindow(DrawingView view)
     {

@@ -106,7 +106,7 @@ public sealed class LicenceWindow : Window
         // concerns.
         _status.Text = (s.Ok ? "✓ " : "") + s.Describe() + (s.Key is null || s.Ok ? "" : $"  (key {s.Key})");
         // Green for OK, red for an invalid key or the wrong computer, amber for any other state.
-        _statusBox.Background = new SolidColorBrush(Color.Parse(s.Ok ? "#E6F4EA" : s.State is LicenceState.Invalid or LicenceState.WrongMachine ? "#FDE7E7" : "#FFF4E0"));
+        _statusBox.Background = new SolidColorBrush(Color.Parse(s.Ok ? "#E6F4EA" : s.State is LicenceState.Revoked or LicenceState.Moved ? "#FDE7E7" : "#FFF4E0"));
         // An on-file key is shown so the user doesn't need to retype it.
         if (s.Key is not null && string.IsNullOrEmpty(_key.Text)) _key.Text = s.Key;
     }
@@ -170,7 +170,7 @@ public sealed class LicenceWindow : Window
     private async Task MoveAway()
     {
         // This releases the licence and also removes the key on file.
-        var (ok, msg) = await Licence.Release(removeKey: true);
+        var (ok, msg) = await Licence.Release(forget: true);
         // The status is read again afterwards, because Release returns only success and a message.
         ShowStatus(Licence.Status());
         Say(msg, error: !ok);

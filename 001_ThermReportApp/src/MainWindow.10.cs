@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
     // the project overview, a detail, and the whole file reopened. On screen throughout.
     private async Task OwnTestSteps(string outDir, string junct, string epw, Func<Window, string, Task> Snap)
     {
-        var w = ShowWizard();
+        var w = ShowWizard(null);
         w.Title += " — AUTOMATED TEST";
         await Snap(w, "o1-wizard-project.png");
         w.Name_.Text = "Own test"; w.Folder.Text = outDir; w.Building.Text = "Test house";

@@ -127,14 +127,59 @@ public sealed partial class MainWindow : Window
         ShowMatch();
     }
 
+    /// <summary>A project without a PHPP: its name and the getting-started checklist.</summary>
+    void OwnHeader()
+    {
+        var own = _project!.Own!;
+        _editor.Children.Add(H(ProjectName + (own.Building.Length > 0 ? " · " + own.Building : "")));
+        var steps = new StackPanel { Spacing = 2 };
+        AddStep(steps, OwnLimit(own) is not null, $"Climate and fRsi limit: {Fmt(OwnLimit(own), 2)} (Project settings)");
+        AddStep(steps, own.Details.Count > 0, $"Details: {own.Details.Count} (New detail…, or import them from another project)");
+        AddStep(steps, _project.Details.Any(HasWork), "Each detail drawn, or linked to its THERM files (click it on the left)");
+        AddStep(steps, _project.Details.Any(HasPdf), "Reports generated");
+        _editor.Children.Add(steps);
+        _editor.Children.Add(new StackPanel
+        {
+            Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Margin = new Avalonia.Thickness(0, 4),
+            Children = { ActionButton("Project settings…", StepWizard), ActionButton("+ New detail…", StepNewDetail), ActionButton("Import details…", StepImport) },
+        });
+    }
+
+    /// <summary>Every detail with work on it: its ψ, fRsi and mould index as they stand, and its report.</summary>
+    void DetailsAtAGlance()
+    {
+        var rows = _tbs.Select(tb => (Tb: tb, Setup: _project!.Details.FirstOrDefault(d => d.TbKey == tb.Key)))
+            .Where(x => x.Setup is not null && HasWork(x.Setup)).ToList();
+        if (rows.Count == 0) return;
+        _editor.Children.Add(H("Details at a glance"));
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("320,*,Auto") };
+        for (int r = 0; r < rows.Count; r++)
+        {
+            var (tb, setup) = (rows[r].Tb, rows[r].Setup!);
+            grid.RowDefinitions.Add(new RowDefinition(Avalonia.Controls.GridLength.Auto));
+            // A frame is sized against its weakest solved side.
+            var lowest = setup.Drawings.Where(x => x.Frsi is not null).Select(FrsiOf).DefaultIfEmpty(double.NaN).Min();
+            var text = $"ψ {Fmt(setup.LastPsiExternal ?? setup.LastPsiInternal, 3)} · fRsi {Fmt(setup.LastFrsi ?? (double.IsNaN(lowest) ? null : lowest), 3)}"
+                + (setup.LastMould is { } m ? $" · mould {m:0.00}" : "") + (HasPdf(setup) ? " · report " + Path.GetFileName(setup.LastPdf) : "");
+            Place(grid, r, new TextBlock { Text = tb.Name, TextWrapping = TextWrapping.Wrap, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, 0);
+            Place(grid, r, new TextBlock { Text = text, Foreground = Muted, TextWrapping = TextWrapping.Wrap, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, 1);
+            var report = new Button { Content = new TextBlock { Text = HasPdf(setup) ? "Report again" : "Report" }, Margin = new Avalonia.Thickness(0, 2) };
+            report.Click += (_, _) => OnReport(setup, tb);
+            Place(grid, r, report, 2);
+        }
+        _editor.Children.Add(grid);
+    }
+
     /// <summary>One batch of full moisture runs: a gate on how many run at once,
     /// a way to stop them, and the tally shown in the list's status line.</summary>
     sealed class FullBatch(MainWindow owner, SemaphoreSlim gate, CancellationTokenSource cts,
         ReportProject project, List<MoistState> jobs)
     {
         int _failed, _done;
+        internal int Done => _done;
+        internal int Failed => _failed;
 
-        void Status(string s) => Dispatcher.UIThread.Post(() =>
+        internal void Status(string s) => Dispatcher.UIThread.Post(() =>
         {
             owner._batchStatus = s;
             owner.RefreshList();

@@ -23,12 +23,32 @@ public sealed partial class MainWindow : Window
         return new TbItem(t, ticks);
     }
 
+    /// <summary>What a detail has so far: THERM files or drawings, a ψ, a report, and its
+    /// drawings' moisture runs when it has any.</summary>
+    private static string Ticks(DetailSetup setup, List<MoistState> states)
+    {
+        var runs = states.Where(m => m.Setup == setup).ToList();
+        return $"{StatusMark(HasWork(setup))} set up  {StatusMark(setup.LastPsiInternal is not null)} ψ  {StatusMark(HasPdf(setup))} report"
+            + (runs.Count > 0 ? $"  {StatusMark(runs.All(m => m.Full))} moisture" : "");
+    }
+
     /// <summary>
     /// The "Send to PHPP" dialog: resolve the cells, pick a frame
     /// install for every side, then write the plan into the workbook.
     /// </summary>
     private sealed partial class PhppWriteDialog
     {
+        public MainWindow owner = null!;
+        public ReportProject proj = null!;
+        /// <summary>The check this dialog writes from.</summary>
+        public PhppSend send = null!;
+        public List<DetailSetup> installs = null!;
+        public List<(PhppFrame frame, string side, ComboBox cb, List<string> keys)> frameRows = null!;
+        Button write => send.Write;
+        /// <summary>The plan the last check made; null until checked, and again once written.</summary>
+        List<PhppWriter.Target>? plan { get => send.Plan; set => send.Plan = value; }
+        string InstallLabel(DetailSetup d) => send.NameOf(d);
+
         internal List<PhppWriter.Target> Resolve(List<PhppWriter.Cell> cells)
         {
             return PhppWriter.Resolve(proj.PhppFile, cells);
@@ -154,14 +174,14 @@ public sealed partial class MainWindow : Window
 
         internal bool SameName(TbGroup t, DetailSetup src)
         {
-            return NameKey(t.Name) == NameKey(DetailName(src));
+            return NormKey(t.Name) == NormKey(DetailName(src));
         }
 
         internal void OnImport(object? sender, RoutedEventArgs e)
         {
             // A row counts only when it is ticked and has a choice in its combo box.
             var ticked = rows
-                .Where(r => r.Item2.IsChecked == true && r.Item3.SelectedIndex >= 0)
+                .Where(IsPicked)
                 .ToList();
             var added = 0;
             var newKeys = new Dictionary<DetailSetup, string>();
@@ -169,7 +189,7 @@ public sealed partial class MainWindow : Window
             {
                 // With own details shown, combo index 0 means "new own detail" rather than an
                 // existing thermal bridge.
-                foreach (var r in ticked.Where(r => r.Item3.SelectedIndex == 0))
+                foreach (var r in ticked.Where(IsFirstChoice))
                 {
                     var source = from.Own?.Details.FirstOrDefault(x => x.Key == r.Item1.TbKey);
                     // Kind comes from the source project's own detail when it has one; otherwise a

@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
         }
         Save();
         RefreshList();
-        files.Text = FolderSummary(folder);
+        files.Text = ThmCountText(folder);
         status.Text = "set up";
         status.Foreground = Muted;
         Toast(tb.Name + " → " + ReportProject.DisplayName(folder), false);
@@ -190,15 +190,17 @@ public sealed partial class MainWindow : Window
     private void RefreshImages(Detail d, StackPanel imgs)
     {
         imgs.Children.Clear();
+        var scope = new ThermScope { bst = this, d = d, bth = () => RefreshImages(d, imgs) };
         // Iterates a snapshot, so RemoveImage can change ReferenceImages without disturbing this
         // loop.
         foreach (ReferenceImage r in d.ReferenceImages.ToList())
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             var t = new TextBox { Text = r.Title, Width = 360 };
-            t.LostFocus += (_, _) => ImageTitleEdited(r, t);
+            var image = new ImageScope { scope = scope, r = r };
+            t.LostFocus += new ImageTitleScope { image = image, t = t }.SaveTitle;
             var remove = new Button { Content = "Remove" };
-            remove.Click += (_, _) => RemoveImage(d, r, imgs);
+            remove.Click += image.RemoveImage;
             row.Children.AddRange(new Control[]
             {
                 t,

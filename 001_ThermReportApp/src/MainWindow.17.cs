@@ -10,8 +10,16 @@ namespace ThermReport.App;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>A detail's THERM link and reference images, as its editor shows them.</summary>
     private sealed partial class ThermScope
     {
+        public MainWindow bst = null!;
+        public ThermReport.Core.Project.TbGroup tb = null!;
+        public ThermReport.Core.Project.DetailSetup setup = null!;
+        public ThermReport.Core.Report.Detail d = null!;
+        /// <summary>Draws the detail's image list again.</summary>
+        public Action bth = null!;
+
         internal async void UnlinkThermFiles()
         {
             // Nothing changes unless the user confirms.
@@ -412,6 +420,73 @@ public sealed partial class MainWindow : Window
             this.owner.Save();
             this.BuildRows();
             this.owner.Toast($"{this.s.Name}: added a 1D row");
+        }
+        internal void SuggestFromModel(object? a, RoutedEventArgs b)
+        {
+            try
+            {
+                s.OneD = ThermReport.Core.Project.ReportProject.SuggestOneD(ThermReport.Core.Thm.ThmReader.Read(s.CalcFile), owner._phpp!.Assemblies);
+                owner.Save();
+                BuildRows();
+                owner.Toast($"{s.Name}: {s.OneD.Count} 1D element(s) suggested from the interior legs");
+            }
+            catch (Exception e) { owner.Toast($"Couldn't read the 2D file: {e.Message}", true); }
+        }
+        internal async void AskNewElement(object? a, RoutedEventArgs b)
+        {
+            // A null element means the dialog was cancelled. A new one starts at 1 m, so it counts
+            // at once; its length is then set in its row.
+            var el = await owner.NewOneDAsync();
+            if (el == null) return;
+            s.OneD.Add(new ThermReport.Core.Report.OneDUse { Name = el.Label, U = el.U, Length = 1.0 });
+            // The project's own elements were read again with the new one, so the choices follow.
+            names.Clear();
+            names.AddRange(owner._phpp!.Assemblies.Select(x => x.Id + " " + x.Name));
+            owner.Save();
+            BuildRows();
+            owner.Toast($"{s.Name}: added 1D {el.Label} (U {el.U:0.000}); set its length");
+        }
+    }
+
+    /// <summary>One 1D row of a side: its element and the remove button.</summary>
+    private sealed class jm
+    {
+        public OneDScope bva = null!;
+        public ThermReport.Core.Report.OneDUse e = null!;
+        internal void bvb(object? a, RoutedEventArgs b)
+        {
+            bva.s.OneD.Remove(e);
+            bva.owner.Save();
+            bva.BuildRows();
+            bva.owner.Toast($"{bva.s.Name}: removed 1D {e.Name}");
+        }
+    }
+
+    /// <summary>One 1D row's controls: the assembly picked, its U and the length.</summary>
+    private sealed class jn
+    {
+        public jm bvc = null!;
+        public ComboBox pick = null!;
+        public TextBlock u = null!;
+        public TextBox len = null!;
+        internal void bvd(object? a, SelectionChangedEventArgs b)
+        {
+            // The choices are the assemblies in order, so the index picks the assembly too.
+            if (pick.SelectedIndex < 0) return;
+            var asm = bvc.bva.owner._phpp!.Assemblies[pick.SelectedIndex];
+            bvc.e.Name = bvc.bva.names[pick.SelectedIndex];
+            bvc.e.U = asm.U ?? 0;
+            u.Text = $"U {bvc.e.U:0.000}";
+            bvc.bva.owner.Save();
+        }
+        internal void bve(object? a, FocusChangedEventArgs b)
+        {
+            // Text that doesn't parse leaves the length as it was.
+            if (MainWindow.ParseD(len.Text) is { } l && l != bvc.e.Length)
+            {
+                bvc.e.Length = l;
+                bvc.bva.owner.Save();
+            }
         }
     }
 }

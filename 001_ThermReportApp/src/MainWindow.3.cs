@@ -54,6 +54,7 @@ public sealed partial class MainWindow : Window
         // of its own index 1 means a new detail, and setups start at off. Example with own: index
         // 2 is setup 0, index 1 gives -1 (new detail).
         int off = own ? 2 : 1;                                   // target list: 0 = don't import, 1 = new detail, 2+ = setup
+        var import = new ImportDetailsDialog { from = from, own = own, owner = this, off = off, fromPath = fromPath, path = path };
         var targets = new List<string> { "(don't import)" };
         if (own) targets.Add("+ as a new detail");
         targets.AddRange(_tbs!.Select(t => t.Name));
@@ -65,12 +66,11 @@ public sealed partial class MainWindow : Window
             // Names are compared through NameKey on both sides, so the match ignores whatever
             // NameKey normalises away; the fallback below lower-cases the bridge name to compare
             // it the same way.
-            int match = _tbs!.FindIndex(t => t.NameKey == src.NameKey);   // match by detail name first
+            int match = _tbs!.FindIndex(t => import.SameName(t, src));   // match by detail name first
             // The + "" turns a missing bridge into an empty string so ToLowerInvariant never runs
             // on null.
-            if (match < 0) match = _tbs.FindIndex(t => t.NameKey == (_phpp.ThermalBridges
-                .FirstOrDefault(b => b.Number == src.ThermalBridge)?.Name + "").ToLowerInvariant());  // then by the bridge it sits on
-            string bridge = From3D.BridgeLabel(src);
+            if (match < 0) match = _tbs.FindIndex(t => import.SameKey(t, src));  // then by the bridge it sits on
+            string bridge = import.DetailName(src);
             string files = src.Folder.Length > 0
                 ? "THERM: " + Path.GetFileName(src.Folder) + (Directory.Exists(src.Folder) ? "" : " (folder not found here)")
                 : "no THERM files";
@@ -99,40 +99,9 @@ public sealed partial class MainWindow : Window
             }
         };
         var dlg = new Window { Title = "Import details", Width = 900, Height = 620, Content = new ScrollViewer { Content = content } };
-        go.Click += (_, _) =>
-        {
-            // A row counts only when ticked and aimed at a real target, so an index of 0 is never
-            // passed to MergeDetail.
-            var applyTo = rows.Where(r => r.cb.IsChecked == true && r.target.SelectedIndex > 0).ToList();
-            foreach (var (src, _, target) in applyTo)
-            {
-                _project.MergeDetail(src, target.SelectedIndex - off);   // -1 = new detail, n = setup n
-                // Each THERM file that exists in the source folder is also stored in the library
-                // and recorded with the project; a file that fails to read or store is skipped
-                // without stopping the import.
-                foreach (string f in src.Files)
-                    if (File.Exists(Path.Combine(src.Folder, f)))         // also goes to the library, for future setups
-                        try
-                        {
-                            string dest = Project.SnapLibrary.Store(File.ReadAllText(Path.Combine(src.Folder, f)), Path.GetFileNameWithoutExtension(f));
-                            _project.Support.AddFile(dest, MoreFiles.KindOf(f));
-                        }
-                        catch { }
-            }
-            // The archive is refreshed only when one already exists beside the PHPP, so an import
-            // never creates a new backup.
-            string backup = PhppProject.BackupPathFor(_phpp.FilePath, "_" + _project.Name);   // refresh the archive of the merged details
-            if (File.Exists(backup)) PhppBackup.Store(_phpp, backup);
-            if (_project.Library) try { Project.SnapLibrary.Save(_project); } catch { }       // and the library's copy
-            // Clearing the report must follow the merges, since the stored report was computed
-            // from the details just replaced.
-            _project.ClearReport();            // the report reflects the old details; regenerate next time
-            // Saving comes before RefreshList so the list redraws from the merged project.
-            Save();
-            RefreshList();
-            dlg.Close();
-            Toast($"Imported {applyTo.Count} detail{(applyTo.Count == 1 ? "" : "s")}");
-        };
+        import.rows = rows;
+        import.dialog = dlg;
+        go.Click += import.OnImport;
         dlg.Show(this);
     }
 
@@ -145,7 +114,7 @@ public sealed partial class MainWindow : Window
         // Moisture states are read once here and shared by every row rather than looked up per
         // row.
         var states = MoistureStates();   // one glance at each folder, before the rows draw it
-        var items = _tbs!.Select(t => new TbItem(t, _project!, states)).ToList();
+        var items = _tbs!.Select(t => ListItem(t, states)).ToList();
         _tbList.ItemsSource = items;
         // Selection is restored by key, because the items are new objects; if the key is gone the
         // selection clears.
@@ -217,7 +186,7 @@ public sealed partial class MainWindow : Window
         if (NoPhpp()) return;
         if (!Licensed()) return;
         // Any one detail with a report is enough; rows without one are copied blank.
-        if (_project.Details.Count(d => d.HasReport) == 0)
+        if (_project.Details.Count(HasPdf) == 0)
         {
             Toast("No reports generated yet", error: true);
             return;

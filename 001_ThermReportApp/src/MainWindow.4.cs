@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
                 { Text = $"{Path.GetFileName(Path.GetDirectoryName(f))}\\{ReportProject.NameOf(f)} — saved {File.GetLastWriteTime(f):dd/MM/yyyy HH:mm}" } };
                 // Loading an earlier file replaces the current workbook state, so no view state
                 // here is kept.
-                use.Click += (_, _) => LoadPhpp(f);
+                use.Click += (_, _) => CarryOverSetup(f);
                 ask.Children.Add(use);
             }
             _editor.Children.Add(new Border
@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window
                 SelectedIndex = Math.Max(0, _folders.IndexOf(savedFolder ?? suggested ?? "") + 1),
                 Margin = new Thickness(0, 2),
             };
-            TextBlock files = new() { Text = (savedFolder ?? suggested) is string s ? FolderSummary(s) : "", Foreground = Muted, VerticalAlignment = VerticalAlignment.Center };
+            TextBlock files = new() { Text = (savedFolder ?? suggested) is string s ? ThmCountText(s) : "", Foreground = Muted, VerticalAlignment = VerticalAlignment.Center };
             TextBlock status = new()
             {
                 VerticalAlignment = VerticalAlignment.Center,
@@ -139,24 +139,7 @@ public sealed partial class MainWindow : Window
             // Each handler needs this bridge's own group, so it is held in a local rather than
             // read from outside the row.
             TbGroup captured = tb;
-            box.SelectionChanged += (_, _) =>
-            {
-                string? chosen = box.SelectedIndex <= 0 ? null : _folders[box.SelectedIndex - 1];
-                // Reuses the setup already in the project when there is one, so the object the
-                // editor and drawings hold stays the same.
-                DetailSetup existing = _project!.Details.FirstOrDefault(d => d.TbKey == captured.Key) ?? NewSetupFor(captured);
-                // A new setup is only added when a folder was chosen; picking none for an
-                // untouched bridge leaves the project unchanged.
-                if (chosen != null && !_project.Details.Contains(existing)) _project.Details.Add(existing);
-                SetFolder(existing, chosen, captured);
-                files.Text = chosen != null ? FolderSummary(chosen) : "";
-                // PHPP values are applied only to a setup in the project, so a detached new setup
-                // is not filled in.
-                if (_project.Details.Contains(existing)) ApplyPhpp(existing.Detail, captured);
-                // The grid is not rebuilt on a change, so the summary and status are updated in
-                // place and the other rows keep their state.
-                status.Text = "changed";
-            };
+            box.SelectionChanged += (_, _) => ThermFolderChosen(box, captured, files, status);
 
             Place(box, 1);
             Place(files, 2);
@@ -166,20 +149,8 @@ public sealed partial class MainWindow : Window
         // The list is fixed when the view is built; changing a box afterwards does not drop that
         // bridge's suggestion from Accept all.
         var accept = new Button { Content = $"Accept all {suggestions.Count} suggestions", IsEnabled = suggestions.Count > 0, Margin = new Thickness(0, 6) };
-        accept.Click += (_, _) =>
-        {
-            // Set before linking so names are rebuilt for every setup the accept touches.
-            _project!.RegenerateNames = true;
-            foreach ((TbGroup tb, string folder) in suggestions)
-            {
-                DetailSetup s = _project.Details.FirstOrDefault(d => d.TbKey == tb.Key) ?? NewSetupFor(tb);
-                if (!_project.Details.Contains(s)) _project.Details.Add(s);
-                SetFolder(s, folder, tb);
-            }
-            // Rebuilding shows the accepted folders as saved and clears them from the suggestion
-            // count.
-            ShowMatch();
-        };
+        var accepting = new SuggestionsDialog { owner = this, row = row, grid = grid, accept = accept, suggestions = suggestions, used = used };
+        accept.Click += accepting.OnAccept;
         _editor.Children.Add(accept);
 
         _editor.Children.Add(grid);
@@ -194,29 +165,9 @@ public sealed partial class MainWindow : Window
             {
                 ComboBox to = new() { ItemsSource = bridgeNames, SelectedIndex = 0, Width = 420 };
                 ComboBox side = new() { ItemsSource = Sides, SelectedIndex = 0, Width = 110, IsVisible = false };
-                to.SelectionChanged += (_, _) => side.IsVisible = to.SelectedIndex > 0;
+                to.SelectionChanged += (_, _) => DrawingTargetChanged(to, side);
                 Button match = new() { Content = new TextBlock { Text = "Match" } };
-                match.Click += (_, _) =>
-                {
-                    if (to.SelectedIndex <= 0) return;
-                    // Index 0 is the prompt entry, so names line up with _tbs shifted by one; this
-                    // holds while _tbs is not reordered after the list is built.
-                    TbGroup tb = _tbs[to.SelectedIndex - 1];
-                    // The side box only counts when it is visible and off its first entry;
-                    // otherwise the drawing's own side role, then its side, is used.
-                    string? s = side.IsVisible && side.SelectedIndex > 0 ? Sides[side.SelectedIndex] : null;
-                    // Keep the object the drawing groups (and the user) already have for this bridge:
-                    // a looked-up one, or one opened from a detail. Creating a fresh one is only for a
-                    // bridge nothing else has touched.
-                    DetailSetup existing = _project.Details.FirstOrDefault(d => d.TbKey == tb.Key) ?? NewSetupFor(tb);
-                    if (!_project.Details.Contains(existing)) _project.Details.Add(existing);
-                    // The drawing leaves the unmatched list before it is attached, so the rebuild
-                    // below no longer lists it.
-                    _project.Drawings.Remove(dr);
-                    AttachDrawing(existing, dr, s ?? dr.SideRole ?? dr.Side);
-                    _project.RegenerateNames = true;
-                    ShowMatch();
-                };
+                match.Click += (_, _) => MatchDrawingClicked(dr, to, side);
                 // L2D and ψ are only shown for a solved drawing; ψ may still be missing after a
                 // solve.
                 string summary = dr.SolvedAt.HasValue ? $"L2D {dr.L2D:0.0000}" + (dr.Psi is double p ? $" · ψ {p:0.0000}" : "") : "not solved yet";
@@ -230,11 +181,11 @@ public sealed partial class MainWindow : Window
         }
 
         // unmatched folders
-        var orphans = _folders.Where(f => !used.Contains(f)).ToList();
+        var orphans = _folders.Where(accepting.IsFree).ToList();
         if (orphans.Count > 0)
         {
             _editor.Children.Add(H($"THERM folders not matched to a thermal bridge ({orphans.Count})"));
-            foreach (string f in orphans) _editor.Children.Add(Note(ReportProject.DisplayName(f) + " — " + FolderSummary(f)));
+            foreach (string f in orphans) _editor.Children.Add(Note(ReportProject.DisplayName(f) + " — " + ThmCountText(f)));
         }
     }
 

@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
         if (own != null && od != null)
         {
             _editor.Children.Add(Note($"Project detail (no PHPP): {(tb.Group is { } g ? g + " " : "")}{tb.GroupName} · length {tb.Length:0.000} m · fRsi limit {Fmt(OwnLimit(own), 2)}" + (tb.Group == 17 ? " · group 17 (FS/BC): fRsi limit × ft applies (door sills)" : "")));
-            var edit = new Button { Content = new TextBlock { Text = "Edit detail (name, kind, lengths)…" } }; edit.Click += EditOwnDetail; var del = new Button { Content = new TextBlock { Text = "Delete detail" } }; del.Click += DeleteDetail; _editor.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { edit, del } });
+            var edit = new Button { Content = new TextBlock { Text = "Edit detail (name, kind, lengths)…" } }; edit.Click += async (_, _) => await NewDetailClickedAsync(od); var del = new Button { Content = new TextBlock { Text = "Delete detail" } }; del.Click += async (_, _) => await DeleteOwnDetailAsync(own, od); _editor.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { edit, del } });
         }
         else
             _editor.Children.Add(Note($"PHPP: {(tb.Group is { } gph ? gph + " " : "")}{tb.GroupName} · {tb.Count} row(s) · total length {tb.Length:0.000} m · ψ in PHPP {Fmt(tb.Psi, 3)}" + (tb.Group == 17 ? " · group 17 (FS/BC): fRsi limit × ft applies (door sills)" : "")));
@@ -42,10 +42,10 @@ public sealed partial class MainWindow : Window
         length.LostFocus += (_, _) => { d.BridgeLength = Double.TryParse((length.Text ?? "").Replace(',', '.').Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null; Save(); };
         var author = new TextBox { Text = d.Author, Width = 200 };
         author.LostFocus += (_, _) => { d.Author = author.Text; Save(); };
-        var org = new TextBox { Text = d.CalculatedBy, Width = 260, PlaceholderText = "organisation (blank = your name only)" };
+        var org = new TextBox { Text = d.Organisation, Width = 260, PlaceholderText = "organisation (blank = your name only)" };
         // The organisation is trimmed; a blank value is saved but never added to the history.
         // RefreshApproved runs after Save so it sees the new value.
-        org.LostFocus += (_, _) => { d.CalculatedBy = (org.Text ?? "").Trim(); if (d.CalculatedBy.Length > 0) Settings.AddHistory(_settings.OrgHistory, d.CalculatedBy); Save(); RefreshApproved(_project); };
+        org.LostFocus += (_, _) => OrganisationEdited(d, org);
 
         _editor.Children.Add(Field("Detail title", title, 140));
         _editor.Children.Add(Field("Detail number", number, 140));
@@ -65,15 +65,16 @@ public sealed partial class MainWindow : Window
         folderBox.SelectedIndex = _folders.IndexOf(setup.Folder);
         // Index -1 also arrives when the selection is cleared, and Root needs a loaded project, so
         // both are checked before anything is changed.
-        folderBox.SelectionChanged += (_, _) => { if (folderBox.SelectedIndex >= 0 && _project != null) { setup.Folder = _folders[folderBox.SelectedIndex]; AutoMap(setup, d, _project.Root); UpdateFolderButton(); Save(); } };
+        folderBox.SelectionChanged += (_, _) => EditorFolderChosen(setup, d, tb, folderBox);
         var linkFolder = new Button { Content = new TextBlock { Text = setup.Folder.Length > 0 ? "Change THERM files…" : "Link THERM files…" } };
-        linkFolder.Click += BrowseSetupFolder;
+        var therm = new ThermScope { bst = this, tb = tb, setup = setup, d = d };
+        linkFolder.Click += (_, _) => therm.BrowseThermFiles();
         if (setup.Folder.Length > 0)
         {
             var unlink = new Button { Content = new TextBlock { Text = "Unlink" } };
             // The editor is rebuilt so the THERM files row disappears and the button text goes
             // back to "Link".
-            unlink.Click += (_, _) => { setup.Folder = ""; Save(); BuildEditor(setup, tb); };
+            unlink.Click += (_, _) => therm.UnlinkThermFiles();
             _editor.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { new TextBlock { Text = "THERM files", FontWeight = FontWeight.SemiBold, Width = 110, VerticalAlignment = VerticalAlignment.Center }, new TextBlock { Text = setup.Folder, Foreground = Muted, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 560, TextTrimming = TextTrimming.CharacterEllipsis }, unlink } });
         }
         foreach (var side in d.Sides) _editor.Children.Add(SidePanel(d, side));
@@ -82,11 +83,12 @@ public sealed partial class MainWindow : Window
         BuildDrawingsSection(setup, tb, linkFolder, _folders.Count > 0 ? folderBox : null);
         _editor.Children.Add(H("Reference images (architect / engineer)"));
         var imgs = new StackPanel { Spacing = 4 };
-        LoadImages(d);
+        therm.bth = () => RefreshImages(d, imgs);
+        RefreshImages(d, imgs);
         var paste = new Button { Content = "Paste image" };
-        paste.Click += (_, _) => PasteImage(d);
+        paste.Click += (_, _) => therm.PasteImage();
         var addFile = new Button { Content = "Add image file…" };
-        addFile.Click += (_, _) => AddImageFile(d);
+        addFile.Click += async (_, _) => await AddImageClickedAsync(d, imgs);
         _editor.Children.Add(imgs);
         _editor.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { paste, addFile } });
 
@@ -104,8 +106,8 @@ public sealed partial class MainWindow : Window
         ToolTip.SetTip(publish, "Sends the anonymised copy (no project, address, client or names) to Contoso Consulting for the public detail catalogue. Nothing is published until it has been reviewed.");
         // LastPdf is non-null here because the button is enabled only when it is set.
         open.Click += (_, _) => Process.Start(new ProcessStartInfo(setup.LastPdf!) { UseShellExecute = true });
-        gen.Click += async (_, _) => await GenerateAsync(setup);
-        publish.Click += async (_, _) => await PublishToCatalogueAsync(setup);
+        gen.Click += async (_, _) => await GenerateClickedAsync(setup, gen, catalogue, open);
+        publish.Click += async (_, _) => await PublishToCatalogueAsync(setup, publish);
         _editor.Children.Add(catalogue);
         _editor.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { gen, open, publish } });
         // Shown only once a report has stored an internal ψ; the external ψ is added only when one

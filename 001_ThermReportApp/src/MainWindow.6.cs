@@ -23,16 +23,17 @@ public sealed partial class MainWindow : Window
         _editor.Children.Add(H("Moisture (NCC F8V1 / H4V5 mould index)"));
         var ms = _project.Moisture;
         var runs = ReportProject.MoistureRuns(setup.Detail, _phpp);
+        var m = new MoistureScope { owner = this, setup = setup, ms = ms };
         var include = new CheckBox
         {
             Content = "Include the moisture check in the report",
             IsChecked = setup.IncludeMoisture,
         };
-        include.IsCheckedChanged += (_, __) => setup.IncludeMoisture = include.IsChecked == true;
+        include.IsCheckedChanged += m.IncludeChanged;
         _editor.Children.Add(include);
         _editor.Children.Add(Note(runs.Count == 0
             ? "No wall or roof PHPP assemblies in this detail's 1D elements (ground contact isn't part of this check)."
-            : $"Runs: {string.Join(" · ", runs.Select(r => r.asm.Id + " " + (r.strut ? "stud/rafter path" : "insulated bay")))}" +
+            : $"Runs: {string.Join(" · ", runs.Select(AssemblyLabel))}" +
               $" ({ms.Years} years each; about 2–4 minutes per run the first time, then kept, so a wall shared by details runs once)."));
         var climate = _phpp?.MonthlyClimate;
         // A stored path that no longer exists is treated as unset, so the PHPP climate or the
@@ -49,7 +50,7 @@ public sealed partial class MainWindow : Window
         }
         var bedrooms = new TextBox { Text = ms.Bedrooms.ToString(CultureInfo.InvariantCulture), Width = 60 };
         // An invalid entry leaves the value unchanged; the bedroom count is never stored below 1.
-        bedrooms.LostFocus += (_, _) => { if (int.TryParse(bedrooms.Text, out var v)) ms.Bedrooms = Math.Max(1, v); };
+        bedrooms.LostFocus += m.BedroomsLostFocus;
         var indoor = new ComboBox { Width = 330,
             ItemsSource = new[] { "NCC: DA07 (24 h mean + 2.8 °C, 21.1–23.9 °C)", "PHPP interior temperatures",
                 "Under-heated house (24 h mean + 2.8 °C, held to a band you set)" } };
@@ -66,37 +67,31 @@ public sealed partial class MainWindow : Window
             bandMax, new TextBlock { Text = "°C", VerticalAlignment = VerticalAlignment.Center } });
         // Unparsable text leaves the stored bound unchanged. The text is parsed with the invariant
         // culture, so a decimal comma is rejected.
-        bandMin.LostFocus += (_, _) => { if (double.TryParse(bandMin.Text, CultureInfo.InvariantCulture, out var v)) ms.IndoorMinC = v; };
-        bandMax.LostFocus += (_, _) => { if (double.TryParse(bandMax.Text, CultureInfo.InvariantCulture, out var v)) ms.IndoorMaxC = v; };
-        indoor.SelectionChanged += (_, _) =>
-        {
-            // These keys must match the ones read when the dropdown is built and when the band's
-            // visibility is set.
-            ms.IndoorTemp = indoor.SelectedIndex switch { 1 => "phpp", 2 => "custom", _ => "ncc" };
-            band.IsVisible = ms.IndoorTemp == "custom";
-        };
+        bandMin.LostFocus += m.BandMinLostFocus;
+        bandMax.LostFocus += m.BandMaxLostFocus;
+        indoor.SelectionChanged += m.IndoorChanged;
         string[] dirs = { "most driving rain", "north", "north-east", "east", "south-east",
             "south", "south-west", "west", "north-west" };
         var orient = new ComboBox { Width = 180, ItemsSource = dirs,
             SelectedIndex = ms.Azimuth is { } a ? 1 + (int)Math.Round(a / 45) % 8 : 0 };
         // Inverse of the mapping above: index 3 stores (3 − 1) × 45 = 90°, and index 0 clears the
         // azimuth to null.
-        orient.SelectionChanged += (_, _) => ms.Azimuth = orient.SelectedIndex == 0 ? null : (orient.SelectedIndex - 1) * 45.0;
+        orient.SelectionChanged += m.OrientationChanged;
         var exposure = new ComboBox { Width = 120, ItemsSource = new[] { "sheltered", "medium", "severe" }, SelectedItem = ms.Exposure };
-        exposure.SelectionChanged += (_, _) => ms.Exposure = (string)exposure.SelectedItem!;
+        exposure.SelectionChanged += m.ExposureChanged;
         double[] fdVal = { 0.35, 0.5, 1.0 };
         var fdIdx = Array.IndexOf(fdVal, ms.Fd);
         var fd = new ComboBox { Width = 200, ItemsSource = new[] { "0.35 below a steep roof", "0.5 below a low-slope roof", "1.0 rain run-off" },
             SelectedIndex = fdIdx >= 0 ? fdIdx : 1 };
         // fdVal must stay in the same order as the dropdown texts, since the selected index picks
         // the value.
-        fd.SelectionChanged += (_, _) => ms.Fd = fdVal[fd.SelectedIndex];
+        fd.SelectionChanged += m.FdChanged;
         var height = new TextBox { Text = ms.HeightM.ToString(CultureInfo.InvariantCulture), Width = 60 };
-        height.LostFocus += (_, _) => { if (double.TryParse(height.Text, CultureInfo.InvariantCulture, out var v)) ms.HeightM = v; };
+        height.LostFocus += m.HeightLostFocus;
 
         // Distinct keeps each assembly to one panel when it has both a stud path run and an
         // insulated bay run.
-        foreach (var asm in runs.Select(r => r.asm).Distinct())
+        foreach (var asm in runs.Select(r => r.Item1).Distinct())
             _editor.Children.Add(BuildUpPanel(asm, ms));
 
         var init = new ComboBox { Width = 430, ItemsSource = new[] {
@@ -106,7 +101,9 @@ public sealed partial class MainWindow : Window
             SelectedIndex = ms.Existing ? 2 : (ms.InitialFactor < 1.5 ? 1 : 0) };
         // Both fields are written on every change; choosing "existing" also sets the factor back
         // to 2.0, so switching back to the first entry needs no extra step.
-        init.SelectionChanged += (_, _) => { ms.Existing = init.SelectedIndex == 2; ms.InitialFactor = init.SelectedIndex == 1 ? 1.0 : 2.0; };
+        init.SelectionChanged += m.InitialChanged;
+        (m.include, m.bedrooms, m.bandMin, m.bandMax, m.indoor, m.band, m.orient, m.dirs, m.exposure, m.fd, m.fdVal, m.height, m.init) =
+            (include, bedrooms, bandMin, bandMax, indoor, band, orient, dirs, exposure, fd, fdVal, height, init);
 
         _editor.Children.Add(Field("Bedrooms (DA07)", bedrooms, 180));
         _editor.Children.Add(Field("Start moisture", init, 180));
@@ -129,6 +126,7 @@ public sealed partial class MainWindow : Window
         // Assemblies with no stored spec get a fresh one that isn't added to ms.Assemblies here.
         if (!ms.Assemblies.TryGetValue(asm.Id, out var spec))
             spec = new AssemblySpec();
+        var a = new AssemblyScope { ms = ms, owner = this, asm = asm, spec = spec };
         var stack = new StackPanel { Spacing = 4 };
         var panel = new Border
         {
@@ -141,7 +139,7 @@ public sealed partial class MainWindow : Window
         // layers that remain.
         var layers = asm.Layers.Where(l => l.ThicknessMm.GetValueOrDefault() > 0).ToList();
         int nl = layers.Count;
-        stack.Children.Add(LayerRow(0, "outside"));
+        stack.Children.Add(a.MembraneRow(0, "outside"));
         for (int i = 0; i < nl; i++)
         {
             var layer = layers[i];
@@ -169,7 +167,7 @@ public sealed partial class MainWindow : Window
                     ToolTip.SetTip(cls, "Mould sensitivity of " + key.Replace('_', ' ') + " (ASHRAE 160 Table 6.1.1). Applies to every layer of this material in the project.");
                     // Stored under the material key, not the layer, so every layer of this
                     // material shares the choice.
-                    cls.SelectionChanged += (_, _) => ms.Classes[key] = ClassKeys[cls.SelectedIndex];
+                    cls.SelectionChanged += new ClassScope { cls = cls, key = key, assembly = a }.ClassChanged;
                     // The second material of a mixed layer is labelled as the stud path.
                     srow.Children.Add(new TextBlock { Text = !string.IsNullOrEmpty(layer.Material2) && m == layer.Material2 ? "stud: " : "mould class:", VerticalAlignment = VerticalAlignment.Center, Foreground = Brushes.Gray });
                     srow.Children.Add(cls);
@@ -180,11 +178,11 @@ public sealed partial class MainWindow : Window
             // with the outside surface at 0 and the inside at n.
             if (i < nl - 1)
             {
-                stack.Children.Add(LayerRow(i + 1, $"joint {i + 1}"));
-                stack.Children.Add(JointSettings(i + 1));
+                stack.Children.Add(a.MembraneRow(i + 1, $"joint {i + 1}"));
+                stack.Children.Add(a.JointRow(i + 1));
             }
         }
-        stack.Children.Add(LayerRow(nl, "inside"));
+        stack.Children.Add(a.MembraneRow(nl, "inside"));
         // With no Rse from the PHPP, 0.04 is used, which is below the 0.1 ventilated threshold, so
         // no wall-wrap note appears.
         var rse = asm.Rse ?? 0.04;

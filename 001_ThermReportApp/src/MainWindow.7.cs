@@ -1,5 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
+using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -35,7 +37,7 @@ public sealed partial class MainWindow : Window
         {
             var m = Core.Thm.ThmReader.Read(s.CalcFile);
             var cons = Core.Report.Render.ConstructionBox(m);
-            var png = Core.Report.Render.Overview(m, 520, showDimensions: false, height: 260, cons: cons);
+            var png = Core.Report.Render.Overview(m, 520, maxHPx: 260, viewBox: cons);
             panel.Children.Add(new Image
             {
                 Source = new Avalonia.Media.Imaging.Bitmap(new MemoryStream(png)),
@@ -55,28 +57,19 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(new TextBlock { Text = _project?.Own != null ? "1D elements subtracted (your 1D elements; lengths measured from the model)" : "1D elements subtracted (PHPP assemblies; lengths measured from the model)", Margin = new Thickness(0, 4, 0, 0) });
         var rows = new StackPanel { Spacing = 4 };
         var names = _phpp.Assemblies.Select(a => a.Id + " " + a.Name).ToList();
-        void AddRow(Side1dTerm? t = null)
-        {
-            // The remove callback drops the term from the side's list and then renumbers the
-            // remaining rows.
-            rows.Children.Add(DetailView.OneDRow(names, t, () => { Save(); RenderReport(); }, () => { s.OneDTerms.Remove(t!); AddRow(); DetailView.Renumber(rows); Save(); }, persist: () => Save()));
-        }
-        foreach (var t in s.OneDTerms)
-            AddRow(t);
-        // An empty side still gets one blank row to type into.
-        if (rows.Children.Count == 0)
-            AddRow();
+        var oneD = new OneDScope { rows = rows, owner = this, d = d, s = s, names = names, g = s.Ground };
+        oneD.BuildRows();
         panel.Children.Add(rows);
         var add1d = new Button { Content = "+ 1D element" };
-        add1d.Click += (_, _) => { AddRow(); DetailView.Renumber(rows); Save(); };
+        add1d.Click += oneD.AddRow;
         var suggest = new Button { Content = "Suggest from model" };
-        suggest.Click += (_, _) => SuggestFromModel(s, rows);
+        suggest.Click += oneD.SuggestFromModel;
         var btns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         btns.Children.AddRange([add1d, suggest]);
         if (_project?.Own != null) // For custom calculation sets you may also add a brand-new 1D element
         {
             var newElement = new Button { Content = new TextBlock { Text = "+ New 1D element (name, U)…" } };
-            newElement.Click += (_, _) => AskNewElement(rows);
+            newElement.Click += oneD.AskNewElement;
             btns.Children.Add(newElement);
         }
         panel.Children.Add(btns);
@@ -152,15 +145,15 @@ public sealed partial class MainWindow : Window
         {
             var gu = new TextBox { Text = Fmt(g.EnteredU, 4), Width = 90 };
             var gl = new TextBox { Text = Fmt(g.EnteredLength, 3), Width = 90 };
-            gu.LostFocus += (_, _) => { g.EnteredU = Dbl(gu.Text); Save(); RenderReport(); };
-            gl.LostFocus += (_, _) => { g.EnteredLength = Dbl(gl.Text); Save(); RenderReport(); };
+            gu.LostFocus += (_, _) => { g.EnteredU = ParseD(gu.Text); Save(); RenderReport(); };
+            gl.LostFocus += (_, _) => { g.EnteredLength = ParseD(gl.Text); Save(); RenderReport(); };
             if (g.ThermGroundFile == null)
             {
                 panel.Children.Add(Field("Ground 1D U (W/m²K)", gu, 290));
                 panel.Children.Add(Field("Ground 1D length (m)", gl, 290));
             }
             var wall = new TextBox { Text = Fmt(g.WallThicknessMm, 0), Width = 90 };
-            wall.LostFocus += (_, _) => { g.WallThicknessMm = Dbl(wall.Text); Save(); RenderReport(); };
+            wall.LostFocus += (_, _) => { g.WallThicknessMm = ParseD(wall.Text); Save(); RenderReport(); };
             panel.Children.Add(Field("Wall thickness for the ground extent (mm)", wall, 290));
             panel.Children.Add(Note($"From the PHPP Ground sheet: A {Fmt(g.Area, 1)} m², P {Fmt(g.Perimeter, 1)} m, slab U {Fmt(g.SlabU, 3)}"));
         }
@@ -173,7 +166,7 @@ public sealed partial class MainWindow : Window
             convPanel.IsVisible = conv.IsChecked == true;
             // Unticking throws away the conversion, and ticking again starts from a new, empty
             // Conversion.
-            s.Conversion = conv.IsChecked == true ? new Conversion() : null;
+            s.Conversion = conv.IsChecked == true ? new PhppConversion() : null;
             RenderReport();
             Save();
         };
@@ -181,8 +174,12 @@ public sealed partial class MainWindow : Window
         convPanel.Children.Add(Note("External ψ(o) = ψ(i) × fi ÷ fz.   Thickness at the 2D section = internal distance along the wall.   New external length = total − thickness × (count of the number at the corner).   Box dimensions swap when MOULD sits on the right."));
         panel.Children.Add(conv);
         panel.Children.Add(convPanel);
+        (oneD.wc, oneD.convPanel, oneD.conv) = (wc, convPanel, conv);
         return frame;
     }
+
+    /// <summary>A report input changed: the list rows showing each detail's report state are drawn again.</summary>
+    private void RenderReport() => RefreshList();
 
     private void LinkSlabEdge(Side s, DetailSetup edge)
     {

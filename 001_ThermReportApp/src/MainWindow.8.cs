@@ -79,12 +79,8 @@ public sealed partial class MainWindow : Window
                     Toast($"Moisture: {asm.Id} {(stud ? "stud/rafter path" : "insulated bay")} ({moisture.Count + 1} of {runs.Count}), running in the background — the report is written when it's done…", false);
                     try
                     {
-                        // The solver runs off the UI thread; with FastWeather the per-step fRsi
-                        // output is turned off through the callback.
-                        var r = await Task.Run(() => MoistureCheck.Run(d, ms, new SolverConfig(),
-                            ms.FastWeather ? s => s.FrsiAsWritten = false : null,
-                            ReportProject.SolveProject(_project!), _phpp,
-                            asm.Id, stud, cache, null));
+                        // The solver runs off the UI thread.
+                        var r = await Task.Run(() => MoistureRun.Run(asm, stud, ms, _phpp, cache, null));
                         moisture.Add(r);
                     }
                     catch (InvalidDataException ex)
@@ -102,13 +98,14 @@ public sealed partial class MainWindow : Window
             // The moisture results passed in are null when the check is off, even if runs were
             // made, so the PDF never shows a stale or partial check.
             var (sides, cataloguePdf) = await Task.Run(() =>
-                ReportProject.Generate(outDir, _project.Tbs, _phpp, d, setup.IncludeDrawings, setup.FrsiMode, catalogue, pdf,
+                ReportProject.Generate(outDir, d, catalogue, pdf,
                     setup.IncludeMoisture ? ms : null, setup.IncludeMoisture ? moisture : null));
             setup.LastPdf = pdf;
             if (cataloguePdf != null)
             {
                 // A fresh catalogue copy invalidates an earlier submission of it.
                 setup.LastCataloguePdf = cataloguePdf;
+                setup.LastCatalogueMeta = File.ReadAllText(Path.ChangeExtension(cataloguePdf, ".json"));
                 // A fresh catalogue copy clears any earlier submission record and its send time,
                 // so the old one is never taken for current.
                 setup.CatalogueSubmission = null;

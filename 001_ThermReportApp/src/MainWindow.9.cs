@@ -35,43 +35,24 @@ public sealed partial class MainWindow : Window
         // open when the batch started.
         var project = _project;
         int done = 0, failed = 0;
-        moistStatus($"Full runs: 0 of {jobs.Count} done…");
+        var gate = new SemaphoreSlim(k);
+        var batch = new FullBatch(this, gate, cts, project, jobs);
+        batch.Status($"Full runs: 0 of {jobs.Count} done…");
         Toast($"Started {jobs.Count} full run{(jobs.Count == 1 ? "" : "s")} in the background, {k} at a time", false);
         // The semaphore caps how many runs are in flight at once: all tasks are created up front,
         // but each waits here until one of the k slots is free, so k must be at least 1 or nothing
         // ever starts.
-        var gate = new SemaphoreSlim(k);
         try
         {
-            await Task.WhenAll(jobs.Select(async st =>
-            {
-                await gate.WaitAsync();
-                try
-                {
-                    // Each run gets the shared token source, so stopping the batch stops the runs
-                    // still waiting as well as those running.
-                    var outcome = await RunOnceAsync(st, project, full: true, announce: false, cts);
-                    switch (outcome)
-                    {
-                        // The counters are bumped after an await with no lock; they stay exact
-                        // only while these continuations all resume on the UI thread.
-                        case BatchOutcome.Succeeded: done++; break;
-                        case BatchOutcome.Failed: failed++; break;
-                        // a stopped run is neither
-                    }
-                    // The progress line is posted to the UI thread because this continuation may
-                    // resume on another thread.
-                    await Dispatcher.UIThread.InvokeAsync(() => moistStatus($"Full runs: {done} of {jobs.Count} done…"));
-                }
-                finally { gate.Release(); }
-            }).ToList());
+            await Task.WhenAll(jobs.Select(batch.Run).ToList());
+            (done, failed) = (batch.Done, batch.Failed);
             // The batch is only marked as finished after every run has ended, stopped ones
             // included, so listeners never see it end while a run is still writing.
             BatchDone?.Invoke();
             _batchCts = null;
             // A stopped batch still reports how many runs finished, since those results are kept;
             // for example, 3 of 8 done when stopped reads "Full runs stopped: 3 of 8 done (kept)."
-            moistStatus(cts.IsCancellationRequested
+            batch.Status(cts.IsCancellationRequested
                 ? $"Full runs stopped: {done} of {jobs.Count} done (kept)."
                 : $"Full runs finished: {done} of {jobs.Count} done" +
                   (failed > 0 ? $", {failed} failed" : "") + ".");
@@ -100,7 +81,7 @@ public sealed partial class MainWindow : Window
     /// zone's default.</summary>
     static double? OwnLimit(OwnSetup o) =>
         o.FrsiMode == "calc" ? o.FrsiCalculated
-        : o.Zone is int z && FrsiLimits.Zones.TryGetValue(z, out var zv) ? zv.Limit
+        : o.Zone is int z && FrsiLimits.Zones.TryGetValue(z, out var zv) ? zv.Phpp
         : null;
 
     /// <summary>True when there's no PHPP: the PHPP-side actions say so.</summary>
@@ -298,32 +279,13 @@ public sealed partial class MainWindow : Window
         };
 
         OwnDetail? made = null;
-        cancel.Click += (_, _) => dlg.Close();
-        add.Click += (_, _) =>
-        {
-            // The duplicate-name check applies only to new details; an edited one may keep its own
-            // name.
-            if (existing == null && _tbs.Any(t => t.Name == name.Text!.Trim())) err.Text = "A detail with that name exists already";
-            else if ((name.Text ?? "").Trim().Length == 0) err.Text = "Give it a name";
-            else if (PrevalidateMatch(own.Details.Where(x => x != existing), LenP(length), LenP(sides), LenP(top), LenP(bottom), ParseD(frame.Text),
-                        kind.SelectedIndex == 0 ? null : new BridgePair {
-                            Vert = existing?.BridgePair?.Vert ?? (kind.SelectedIndex == 2 ? 1.11 : 0.57),
-                            Horz = existing?.BridgePair?.Horz ?? (kind.SelectedIndex == 2 ? 0.64 : 0.24) }) is { } err0) err.Text = Norm(err0.Message);
-            else
-            {
-                made = new OwnDetail
-                {
-                    Name = name.Text!.Trim(),
-                    Kind = kind.SelectedIndex switch { 1 => "window", 2 => "door", _ => "tb" },
-                    Group = kind.SelectedIndex switch { 1 => 16, 2 => 17, _ => 15 },
-                    Length = LenP(length),
-                    SidesLength = LenP(sides), TopLength = LenP(top), BottomLength = LenP(bottom),
-                    FrameWidthMm = ParseD(frame.Text),
-                };
-                dlg.Close();
-            }
-        };
+        var oldName = existing?.Name;
+        var form = new OwnDetailForm { TbRows = tbRows, WinRows = winRows, Kind = kind, Group = group, Dialog = dlg, Name = name, Length = length,
+            Sides = sides, Top = top, Bottom = bottom, Frame = frame, Error = err, Own = own, Existing = existing };
+        cancel.Click += form.OnCancel;
+        add.Click += form.OnOk;
         await dlg.ShowDialog(this);
+        made = form.Made;
         if (made == null) return;
         Save();
         RefreshOwn();
@@ -331,10 +293,10 @@ public sealed partial class MainWindow : Window
         {
             // Only a drawing still titled with the old name follows the rename; a title the user
             // has changed is left alone.
-            var shown = _project!.Details.FirstOrDefault(s => s.TbKey == existing.Name && s.Detail.Title == existing.Name);
+            var shown = _project!.Details.FirstOrDefault(s => form.IsMade(s) && s.Detail.Title == oldName);
             if (shown != null) shown.Detail.Title = made.Name;
         }
-        var sel1 = (_tbList.ItemsSource as IEnumerable<TbItem>)?.FirstOrDefault(t => t.Name == made.Name);
+        var sel1 = (_tbList.ItemsSource as IEnumerable<TbItem>)?.FirstOrDefault(t => form.IsMade(t));
         if (sel1 != null) _tbList.SelectedItem = sel1;
         // Saved a second time so the renamed title is written too.
         Save();

@@ -100,6 +100,7 @@ public sealed partial class MainWindow
         if (!Licensed()) return;
         var proj = _project; var phpp = _phpp;
         var installs = proj.Details.Where(d => d.LastSidePsi.Count > 0).ToList();
+        var send = new PhppSend { Owner = this, Project = proj, Phpp = phpp };
 
         var panel = new StackPanel { Margin = new Thickness(20), Spacing = 8 };
         panel.Children.Add(new TextBlock { Text = "Send to " + Path.GetFileName(proj.PhppFile), FontSize = 17, FontWeight = FontWeight.SemiBold });
@@ -110,6 +111,7 @@ public sealed partial class MainWindow
         // The frame rows appear only when the PHPP lists frames; otherwise only fRsi can be sent.
         bool writable = phpp.Frames.Count > 0;
         List<(PhppFrame frame, string side, ComboBox cb, List<string> keys)> frameRows = new();
+        var writing = new PhppWriteDialog { owner = this, proj = proj, send = send, installs = installs, frameRows = frameRows };
         if (writable)
         {
             panel.Children.Add(new TextBlock { Text = "Window and door installation ψ (Components)",
@@ -135,7 +137,7 @@ public sealed partial class MainWindow
                         // A report for this same frame is labelled "own"; others show their name
                         // without the "Install: " prefix, each with ψ to three decimals, e.g.
                         // 0.0184 shows as 0.018.
-                        entries.Add($"{label}: {(d.TbKey == "frame:" + f.Id ? "own" : KeyName(d).Replace("Install: ", ""))} {d.LastSidePsi[side]:0.000}");
+                        entries.Add($"{label}: {(d.TbKey == "frame:" + f.Id ? "own" : send.NameOf(d).Replace("Install: ", ""))} {d.LastSidePsi[side]:0.000}");
                     }
                     // The combo starts on the calculation the project already assigns; a missing
                     // or unknown one gives IndexOf -1, which Math.Max turns into "leave as is".
@@ -148,20 +150,9 @@ public sealed partial class MainWindow
             }
             if (installs.Count > 0)
             {
-                var pickAll = new ComboBox { ItemsSource = installs.Select(KeyName).ToList(), SelectedIndex = 0, Width = 380 };
+                var pickAll = new ComboBox { ItemsSource = installs.Select(send.NameOf).ToList(), SelectedIndex = 0, Width = 380 };
                 var applyAll = new Button { Content = new TextBlock { Text = "Use for every frame" } };
-                applyAll.Click += (_, _) =>
-                {
-                    if (pickAll.SelectedIndex < 0) return;
-                    var pick = installs[pickAll.SelectedIndex];
-                    for (int r = 0; r < frameRows.Count; r++)
-                    {
-                        var (_, side, cb, keys) = frameRows[r];
-                        // A frame side the chosen report lacks keeps its current choice rather
-                        // than falling back to "leave as is".
-                        if (pick.LastSidePsi.ContainsKey(side)) cb.SelectedIndex = Math.Max(0, keys.IndexOf(pick.TbKey));
-                    }
-                };
+                applyAll.Click += (_, _) => writing.UseForAllFrames(pickAll);
                 pickAllRow.Children.AddRange(new Control[] {
                     new TextBlock { Text = "One calculation for all:", VerticalAlignment = VerticalAlignment.Center }, pickAll, applyAll });
                 panel.Children.Add(pickAllRow);
@@ -171,71 +162,20 @@ public sealed partial class MainWindow
         var checkBtn = new Button { Content = new TextBlock { Text = "Check against the PHPP" } };
         var writeBtn = new Button { Content = new TextBlock { Text = "Write to the PHPP" }, Background = Navy, Foreground = Brushes.White, IsEnabled = false };
         var result = new StackPanel { Spacing = 3 };
+        (send.FrameRows, send.Write, send.Check, send.Frsi, send.Result) = (frameRows, writeBtn, checkBtn, frsi, result);
         panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 10, 0, 0),
             Children = { checkBtn, writeBtn } });
         panel.Children.Add(result);
         var dlg = new Window { Title = "Send to PHPP", Width = 1180, Height = 760,
             Content = new ScrollViewer { Content = panel } };
 
-        PhppProject.SendPlan? plan = null;
         // Any change to a frame choice drops the checked plan and disables writing, so only a plan
         // built from the current choices can be written.
-        foreach (var (_, _, cb, _) in frameRows) cb.SelectionChanged += (_, _) => { plan = null; writeBtn.IsEnabled = false; };
+        foreach (var (_, _, cb, _) in frameRows) cb.SelectionChanged += (_, _) => send.Invalidate();
         // Toggling fRsi changes what the plan contains, so it also forces a new check.
-        frsi.IsCheckedChanged += (_, _) => { plan = null; writeBtn.IsEnabled = false; };
-        checkBtn.Click += (_, _) =>
-        {
-            result.Children.Clear();
-            var pairs = new List<(PhppFrame f, TbGroup tb)?>();
-            for (int i = 0; i < frameRows.Count; i++)
-            {
-                var (f, side, cb, keys) = frameRows[i];
-                int sel = cb.SelectedIndex;
-                if (sel < 0) continue;
-                // A null entry keeps its place in the list and stands for a side left as it is in
-                // the PHPP.
-                if (string.IsNullOrEmpty(keys[sel])) { pairs.Add(null); continue; }
-                var d = installs.First(x => x.TbKey == keys[sel]);
-                // The row for the side's orientation is looked up; an orientation without its own
-                // row uses the vertical one.
-                if (!PhppProject.WindowPsi.TryGetValue(proj.SideOrientation(f, side), out int on)) on = PhppProject.WindowPsi["vertical"];
-                // A one-off group carries just this side's ψ and plan row, so the plan sees one
-                // side per entry.
-                pairs.Add((f, new TbGroup { Key = d.TbKey, Name = side, RawRows = { on },
-                    PlanR = { On = d.PlanR(side) }, LastSidePsi = { [side] = d.LastSidePsi[side] } }));
-            }
-            plan = phpp.Plan(pairs, frsi.IsChecked == true);
-            foreach (var line in plan.Checks)
-                result.Children.Add(new TextBlock { Text = line, FontSize = 11, TextWrapping = TextWrapping.Wrap,
-                    Foreground = line.StartsWith("  ") ? Brushes.Gray : line.StartsWith("         ") ? Brushes.DarkOrange : null });
-            if (plan.Writes.Count == 0)
-            {
-                result.Children.Insert(0, new TextBlock { Text = "Nothing to write: every cell already holds the report's value.",
-                    FontWeight = FontWeight.SemiBold, Foreground = Brushes.SaddleBrown });
-            }
-            else
-            {
-                // The count of listings still needing an orientation is shown alongside, but does
-                // not block writing.
-                result.Children.Insert(0, new TextBlock { Text = $"{plan.Writes.Count} number(s) would be written ({plan.NoOrientation} listing(s) need an orientation first).",
-                    FontWeight = FontWeight.SemiBold });
-                writeBtn.IsEnabled = true;
-            }
-        };
-        writeBtn.Click += (_, _) =>
-        {
-            if (plan == null) return;
-            // The view is moved to its first page before the workbook is rewritten.
-            if (_pphView != null) _pphView.ActivePage = 0;
-            var (bridges, changed, path) = phpp.Apply(plan);
-            result.Children.Clear();
-            result.Children.Add(new TextBlock { Text = $"Wrote {changed} new or changed number(s) ({Path.GetFileName(path)})", FontSize = 15, FontWeight = FontWeight.SemiBold });
-            foreach (var b in bridges)
-                result.Children.Add(new TextBlock { Text = $"  {b.Name}: {(b.Ok ? "" : "Design Tb Av+Ah unchanged; ")}{b.P} · PLANPHPP r{b.R}", FontSize = 11 });
-            // A plan is written once; writing again needs a new check.
-            writeBtn.IsEnabled = false;
-            RefreshPhpp(); RefreshList();
-        };
+        frsi.IsCheckedChanged += (_, _) => send.Invalidate();
+        checkBtn.Click += send.Check_Click;
+        writeBtn.Click += writing.OnWriteClick;
         dlg.Show(this);
     }
 }

@@ -115,9 +115,7 @@ public sealed partial class MainWindow : Window
             // with duplicate names the first match is linked.
             var pickDr = new ComboBox { ItemsSource = loose.Select(d => d.Name).ToList(), PlaceholderText = $"a saved drawing ({loose.Count} not matched yet)", Width = 300 };
             var linkDr = new Button { Content = new TextBlock { Text = "Link it" } };
-            linkDr.Click += (_, _) => { if (pickDr.SelectedItem is string picked && loose.FirstOrDefault(d => d.Name == picked) is { } ld)
-                { loose.Remove(ld); ld.Name = setup.Name; setup.Drawings.Add(ld); setup.Text = ld.Text; Save();
-                    Toast($"Linked {picked} as the drawing of {setup.Name}"); BuildEditor(setup, tb); } };
+            linkDr.Click += (_, _) => LinkDrawing(setup, tb, loose, pickDr);
             drawRow.Children.AddRange(new Control[] { pickDr, linkDr });
         }
         if (drawRow.Children.Count > 0) _editor.Children.Add(drawRow);
@@ -165,10 +163,10 @@ public sealed partial class MainWindow : Window
             // A file ending ".thm" (in any case) is read as THERM and reports missing frame parts
             // into frameMissing. Any other path is read as DXF. A parse failure shows a Toast and
             // opens nothing.
-            doc = dxf == null ? DrawingDoc.FromText(dr.Text, msg => Toast(msg))
+            doc = dxf == null ? DrawingDoc.FromText(dr.Text, t => SetDrawingText(dr, t))
                 : dxf.EndsWith(".thm", StringComparison.OrdinalIgnoreCase)
-                    ? DrawingDoc.FromThm(ThermReport.Core.Thm.ThmReader.Read(dxf), msg => Toast(msg), frameMissing)
-                    : DrawingDoc.FromDxf(dxf, msg => Toast(msg));
+                    ? DrawingDoc.FromThm(ThermReport.Core.Thm.ThmReader.Read(dxf), t => SetDrawingText(dr, t), frameMissing)
+                    : DrawingDoc.FromDxf(dxf, t => SetDrawingText(dr, t));
         }
         catch (Exception ex) { Toast("Couldn't open the drawing: " + ex.Message, true); return; }
         // A drawing without flank elements gets the detail's 1D elements copied in from the THERM
@@ -185,9 +183,9 @@ public sealed partial class MainWindow : Window
                     var elem = o.Name;
                     return new FlankElement(
                         Name: elem,
-                        EffectiveConductance: o.U,
+                        U: o.U,
                         LengthMm: Math.Round(o.Length * 1000, 1),
-                        Prescript: System.Text.RegularExpressions.Regex.Match(elem, @"^\d+ud\b") is { Success: true } pm ? pm.Value : null);
+                        PhppId: System.Text.RegularExpressions.Regex.Match(elem, @"^\d+ud\b") is { Success: true } pm ? pm.Value : null);
                 }).ToList();
                 doc.ReportInfo = new DrawingDoc.SavedReport(
                     setup.Detail.Title.Length > 0 ? setup.Detail.Title : tb.Name,
@@ -205,8 +203,8 @@ public sealed partial class MainWindow : Window
         {
             PhppSource = () => _phpp,
             ProjectMoisture = () => _project?.Moisture,          // the project's own spec
-            MoistureOn = () => dr.MoistureOn,
-            SetMoistureOn = on => dr.MoistureOn = on,
+            MoistureOn = () => setup.IncludeMoisture,
+            SetMoistureOn = on => SetIncludeMoisture(setup, on),
         };
         // The view is cached before its results hook is attached and before it is shown, so a
         // second Open finds it.
@@ -243,11 +241,11 @@ public sealed partial class MainWindow : Window
         Directory.CreateDirectory(outDir);
         var dw = new DrawingView((string?)null) { PhppSource = () => _phpp, ProjectMoisture = () => _project?.Moisture };
         await ShowDrawingAsync(dw, "Drawing");
-        await SnapshotAsync(outDir, "e1-drawing-in-main-window.png");
+        await SaveScreenshotAsync(outDir, "e1-drawing-in-main-window.png");
         // ReferenceEquals checks that the view is hosted in this window and not a separate one.
         var log = new List<string> { $"drawing shown: host is the main window? {ReferenceEquals(dw.Host, this)}; title '{Title}'" };
         await LeaveDrawingAsync();
-        await SnapshotAsync(outDir, "e2-back-to-project.png");
+        await SaveScreenshotAsync(outDir, "e2-back-to-project.png");
         log.Add($"after Back: drawing shown? {_shownDrawing != null}; title '{Title}'");
         File.WriteAllLines(Path.Combine(outDir, "embed-log.txt"), log);
     }
@@ -287,75 +285,11 @@ public sealed partial class MainWindow : Window
     private void HookResults(DrawingView w, DetailDrawing dr)
     {
         w.ReportWritten += msg => Toast(msg);
+        // Every result updates the drawing's saved text, and its ψ and fRsi go to the detail.
         w.ResultsChanged += (res, doc) =>
         {
-            // Every result updates the drawing's saved text; a partner frame drawing with the same
-            // D×cH label gets the same text.
-            dr.Text = doc.Text;
-            var frameKind = (_current?.Detail.Kind) switch
-                { FrameKind.Lintel => "lintel", FrameKind.Uprofile => "uDetail", _ => "frame" };
-            var partner = _current?.FrameDrawing;
-            if (partner != null && DxchOf(partner).Label == DxchOf(dr).Label) partner.Text = doc.Text;
-            // The detail is rebuilt from the drawing only for a segmented drawing of this file
-            // whose type matches the current detail kind.
-            if (doc.SegmentN is { } seg && doc.FileName == dr.File && doc.Type == frameKind
-                && _current is { } cur
-                && ProjectBuilder.BuildDetail(doc.Text, frameKind, cur.InstallDepthMm, cur.FrameWidthMm, cur.FamilyName, cur.ProfileSeries, cur.FrameRectToml) is { } nd)
-                    cur.Detail = nd;
-            if (dr.ConfigFile is { } cfgPath)
-            {
-                // Solve errors are already separate Toasts; this one is the success note.
-                if (string.IsNullOrEmpty(res.Error))
-                    Toast("Solved — " + (res.Message ?? "done") + " — saved to " + cfgPath);
-                // The success note is shown before this check, so it also appears when the file is
-                // missing and nothing is saved.
-                if (!File.Exists(cfgPath)) return;          // dangling path — don't write into a missing folder
-                // The result values are read with "!" only when Error is null. An empty Error here
-                // skips the merge but still saves.
-                if (res.Error == null && ProjectBuilder.MergeResults(cfgPath, doc,
-                        new double[] { res.PipeLow!.Value, res.PipeHigh!.Value, res.PipeRecommended!.Value,
-                                       res.Psi!.Value, res.Frsi!.Value }) is { } d)
-                {
-                    // The detail the drawing was opened for: its typology and D×cH first, then the
-                    // THERM file of the drawing's own source.
-                    var opened = dr.FrameTypology != null
-                        ? _project?.FindTypology(dr.FrameTypology)?.Details.FirstOrDefault(x => x.Dxch == dr.Dxch)
-                        : null;
-                    // When no typology match is found, the fallback matches by the original file
-                    // name of the detail's plan.
-                    var open = opened
-                        ?? _project?.Typologies.SelectMany(t => t.Details).FirstOrDefault(x =>
-                            dr.File != null && x.Detail.Plan?.Origin?.OriginalFilename == dr.File);
-                    if (open != null)
-                    {
-                        // The section values are truncated to int, not rounded.
-                        open.Fsec = (int)d.Value.fsec; open.Hisec = (int)d.Value.hi; open.Erec = (int)d.Value.rec;
-                        open.Psi = d.Value.psi; open.Frsi = d.Value.frsi;
-                        open.Udet = d.Value.udet; open.Uwdet = d.Value.uwdet;
-                        open.GlassFractionSaved = d.Value.glass;
-                        open.FrameRectToml = doc.FrameRectToml;
-                    }
-                    Save();
-                    return;
-                }
-                Save();
-            }
-            // No file behind the view: write the results into the matching detail wherever it lives.
-            if (!(_project?.Typologies.SelectMany(t => t.Details).FirstOrDefault(x => x.Dxch == doc.Dxch && x.Type == doc.Type) is { } match))
-                return;
-            // This path merges when Error is null or empty, a looser test than the config path
-            // uses.
-            if (string.IsNullOrEmpty(res.Error) && ProjectBuilder.MergeResults(match.ThmPath, doc,
-                    new double[] { res.PipeLow!.Value, res.PipeHigh!.Value, res.PipeRecommended!.Value,
-                                   res.Psi!.Value, res.Frsi!.Value }) is { } m)
-            {
-                match.Fsec = (int)m.Value.fsec; match.Hisec = (int)m.Value.hi; match.Erec = (int)m.Value.rec;
-                match.Psi = m.Value.psi; match.Frsi = m.Value.frsi;
-                match.Udet = m.Value.udet; match.Uwdet = m.Value.uwdet;
-                match.GlassFractionSaved = m.Value.glass;
-                match.FrameRectToml = doc.FrameRectToml;
-            }
-            Save();
+            dr.Text = doc.ToText();
+            TakeEngineResult(dr, res, doc);
         };
     }
 }

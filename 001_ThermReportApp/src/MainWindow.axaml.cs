@@ -19,6 +19,17 @@ public sealed partial class MainWindow : Window
 {
     // ---------- profiles with 1D selection ----------
 
+    /// <summary>The side cards <see cref="Profiles"/> fills.</summary>
+    private readonly StackPanel ProfilesPanel = new() { Spacing = 8 };
+
+    /// <summary>A bordered card for one side; its title shows as the card's tip.</summary>
+    private static Border Card(string title)
+    {
+        var card = new Border { BorderBrush = Ui.Line, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Padding = new Thickness(12) };
+        ToolTip.SetTip(card, title);
+        return card;
+    }
+
     private void Profiles(DetailSetup setup, Detail d)
     {
         // Ensure each profile side has a 1D entry (suggest from the 2D calc file)
@@ -74,7 +85,7 @@ public sealed partial class MainWindow : Window
                 foreach (var n in _phpp.Assemblies.Select(a => $"{a.Id}  {a.Name}")) pick.Items.Add(n);
                 // The index is -1 when the stored name matches no assembly, which leaves the box
                 // empty while the stored U is still shown.
-                pick.SelectedIndex = _phpp.Assemblies.FindIndex(a => Assembly.Same(a.Name, use.Name));
+                pick.SelectedIndex = _phpp.Assemblies.FindIndex(a => use.Name == a.Id + " " + a.Name || use.Name == a.Name);
                 // A U of zero or below is shown as a dash, since a missing assembly U is stored as
                 // 0.
                 var u3 = new TextBlock { Text = $"U {(use.U > 0 ? use.U.ToString("0.000") : "—")}", Width = 80, VerticalAlignment = VerticalAlignment.Center, Opacity = .7 };
@@ -212,8 +223,8 @@ public sealed partial class MainWindow : Window
         _drawHost.Children.AddRange(new Control[] { bar, rule, view });
         _shownDrawing = view;
         // Discarding the task lets this event handler stay synchronous.
-        view.CloseRequested += () => _ = BackToProjectAsync();
-        back.Click += async (sender, ev) => await BackToProjectAsync();
+        view.CloseRequested += () => _ = LeaveDrawingAsync();
+        back.Click += async (sender, ev) => await LeaveDrawingAsync();
         own.Click += (sender, ev) => PopOutDrawing(view, label);
         // The project page is hidden rather than removed, so going back can show it again as it
         // was.

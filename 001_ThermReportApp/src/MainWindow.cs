@@ -48,6 +48,9 @@ public sealed partial class MainWindow : Window
     private CancellationTokenSource? _batchCts;
     private string _batchStatus = "";
 
+    /// <summary>The main window with no command-line arguments (the self-test switches).</summary>
+    public MainWindow() : this(Array.Empty<string>()) { }
+
     public MainWindow(string[] args)
     {
         Title = "LANVITOR Junction " + typeof(MainWindow).Assembly.GetName().Version?.ToString(3);
@@ -96,11 +99,11 @@ public sealed partial class MainWindow : Window
 
         var themeItem = M(Ui.Dark ? "Light interface" : "Dark interface", () =>
         {
-            Ui.Set(!Ui.Dark, remember: true);
+            Ui.Set(!Ui.Dark, save: true);
             Toast(Ui.Dark ? "Dark interface on (remembered; reports stay light)" : "Light interface on (remembered)");
         });
         var menu = new Menu { Background = Ui.Panel };
-        menu.Items.Add(Top("_File",
+        menu.Items.Add(SubMenu("_File",
             M("Open PHPP…", async () => await OpenPhppAsync()),
             M("New project without a PHPP…", () => ShowWizard(null)),
             M("Open project (.junct)…", async () => await OpenProjectAsync()),
@@ -108,7 +111,7 @@ public sealed partial class MainWindow : Window
             M("Import details from another project…", async () => await ImportDetailsAsync()),
             new Separator(),
             M("Exit", Close)));
-        menu.Items.Add(Top("_Project",
+        menu.Items.Add(SubMenu("_Project",
             M("Match details", () => { if (_phpp == null) { Toast("Open the PHPP first", true); return; } ShowMatch(); }),
             M("New detail…", async () => await NewDetailAsync()),
             M("Project settings (climate, fRsi, ground)…", () => { if (_project?.Own == null) { Toast("Project settings are for projects without a PHPP: a PHPP project takes them from the PHPP", true); return; } ShowWizard(_project); }),
@@ -120,17 +123,17 @@ public sealed partial class MainWindow : Window
             M("Weather from my weather files…", async () => await LibraryWeatherAsync()),
             M("Weather from NASA POWER (anywhere)…", async () => await DownloadWeatherAsync()),
             M("Open climate.onebuilding.org (download a TMYx, then Weather file…)", () => OpenUrl("https://climate.onebuilding.org/"))));
-        _phppMenu = Top("P_HPP",
+        _phppMenu = SubMenu("P_HPP",
             M("Send to PHPP…", ShowSendToPhpp),
             new Separator(),
             M("Copy ψ for the PHPP (clipboard)", async () => await CopyPsiAsync()),
             M("Copy installation ψ (clipboard)", async () => await CopyFramePsiAsync()));
         _phppMenu.IsVisible = false;
         menu.Items.Add(_phppMenu);
-        menu.Items.Add(Top("_Drawing",
+        menu.Items.Add(SubMenu("_Drawing",
             M("New drawing", () => drawing.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)))));
-        menu.Items.Add(Top("_View", themeItem));
-        menu.Items.Add(Top("_Help",
+        menu.Items.Add(SubMenu("_View", themeItem));
+        menu.Items.Add(SubMenu("_Help",
             M("Licence…", ShowLicence)));
         // Brushes that were set when the window was built are not updated by themselves, so each
         // theme change reapplies them here.
@@ -213,7 +216,7 @@ public sealed partial class MainWindow : Window
             Closing += (_, _) =>
             {
                 if (Core.Licensing.Licence.Status().Roaming)
-                    try { Core.Licensing.Licence.Release().Wait(TimeSpan.FromSeconds(3)); } catch { }
+                    try { Core.Licensing.Licence.Release(false).Wait(TimeSpan.FromSeconds(3)); } catch { }
             };
         }
 
@@ -304,7 +307,7 @@ public sealed partial class MainWindow : Window
         // no sides.
         if (_current is { } s && s.Detail.Sides.Count > 0)
         {
-            await GenerateAsync(s, settle: true);
+            await GenerateAsync(s, false);
             await Shot(outDir, "3-generated.png");
         }
     }

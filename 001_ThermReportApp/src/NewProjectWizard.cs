@@ -55,7 +55,7 @@ public sealed class NewProjectWizard : Window
     public readonly ComboBox Zone = new()
     {
         Width = 260,
-        ItemsSource = FrsiLimits.Zones.Select(z => $"{z.Key}: {z.Value.Name} (fRsi {(z.Value.Frsi is { } f ? f.ToString("0.00", Inv) : "none")})").ToList()
+        ItemsSource = FrsiLimits.Zones.Select(z => $"{z.Key}: {z.Value.Name} (fRsi {(z.Value.Phpp is { } f ? f.ToString("0.00", Inv) : "none")})").ToList()
     };
     public readonly TextBox AirChange = new() { Width = 80 };      // design ventilation (PHPP 1/h)
     public readonly TextBox MoistureLoad = new() { Width = 80 };   // g/m²/h per floor m² (PHPP)
@@ -345,7 +345,7 @@ public sealed class NewProjectWizard : Window
             // Math.Max turns "no selection" (index -1) into the first zone, so ElementAt never
             // gets a negative index. FinishAsync uses the same guard.
             var zone = FrsiLimits.Zones.ElementAt(Math.Max(0, Zone.SelectedIndex));
-            _frsiResult.Text = zone.Value.Frsi is { } f ? $"fRsi limit {f:0.00} (PHPP zone table, zone {zone.Key} {zone.Value.Name})" : $"Zone {zone.Key} {zone.Value.Name}: the PHPP sets no fRsi limit";
+            _frsiResult.Text = zone.Value.Phpp is { } f ? $"fRsi limit {f:0.00} (PHPP zone table, zone {zone.Key} {zone.Value.Name})" : $"Zone {zone.Key} {zone.Value.Name}: the PHPP sets no fRsi limit";
         }
     }
 

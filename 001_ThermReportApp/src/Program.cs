@@ -26,7 +26,7 @@ static class Program
             try
             {
                 var m = ThermReport.Core.Thm.ThermPackage
-                    .ProcessAsync(inPkg, outPkg, m => log.Add(m), batch: true).GetAwaiter().GetResult();
+                    .ProcessAsync(inPkg, outPkg, m => log.Add(m), deleteInput: true).GetAwaiter().GetResult();
                 log.Add($"{m.Status}: {System.Linq.Enumerable.Count(m.Details, d => d.Result == "solved")} of {m.Details.Count} solved → {outPkg}");
                 System.IO.File.WriteAllLines(System.IO.Path.ChangeExtension(outPkg, ".log"), log);
                 return m.Status == "solved" ? 0 : 2;
@@ -76,7 +76,7 @@ public sealed class App : Application
             {
                 var hDxf = args[1]; var hOut = args[2];
                 ThermReport.Core.Licensing.Licence.Enforced = false;
-                var w = new DrawingWindow(null);
+                var w = new DrawingWindow((string?)null);
                 w.Opened += async (_, _) =>
                 {
                     try { await w.View.RunHatchShotsAsync(hDxf, hOut); }
@@ -163,7 +163,7 @@ public sealed class App : Application
             {
                 var keyOut = args[1];
                 ThermReport.Core.Licensing.Licence.Enforced = false;
-                var w = new DrawingWindow(null);
+                var w = new DrawingWindow((string?)null);
                 w.Opened += async (_, _) =>
                 {
                     try { await w.View.RunKeyTestAsync(keyOut); }
@@ -180,10 +180,10 @@ public sealed class App : Application
             {
                 var gOut = args[1];
                 ThermReport.Core.Licensing.Licence.Enforced = false;
-                var w = new DrawingWindow(null);
+                var w = new DrawingWindow((string?)null);
                 w.Opened += async (_, _) =>
                 {
-                    try { await w.View.RunGuideShotsAsync(gOut); }
+                    try { await w.View.RunGuideAsync(gOut); }
                     catch (Exception ex) {
                         System.IO.Directory.CreateDirectory(gOut);
                         System.IO.File.WriteAllText(
@@ -200,7 +200,7 @@ public sealed class App : Application
             {
                 var pdfOut = args[1]; var pdfVec = args[2]; var pdfImg = args[3];
                 ThermReport.Core.Licensing.Licence.Enforced = false;
-                var w = new DrawingWindow(null);
+                var w = new DrawingWindow((string?)null);
                 w.Opened += async (_, _) =>
                 {
                     try { await w.View.RunPdfTestAsync(pdfOut, pdfVec, pdfImg,
@@ -310,10 +310,10 @@ public sealed class App : Application
                 var mDoc = args[1]; var mEpw = args[2]; var mOut = args[3];
                 ThermReport.Core.Licensing.Licence.Enforced = false;
                 var yrs = args.Length > 4 && int.TryParse(args[4], out var yv) ? yv : 1;
-                var w = new DrawingWindow(null);
+                var w = new DrawingWindow((string?)null);
                 w.Opened += async (_, _) =>
                 {
-                    try { await w.View.RunMoistShotsAsync(mDoc, mEpw, mOut, yrs); }
+                    try { await w.View.RunMoistureGuideAsync(mOut, mDoc, mEpw, yrs); }
                     catch (Exception ex) { System.IO.File.WriteAllText(
                         System.IO.Path.Combine(mOut, "moist-test-error.txt"), ex.ToString()); }
                     w.Close();
@@ -327,10 +327,10 @@ public sealed class App : Application
             {
                 var docPath = args[1]; var drawOut = args[2];
                 ThermReport.Core.Licensing.Licence.Enforced = false;
-                var w = new DrawingWindow(null);
+                var w = new DrawingWindow((string?)null);
                 w.Opened += async (_, _) =>
                 {
-                    try { await w.View.RunDrawShotsAsync(docPath, drawOut); }
+                    try { await w.View.TestDrive(docPath, drawOut); }
                     catch (Exception ex) { System.IO.File.WriteAllText(
                         System.IO.Path.Combine(drawOut, "draw-test-error.txt"), ex.ToString()); }
                     w.Close();

@@ -82,6 +82,24 @@ public static class Ui
     public static Avalonia.Media.Color RulerLine => C("#969CA5", "#4E555D");
     public static Avalonia.Media.Color RulerInk => C("#5A6672", "#A0A8B2");
 
+    /// <summary>Moves a dialog that stays open while its owner is worked on into the owner's top-right
+    /// corner, so the middle of the owner (the drawing) can be clicked.</summary>
+    public static void FitOwner(Window w, Window? owner)
+    {
+        if (owner is null) return;
+        double scale = owner.RenderScaling;
+        w.Position = new PixelPoint(owner.Position.X + (int)Math.Max(0, (owner.Bounds.Width - w.Bounds.Width - 16) * scale),
+            owner.Position.Y + (int)(48 * scale));
+    }
+
+    /// <summary>Puts a control in a grid cell, for building a grid in one expression.</summary>
+    public static T WithGridCell<T>(this T control, int column, int row) where T : Control
+    {
+        Grid.SetColumn(control, column);
+        Grid.SetRow(control, row);
+        return control;
+    }
+
     /// <summary>Mould metric to threshold state.</summary>
     public static string MouldState(double m) =>
         m <= 1 ? "ok" : m <= 2 ? "yellow" : m <= 3 ? "orange" : "bad";

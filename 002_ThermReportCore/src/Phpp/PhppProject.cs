@@ -24,4 +24,9 @@ public sealed class PhppProject
     /// reading them fails.
     /// </summary>
     public MonthlyClimate? MonthlyClimate { get; init; }
+
+    /// <summary>The assembly with this id as a 1D element names it ("Id Name"), with its U-value;
+    /// null when the workbook has no such assembly or it has no U.</summary>
+    public (string Name, double U)? FindUValue(string id) =>
+        Assemblies.FirstOrDefault(a => a.Id == id) is { U: { } u } a ? (a.Id + " " + a.Name, u) : null;
 }

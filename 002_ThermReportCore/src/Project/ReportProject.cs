@@ -321,6 +321,26 @@ public sealed class ReportProject
         return n;
     }
 
+    /// <summary>Analyse a detail and write its report PDF. With <paramref name="catalogue"/> the
+    /// anonymised copy is written too, into a <c>catalogue</c> folder, with its summary beside it
+    /// (same name, <c>.json</c>). Returns the analysed sides and the copy, or null without one.</summary>
+    public static (List<SideResult> Sides, string? CataloguePdf) Generate(string outDir, Detail d, bool catalogue, string pdf,
+        MoistureSettings? ms = null, List<MoistureResult>? moisture = null)
+    {
+        var sides = Analysis.Analyse(d);
+        PdfReport.Write(d, sides, pdf, moisture, ms);
+        if (!catalogue) return (sides, null);
+        var anon = Catalogue.CatalogueCopy.Anonymise(d);
+        var dir = Path.Combine(outDir, "catalogue");
+        Directory.CreateDirectory(dir);
+        var copy = Path.Combine(dir, Catalogue.CatalogueCopy.SafeTitle(anon.Title) + ".pdf");
+        PdfReport.Write(anon, sides, copy, moisture, ms);
+        double? mould = moisture is { Count: > 0 } ? moisture.Max(m => m.HighestMould) : null;
+        File.WriteAllText(Path.ChangeExtension(copy, ".json"), Catalogue.CatalogueCopy.Metadata(anon, sides, mould,
+            typeof(ReportProject).Assembly.GetName().Version?.ToString(3) ?? "").ToJsonString());
+        return (sides, copy);
+    }
+
     /// <summary>Group a project's table by detail name, with the frames sheet's
     /// placements as their own groups after the bridges.</summary>
     public static string KeyOf(string name) => Regex.Replace(name.Trim(), @"[_\s-]*\d{3}$", "");

@@ -339,7 +339,7 @@ public static void WriteEngine(DrawingDoc doc, HeatResult r, EngineReportInfo in
 }
 
 /// <summary>Heat flow, θi, θe, L2D, fRsi, ψ (when 1D elements are given) and Σ U·l from a solve.</summary>
-public static (double, double, double, double, double, double?, double) EngineNumbers(HeatResult r, IReadOnlyList<FlankElement> oneD)
+public static (double flowW, double thetaI, double thetaE, double l2DWmK, double frsi, double? psiWmK, double sumULWmK) EngineNumbers(HeatResult r, IReadOnlyList<FlankElement> oneD)
 {
     var bcs = r.FlowByBc.Keys.Select(n => DrawingDoc.BcNamed(n)).ToList();
     double thetaI = bcs.Where(b => b.TempC > 10).Select(b => b.TempC).DefaultIfEmpty(20).Max();
