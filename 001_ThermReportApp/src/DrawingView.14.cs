@@ -84,7 +84,7 @@ public sealed partial class DrawingView : UserControl
             ResultsChanged?.Invoke(_canvas.Result, doc);
 
         // name the resulting ψ, or say that a solve is needed to get it
-        var hn = _canvas.Result is null ? null : PdfReport.EngineNumbers(_canvas.Result, doc.ReportInfo.Flanks).Item6;
+        var hn = _canvas.Result is null ? null : PdfReport.EngineNumbers(_canvas.Result, doc.ReportInfo.Flanks).psiWmK;
         Toast($"1D {idHere} ({lenMm:0.0} mm), U {u:0.###}{(realPhppId is null ? "" : " from the PHPP")} added" +
             (hn is double h ? $": ψ {h:0.0000} W/(m·K)" : " · solve to get ψ"), error: false);
     }
@@ -141,12 +141,12 @@ public sealed partial class DrawingView : UserControl
         {
             // An element whose PHPP id isn't found in this workbook is returned unchanged, as the
             // summary promises.
-            if (f.PhppId is null || phpp.Assemblies.FirstOrDefault(a => a.Id == f.PhppId) is not { U: { } liveU } live) return f;
+            if (f.PhppId is null || phpp.FindUValue(f.PhppId) is not { } live) return f;
             // Both U and name must match for an element to count as unchanged; a renamed
             // construction is also carried over.
-            if (Math.Abs(liveU - f.U) < 1e-9 && string.Equals(live.Name, f.Name, StringComparison.Ordinal)) return f;
-            changed.Add($"{f.Name} {f.U:0.###} → {liveU:0.###}");
-            return f with { U = liveU, Name = live.Name };
+            if (Math.Abs(live.U - f.U) < 1e-9 && string.Equals(live.Name, f.Name, StringComparison.Ordinal)) return f;
+            changed.Add($"{f.Name} {f.U:0.###} → {live.U:0.###}");
+            return f with { U = live.U, Name = live.Name };
         }).ToList();
         if (changed.Count == 0) return false;
         doc.ReportInfo = doc.ReportInfo with { Flanks = flanks };
@@ -191,7 +191,7 @@ public sealed partial class DrawingView : UserControl
             catch (Exception ex) { Toast("Couldn't save the 1D elements: " + ex.Message, error: true); return; }
             UpdateSummary();
             if (_canvas.Result is not null) ResultsChanged?.Invoke(_canvas.Result, doc);   // ψ moved
-            var psi = _canvas.Result is null ? null : PdfReport.EngineNumbers(_canvas.Result, elements).Item6;
+            var psi = _canvas.Result is null ? null : PdfReport.EngineNumbers(_canvas.Result, elements).psiWmK;
             Toast(elements.Count == 0 ? "1D elements cleared: L2D only" :
                 $"{elements.Count} 1D element{(elements.Count == 1 ? "" : "s")} saved" + (psi is double p ? $": ψ {p:0.0000} W/(m·K)" : " · solve to get ψ"), error: false);
             win.Close();

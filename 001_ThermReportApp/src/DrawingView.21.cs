@@ -77,7 +77,7 @@ public sealed partial class DrawingView
             doc.ReportInfo = new DrawingDoc.SavedReport("Three-layer wall (test)", "Test drive", kT);
             UpdateSummary();
             var nums = PdfReport.EngineNumbers(wallResult, doc.ReportInfo.Flanks);
-            log.Add($"report: L2D {nums.Item4:0.000000}, Σ U·l {nums.Item7:0.000000}, ψ {nums.Item6:0.000000} W/(m·K) (should be ~0)");
+            log.Add($"report: L2D {nums.l2DWmK:0.000000}, Σ U·l {nums.sumULWmK:0.000000}, ψ {nums.psiWmK:0.000000} W/(m·K) (should be ~0)");
             // The cut runs along the interior face at x 133 from y 0 to y 600, which is the same
             // line as the element segment above.
             var cut = OneDFromDrawing.Cut(doc, new double[] { 133, 0, 133, 600 }, out var cutNote);
