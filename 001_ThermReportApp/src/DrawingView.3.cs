@@ -244,7 +244,12 @@ public sealed partial class DrawingView : UserControl
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
         await Task.Delay(300);
         using var bmp = new RenderTargetBitmap(new PixelSize((int)Bounds.Width, (int)Bounds.Height));
+        // The bitmap starts transparent, where text over a see-through button renders as blots:
+        // the window's background goes under the view for the shot, as it is on screen.
+        var own = Background;
+        Background = Host?.Background ?? Ui.CanvasBg;
         bmp.Render(this);
+        Background = own;
         bmp.Save(Path.Combine(dir, name));
     }
 

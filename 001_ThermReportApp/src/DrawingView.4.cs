@@ -90,7 +90,7 @@ public sealed partial class DrawingView : UserControl
                 // click-to-erase mode.
                 if (_canvas.Selected.Count > 0 || _canvas.SelectedSegs.Count > 0) { DeleteSelected(); return; }
                 StartTool("erase"); return;
-            case "xl" or "xline": StartTool("tape"); return;
+            case "xl" or "xline": StartTool("xline"); return;
             case "cl" or "tape" or "t": StartTool("tape"); return;
             case "p" or "pr" or "protractor": StartTool("protractor"); return;
             case "tr" or "trim": StartTool("trim"); return;
@@ -246,6 +246,7 @@ public sealed partial class DrawingView : UserControl
             // A circle's radius.
             if (_canvas.Tool == "circle" && _canvas.Pending.Count == 1) { AddCircle(_canvas.Pending[0], len1); return; }
             if (_canvas.Pending.Count == 0) { Toast("Click or type the first point first", true); return; }
+            if (len1 == 0) { Finish(); return; }   // a length of 0 ends the command, as Enter does
             // A length: continue in the direction of travel (cursor, constrained).
             Vec d = _canvas.Constrain(_canvas.CursorWorld) - last;
             if (d.Len < 1e-9) d = new Vec(1, 0);

@@ -16,8 +16,8 @@ public static class Headless
         // The user's own settings, licence and caches stay untouched: all of them go to a scratch
         // folder, and the licence server is one that isn't there.
         var home = Directory.CreateTempSubdirectory("thermreport-app-tests").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
         Environment.SetEnvironmentVariable("LANVITOR_LICENCE_STORE", Path.Combine(home, "licence.json"));
         Environment.SetEnvironmentVariable("LANVITOR_LICENCE_URL", "http://127.0.0.1:9");
         return HeadlessUnitTestSession.StartNew(typeof(Headless));

@@ -105,8 +105,22 @@ public static class Tracer
         // Specks go before joining; afterwards, so do the stubs left inside a junction, which are
         // shorter than the strokes are wide.
         segs.RemoveAll(s => Vec.Dist(s.A, s.B) < o.MinLength);
-        return Join(segs, gap, o.Tolerance).Where(s => Vec.Dist(s.A, s.B) >= 1.5 * width)
-            .Select(s => new Line(s.A.X, s.A.Y, s.B.X, s.B.Y)).ToList();
+        var joined = Join(segs, gap, o.Tolerance).Where(s => Vec.Dist(s.A, s.B) >= 1.5 * width).ToList();
+        // The junction's own pixels (a corner, a T) are left out, so the lines meeting there stop
+        // short of it: an end runs on (or back) to where it meets another line, when that's within gap.
+        for (int i = 0; i < joined.Count; i++)
+            for (int j = 0; j < joined.Count; j++)
+            {
+                var ((a, b), (c, e)) = (joined[i], joined[j]);
+                double den = Vec.Cross(b - a, e - c);
+                if (Math.Abs(den) < 1e-9) continue;               // parallel (or itself)
+                Vec x = a + (b - a) * (Vec.Cross(c - a, e - c) / den);
+                double u = Vec.Dot(x - c, e - c) / (e - c).Len;      // how far along the other line
+                if (u < -gap || u > (e - c).Len + gap) continue;
+                if (Vec.Dist(x, a) <= gap) joined[i] = (x, b);
+                else if (Vec.Dist(x, b) <= gap) joined[i] = (a, x);
+            }
+        return joined.Select(s => new Line(s.A.X, s.A.Y, s.B.X, s.B.Y)).ToList();
     }
 
     /// <summary>Zhang–Suen thinning: boundary pixels are peeled off in two alternating passes (south-east,

@@ -72,6 +72,10 @@ public sealed class ReportProject
         ("Sill", "KB", "bottom"),
     ];
 
+    /// <summary>THERM writes .THM, the THERM stand-in and other tools .thm: names match in any case.</summary>
+    static readonly EnumerationOptions ThmAll = new() { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = true },
+        ThmTop = new() { MatchCasing = MatchCasing.CaseInsensitive };
+
     static readonly string[] Stop =
         ["the", "and", "with", "to", "mm", "of", "thm", "calc", "2d", "b"];
 
@@ -529,10 +533,10 @@ public sealed class ReportProject
     {
         if (!Directory.Exists(root)) return [];
         var fromDirs = Directory.GetDirectories(root)
-            .Where(d => Directory.EnumerateFiles(d, "*.THM", SearchOption.AllDirectories).Any())
+            .Where(d => Directory.EnumerateFiles(d, "*.THM", ThmAll).Any())
             .GroupBy(d => Regex.Replace(Path.GetFileName(d), @"-\d{6}$", ""), StringComparer.OrdinalIgnoreCase)
             .Select(g => g.OrderByDescending(d => Path.GetFileName(d), StringComparer.OrdinalIgnoreCase).First());
-        var files = Directory.GetFiles(root, "*.THM", SearchOption.TopDirectoryOnly)
+        var files = Directory.GetFiles(root, "*.THM", ThmTop)
             .Select(f => StemOf(f))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .GroupBy(st => Regex.Replace(st, @"-\d{6}$", ""), StringComparer.OrdinalIgnoreCase)
@@ -573,10 +577,10 @@ public sealed class ReportProject
     public static string[] ThmFiles(string source)
     {
         if (!IsLoose(source))
-            return !Directory.Exists(source) ? [] : Directory.GetFiles(source, "*.THM", SearchOption.AllDirectories);
+            return !Directory.Exists(source) ? [] : Directory.GetFiles(source, "*.THM", ThmAll);
         var parent = Path.GetDirectoryName(source);
         var stem = Path.GetFileName(source)[LooseMark.Length..];
-        return !Directory.Exists(parent) ? [] : Directory.GetFiles(parent, "*.THM", SearchOption.TopDirectoryOnly)
+        return !Directory.Exists(parent) ? [] : Directory.GetFiles(parent, "*.THM", ThmTop)
             .Where(f => string.Equals(StemOf(f), stem, StringComparison.OrdinalIgnoreCase)).ToArray();
     }
 
