@@ -198,6 +198,10 @@ public sealed partial class DrawingView : UserControl
             + "moisture check; no effect on heat");
         _temps.IsCheckedChanged += (_, _) => _canvas.ShowTemps = _temps.IsChecked == true;
         _mould.IsCheckedChanged += (_, _) => _canvas.ShowMould = _mould.IsChecked == true;
+        // The mould map is drawn over the materials, not over the temperatures: showing it takes
+        // the temperatures off, and either switch redraws the canvas.
+        _mould.IsCheckedChanged += (_, _) => { if (_mould.IsChecked == true) _temps.IsChecked = false; _canvas.InvalidateVisual(); };
+        _temps.IsCheckedChanged += (_, _) => _canvas.InvalidateVisual();
         FillBcPick();
         // Index 1 selects the second entry that FillBcPick adds, so FillBcPick must add at least
         // two rows or this assignment has nothing to select.

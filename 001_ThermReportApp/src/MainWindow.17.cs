@@ -444,6 +444,8 @@ public sealed partial class MainWindow : Window
             names.AddRange(owner._phpp!.Assemblies.Select(x => x.Id + " " + x.Name));
             owner.Save();
             BuildRows();
+            // NewOneDAsync's refresh rebuilt the editor before the row was added: show the new one.
+            owner.SelectTb(owner._tbList.SelectedItem as TbItem);
             owner.Toast($"{s.Name}: added 1D {el.Label} (U {el.U:0.000}); set its length");
         }
     }

@@ -298,6 +298,8 @@ public sealed partial class MainWindow : Window
         }
         var sel1 = (_tbList.ItemsSource as IEnumerable<TbItem>)?.FirstOrDefault(t => form.IsMade(t));
         if (sel1 != null) _tbList.SelectedItem = sel1;
+        // The editor was rebuilt by RefreshOwn before the title followed the rename: show it again.
+        if (existing != null) SelectTb(sel1);
         // Saved a second time so the renamed title is written too.
         Save();
         Toast((existing == null ? "Detail added: " + made.Name + " · now draw it (New drawing) or link its THERM files" : "Detail saved: " + made.Name));

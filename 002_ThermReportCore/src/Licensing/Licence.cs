@@ -88,7 +88,7 @@ public static class Licence
 
     static string StorePath =>
         Environment.GetEnvironmentVariable("LANVITOR_LICENCE_STORE")
-        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                         "LANVITOR Junction", "licence.json");
 
     /// <summary>

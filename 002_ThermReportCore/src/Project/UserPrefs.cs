@@ -32,7 +32,7 @@ public sealed class UserPrefs
     }
 
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LANVITOR Junction", "prefs.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "LANVITOR Junction", "prefs.json");
 
     public static UserPrefs Load()
     {

@@ -1,0 +1,388 @@
+using System.Globalization;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
+using SkiaSharp;
+using ThermReport.Core.Drawing;
+using ThermReport.Core.Engine;
+using ThermReport.Core.Licensing;
+using Xunit;
+
+// Every test of this assembly runs on the one UI thread of the one headless App, and the workbench
+// tests switch the licence gate off around a solve as the program's own self-run drivers do: the
+// tests run one after another, so no other test sees that.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ThermReport.App.Tests;
+
+/// <summary>The drawing workbench (PROJECT.md jobs 17–31) driven as a user drives it: commands typed
+/// into the command box and Enter, clicks on the canvas, the toolbar and the menus.</summary>
+public class WorkbenchTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("workbench-tests").FullName;
+
+    /// <summary>Runs an async test body on the UI thread to its end: Headless.Run hands the body's
+    /// task back unawaited, and nothing runs the UI thread's queue between dispatches.</summary>
+    static async Task OnUi(Func<Task> body)
+    {
+        Task? run = null;
+        await Headless.Run(() =>
+        {
+            run = body();
+            var end = new CancellationTokenSource();
+            run.ContinueWith(_ => end.Cancel(), TaskScheduler.Default);
+            if (!run.IsCompleted) Avalonia.Threading.Dispatcher.UIThread.MainLoop(end.Token);
+            return Task.CompletedTask;
+        });
+        await run!;
+    }
+    public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+    // ——— jobs ———
+
+    [Fact]
+    public Task CommandLineDrawsAWallAndEditsIt() => OnUi(async () =>
+    {
+        var b = await Bench.OpenAsync();
+        b.Type("REC", "0,0", "@200,600");                              // a point, then @dx,dy
+        b.Type("L", "200,0", "@100<0", "@0,600", "@-100,0", "");       // @length<angle; Enter ends the line
+        Assert.Equal(2, b.Doc.Count);
+        b.Type("L", "50,-20", "50,620", "0");                          // a typed 0 ends the line, as Enter does
+        Assert.True(b.Line(50, -20, 50, 620));
+        b.Type("Z", "TR");                                             // fit, then trim both overhangs
+        b.Click(50, -10);
+        b.Click(50, 610);
+        b.Type("");
+        Assert.True(b.Line(50, 0, 50, 600));
+        Assert.Equal(3, b.Doc.Count);
+        b.Type("U");
+        Assert.True(b.Line(50, 0, 50, 620));                           // one trim undone
+        b.Type("REDO");
+        Assert.True(b.Line(50, 0, 50, 600));
+        b.Type("XL", "0,0", "H", "XL", "0,0", "V");                    // construction lines through one point
+        Assert.Equal(new[] { (0.0, 0.0, 1.0, 0.0), (0, 0, 0, 1) },
+            b.Doc.XLines.Select(x => (x.A.X, x.A.Y, Math.Round(x.B.X, 9), Math.Round(x.B.Y, 9))));
+        b.Close();
+    });
+
+    [Fact]
+    public Task TypedWallIsPaintedBoundedSolvedExplainedAndReported() => OnUi(async () =>
+    {
+        var b = await Bench.OpenAsync();
+        b.Type("REC", "0,0", "@200,600", "REC", "200,0", "@100,600", "Z");
+        b.Key(Key.Escape);
+        b.Paint(100, 300, "Softwood");
+        b.Paint(250, 300, "Mineral wool");
+        b.SetBoundary(0, 300, "Exterior");
+        b.SetBoundary(300, 300, "Interior, heat flow horizontal");
+        Assert.Equal(0, b.Doc.Undefined);
+        await b.SolveAsync();
+        // In series: Rse 0.04 + 200 mm at λ 0.13 + 100 mm at λ 0.035 + Rsi 0.13, over 600 mm and 20 K.
+        double r = 0.04 + 0.2 / 0.13 + 0.1 / 0.035 + 0.13, l2d = 0.6 / r, tsi = 20 - 20 / r * 0.13;
+        Assert.Equal(l2d, b.Number("L2D / ψ"), 3);
+        Assert.Equal(tsi, b.Number("Surface (θsi,min / fRsi)"), 2);
+        Assert.Equal(tsi / 20, b.Number("Surface (θsi,min / fRsi)", 1), 3);
+        b.Menu("How it's calculated…");
+        var why = await b.OwnedAsync(x => x.GetVisualDescendants().OfType<SelectableTextBlock>().Any());
+        Assert.Contains(why.GetVisualDescendants().OfType<SelectableTextBlock>(), t => t.Text!.Contains("L2D = Φ / (θi − θe)"));
+        why.Close();
+        var pdf = Path.Combine(_dir, "wall.pdf");
+        b.View.WriteReport(pdf);                                        // what Report (PDF)… writes where the user picks
+        Assert.StartsWith("%PDF", File.ReadAllText(pdf)[..4]);
+        b.Close();
+    });
+
+    [Fact]
+    public Task DxfImportIsPaintedSavedReopenedAndExportedForTherm() => OnUi(async () =>
+    {
+        var dxf = WriteDxf(Path.Combine(_dir, "wall.dxf"));
+        var b = await Bench.OpenAsync(dxf);
+        Assert.Equal((2, 2), (b.Doc.Count, b.Doc.Undefined));
+        b.Paint(100, 300, "Softwood");
+        b.SetBoundary(0, 300, "Exterior");
+        b.Key(Key.S, RawInputModifiers.Control);                       // Ctrl+S: the drawing beside its DXF
+        b.Close();
+        var again = await Bench.OpenAsync(dxf);
+        Assert.Equal("Softwood", again.Doc.Material[again.Doc.HitTest(new Vec(100, 300))!.Value]);
+        Assert.Null(again.Doc.Material[again.Doc.HitTest(new Vec(250, 300))!.Value]);
+        Assert.Single(again.Doc.BcOf);
+        // Export for THERM writes a DXF R12 of closed polygons, one a region, which imports back as the same regions.
+        var r12 = Path.Combine(_dir, "wall-therm.dxf");
+        Assert.Equal(2, again.Doc.ExportTherm(r12, 0.3));
+        await again.View.LoadAsync(r12);
+        Assert.Equal(2, again.Doc.Count);
+        again.Close();
+    });
+
+    [Fact]
+    public Task PdfAndPictureImportAsLineWorkAndTracedLines() => OnUi(async () =>
+    {
+        var b = await Bench.OpenAsync();
+        string vector = Path.Combine(_dir, "wall.pdf"), picture = Path.Combine(_dir, "wall.png");
+        using (var doc = new PdfDocument())
+        {
+            var page = doc.AddPage();
+            page.Width = XUnit.FromPoint(600); page.Height = XUnit.FromPoint(400);
+            using (var g = XGraphics.FromPdfPage(page))
+            {
+                g.DrawRectangle(new XPen(XColors.Black, 1), 100, 50, 300, 300);
+                g.DrawLine(new XPen(XColors.Black, 1), 250, 50, 250, 350);
+            }
+            doc.Save(vector);
+        }
+        using (var bmp = new SKBitmap(new SKImageInfo(600, 400, SKColorType.Bgra8888, SKAlphaType.Premul)))
+        {
+            using (var c = new SKCanvas(bmp))
+            using (var pen = new SKPaint { Color = SKColors.Black, StrokeWidth = 3, IsAntialias = true, Style = SKPaintStyle.Stroke })
+            {
+                c.Clear(SKColors.White);
+                c.DrawRect(100, 50, 300, 300, pen);
+                c.DrawLine(250, 50, 250, 350, pen);
+            }
+            using var f = File.Create(picture);
+            bmp.Encode(f, SKEncodedImageFormat.Png, 100);
+        }
+        // The user's part in the import window: scale 1 : 10, then OK.
+        PdfImportWindow.TestHook = async w => { w.Scale1In = 10; await w.SetImageScaleOnceAsync(); w.Accept(); };
+        try
+        {
+            await b.View.ImportPdfAsync(vector);
+            Assert.Equal(("PDF", 2), (b.Doc.Import.Version, b.Doc.Count));
+            Assert.NotNull(b.Doc.Underlay);
+            // A picture goes in as a one-page PDF and is traced: the rectangle's traced sides meet at
+            // its corners, so it closes into the two regions drawn.
+            await b.View.ImportPdfAsync(PdfFile.ImageToPdf(picture));
+            Assert.StartsWith("auto-traced", b.Doc.Import.Version);
+            Assert.Equal(2, b.Doc.Count);
+            // At 1 : 10 a picture's pixel (one point) is 3.53 mm: the middle line stands 150 px from the left side.
+            var xs = b.Doc.Import.Segments.Where(s => Math.Abs(s.A.X - s.B.X) < 1).Select(s => s.A.X).Order().ToList();
+            Assert.InRange(xs[1] - xs[0], 150 * 25.4 / 72 * 10 - 2, 150 * 25.4 / 72 * 10 + 2);
+        }
+        finally { PdfImportWindow.TestHook = null; }
+        b.Close();
+    });
+
+    [Fact]
+    public Task MaterialDialogAddsAMaterialToTheListAndTheLibrary() => OnUi(async () =>
+    {
+        var b = await Bench.OpenAsync();
+        const string name = "Test board (workbench test)";
+        try
+        {
+            b.Click(b.Button("+ Material…"));
+            var dlg = await b.OwnedAsync(w => w.Title == "Add a material");
+            TextBox Field(string hint) => dlg.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText?.StartsWith(hint) == true);
+            var add = dlg.GetVisualDescendants().OfType<Button>().First(x => (x.Content as TextBlock)?.Text == "Add material");
+            Field("e.g. Cork").Text = "Softwood";
+            Field("λ").Text = "0.042";
+            Bench.Press(add);
+            Assert.Equal("“Softwood” is a built-in material: choose another name", b.Toast);
+            Field("e.g. Cork").Text = name;
+            Bench.Press(add);
+            Assert.Equal(0.042, Materials.Find(name)!.Lambda);
+            Assert.Equal(name, Materials.All.ElementAt(b.List.SelectedIndex).Name);    // selected for painting
+            Assert.Contains(ThermReport.Core.Project.UserPrefs.Load().Materials, m => m.Name == name);
+            dlg.Close();
+        }
+        finally
+        {
+            Materials.Custom.RemoveAll(m => m.Name == name);
+            var prefs = ThermReport.Core.Project.UserPrefs.Load();
+            if (prefs.Materials.RemoveAll(m => m.Name == name) > 0) prefs.Save();
+        }
+        b.Close();
+    });
+
+    // ——— rules and error paths ———
+
+    [Fact]
+    public Task CommandLineRefusesWhatItCannotRead() => OnUi(async () =>
+    {
+        var b = await Bench.OpenAsync();
+        b.Type("FOO");
+        Assert.StartsWith("Unknown command \"FOO\"", b.Toast);
+        b.Type("L", "10,10", "1,2,3");                                  // not a point
+        Assert.StartsWith("Couldn't read \"1,2,3\"", b.Toast);
+        b.Type("@5<", "", "");
+        Assert.StartsWith("Couldn't read \"@5<\"", b.Toast);
+        Assert.Empty(b.Doc.UserSegs);                                   // one point pending: no line
+        b.Key(Key.Escape);
+        b.Type("REC", "0,0", "@0,100");                                 // no width
+        Assert.Equal("A rectangle needs width and height", b.Toast);
+        b.Type("C", "50,50", "0");
+        Assert.Equal("The radius must be more than 0", b.Toast);
+        Assert.Empty(b.Doc.UserSegs);
+        b.Close();
+    });
+
+    [Fact]
+    public Task SolveIsRefusedWithoutALicenceAndBeforeBoundaries() => OnUi(async () =>
+    {
+        var b = await Bench.OpenAsync();
+        b.Type("REC", "0,0", "@200,600");                              // filled with the selected material
+        b.Key(Key.Escape);
+        Assert.Equal(0, b.Doc.Undefined);
+        Assert.True(Licence.Enforced);
+        b.Click(b.Button("Solve"));
+        Assert.StartsWith("Solving and exporting need", b.Toast);
+        var licence = await b.OwnedAsync(w => w is LicenceWindow);
+        licence.Close();
+        await b.SolveAsync(wait: false);
+        Assert.Equal("Couldn't solve: Set at least one interior and one exterior boundary (Boundaries mode) before solving.", b.Toast);
+        Assert.DoesNotContain("Settled", b.Box("3 · Solve"));
+        b.Close();
+    });
+
+    static string WriteDxf(string path)
+    {
+        var s = new System.Text.StringBuilder("0\nSECTION\n2\nHEADER\n9\n$INSUNITS\n70\n4\n0\nENDSEC\n0\nSECTION\n2\nENTITIES\n");
+        foreach (var (x0, x1) in new[] { (0, 200), (200, 300) })
+        {
+            var p = new[] { (x0, 0), (x1, 0), (x1, 600), (x0, 600) };
+            for (int i = 0; i < 4; i++)
+                s.Append($"0\nLINE\n8\nWALL\n10\n{p[i].Item1}\n20\n{p[i].Item2}\n11\n{p[(i + 1) % 4].Item1}\n21\n{p[(i + 1) % 4].Item2}\n");
+        }
+        File.WriteAllText(path, s.Append("0\nENDSEC\n0\nEOF\n").ToString());
+        return path;
+    }
+
+    /// <summary>A workbench window and the controls a user reaches in it.</summary>
+    sealed class Bench
+    {
+        public readonly DrawingWindow W;
+        public DrawingView View => W.View;
+        public DrawingDoc Doc => View.Doc!;
+        readonly TextBox _cmd;
+        readonly Control _canvas;
+        public ListBox List => W.GetVisualDescendants().OfType<ListBox>().First(l => l.ItemCount == Materials.All.Count());
+
+        Bench(DrawingWindow w)
+        {
+            W = w;
+            _cmd = w.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText?.StartsWith("Command:") == true);
+            _canvas = w.GetVisualDescendants().OfType<Control>().First(c => c.GetType().Name == "DrawingCanvas");
+        }
+
+        /// <summary>The workbench in its own window, as --drawing opens it (on a DXF, or a new drawing).</summary>
+        public static async Task<Bench> OpenAsync(string? dxf = null)
+        {
+            var w = new DrawingWindow(dxf) { Title = "LANVITOR Junction — AUTOMATED TEST" };
+            w.Show();
+            for (int i = 0; i < 200 && (w.View.Doc is null || dxf != null && w.View.Doc.Count == 0); i++) await Task.Delay(20);
+            await Task.Delay(50);
+            return new Bench(w);
+        }
+
+        public void Close() => W.Close();
+
+        /// <summary>Each line typed into the command box, then Enter.</summary>
+        public void Type(params string[] lines)
+        {
+            foreach (var line in lines)
+            {
+                _cmd.Focus();
+                if (line.Length > 0) W.KeyTextInput(line);
+                Key(Avalonia.Input.Key.Enter);
+            }
+        }
+
+        public void Key(Key key, RawInputModifiers mods = RawInputModifiers.None)
+        {
+            W.KeyPress(key, mods, PhysicalKey.None, null);
+            W.KeyRelease(key, mods, PhysicalKey.None, null);
+        }
+
+        /// <summary>A left click on the canvas at a drawing point (mm).</summary>
+        public void Click(double x, double y)
+        {
+            var at = (Point)_canvas.GetType().GetMethod("ToScreen")!.Invoke(_canvas, new object[] { new Vec(x, y) })!;
+            ClickAt(_canvas.TranslatePoint(at, W)!.Value);
+        }
+
+        public void Click(Control c) => ClickAt(c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), W)!.Value);
+
+        void ClickAt(Point p)
+        {
+            W.MouseMove(p);
+            W.MouseDown(p, MouseButton.Left);
+            W.MouseUp(p, MouseButton.Left);
+        }
+
+        public static void Press(Button b) => b.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+        public Button Button(string text) => W.GetVisualDescendants().OfType<Button>().First(x => (x.Content as TextBlock)?.Text == text);
+
+        public ToggleButton Toggle(string text) => W.GetVisualDescendants().OfType<ToggleButton>().First(x => (x.Content as TextBlock)?.Text == text);
+
+        /// <summary>The paint bucket with a material from the list, on the region at a point.</summary>
+        public void Paint(double x, double y, string material)
+        {
+            List.SelectedIndex = Materials.All.ToList().FindIndex(m => m.Name == material);
+            if (Toggle("Paint bucket").IsChecked != true) Click(Toggle("Paint bucket"));
+            Click(x, y);
+        }
+
+        /// <summary>Boundaries mode, a click on the outside edge at a point, the condition picked, Set.</summary>
+        public void SetBoundary(double x, double y, string bc)
+        {
+            if (Toggle("Boundaries").IsChecked != true) Click(Toggle("Boundaries"));
+            Click(x, y);
+            W.GetVisualDescendants().OfType<ComboBox>().First(c => c.ItemCount == Bc.All.Count())
+                .SelectedIndex = Bc.All.ToList().FindIndex(c => c.Name.StartsWith(bc));
+            Click(Button("Set"));
+        }
+
+        /// <summary>The Solve button with the licence gate off, as the program's own self-run drivers have it.</summary>
+        public async Task SolveAsync(bool wait = true)
+        {
+            bool was = Licence.Enforced;
+            Licence.Enforced = false;
+            try
+            {
+                Click(Button("Solve"));
+                for (int i = 0; i < 500 && Toast.StartsWith("Meshing"); i++) await Task.Delay(20);
+            }
+            finally { Licence.Enforced = was; }
+            if (wait) Assert.StartsWith("Solved", Toast);
+        }
+
+        public void Menu(string header)
+        {
+            IEnumerable<MenuItem> All(IEnumerable<object?> items) =>
+                items.OfType<MenuItem>().SelectMany(m => All(m.Items).Prepend(m));
+            var item = All(W.GetVisualDescendants().OfType<Menu>().First().Items).First(m => m.Header as string == header);
+            item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        }
+
+        public async Task<Window> OwnedAsync(Func<Window, bool> which)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                if (W.OwnedWindows.FirstOrDefault(which) is { } w) return w;
+                await Task.Delay(20);
+            }
+            throw new Xunit.Sdk.XunitException("No such window opened");
+        }
+
+        /// <summary>A summary box's value under its heading.</summary>
+        public string Box(string heading) => ((W.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == heading)
+            .Parent as StackPanel)!.Children[1] as TextBlock)!.Text ?? "";
+
+        /// <summary>The n-th number in a summary box.</summary>
+        public double Number(string heading, int n = 0) => double.Parse(
+            System.Text.RegularExpressions.Regex.Matches(Box(heading), @"\d+\.\d+")[n].Value, CultureInfo.InvariantCulture);
+
+        public string Toast => W.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.MaxWidth == 700)?.Text ?? "";
+
+        /// <summary>A drawn straight line between two points, either way round.</summary>
+        public bool Line(double x1, double y1, double x2, double y2) => Doc.UserSegs.Any(s => !s.IsArc &&
+            (Vec.Dist(s.A, new Vec(x1, y1)) < 1e-6 && Vec.Dist(s.B, new Vec(x2, y2)) < 1e-6 ||
+             Vec.Dist(s.B, new Vec(x1, y1)) < 1e-6 && Vec.Dist(s.A, new Vec(x2, y2)) < 1e-6));
+    }
+}
