@@ -45,7 +45,7 @@ public sealed partial class DrawingView : UserControl
             // THERM's, with an explicit sign. For example, 10.5 against 10.0 prints +5.0 %. A
             // THERM flow of zero gives infinity or NaN rather than an exception.
             Toast($"THERM results: {res.Count} detail(s) solved — " + string.Join(" · ",
-                res.Select(r => $"{r.Name}: Junction solver {((r.JunctionInteriorFlow / r.ThermInteriorFlow) - 1) * 100:+0.0;-0.0} % vs THERM")), false);
+                res.Select(r => $"{r.Name}: Junction solver {((r.JunctionInteriorFlow / r.ThermInteriorFlow) - 1) * 100:+0.0;-0.0;0.0} % vs THERM")), false);
         }
         catch (Exception ex) { Toast("Couldn't read the THERM results: " + ex.Message, true); }
     }

@@ -77,8 +77,8 @@ public sealed partial class MainWindow : Window
                 : "not solved yet")
                 + (dr.Therm is { } th
                     ? $"\nTHERM 7.8 ({dr.ThermSolvedAt:dd/MM/yyyy}): Φ {th.ThermInteriorFlow:0.0000} W/m, θsi,min {th.ThermMinInteriorT:0.00} °C"
-                        + $" · Junction solver {(th.JunctionInteriorFlow / th.ThermInteriorFlow - 1) * 100:+0.00;-0.00} %, "
-                        + $"{th.JunctionMinInteriorT - th.ThermMinInteriorT:+0.00;-0.00} K"
+                        + $" · Junction solver {(th.JunctionInteriorFlow / th.ThermInteriorFlow - 1) * 100:+0.00;-0.00;+0.00} %, "
+                        + $"{th.JunctionMinInteriorT - th.ThermMinInteriorT:+0.00;-0.00;+0.00} K"
                         + (dr.ThermOfText != dr.Text ? " · drawing changed since: solve in THERM again" : "")
                     : "");
             row.Children.Add(new TextBlock { Text = status, Foreground = Muted, VerticalAlignment = VerticalAlignment.Center,

@@ -23,6 +23,7 @@ public static class Headless
         return HeadlessUnitTestSession.StartNew(typeof(Headless));
     });
 
-    /// <summary>Runs <paramref name="body"/> on the UI thread of the shared session.</summary>
-    public static Task Run(Func<Task> body) => Session.Value.Dispatch(body, CancellationToken.None);
+    /// <summary>Runs <paramref name="body"/> on the UI thread of the shared session, to its end.</summary>
+    public static Task Run(Func<Task> body) =>
+        Session.Value.Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
 }

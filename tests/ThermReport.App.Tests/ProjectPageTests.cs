@@ -123,7 +123,7 @@ public class ProjectPageTests : IDisposable
         (wiz.Area.Text, wiz.Perimeter.Text) = ("100", "40");
         Click(Btn(wiz, "Next →"));
         await Until(() => Shows(wiz, "4 Details"), "the details step");
-        Click(Btn(wiz, "Next →"));
+        Click(Btn(wiz, "Create the project"));
         await Until(() => Items(w).Count == 4, "the new project's details");
         var junct = Path.Combine(_dir, "Own.junct");
         Assert.True(File.Exists(Path.Combine(_dir, "Climate", "test.epw")));

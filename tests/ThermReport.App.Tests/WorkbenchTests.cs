@@ -92,6 +92,9 @@ public class WorkbenchTests : IDisposable
         var why = await b.OwnedAsync(x => x.GetVisualDescendants().OfType<SelectableTextBlock>().Any());
         Assert.Contains(why.GetVisualDescendants().OfType<SelectableTextBlock>(), t => t.Text!.Contains("L2D = Φ / (θi − θe)"));
         why.Close();
+        b.Click(b.Toggle("Temperatures"));                              // off: the canvas shows the materials again
+        var wood = Avalonia.Media.Color.Parse(Materials.Find("Softwood")!.Colour);
+        Assert.True(b.Pixel(100, 300) is var px && Math.Abs(px.R - wood.R) + Math.Abs(px.G - wood.G) + Math.Abs(px.B - wood.B) < 12, $"{px} on screen");
         var pdf = Path.Combine(_dir, "wall.pdf");
         b.View.WriteReport(pdf);                                        // what Report (PDF)… writes where the user picks
         Assert.StartsWith("%PDF", File.ReadAllText(pdf)[..4]);
@@ -299,10 +302,21 @@ public class WorkbenchTests : IDisposable
         }
 
         /// <summary>A left click on the canvas at a drawing point (mm).</summary>
-        public void Click(double x, double y)
+        public void Click(double x, double y) => ClickAt(Screen(x, y));
+
+        Point Screen(double x, double y) => _canvas.TranslatePoint(
+            (Point)_canvas.GetType().GetMethod("ToScreen")!.Invoke(_canvas, new object[] { new Vec(x, y) })!, W)!.Value;
+
+        /// <summary>The colour on screen at a drawing point, from a frame rendered now.</summary>
+        public Avalonia.Media.Color Pixel(double x, double y)
         {
-            var at = (Point)_canvas.GetType().GetMethod("ToScreen")!.Invoke(_canvas, new object[] { new Vec(x, y) })!;
-            ClickAt(_canvas.TranslatePoint(at, W)!.Value);
+            var p = Screen(x, y);
+            using var frame = W.CaptureRenderedFrame()!;
+            using var fb = frame.Lock();
+            var px = new byte[4];
+            System.Runtime.InteropServices.Marshal.Copy(fb.Address + (int)p.Y * fb.RowBytes + (int)p.X * 4, px, 0, 4);
+            return fb.Format == Avalonia.Platform.PixelFormat.Rgba8888
+                ? Avalonia.Media.Color.FromRgb(px[0], px[1], px[2]) : Avalonia.Media.Color.FromRgb(px[2], px[1], px[0]);
         }
 
         public void Click(Control c) => ClickAt(c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), W)!.Value);

@@ -174,7 +174,7 @@ public static class CavitySuggest
                   : ok3 != null ? $"{ok3:0} mm cavity keeps it at or below 3 (none of the depths tested reaches 1)"
                   : "no depth tested gets it to 3 or below: look at the cladding itself (coating, back-priming) and the water control layer";
             return $"{f.Name} façade: {verdict}. No cavity: {none:0.00}; " +
-                   string.Join(", ", r.Cells.Where(c => c.Facade == f.Name)
+                   string.Join(", ", r.Cells.Where(c => c.Facade == f.Name && c.DepthMm != null)
                        .Select(c => $"{c.DepthMm:0} mm {c.Peak:0.00}"));
         }).ToList();
 }

@@ -10,13 +10,14 @@ namespace ThermReport.Core.Phpp;
 public sealed class Xlsx : IDisposable
 {
     private readonly SpreadsheetDocument _doc;
+    private readonly FileStream _fs;
     private readonly string[] _shared;
 
     public Xlsx(string path)
     {
         // FileShare.ReadWrite lets the file open while the spreadsheet program holds it for
         // writing; we only ever read.
-        var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        var fs = _fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         _doc = SpreadsheetDocument.Open(fs, false);
         // A workbook without shared strings gets an empty table, so shared-string cells then read
         // as null.
@@ -82,7 +83,8 @@ public sealed class Xlsx : IDisposable
         return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : raw;
     }
 
-    public void Dispose() => _doc.Dispose();
+    // The document doesn't own the stream it was opened on, so both are closed here.
+    public void Dispose() { _doc.Dispose(); _fs.Dispose(); }
 
     /// <summary>
     /// Only double values count; a numeric-looking string gives null.
