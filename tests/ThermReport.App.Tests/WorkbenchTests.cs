@@ -26,28 +26,12 @@ namespace ThermReport.App.Tests;
 public class WorkbenchTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("workbench-tests").FullName;
-
-    /// <summary>Runs an async test body on the UI thread to its end: Headless.Run hands the body's
-    /// task back unawaited, and nothing runs the UI thread's queue between dispatches.</summary>
-    static async Task OnUi(Func<Task> body)
-    {
-        Task? run = null;
-        await Headless.Run(() =>
-        {
-            run = body();
-            var end = new CancellationTokenSource();
-            run.ContinueWith(_ => end.Cancel(), TaskScheduler.Default);
-            if (!run.IsCompleted) Avalonia.Threading.Dispatcher.UIThread.MainLoop(end.Token);
-            return Task.CompletedTask;
-        });
-        await run!;
-    }
     public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
     // ——— jobs ———
 
     [Fact]
-    public Task CommandLineDrawsAWallAndEditsIt() => OnUi(async () =>
+    public Task CommandLineDrawsAWallAndEditsIt() => Headless.Run(async () =>
     {
         var b = await Bench.OpenAsync();
         b.Type("REC", "0,0", "@200,600");                              // a point, then @dx,dy
@@ -72,7 +56,7 @@ public class WorkbenchTests : IDisposable
     });
 
     [Fact]
-    public Task TypedWallIsPaintedBoundedSolvedExplainedAndReported() => OnUi(async () =>
+    public Task TypedWallIsPaintedBoundedSolvedExplainedAndReported() => Headless.Run(async () =>
     {
         var b = await Bench.OpenAsync();
         b.Type("REC", "0,0", "@200,600", "REC", "200,0", "@100,600", "Z");
@@ -102,7 +86,7 @@ public class WorkbenchTests : IDisposable
     });
 
     [Fact]
-    public Task DxfImportIsPaintedSavedReopenedAndExportedForTherm() => OnUi(async () =>
+    public Task DxfImportIsPaintedSavedReopenedAndExportedForTherm() => Headless.Run(async () =>
     {
         var dxf = WriteDxf(Path.Combine(_dir, "wall.dxf"));
         var b = await Bench.OpenAsync(dxf);
@@ -124,7 +108,7 @@ public class WorkbenchTests : IDisposable
     });
 
     [Fact]
-    public Task PdfAndPictureImportAsLineWorkAndTracedLines() => OnUi(async () =>
+    public Task PdfAndPictureImportAsLineWorkAndTracedLines() => Headless.Run(async () =>
     {
         var b = await Bench.OpenAsync();
         string vector = Path.Combine(_dir, "wall.pdf"), picture = Path.Combine(_dir, "wall.png");
@@ -172,7 +156,7 @@ public class WorkbenchTests : IDisposable
     });
 
     [Fact]
-    public Task MaterialDialogAddsAMaterialToTheListAndTheLibrary() => OnUi(async () =>
+    public Task MaterialDialogAddsAMaterialToTheListAndTheLibrary() => Headless.Run(async () =>
     {
         var b = await Bench.OpenAsync();
         const string name = "Test board (workbench test)";
@@ -205,7 +189,7 @@ public class WorkbenchTests : IDisposable
     // ——— rules and error paths ———
 
     [Fact]
-    public Task CommandLineRefusesWhatItCannotRead() => OnUi(async () =>
+    public Task CommandLineRefusesWhatItCannotRead() => Headless.Run(async () =>
     {
         var b = await Bench.OpenAsync();
         b.Type("FOO");
@@ -225,7 +209,7 @@ public class WorkbenchTests : IDisposable
     });
 
     [Fact]
-    public Task SolveIsRefusedWithoutALicenceAndBeforeBoundaries() => OnUi(async () =>
+    public Task SolveIsRefusedWithoutALicenceAndBeforeBoundaries() => Headless.Run(async () =>
     {
         var b = await Bench.OpenAsync();
         b.Type("REC", "0,0", "@200,600");                              // filled with the selected material
