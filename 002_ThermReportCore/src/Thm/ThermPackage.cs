@@ -265,9 +265,9 @@ public static class ThermPackage
 
     public static string Summary(DetailResult r) =>
         $"{r.Name}: interior heat flow THERM {r.ThermInteriorFlow:0.0000} W/m, Junction solver {r.JunctionInteriorFlow:0.0000} W/m " +
-        $"({(r.JunctionInteriorFlow / r.ThermInteriorFlow - 1) * 100:+0.00;-0.00} %); " +
+        $"({(r.JunctionInteriorFlow / r.ThermInteriorFlow - 1) * 100:+0.00;-0.00;+0.00} %); " +
         $"lowest interior surface THERM {r.ThermMinInteriorT:0.00} °C, Junction solver {r.JunctionMinInteriorT:0.00} °C " +
-        $"({r.JunctionMinInteriorT - r.ThermMinInteriorT:+0.00;-0.00} K)";
+        $"({r.JunctionMinInteriorT - r.ThermMinInteriorT:+0.00;-0.00;+0.00} K)";
 
     /// <summary>The mail link: please-solve-this, with the privacy words bundled.</summary>
     /// <param name="zipName">Suggested filename shown in the mail; the attachment is the zip, wherever it is.</param>
