@@ -195,7 +195,7 @@ public sealed partial class DrawingView : UserControl
     }
 
     /// <summary>Where the 1D runs are cached.</summary>
-    static string OneDCacheDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LANVITOR Junction", "moisture_cache");
+    static string OneDCacheDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "LANVITOR Junction", "moisture_cache");
 
     /// <summary>A run's display name: the drawing's own build-up name, or the assembly with its stud path or bay.</summary>
     static string RunName(MoistureResult r) => r.AssemblyId == "drawing" ? r.AssemblyName : $"{r.AssemblyId} {(r.Path == "stud" ? "stud path" : "bay")}";

@@ -126,7 +126,7 @@ public sealed class PdfFile : IDisposable
     public static string ImageToPdf(string imagePath)
     {
         byte[] raw = File.ReadAllBytes(imagePath);
-        string dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        string dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                                   "LANVITOR Junction", "Pictures");
         Directory.CreateDirectory(dir);
         string pdf = System.IO.Path.Combine(dir, System.IO.Path.GetFileNameWithoutExtension(imagePath) + "-"
