@@ -443,9 +443,6 @@ internal sealed partial class DrawingCanvas : Control {
 
     public bool GridSnap { get; set; }
 
-    /// <summary>What a pick snaps to when no geometry is in reach: nothing more, or the grid.</summary>
-    public SnapMode Snap { get => GridSnap ? SnapMode.Grid : SnapMode.Object; set => GridSnap = value == SnapMode.Grid; }
-
     /// <summary>A fixed grid-snap spacing in mm; 0 takes the spacing of the grid shown at this zoom.</summary>
     public double Grid { get; set; }
 
@@ -1136,6 +1133,3 @@ internal sealed partial class DrawingCanvas : Control {
         InvalidateVisual();
     }
 }
-
-/// <summary>What a pick snaps to besides the drawing's own geometry.</summary>
-internal enum SnapMode { Object, Grid }

@@ -143,7 +143,7 @@ namespace ThermReport.App
                 // The corner is left as 0,0 here; GroundClick fills it in from the picked point.
                 _groundPending = new GroundSetup(b, wm, 0, 0, side.SelectedIndex == 0, m);
                 // A 10 mm grid snap keeps the picked corner on whole millimetres.
-                _canvas.Snap = SnapMode.Grid; _canvas.Grid = 10;   // whole-mm hand picks, like every build-from
+                _canvas.GridSnap = true; _canvas.Grid = 10;   // whole-mm hand picks, like every build-from
                 Ui.FitOwner(w, Host);
                 StartTool("ground");
                 Toast("Click the top outer corner of the ground: where the section's external wall face meets the slab's outer face · whole mm (10 mm grid)");

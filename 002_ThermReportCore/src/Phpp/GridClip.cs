@@ -33,8 +33,7 @@ public static class GridClip
         using var fs = new FileStream(xlsx, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         using var doc = SpreadsheetDocument.Open(fs, false);
         var wb = doc.WorkbookPart!;
-        var part = wb.Workbook.Sheets?.Elements<Sheet>().FirstOrDefault(s => s.Name == sheet) is { Id.Value: { } id }
-            ? (WorksheetPart)wb.GetPartById(id) : throw new InvalidOperationException($"no sheet “{sheet}” in the workbook");
+        var part = PhppWriter.SheetPart(wb, sheet) ?? throw new InvalidOperationException($"no sheet “{sheet}” in the workbook");
 
         SheetFormatProperties? format = null;
         Columns? columns = null;
