@@ -65,8 +65,7 @@ public sealed class PdfImportWindow : Window
         _pdf = new PdfFile(path);
         // ImportPdfAsync makes every picture into a one-page PDF in the app's Pictures folder: a
         // screenshot or scan of line art, which is what the tracer is for.
-        _picture = System.IO.Path.GetDirectoryName(path) == System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "LANVITOR Junction", "Pictures");
+        _picture = System.IO.Path.GetDirectoryName(path) == PdfFile.PicturesDir;
         Title = "Import " + System.IO.Path.GetFileName(path);
         Width = 980; Height = 760;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;

@@ -121,13 +121,16 @@ public sealed class PdfFile : IDisposable
         }
     }
 
+    /// <summary>Where <see cref="ImageToPdf"/> keeps the pages it makes of pictures.</summary>
+    public static string PicturesDir => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+                                  "LANVITOR Junction", "Pictures");
+
     /// <summary>Put a picture on a page as-is — a page of the picture's own size, one point per pixel —
     /// kept in the app's data folder under a name that carries a hash of the picture.</summary>
     public static string ImageToPdf(string imagePath)
     {
         byte[] raw = File.ReadAllBytes(imagePath);
-        string dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
-                                  "LANVITOR Junction", "Pictures");
+        string dir = PicturesDir;
         Directory.CreateDirectory(dir);
         string pdf = System.IO.Path.Combine(dir, System.IO.Path.GetFileNameWithoutExtension(imagePath) + "-"
                                        + Convert.ToHexString(SHA256.HashData(raw)).Substring(0, 10) + ".pdf");
