@@ -110,6 +110,9 @@ public sealed class CoreJobTests(WallFixture wall) : IClassFixture<WallFixture>
         // the closed polyline is one region: a triangle with a half circle bulging out below its base
         var region = Assert.Single(doc.Net.Regions);
         Assert.Equal(200 + Math.PI * 100 / 2, region.Area, 2.0);
+        // a copy saved elsewhere is not the DXF's sidecar: it keeps the lines and reopens whole
+        doc.SaveAs(Path.Combine(wall.Dir, "copy.junction.json"));
+        Assert.Single(DrawingDoc.Open(Path.Combine(wall.Dir, "copy.junction.json")).Net.Regions);
 
         static string Dxf(params string[] parts) => string.Join("\n", parts) + "\n";
     }

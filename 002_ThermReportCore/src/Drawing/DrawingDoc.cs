@@ -736,10 +736,10 @@ public sealed class DrawingDoc
         }
         // An untitled project has nowhere to write and is not saved.
         if (IsUntitled) return;
-        // A project whose source is not a .dxf (THERM, PDF or embedded) embeds its lines, as there
-        // is no drawing file to reload them from.
+        // Lines are embedded unless this file is its DXF's own sidecar, the one file Open reloads
+        // from the DXF; any other (THERM, PDF, a copy elsewhere) has no drawing file to reload from.
         File.WriteAllText(DocPath, JsonSerializer.Serialize(
-            Snapshot(!DxfPath.EndsWith(".dxf", StringComparison.OrdinalIgnoreCase)),
+            Snapshot(!(File.Exists(DxfPath) && string.Equals(SidecarFor(DxfPath), DocPath, StringComparison.OrdinalIgnoreCase))),
             new JsonSerializerOptions { WriteIndented = true }));
     }
 
