@@ -54,7 +54,7 @@ internal sealed partial class DrawingCanvas : Control {
     public event Action SelectionChanged; // raised when Selected changes
 
     string _tool = "";
-    public bool CrosshairAlways { get; set; } = Core.Project.UserPrefs.Load().CrosshairAlways;
+    public bool CrosshairAlways { get; set { field = value; SyncCursor(true); InvalidateVisual(); } } = Core.Project.UserPrefs.Load().CrosshairAlways;
 
     public string Tool {
         get => _tool;
@@ -91,13 +91,13 @@ internal sealed partial class DrawingCanvas : Control {
     public HashSet<int> Selected { get; } = new();
     public HashSet<long> SelectedEdges { get; } = new();   // boundary edge keys, for brush/nudge
     public HashSet<Seg> SelectedSegs { get; } = new();
-    public bool ShowUnderlay { get; set; } = true;
+    public bool ShowUnderlay { get; set { field = value; InvalidateVisual(); } } = true;
 
     double _scale = 1;
     List<(IBrush Colour, StreamGeometry Fill)> _bands = new();
     readonly List<(Vec At, string Text)> _isoLabels = new();   // wherever each level's isotherm can be read off
 
-    public bool ShowIsotherms { get; set; } = true;
+    public bool ShowIsotherms { get; set { field = value; InvalidateVisual(); } } = true;
     public bool ShowGrid { get; set; } = true;
     public bool ShowRulers { get; set; } = true;
 
