@@ -161,15 +161,20 @@ public sealed partial class MainWindow : Window
         // External dimensions (PHPP Areas tool)
         var conv = new CheckBox { Content = "Convert to external dimensions (PHPP Areas tool)", IsChecked = s.Conversion != null };
         var convPanel = new StackPanel { Spacing = 4, IsVisible = s.Conversion != null };
+        // The Δθ/Δd rows of the conversion, one per area.
+        var convRows = new StackPanel { Spacing = 4 };
         conv.IsCheckedChanged += (_, _) =>
         {
             convPanel.IsVisible = conv.IsChecked == true;
-            // Unticking throws away the conversion, and ticking again starts from a new, empty
-            // Conversion.
-            s.Conversion = conv.IsChecked == true ? new PhppConversion() : null;
+            // Unticking throws away the conversion, and ticking again starts from the proposed
+            // areas (the 1D elements, and the slab on ground for a ground side).
+            s.Conversion = conv.IsChecked == true ? ReportProject.DefaultConversion(s, _phpp) : null;
+            BuildConversion(s, convRows);
             RenderReport();
             Save();
         };
+        BuildConversion(s, convRows);
+        convPanel.Children.Add(convRows);
         convPanel.Children.Add(Note("PHPP Areas tool — print this screen: fz column = external line, fi column = internal line."));
         convPanel.Children.Add(Note("External ψ(o) = ψ(i) × fi ÷ fz.   Thickness at the 2D section = internal distance along the wall.   New external length = total − thickness × (count of the number at the corner).   Box dimensions swap when MOULD sits on the right."));
         panel.Children.Add(conv);

@@ -135,31 +135,6 @@ public sealed partial class MainWindow : Window
 
             // The U conversion to external dimensions: off by default, switching it on proposes the areas
             var convPanel = new StackPanel { Spacing = 6, IsVisible = side.Conversion != null };
-            void BuildConversion()
-            {
-                convPanel.Children.Clear();
-                if (side.Conversion == null) return;
-                foreach (var ar in side.Conversion.Areas)
-                {
-                    var area = ar;
-                    var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-                    // Ground areas are read-only here and their Δθ is never written back from the
-                    // box.
-                    var dt = new TextBox { Text = area.DT.HasValue ? Fmt(area.DT.Value, 3) : "", Width = 70, PlaceholderText = "model ΔT", IsReadOnly = area.Ground };
-                    // Blank or unparsable text stores null, which means the model's ΔT is used.
-                    dt.LostFocus += (sender, ev) => { if (!area.Ground) { area.DT = ParseD(dt.Text); Save(); } };
-                    var dd = new TextBox { Text = area.Dd.HasValue ? Fmt(area.Dd.Value, 3) : "", Width = 70, PlaceholderText = "model" };
-                    // Null here means Δd is measured from the model.
-                    dd.LostFocus += (sender, ev) => { area.Dd = ParseD(dd.Text); Save(); };
-                    line.Children.AddRange(new Control[] {
-                        new TextBlock { Text = area.Name, Width = 300, VerticalAlignment = VerticalAlignment.Center },
-                        new TextBlock { Text = "Δθ K", VerticalAlignment = VerticalAlignment.Center }, dt,
-                        new TextBlock { Text = "Δd m", VerticalAlignment = VerticalAlignment.Center }, dd,
-                        new TextBlock { Text = $"U {area.U:0.000}", VerticalAlignment = VerticalAlignment.Center } });
-                    convPanel.Children.Add(line);
-                }
-                convPanel.Children.Add(Note("Δd blank = measured from the model; Δθ blank = the model's ΔT. Slab on ground: Δθ = 20 − PHPP Ground!J114 and U = Ground!P18, as the PHPP's own tool."));
-            }
             var conv = new CheckBox { Content = "Convert to external dimensions", IsChecked = side.Conversion != null };
             conv.IsCheckedChanged += (sender, ev) =>
             {
@@ -182,17 +157,44 @@ public sealed partial class MainWindow : Window
                 // Visibility, rows and the saved project all follow side.Conversion, so it is set
                 // first and the panel rebuilt from it before saving.
                 convPanel.IsVisible = side.Conversion != null;
-                BuildConversion();
+                BuildConversion(side, convPanel);
                 Save();
             };
             // Fills the panel once for a conversion already saved with the project; the checkbox
             // handler rebuilds it afterwards.
-            BuildConversion();
+            BuildConversion(side, convPanel);
             body.Children.Add(conv);
             body.Children.Add(convPanel);
 
             ProfilesPanel.Children.Add(card);
         }
+    }
+
+    /// <summary>One Δθ/Δd row per area of the side's conversion, into <paramref name="convPanel"/>.</summary>
+    private void BuildConversion(Side side, StackPanel convPanel)
+    {
+        convPanel.Children.Clear();
+        if (side.Conversion == null) return;
+        foreach (var ar in side.Conversion.Areas)
+        {
+            var area = ar;
+            var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+            // Ground areas are read-only here and their Δθ is never written back from the
+            // box.
+            var dt = new TextBox { Text = area.DT.HasValue ? Fmt(area.DT.Value, 3) : "", Width = 70, PlaceholderText = "model ΔT", IsReadOnly = area.Ground };
+            // Blank or unparsable text stores null, which means the model's ΔT is used.
+            dt.LostFocus += (sender, ev) => { if (!area.Ground) { area.DT = ParseD(dt.Text); Save(); } };
+            var dd = new TextBox { Text = area.Dd.HasValue ? Fmt(area.Dd.Value, 3) : "", Width = 70, PlaceholderText = "model" };
+            // Null here means Δd is measured from the model.
+            dd.LostFocus += (sender, ev) => { area.Dd = ParseD(dd.Text); Save(); };
+            line.Children.AddRange(new Control[] {
+                new TextBlock { Text = area.Name, Width = 300, VerticalAlignment = VerticalAlignment.Center },
+                new TextBlock { Text = "Δθ K", VerticalAlignment = VerticalAlignment.Center }, dt,
+                new TextBlock { Text = "Δd m", VerticalAlignment = VerticalAlignment.Center }, dd,
+                new TextBlock { Text = $"U {area.U:0.000}", VerticalAlignment = VerticalAlignment.Center } });
+            convPanel.Children.Add(line);
+        }
+        convPanel.Children.Add(Note("Δd blank = measured from the model; Δθ blank = the model's ΔT. Slab on ground: Δθ = 20 − PHPP Ground!J114 and U = Ground!P18, as the PHPP's own tool."));
     }
 
     // ---------- a drawing shown in place of the project page ----------

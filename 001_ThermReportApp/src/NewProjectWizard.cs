@@ -182,6 +182,10 @@ public sealed class NewProjectWizard : Window
         _back.IsVisible = _step > 0;
         ((TextBlock)_next.Content!).Text = _step == _steps.Length - 1 ? (_existing == null ? "Create the project" : "Save settings") : "Next →";
 
+        // The page on screen lets go of the lasting controls (name, ticks, ground fields) before
+        // the new page places them again: a control has one parent.
+        static void Release(Control? c) { if (c is Panel panel) { foreach (var k in panel.Children) Release(k); panel.Children.Clear(); } }
+        Release(_page.Content as Control);
         var p = new StackPanel { Spacing = 10 };
         switch (step)
         {

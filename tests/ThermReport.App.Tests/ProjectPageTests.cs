@@ -5,6 +5,7 @@ using Avalonia.LogicalTree;
 using ThermReport.Core.Licensing;
 using ThermReport.Core.Phpp;
 using ThermReport.Core.Project;
+using ThermReport.Core.Report;
 using Xunit;
 
 namespace ThermReport.App.Tests;
@@ -119,10 +120,19 @@ public class ProjectPageTests : IDisposable
         wiz.LoadWeather(epw);
         await Until(() => Shows(wiz, "fRsi limit 0."), "the fRsi limit calculated");
         Click(Btn(wiz, "Next →"));
-        await Until(() => wiz.Area.IsVisible, "the ground step");
+        await Until(() => Shows(wiz, "Floor area on ground"), "the ground step");
+        // The tick and Back rebuild the page with the same boxes.
+        wiz.HasGround.IsChecked = false;
+        await Until(() => Shows(wiz, "No ground contact"), "the ground fields gone");
+        wiz.HasGround.IsChecked = true;
+        await Until(() => Shows(wiz, "Floor area on ground"), "the ground fields back");
         (wiz.Area.Text, wiz.Perimeter.Text) = ("100", "40");
         Click(Btn(wiz, "Next →"));
         await Until(() => Shows(wiz, "4 Details"), "the details step");
+        Click(Btn(wiz, "← Back"));
+        await Until(() => Shows(wiz, "Floor area on ground"), "the ground step again");
+        Click(Btn(wiz, "Next →"));
+        await Until(() => Shows(wiz, "4 Details"), "the details step again");
         Click(Btn(wiz, "Create the project"));
         await Until(() => Items(w).Count == 4, "the new project's details");
         var junct = Path.Combine(_dir, "Own.junct");
@@ -177,6 +187,30 @@ public class ProjectPageTests : IDisposable
         var saved = ReportProject.OpenOwn(junct)!;
         Assert.Empty(saved.Own!.Details);
         Assert.Empty(saved.Details);
+        w.Close();
+    });
+
+    [Fact]
+    public Task ASidesConversionToExternalDimensionsTakesTheSlabsDd() => Headless.Run(async () =>
+    {
+        var phpp = TestData.Phpp(Path.Combine(_dir, "House.xlsx"));
+        var p = ReportProject.LoadOrNew(phpp);
+        var side = new Side { Name = "2D model", CalcFile = Path.Combine(_dir, "slab.thm"), Ground = new GroundInputs(),
+            OneD = [new OneDUse { Name = "01ud Timber wall", U = 0.13, Length = 1 }] };
+        p.Details.Add(new DetailSetup { TbKey = "1 Wall corner", Detail = new() { Title = "1 Wall corner", Sides = [side] } });
+        p.Save();
+        var w = await Open(phpp);
+        await Until(() => Items(w).Count == 2, "the bridges listed");
+        All<ListBox>(w).First().SelectedIndex = 0;
+        await Until(() => All<CheckBox>(w).Any(c => c.Content as string == "Convert to external dimensions (PHPP Areas tool)"), "the side card");
+        All<CheckBox>(w).First(c => c.Content as string == "Convert to external dimensions (PHPP Areas tool)").IsChecked = true;
+        await Until(() => Shows(w, "Slab on ground"), "a row per area");
+        var dd = All<TextBox>(w).Last(t => t.PlaceholderText == "model");
+        dd.Text = "0.45";
+        dd.RaiseEvent(new Avalonia.Input.FocusChangedEventArgs(Avalonia.Input.InputElement.LostFocusEvent));
+        var areas = ReportProject.LoadOrNew(phpp).Details.Single().Detail.Sides[0].Conversion!.Areas;
+        Assert.Equal(["01ud Timber wall", "Slab on ground"], areas.Select(a => a.Name));
+        Assert.Equal((0.45, 0.15), (areas[1].Dd, areas[1].U));   // U: PHPP Ground!P18
         w.Close();
     });
 
