@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Engine;
 using ThermReport.Core.Moisture;
@@ -123,8 +124,20 @@ public sealed partial class MainWindow : Window
 
     /// <summary>Add a drawing to the current detail — a worksheet, or a drawing imported from a file — and
     /// open it; a frame's new drawing takes the first side not drawn yet.</summary>
-    private void AddDetailDrawing(DetailSetup setup, TbGroup tb, string? dxf)
+    private async void AddDetailDrawing(DetailSetup setup, TbGroup tb, string? dxf)
     {
+        // "pick" and "pick-thm" ask for the DXF or THERM file; a cancelled picker adds nothing.
+        if (dxf is "pick" or "pick-thm")
+        {
+            var thm = dxf == "pick-thm";
+            dxf = (await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+            {
+                Title = (thm ? "THERM file for " : "DXF for ") + tb.Name,
+                AllowMultiple = false,
+                FileTypeFilter = [thm ? new FilePickerFileType("THERM 7 model") { Patterns = ["*.thm", "*.THM"] } : new FilePickerFileType("DXF drawing") { Patterns = ["*.dxf"] }],
+            })).FirstOrDefault()?.TryGetLocalPath();
+            if (dxf == null) return;
+        }
         var isFrame = tb.Key.StartsWith("frame:");
         // Sides already used by this detail's drawings; the new frame drawing takes the first free
         // one, or Sill once all are taken.
