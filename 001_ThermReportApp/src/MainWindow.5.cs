@@ -35,13 +35,14 @@ public sealed partial class MainWindow : Window
         var title = new TextBox { Text = d.Title, Width = 420 };
         title.LostFocus += (_, _) => { d.Title = title.Text; Save(); };
         var number = new TextBox { Text = d.Number, Width = 80 };
-        number.LostFocus += (_, _) => { d.Number = number.Text; Save(); };
+        number.LostFocus += (_, _) => NumberEdited(d, number);
         var length = new TextBox { Text = Fmt(d.BridgeLength, 3), Width = 100 };
         // A comma is read as a decimal point and parsed with the invariant culture, so "1,25" and
         // "1.25" both store 1.25. Blank or unparsable text stores null and clears the length.
-        length.LostFocus += (_, _) => { d.BridgeLength = Double.TryParse((length.Text ?? "").Replace(',', '.').Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null; Save(); };
+        length.LostFocus += (_, _) => LengthEdited(d, length);
         var author = new TextBox { Text = d.Author, Width = 200 };
-        author.LostFocus += (_, _) => { d.Author = author.Text; Save(); };
+        // The name is also the project's author for new details, and is remembered in the preferences.
+        author.LostFocus += (_, _) => AuthorEdited(d, author);
         var org = new TextBox { Text = d.Organisation, Width = 260, PlaceholderText = "organisation (blank = your name only)" };
         // The organisation is trimmed; a blank value is saved but never added to the history.
         // RefreshApproved runs after Save so it sees the new value.
