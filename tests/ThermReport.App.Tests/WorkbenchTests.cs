@@ -72,6 +72,9 @@ public class WorkbenchTests : IDisposable
         Assert.Equal(l2d, b.Number("L2D / ψ"), 3);
         Assert.Equal(tsi, b.Number("Surface (θsi,min / fRsi)"), 2);
         Assert.Equal(tsi / 20, b.Number("Surface (θsi,min / fRsi)", 1), 3);
+        var shown = b.CanvasPixels();
+        b.Menu("Isotherms on/off");                                     // the canvas repaints at once
+        Assert.NotEqual(shown, b.CanvasPixels());
         b.Menu("How it's calculated…");
         var why = await b.OwnedAsync(x => x.GetVisualDescendants().OfType<SelectableTextBlock>().Any());
         Assert.Contains(why.GetVisualDescendants().OfType<SelectableTextBlock>(), t => t.Text!.Contains("L2D = Φ / (θi − θe)"));
@@ -301,6 +304,19 @@ public class WorkbenchTests : IDisposable
             System.Runtime.InteropServices.Marshal.Copy(fb.Address + (int)p.Y * fb.RowBytes + (int)p.X * 4, px, 0, 4);
             return fb.Format == Avalonia.Platform.PixelFormat.Rgba8888
                 ? Avalonia.Media.Color.FromRgb(px[0], px[1], px[2]) : Avalonia.Media.Color.FromRgb(px[2], px[1], px[0]);
+        }
+
+        /// <summary>The canvas's pixels, from a frame rendered now.</summary>
+        public byte[] CanvasPixels()
+        {
+            var o = _canvas.TranslatePoint(default, W)!.Value;
+            int w = (int)_canvas.Bounds.Width * 4, h = (int)_canvas.Bounds.Height;
+            using var frame = W.CaptureRenderedFrame()!;
+            using var fb = frame.Lock();
+            var px = new byte[w * h];
+            for (int y = 0; y < h; y++)
+                System.Runtime.InteropServices.Marshal.Copy(fb.Address + ((int)o.Y + y) * fb.RowBytes + (int)o.X * 4, px, y * w, w);
+            return px;
         }
 
         public void Click(Control c) => ClickAt(c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), W)!.Value);
