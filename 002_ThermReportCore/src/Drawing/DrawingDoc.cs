@@ -92,8 +92,7 @@ public sealed class DrawingDoc
             var saved = JsonSerializer.Deserialize<SavedDoc>(text);
             // Reloading from the DXF is used only when this file is that DXF's own sidecar; a copy
             // saved elsewhere that just names a DXF is not tied to it.
-            if (saved is { Dxf: { Length: > 0 } dp } && File.Exists(saved.Dxf) &&
-                string.Equals(SidecarFor(saved.Dxf), junctionJson, StringComparison.OrdinalIgnoreCase))
+            if (saved is { Dxf: { Length: > 0 } dp } && IsOwnSidecar(saved.Dxf, junctionJson))
                 return Load(saved.Dxf, saved.Overlap);
             if (saved?.Imported is { Count: > 0 })
             {
@@ -445,6 +444,11 @@ public sealed class DrawingDoc
 
     public static string SidecarFor(string dxf) => dxf + ".junction.json";
 
+    /// <summary>Whether <paramref name="path"/> is the sidecar of a DXF that exists: the one file
+    /// Open reloads from the DXF, and so the one Save writes without the lines.</summary>
+    static bool IsOwnSidecar(string dxf, string path) =>
+        File.Exists(dxf) && string.Equals(SidecarFor(dxf), path, StringComparison.OrdinalIgnoreCase);
+
     /// <summary>A point just inside region i, found beside one of its longest edges.</summary>
     public Vec InsidePoint(int i)
     {
@@ -739,7 +743,7 @@ public sealed class DrawingDoc
         // Lines are embedded unless this file is its DXF's own sidecar, the one file Open reloads
         // from the DXF; any other (THERM, PDF, a copy elsewhere) has no drawing file to reload from.
         File.WriteAllText(DocPath, JsonSerializer.Serialize(
-            Snapshot(!(File.Exists(DxfPath) && string.Equals(SidecarFor(DxfPath), DocPath, StringComparison.OrdinalIgnoreCase))),
+            Snapshot(!IsOwnSidecar(DxfPath, DocPath)),
             new JsonSerializerOptions { WriteIndented = true }));
     }
 
