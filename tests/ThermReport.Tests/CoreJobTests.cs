@@ -162,10 +162,9 @@ public sealed class CoreJobTests(WallFixture wall) : IClassFixture<WallFixture>
         (double, double) P(XElement q) => (D(q, "x"), D(q, "y"));
     }
 
-    [Fact]
-    public void OneDMoisture_RunsTheDrawnWallThroughAShortWeatherYear()
+    /// <summary>Two cool weeks of winter with a westerly wind and rain at 6 and 7 each morning.</summary>
+    static string TwoWeeksOfWeather(string epw)
     {
-        string epw = Path.Combine(wall.Dir, "short.epw");
         var lines = new List<string> { "LOCATION,Testville,TS,AUS,test,000000,-37.8,145.0,10.0,30.0" };
         for (int i = 0; i < 7; i++) lines.Add("HEADER" + i);
         for (int day = 0; day < 14; day++)
@@ -180,7 +179,13 @@ public sealed class CoreJobTests(WallFixture wall) : IClassFixture<WallFixture>
                 lines.Add(string.Join(",", f));
             }
         File.WriteAllLines(epw, lines);
+        return epw;
+    }
 
+    [Fact]
+    public void OneDMoisture_RunsTheDrawnWallThroughAShortWeatherYear()
+    {
+        string epw = TwoWeeksOfWeather(Path.Combine(wall.Dir, "short.epw"));
         var doc = wall.Doc;
         var keep = doc.ReportInfo;
         doc.ReportInfo = new DrawingDoc.SavedReport("", "", [new FlankElement("Wall", 1 / WallFixture.R, 600, null, [[133, 0, 133, 600]], "cut")]);
@@ -204,6 +209,28 @@ public sealed class CoreJobTests(WallFixture wall) : IClassFixture<WallFixture>
             Assert.True(run.AnnualDrivingRain > 0);
         }
         finally { doc.ReportInfo = keep; }
+    }
+
+    [Fact]
+    public void Moisture2D_RunsEpsOnConcreteWithTheVapourBarrierOnTheJoint()
+    {
+        // as the workbench's Analyse → Moisture: solved first, the polyethylene barrier on the joint
+        var doc = WallFixture.Draw(Path.Combine(wall.Dir, "eps.junction.json"), [(0, 100, "EPS"), (100, 300, "Reinforced concrete")], 300);
+        foreach (var (e, a, b) in doc.BoundaryEdges())
+            if (Math.Abs(doc.Net.V[a].X - doc.Net.V[b].X) < 1e-9)
+                doc.BcOf[e] = doc.Net.V[a].X < 1e-6 ? Bc.Exterior.Name : Bc.Interior.Name;
+        var joint = Assert.Single(doc.InternalEdges());
+        doc.MembraneOf[joint.Key] = Membranes.Find("Vapour barrier, polyethylene 0.2 mm (sd 100 m)").Name;
+        doc.Solve(1.0);
+        var s = new MoistureSettings { WeatherFile = TwoWeeksOfWeather(Path.Combine(wall.Dir, "eps.epw")), Years = 1, MeshPoints = 300 };
+
+        var r = Junction2D.Run(doc, s).Summary;
+
+        Assert.Contains(r.Notes, n => n.StartsWith("Membrane: Vapour barrier, polyethylene 0.2 mm (sd 100 m), 300 mm of joint"));
+        Assert.Equal(["EPS", "Reinforced concrete"], r.Faces.Select(f => f.Layer).Order());
+        Assert.InRange(r.HighestMould, 0, 6);
+        Assert.Single(r.WaterEndOfYear);
+        Assert.True(r.AnnualDrivingRain > 0);
     }
 
     [Fact]

@@ -195,6 +195,18 @@ public sealed class CoreRuleTests : IDisposable
     }
 
     [Fact]
+    public void MoistureLibrary_StorageCapacityHasNoJumps()
+    {
+        // The 2-D solver's iteration stalls on a node where dw/dφ jumps, as at a sorption table's points.
+        foreach (var m in HygroMaterial.LoadLibrary().Values.Where(m => m.Wf > 0))
+            for (int i = 1; i < 100; i++)
+            {
+                double below = m.Xi(i / 100.0 - 1e-6, 20), above = m.Xi(i / 100.0 + 1e-6, 20);
+                Assert.True(Math.Abs(above - below) < 0.01 * below, $"{m.Key}: dw/dφ {below} → {above} at φ {i / 100.0}");
+            }
+    }
+
+    [Fact]
     public void DxfReader_RefusesABinaryDxf_AndNamesAMissingBlock()
     {
         string bin = Path.Combine(_dir, "bin.dxf");
