@@ -28,12 +28,19 @@ public sealed class WallFixture : IDisposable
     {
         Bc.Register([Exterior]);
         Doc = Draw(Path.Combine(Dir, "wall.junction.json"), [(0, 20, "Softwood"), (20, 120, "Mineral wool"), (120, 133, "Softwood")]);
-        foreach (var (e, a, b) in Doc.BoundaryEdges())
-        {
-            if (Math.Abs(Doc.Net.V[a].X - Doc.Net.V[b].X) > 1e-9) continue;
-            Doc.BcOf[e] = Doc.Net.V[a].X < 1e-6 ? Exterior.Name : Bc.Interior.Name;
-        }
+        Bound(Doc, Exterior);
         Result = Doc.Solve(1.0);
+    }
+
+    /// <summary>The exterior on the upright edge at x 0, the interior on the other upright edge;
+    /// top and bottom stay adiabatic.</summary>
+    public static void Bound(DrawingDoc doc, Bc exterior)
+    {
+        foreach (var (e, a, b) in doc.BoundaryEdges())
+        {
+            if (Math.Abs(doc.Net.V[a].X - doc.Net.V[b].X) > 1e-9) continue;
+            doc.BcOf[e] = doc.Net.V[a].X < 1e-6 ? exterior.Name : Bc.Interior.Name;
+        }
     }
 
     /// <summary>Rectangles as the REC command commits them (layer DRAWN), the regions rebuilt,
@@ -216,9 +223,7 @@ public sealed class CoreJobTests(WallFixture wall) : IClassFixture<WallFixture>
     {
         // as the workbench's Analyse → Moisture: solved first, the polyethylene barrier on the joint
         var doc = WallFixture.Draw(Path.Combine(wall.Dir, "eps.junction.json"), [(0, 100, "EPS"), (100, 300, "Reinforced concrete")], 300);
-        foreach (var (e, a, b) in doc.BoundaryEdges())
-            if (Math.Abs(doc.Net.V[a].X - doc.Net.V[b].X) < 1e-9)
-                doc.BcOf[e] = doc.Net.V[a].X < 1e-6 ? Bc.Exterior.Name : Bc.Interior.Name;
+        WallFixture.Bound(doc, Bc.Exterior);
         var joint = Assert.Single(doc.InternalEdges());
         doc.MembraneOf[joint.Key] = Membranes.Find("Vapour barrier, polyethylene 0.2 mm (sd 100 m)").Name;
         doc.Solve(1.0);
