@@ -343,7 +343,12 @@ public sealed partial class DrawingView : UserControl
             MenuEntry("Grid on/off (F7)", () => _grid.IsChecked = _grid.IsChecked != true),
             MenuEntry("Grid snap on/off (F9)", () => _gridSnap.IsChecked = _gridSnap.IsChecked != true),
             MenuEntry("Rulers on/off", () => _rulers.IsChecked = _rulers.IsChecked != true),
-            MenuEntry("Crosshair: always / only while drawing", () => _canvas.CrosshairAlways = !_canvas.CrosshairAlways),
+            MenuEntry("Crosshair: always / only while drawing", () =>
+            {
+                var prefs = UserPrefs();
+                prefs.CrosshairAlways = _canvas.CrosshairAlways = !_canvas.CrosshairAlways;
+                prefs.Save();
+            }),
             MenuEntry("PDF underlay on/off", () => _canvas.ShowUnderlay = !_canvas.ShowUnderlay),
             Sep(),
             MenuEntry("Ortho on/off (F8)", () => _ortho.IsChecked = _ortho.IsChecked != true),
@@ -581,7 +586,7 @@ public sealed partial class DrawingView : UserControl
         // pairing, a reattached view handles each key only once.
         AttachedToVisualTree += (_, _) => { Focusable = true; Host?.AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel); };
         // Live guides are stopped when the view leaves the tree.
-        DetachedFromVisualTree += (_, e) => { (TopLevel.GetTopLevel(e.Parent) as Window)?.RemoveHandler(KeyDownEvent, OnKey); CancelTool(); };
+        DetachedFromVisualTree += (_, e) => { (TopLevel.GetTopLevel(e.Parent) as Window)?.RemoveHandler(KeyDownEvent, OnKey); StopLiveGuides(); };
         UpdateStatus();
     }
 }

@@ -316,6 +316,12 @@ public sealed partial class DrawingView
     {
         // Cancelling a line of two or more points keeps what was drawn rather than dropping it.
         if (_canvas.Tool == "line" && _canvas.Pending.Count >= 2) { Finish(); return; }
+        StopLiveGuides();
+    }
+
+    /// we end the tool in use and its live guide and preview, finishing nothing
+    private void StopLiveGuides()
+    {
         _canvas.Tool = "";
         _stage = "";
         _canvas.Preview = null;

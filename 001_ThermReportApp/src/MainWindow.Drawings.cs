@@ -87,9 +87,9 @@ public sealed partial class MainWindow : Window
             var open = new Button { Content = new TextBlock { Text = "Open" } };
             open.Click += (_, _) => OpenDetailDrawing(setup, tb, dr);
             var unlink = new Button { Content = new TextBlock { Text = "Unlink" } };
-            // Unlink keeps the drawing entry and its results but empties its text, so the next
-            // Open starts from an empty text.
-            unlink.Click += (_, _) => { dr.Text = ""; Save(); BuildEditor(setup, tb); };
+            // Unlink keeps the drawing entry and its results but empties its text and drops its
+            // cached view, so the next Open starts from an empty text.
+            unlink.Click += (_, _) => { dr.Text = ""; _views.Remove(dr); Save(); BuildEditor(setup, tb); };
             var del = new Button { Content = new TextBlock { Text = "Delete" } };
             // The open view is dropped along with the drawing, so the view cache keeps no view for
             // a drawing that no longer exists.

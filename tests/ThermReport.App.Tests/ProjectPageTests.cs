@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -211,6 +212,54 @@ public class ProjectPageTests : IDisposable
         var areas = ReportProject.LoadOrNew(phpp).Details.Single().Detail.Sides[0].Conversion!.Areas;
         Assert.Equal(["01ud Timber wall", "Slab on ground"], areas.Select(a => a.Name));
         Assert.Equal((0.45, 0.15), (areas[1].Dd, areas[1].U));   // U: PHPP Ground!P18
+        w.Close();
+    });
+
+    [Fact]
+    public Task ADetailsDrawingIsLeftMidLineThenUnlinkedAndOpensEmpty() => Headless.Run(async () =>
+    {
+        var phpp = TestData.Phpp(Path.Combine(_dir, "House.xlsx"));
+        var w = await Open(phpp);
+        await Until(() => Items(w).Count == 2, "the bridges listed");
+        await Until(() => w.OwnedWindows.Any(o => o is LicenceWindow), "the licence window the start shows");
+        w.OwnedWindows.Single().Close();
+        w.CaptureRenderedFrame();                                        // the page takes the focus back
+        All<ListBox>(w).First().SelectedIndex = 0;
+        await Until(() => All<Button>(w).Any(b => Label(b.Content) == "New drawing from a DXF…"), "the detail editor");
+        Click(All<Button>(w).Last(b => Label(b.Content) == "New drawing"));
+        await Until(() => All<DrawingView>(w).Any(v => v.Doc != null), "the workbench");
+        var cmd = All<TextBox>(w).First(t => t.PlaceholderText?.StartsWith("Command:") == true);
+        void Type(params string[] lines)
+        {
+            foreach (var line in lines)
+            {
+                cmd.Focus();
+                if (line.Length > 0) w.KeyTextInput(line);
+                w.KeyPress(Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.None, null);
+            }
+        }
+        async Task BackAndOpen()
+        {
+            Click(Btn(w, "← Back to the project"));
+            await Task.Delay(50);
+            await Until(() => All<Button>(w).Any(b => Label(b.Content) == "Open"), "the project page");
+            Click(All<Button>(w).Single(b => Label(b.Content) == "Open"));
+            await Until(() => All<DrawingView>(w).Any(v => v.Doc != null), "the drawing");
+        }
+        // Leaving mid-line finishes nothing: the two points typed are not a line of the drawing.
+        Type("L", "0,0", "@100,0");
+        await BackAndOpen();
+        Assert.Empty(All<DrawingView>(w).Single().Doc!.UserSegs);
+        // Unlink empties the row's text, and Open then starts from that empty text.
+        Type("L", "0,0", "@100,0", "");
+        Assert.Single(All<DrawingView>(w).Single().Doc!.UserSegs);
+        Click(Btn(w, "← Back to the project"));
+        await Until(() => All<Button>(w).Any(b => Label(b.Content) == "Unlink"), "the project page");
+        Click(Btn(w, "Unlink"));
+        Assert.Empty(ReportProject.LoadOrNew(phpp).Details.Single().Drawings.Single().Text);
+        Click(All<Button>(w).Single(b => Label(b.Content) == "Open"));
+        await Until(() => All<DrawingView>(w).Any(v => v.Doc != null), "the drawing");
+        Assert.Empty(All<DrawingView>(w).Single().Doc!.UserSegs);
         w.Close();
     });
 

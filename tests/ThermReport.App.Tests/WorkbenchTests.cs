@@ -52,6 +52,9 @@ public class WorkbenchTests : IDisposable
         b.Type("XL", "0,0", "H", "XL", "0,0", "V");                    // construction lines through one point
         Assert.Equal(new[] { (0.0, 0.0, 1.0, 0.0), (0, 0, 0, 1) },
             b.Doc.XLines.Select(x => (x.A.X, x.A.Y, Math.Round(x.B.X, 9), Math.Round(x.B.Y, 9))));
+        b.Menu("Crosshair: always / only while drawing");              // kept for the next opening
+        Assert.True(ThermReport.Core.Project.UserPrefs.Load().CrosshairAlways);
+        b.Menu("Crosshair: always / only while drawing");
         b.Close();
     });
 
