@@ -187,7 +187,7 @@ public sealed partial class MainWindow : Window
             var newKeys = new Dictionary<DetailSetup, string>();
             if (own)
             {
-                // With own details shown, combo index 0 means "new own detail" rather than an
+                // With own details shown, combo index 1 means "new own detail" rather than an
                 // existing thermal bridge.
                 foreach (var r in ticked.Where(IsFirstChoice))
                 {

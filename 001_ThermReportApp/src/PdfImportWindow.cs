@@ -46,11 +46,9 @@ public sealed class PdfImportWindow : Window
 
     private readonly ComboBox _pages = new() { Width = 120 };
     private readonly TextBox _scale = new() { Width = 90 };
-    private readonly TextBlock _sizeNote = new() { Foreground = Ui.Muted, FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
     private readonly RadioButton _vec = new() { GroupName = "pdfmode" };
     private readonly RadioButton _trace = new() { GroupName = "pdfmode", Content = new TextBlock { Text = "Auto-trace the lines of the picture (beta)" } };
     private readonly RadioButton _under = new() { GroupName = "pdfmode", Content = new TextBlock { Text = "Only put the page behind the drawing, to trace by hand" } };
-    private readonly CheckBox _keep = new() { IsChecked = true, Content = new TextBlock { Text = "Keep the page faded behind the lines" } };
     private readonly TextBlock _honest = new() { TextWrapping = TextWrapping.Wrap };
     private readonly Border _honestBox;
     private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
@@ -77,9 +75,7 @@ public sealed class PdfImportWindow : Window
         _pages.IsVisible = _pdf.PageCount > 1;
         _pages.SelectionChanged += (_, _) => { if (_pages.SelectedIndex >= 0 && _pages.SelectedIndex != _page) LoadPage(_pages.SelectedIndex); };
         _scale.Text = Scale1In.ToString("0.####", Inv);
-        _scale.TextChanged += (_, _) => { if (ReadScale() is double n) Scale1In = n; ShowSize(); };
-        _trace.IsCheckedChanged += (_, _) => _keep.IsEnabled = _under.IsChecked != true;
-        _under.IsCheckedChanged += (_, _) => _keep.IsEnabled = _under.IsChecked != true;
+        _scale.TextChanged += (_, _) => { if (ReadScale() is double n) Scale1In = n; };
 
         // The sheet is the page in points; the viewbox fits it to the window, so a pointer position
         // on the overlay is a page position in points whatever the zoom.
@@ -115,10 +111,10 @@ public sealed class PdfImportWindow : Window
                 {
                     _pages,
                     new TextBlock { Text = "Scale  1 :", VerticalAlignment = VerticalAlignment.Center },
-                    _scale, _sizeNote,
+                    _scale,
                 } },
                 _honestBox,
-                new StackPanel { Spacing = 2, Children = { _vec, _trace, _under, _keep } },
+                new StackPanel { Spacing = 2, Children = { _vec, _trace, _under } },
                 new TextBlock { Text = "Drag a box round the section to take only that part of the page; a click puts the box back round the whole page.",
                                 Foreground = Ui.Muted, FontSize = 12, TextWrapping = TextWrapping.Wrap },
             }
@@ -169,7 +165,6 @@ public sealed class PdfImportWindow : Window
     public async Task SetImageScaleOnceAsync()
     {
         _scale.Text = Scale1In.ToString("0.####", Inv);
-        ShowSize();
         await _render;
     }
 
@@ -183,7 +178,6 @@ public sealed class PdfImportWindow : Window
         var crop = _crop;
         var under = new PdfUnderlay(_pdf.Path, _page, crop.X0, crop.Y0, crop.X1, crop.Y1, mm);
         if (_under.IsChecked == true) { Close(new Result { Underlay = under }); return; }
-        if (_keep.IsChecked != true) under = under with { Path = "" };
 
         List<PdfFile.Line> lines = _lines;
         string source = "PDF";
@@ -204,7 +198,6 @@ public sealed class PdfImportWindow : Window
     /// not, a shot of the window, and tracing or not; then imports.</summary>
     public async Task TestRunAsync(int page, string scale, bool vectors, string png, bool trace)
     {
-        page = Math.Clamp(page, 0, _pdf.PageCount - 1);
         if (page != _page) _pages.SelectedIndex = page;
         _scale.Text = scale;
         if (vectors && _vec.IsEnabled) _vec.IsChecked = true;
@@ -240,7 +233,6 @@ public sealed class PdfImportWindow : Window
                        "It goes behind the drawing at the scale set here, to trace by hand with L (line) and REC (rectangle)" +
                        (_picture ? ", or its lines can be traced for you (beta): check every one afterwards." : "; auto-tracing (beta) works best on clean line art.");
         (_lines.Count > 0 ? _vec : _picture ? _trace : _under).IsChecked = true;
-        _keep.IsEnabled = _under.IsChecked != true;
 
         // The preview is rendered off the UI thread at about 1600 px on the longer side.
         double ppt = Math.Clamp(1600 / Math.Max(_size.W, _size.H), 0.2, 4);
@@ -268,17 +260,8 @@ public sealed class PdfImportWindow : Window
         _crop = (Cx(Math.Min(a.X, b.X)), Cy(Math.Min(a.Y, b.Y)), Cx(Math.Max(a.X, b.X)), Cy(Math.Max(a.Y, b.Y)));
         Canvas.SetLeft(_box, _crop.X0); Canvas.SetTop(_box, _crop.Y0);
         _box.Width = _crop.X1 - _crop.X0; _box.Height = _crop.Y1 - _crop.Y0;
-        ShowSize();
     }
 
     private double? ReadScale() =>
         double.TryParse((_scale.Text ?? "").Replace(',', '.'), NumberStyles.Float, Inv, out var v) && v > 0 ? v : null;
-
-    /// <summary>What the box comes to in the drawing at the scale typed.</summary>
-    private void ShowSize()
-    {
-        _sizeNote.Text = ReadScale() is double n
-            ? $"the box is {(_crop.X1 - _crop.X0) * n * MmPerPt1:0} × {(_crop.Y1 - _crop.Y0) * n * MmPerPt1:0} mm in the drawing"
-            : "enter N of 1 : N";
-    }
 }

@@ -6,13 +6,12 @@
 // know: a JSON body {"error": …, "reason": …} with the status code Licence.Apply reads. It knows
 // no keys, makes none, signs nothing and never grants a licence.
 //
-// Usage: dotnet LicenceServer.dll [port]   (or env LICENCE_PORT; default 5731), on 127.0.0.1 only.
+// Usage: dotnet LicenceServer.dll [port]   (default 5731), on 127.0.0.1 only.
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 
-var port = args.Length > 0 ? int.Parse(args[0])
-    : int.TryParse(Environment.GetEnvironmentVariable("LICENCE_PORT"), out var p) ? p : 5731;
+var port = args.Length > 0 ? int.Parse(args[0]) : 5731;
 
 using var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");

@@ -1,3 +1,4 @@
+// Part of the stand-in for THERM 7.8 (see Program.cs): its .thm files.
 using System.Buffers.Binary;
 using System.Text;
 

@@ -6,19 +6,18 @@
 // hours), computed from the request alone by a plain model: sun geometry for the place and hour
 // (extraterrestrial radiation, a day-by-day cloudiness, air mass, Erbs beam/diffuse split), an
 // annual and daily temperature swing set by latitude, dew point and humidity from cloudiness,
-// prevailing winds by latitude band, rain on the cloudiest days, and sea-level standard-atmosphere
-// pressure.
+// prevailing winds by latitude band, and rain on the cloudiest days. The fields Epw.Read doesn't
+// read (pressure, infrared, illuminance, sky cover, …) carry EPW's missing-value markers.
 // No file is read and nothing is random: the same request always gives the same file.
 // It is not measured weather, and its COMMENTS lines say so.
 //
-// Usage: dotnet WeatherServer.dll [port]   (or env WEATHER_PORT; default 5732), on 127.0.0.1 only.
+// Usage: dotnet WeatherServer.dll [port]   (default 5732), on 127.0.0.1 only.
 using System.Globalization;
 using System.Net;
 using System.Text;
 
 CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-var port = args.Length > 0 ? int.Parse(args[0])
-    : int.TryParse(Environment.GetEnvironmentVariable("WEATHER_PORT"), out var p) ? p : 5732;
+var port = args.Length > 0 ? int.Parse(args[0]) : 5732;
 
 using var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -75,7 +74,7 @@ static string Epw(double lat, double lon, DateTime start, DateTime end, string p
     sb.AppendLine("GROUND TEMPERATURES,0");
     sb.AppendLine($"HOLIDAYS/DAYLIGHT SAVINGS,{(DateTime.IsLeapYear(start.Year) ? "Yes" : "No")},0,0,0");
     sb.AppendLine("COMMENTS 1,Stand-in Version: computed by stubs/WeatherServer from the request; not measured weather");
-    sb.AppendLine("COMMENTS 2,Asked for " + parameters.Replace(',', ' ') + "; every EPW field is given");
+    sb.AppendLine("COMMENTS 2,Asked for " + parameters.Replace(',', ' ') + "; fields not computed carry EPW's missing-value markers");
     sb.AppendLine($"DATA PERIODS,1,1,Data,{start.DayOfWeek},{start.Month}/{start.Day},{end.Month}/{end.Day}");
 
     double phi = lat * Math.PI / 180, hemi = lat >= 0 ? 1 : -1, abs = Math.Abs(lat);
@@ -84,7 +83,6 @@ static string Epw(double lat, double lon, DateTime start, DateTime end, string p
     double tMean = 26 - 0.006 * lat * lat, tSwing = 1 + 0.12 * abs;
     // Prevailing wind: trade winds, westerlies, polar easterlies (direction it blows from).
     double windBase = abs < 30 ? (lat >= 0 ? 45 : 135) : abs < 60 ? (lat >= 0 ? 225 : 315) : 90;
-    const double sigma = 5.6697e-8;
 
     for (var d = start; d <= end; d = d.AddDays(1))
     {
@@ -100,7 +98,6 @@ static string Epw(double lat, double lon, DateTime start, DateTime end, string p
         double range = 2 + 4 * (1 - cloud);
         double dew = tDay - (1 + 6 * (1 - cloud));
         double kt = 0.78 - 0.55 * cloud;
-        int tenths = (int)Math.Round(10 * cloud);
 
         for (int h = 1; h <= 24; h++)
         {
@@ -124,17 +121,13 @@ static string Epw(double lat, double lon, DateTime start, DateTime end, string p
             double t = tDay + range / 2 * Math.Cos(2 * Math.PI * (solar - 15) / 24);
             double td = Math.Min(dew, t);
             double rh = 100 * Sat(td) / Sat(t);
-            double pa = 101325 - 1200 * (cloud - 0.5);
-            double tdK = td + 273.15;
-            double eps = (0.787 + 0.764 * Math.Log(tdK / 273)) * (1 + 0.0224 * tenths - 0.0035 * tenths * tenths + 0.00028 * Math.Pow(tenths, 3));
-            double ir = eps * sigma * Math.Pow(t + 273.15, 4);
             double wdir = ((windBase + 40 * Math.Sin(2 * Math.PI * n / 5.1 + ph2) + 20 * Math.Sin(2 * Math.PI * h / 24)) % 360 + 360) % 360;
             double ws = Math.Max(0, 2 + 3 * cloud + 1.2 * Math.Cos(2 * Math.PI * (solar - 14) / 24));
             double rain = cloud > 0.7 ? Math.Max(0, 1.5 * (cloud - 0.7) / 0.3 * (0.5 + 0.5 * Math.Sin(2 * Math.PI * h / 8 + n))) : 0;
 
             sb.Append($"{d.Year},{d.Month},{d.Day},{h},0,?9?9?9?9E0?9?9?9?9?9?9?9?9?9?9?9?9?9?9?9*9*9?9*9,");
-            sb.Append($"{t:0.0},{td:0.0},{rh:0},{pa:0},{extH:0},{extN:0},{ir:0},{ghi:0},{dni:0},{dhi:0},");
-            sb.Append($"{ghi * 110:0},{dni * 100:0},{dhi * 120:0},9999,{wdir:0},{ws:0.0},{tenths},{(int)Math.Round(tenths * 0.8)},");
+            sb.Append($"{t:0.0},{td:0.0},{rh:0},999999,{extH:0},{extN:0},9999,{ghi:0},{dni:0},{dhi:0},");
+            sb.Append($"999999,999999,999999,9999,{wdir:0},{ws:0.0},99,99,");
             sb.AppendLine($"9999,99999,9,999999999,999,0.999,0,88,0.2,{rain:0.0},1.0");
         }
     }

@@ -286,9 +286,13 @@ public class ProjectPageTests : IDisposable
         Click(Btn(await Dialog(w, "Send to PHPP", "Send"), "Send"));
         await Until(() => Shows(w, "Wrote 2 values into House.xlsx"), "the values written");
 
-        Assert.Equal(2, Directory.GetFiles(_dir, "*.xlsx").Length);
+        // The backup beside it keeps the old ψ; the workbook recalculates when it is next opened.
+        var backup = Assert.Single(Directory.GetFiles(_dir, "*.xlsx"), f => f != phpp);
+        Assert.Equal(0.05, PhppReader.Read(backup).ThermalBridges[0].Psi);
         var tb = PhppReader.Read(phpp).ThermalBridges[0];
         Assert.Equal((0.0312, 0.812), (tb.Psi!.Value, tb.Frsi!.Value));
+        using (var book = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(phpp, false))
+            Assert.True(book.WorkbookPart!.Workbook!.CalculationProperties!.FullCalculationOnLoad!.Value);
         Assert.False(write.IsEnabled);
         send.Close();
         w.Close();
@@ -323,6 +327,8 @@ public class ProjectPageTests : IDisposable
         Click(Btn(licence, "Activate"));
         await Until(() => Shows(licence, "Couldn't reach the licence server"), "the refusal");
         Assert.False(Licence.Allowed);
+        Assert.Equal(LicenceState.None, Licence.Status().State);
+        Assert.Null(Licence.Key);                                              // nothing stored from a failed activation
         licence.Close();
 
         foreach (var item in new[] { "Send to PHPP…", "Copy ψ for the PHPP (clipboard)", "Copy installation ψ (clipboard)" })

@@ -16,7 +16,7 @@ public static class TestData
     {
         ("Verification", new (string, object)[] { ("K5", "Test house"), ("L7", "Berlin"), ("K10", "DE0001 Berlin"),
             ("K11", "3: Cool-temperate"), ("K28", 20.0), ("N28", 25.0), ("F30", 4.0), ("K46", 0.70) }),
-        ("Ventilation", new (string, object)[] { ("M8", 300.0), ("M27", 0.05), ("J32", 0.4), ("L32", 0.84) }),
+        ("Ventilation", new (string, object)[] { ("M8", 300.0), ("M27", 0.05), ("J32", 0.4) }),
         ("Climate", new (string, object)[] { ("D13", "3: Cool-temperate") }),
         ("Areas", new (string, object)[] {
             ("K145", 1.0), ("L145", "1 Wall corner"), ("M145", "15-Ambient"), ("N145", 1.0), ("T145", 10.0), ("V145", 0.05),

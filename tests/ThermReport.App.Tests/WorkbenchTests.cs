@@ -87,7 +87,9 @@ public class WorkbenchTests : IDisposable
         Assert.True(b.Pixel(100, 300) is var px && Math.Abs(px.R - wood.R) + Math.Abs(px.G - wood.G) + Math.Abs(px.B - wood.B) < 12, $"{px} on screen");
         var pdf = Path.Combine(_dir, "wall.pdf");
         b.View.WriteReport(pdf);                                        // what Report (PDF)… writes where the user picks
-        Assert.StartsWith("%PDF", File.ReadAllText(pdf)[..4]);
+        var bytes = File.ReadAllBytes(pdf);
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
+        Assert.True(bytes.Length > 30_000, $"{bytes.Length} bytes");    // the pictures and tables, not an empty page
         b.Close();
     });
 
@@ -153,9 +155,14 @@ public class WorkbenchTests : IDisposable
             await b.View.ImportPdfAsync(PdfFile.ImageToPdf(picture));
             Assert.StartsWith("auto-traced", b.Doc.Import.Version);
             Assert.Equal(2, b.Doc.Count);
-            // At 1 : 10 a picture's pixel (one point) is 3.53 mm: the middle line stands 150 px from the left side.
-            var xs = b.Doc.Import.Segments.Where(s => Math.Abs(s.A.X - s.B.X) < 1).Select(s => s.A.X).Order().ToList();
-            Assert.InRange(xs[1] - xs[0], 150 * 25.4 / 72 * 10 - 2, 150 * 25.4 / 72 * 10 + 2);
+            // The traced lines, and nothing else, stand where they were drawn: page points from the
+            // top-left, a picture's pixel (one point) 3.53 mm at 1 : 10.
+            const double mm = 25.4 / 72 * 10;
+            (double, double, double, double)[] drawn = [(100, 50, 400, 50), (100, 350, 400, 350), (100, 50, 100, 350), (400, 50, 400, 350), (250, 50, 250, 350)];
+            Assert.Equal(drawn.Length, b.Doc.Import.Segments.Count);
+            foreach (var (x1, y1, x2, y2) in drawn)
+                Assert.Contains(b.Doc.Import.Segments, s => Math.Max(Vec.Dist(s.A, new Vec(x1 * mm, y1 * mm)), Vec.Dist(s.B, new Vec(x2 * mm, y2 * mm))) < 3
+                    || Math.Max(Vec.Dist(s.B, new Vec(x1 * mm, y1 * mm)), Vec.Dist(s.A, new Vec(x2 * mm, y2 * mm))) < 3);
         }
         finally { PdfImportWindow.TestHook = null; }
         b.Close();
@@ -226,6 +233,9 @@ public class WorkbenchTests : IDisposable
         Assert.StartsWith("Solving and exporting need", b.Toast);
         var licence = await b.OwnedAsync(w => w is LicenceWindow);
         licence.Close();
+        await b.SolveAsync(wait: false);
+        Assert.Equal("Couldn't solve: Set at least one interior and one exterior boundary (Boundaries mode) before solving.", b.Toast);
+        b.SetBoundary(200, 300, "Interior, heat flow horizontal");      // warm on one side, nothing cold
         await b.SolveAsync(wait: false);
         Assert.Equal("Couldn't solve: Set at least one interior and one exterior boundary (Boundaries mode) before solving.", b.Toast);
         Assert.DoesNotContain("Settled", b.Box("3 · Solve"));

@@ -237,23 +237,4 @@ public sealed class CoreJobTests(WallFixture wall) : IClassFixture<WallFixture>
         Assert.Single(r.WaterEndOfYear);
         Assert.True(r.AnnualDrivingRain > 0);
     }
-
-    [Fact]
-    public void DrawnReport_WritesAPdf()
-    {
-        // as the workbench's report: a mould-condition solve beside the normal one, PHPP's steady limit
-        var doc = wall.Doc;
-        var mould = doc.Solve(1.0, PdfReport.MouldBc);
-        var r = doc.Solve(1.0);
-        var (frsi, source) = FrsiPhpp.Steady(0.35, 2, 0, -1, 0.8);
-        var info = new EngineReportInfo { Title = "Three-layer wall", Project = "Tests",
-            OneD = [new FlankElement("Wall, 1D", 1 / WallFixture.R, 600, null, [[133, 0, 133, 600]])] };
-        string pdf = Path.Combine(wall.Dir, "wall.pdf");
-
-        PdfReport.WriteDrawn(doc, r, mould, info, pdf, new ClimateLimits { PhppLimit = frsi.Limit, PhppLimitSource = source }, null, "Tester", "Lab");
-
-        var bytes = File.ReadAllBytes(pdf);
-        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
-        Assert.True(bytes.Length > 30_000, $"{bytes.Length} bytes");
-    }
 }

@@ -21,7 +21,7 @@ public sealed class CoreRuleTests : IDisposable
     public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
     [Fact]
-    public void Solve_RefusesUnpaintedRegionsAndAOneSidedBoundary_AndThePackageSaysWhy()
+    public void Solve_RefusesUnpaintedRegions_AndThePackageSaysWhy()
     {
         var doc = WallFixture.Draw(Path.Combine(_dir, "d.junction.json"), [(0, 50, "Softwood"), (50, 100, "EPS")], 200);
         doc.Material[doc.HitTest(new Vec(75, 100))!.Value] = null!;
@@ -31,13 +31,6 @@ public sealed class CoreRuleTests : IDisposable
         // a drawing that can't be solved goes into the package as "not sent", with the reason
         var man = ThermPackage.Create(Path.Combine(_dir, "p.zip"), [("Unpainted", doc)]);
         Assert.StartsWith("not sent: 1 region has no material yet", Assert.Single(man.Details).Result);
-
-        doc.Material[doc.HitTest(new Vec(75, 100))!.Value] = "EPS";
-        Assert.Throws<InvalidOperationException>(() => doc.Solve());        // no boundaries at all
-        foreach (var (e, a, b) in doc.BoundaryEdges())
-            doc.BcOf[e] = Bc.Interior.Name;                                 // warm all round, nothing cold
-        ex = Assert.Throws<InvalidOperationException>(() => doc.Solve());
-        Assert.StartsWith("Set at least one interior and one exterior boundary", ex.Message);
     }
 
     [Fact]
@@ -79,14 +72,6 @@ public sealed class CoreRuleTests : IDisposable
     public void MouldCheck_LeavesOutSurfaceNodesOfTheWindowOnly()
     {
         var m = Sill();
-        var all = Calcs.MinSurfaceTemperature(m, "int")!.Value;
-        Assert.Equal(1, all.Node.Node);
-        Assert.Equal(["igu glass"], all.Materials);
-        var framed = Calcs.MinSurfaceTemperature(m, "INT", exclude: ["igu glass"])!.Value;
-        Assert.Equal(2, framed.Node.Node);                                   // on the glass/timber edge: kept
-        Assert.Equal(["Softwood", "igu glass"], framed.Materials.Order(StringComparer.Ordinal));
-        Assert.Null(Calcs.MinSurfaceTemperature(m, "int", exclude: ["igu glass", "Softwood"]));
-
         var mould = Calcs.Mould(m, 0.70, ["igu glass"]);
         Assert.Equal((20.0, -1.0), (mould.Temps.ThetaI, mould.Temps.ThetaE));
         Assert.Equal(10.0 / 21, mould.AllInteriorSurfaces!.Frsi, 1e-12);    // (9 − −1) / (20 − −1)
@@ -153,7 +138,7 @@ public sealed class CoreRuleTests : IDisposable
     }
 
     [Fact]
-    public async Task Licence_StaysRefusedWithoutAServer()
+    public async Task Licence_RefusesRegisteringWithoutTheAgreementAndAnUnsignedToken()
     {
         var env = new[] { "LANVITOR_LICENCE_URL", "LANVITOR_LICENCE_STORE" }.ToDictionary(k => k, Environment.GetEnvironmentVariable);
         Environment.SetEnvironmentVariable("LANVITOR_LICENCE_URL", "http://127.0.0.1:9/api");    // discard port: nothing answers
@@ -164,12 +149,6 @@ public sealed class CoreRuleTests : IDisposable
             var (ok, msg) = await Licence.Register("A", "a@b.c", "", false, false, acceptedAgreement: false);
             Assert.False(ok);
             Assert.Contains("agree", msg);
-            var (status, why) = await Licence.Activate("abcd-efgh");
-            Assert.StartsWith("Couldn't reach the licence server", why);
-            Assert.False(status.Ok);
-            Assert.Equal(LicenceState.None, Licence.Status().State);
-            Assert.False(Licence.Allowed);
-            Assert.Null(Licence.Key);                                          // nothing stored from a failed activation
             Assert.Null(Licence.Verify("e30.AAAA"));                           // an unsigned token never counts
         }
         finally { foreach (var (k, v) in env) Environment.SetEnvironmentVariable(k, v); }

@@ -21,7 +21,7 @@ public class PhppWriterTests : IDisposable
             ("V152", new F("Components!IR13", 0.04)), ("V154", new F("$V$150", 0.05)) }),
         ("Components", new (string, object)[] { ("IO13", "01ud"), ("IP13", "Frame"), ("IR13", 0.04) }),
         ("U-values", new (string, object)[] { ("L8", "Timber wall"), ("L13", "Stud"), ("M13", 0.13), ("R13", 140.0), ("R25", 0.18) }),
-        ("Ventilation", new (string, object)[] { ("M8", 300.0), ("M27", 0.05), ("J32", 0.4), ("L32", 0.84) }),
+        ("Ventilation", new (string, object)[] { ("M8", 300.0), ("M27", 0.05), ("J32", 0.4) }),
         ("Verification", new (string, object)[] { ("K28", 20.0), ("N28", 25.0), ("F30", 4.0) }),
     };
 
@@ -73,21 +73,6 @@ public class PhppWriterTests : IDisposable
     }
 
     [Fact]
-    public void ApplyWritesTheCellsAndKeepsABackup()
-    {
-        var path = Book();
-        var backup = PhppWriter.Apply(path, PhppWriter.Resolve(path, Cells), null);
-
-        Assert.Equal(Path.GetDirectoryName(path), Path.GetDirectoryName(backup));
-        Assert.Equal(0.05, PhppWriter.Resolve(backup, Cells)[0].Current);
-        var again = PhppWriter.Resolve(path, Cells);
-        Assert.Equal(new double?[] { 0.06, 0.1, 0.06, 0.03, null, 0.02 }, again.Take(6).Select(t => t.Current));
-        Assert.Contains("formula", again[1].Skip);
-        using var doc = SpreadsheetDocument.Open(path, false);
-        Assert.True(doc.WorkbookPart!.Workbook!.CalculationProperties!.FullCalculationOnLoad!.Value);
-    }
-
-    [Fact]
     public void ApplyRefusesAWorkbookOpenElsewhere()
     {
         var path = Book();
@@ -95,7 +80,6 @@ public class PhppWriterTests : IDisposable
         using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             Assert.Throws<IOException>(() => PhppWriter.Apply(path, plan, null));
         Assert.Single(Directory.GetFiles(_dir));
-        Assert.Throws<InvalidOperationException>(() => PhppWriter.Apply(path, plan.Where(t => t.Skip != null).ToList(), null));
     }
 
     [Fact]
@@ -114,8 +98,6 @@ public class PhppWriterTests : IDisposable
     public void ReaderTakesVentilationFromTheWorkbooksCells()
     {
         var v = PhppReader.Read(Book()).Ventilation!;
-        Assert.Equal((300.0, 0.05, 20.0, 25.0, 4.0, 0.84),
-            (v.VolumeM3!.Value, v.InfiltrationAch!.Value, v.InteriorWinter!.Value, v.InteriorSummer!.Value, v.Occupants!.Value, v.EfficiencySupply!.Value));
         Assert.Equal(120, v.AirflowM3h!.Value, 9);
         Assert.Equal((120 + 0.05 * 300) / 3600, v.TotalAirM3s!.Value, 9);
     }

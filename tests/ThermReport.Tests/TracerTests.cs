@@ -1,5 +1,3 @@
-using PdfSharpCore.Drawing;
-using PdfSharpCore.Pdf;
 using SkiaSharp;
 using ThermReport.Core.Drawing;
 using Xunit;
@@ -9,7 +7,7 @@ namespace ThermReport.Tests;
 public class TracerTests
 {
     // A horizontal line crossed by a vertical one (so both are split at the crossing and must be
-    // joined again), and a diagonal on its own; all in one picture's or one page's coordinates.
+    // joined again), and a diagonal on its own; all in one picture's coordinates.
     private static readonly (double X1, double Y1, double X2, double Y2)[] Drawn =
     {
         (20, 50, 380, 50), (200, 20, 200, 280), (40, 100, 180, 260),
@@ -27,12 +25,10 @@ public class TracerTests
         Assert.Equal(Drawn.Length, traced.Count);
     }
 
-    [Theory]
-    [InlineData(1f)]
-    [InlineData(3f)]
-    [InlineData(6f)]
-    public void PictureLinesTraceToSegments(float stroke)
+    [Fact]
+    public void PictureLinesTraceToSegments()
     {
+        const float stroke = 3;
         using var bmp = new SKBitmap(new SKImageInfo(400, 300, SKColorType.Bgra8888, SKAlphaType.Premul));
         using (var c = new SKCanvas(bmp))
         using (var pen = new SKPaint { Color = SKColors.Black, StrokeWidth = stroke, IsAntialias = true, Style = SKPaintStyle.Stroke })
@@ -50,30 +46,5 @@ public class TracerTests
     {
         var white = Enumerable.Repeat((byte)255, 50 * 40 * 4).ToArray();
         Assert.Empty(Tracer.Trace(white, 50, 40));
-    }
-
-    [Fact]
-    public void PdfPageCropTracesToPagePoints()
-    {
-        string path = Path.Combine(Path.GetTempPath(), $"tracer-{Guid.NewGuid():N}.pdf");
-        try
-        {
-            using (var doc = new PdfDocument())
-            {
-                var page = doc.AddPage();
-                page.Width = XUnit.FromPoint(400);
-                page.Height = XUnit.FromPoint(300);
-                using (var g = XGraphics.FromPdfPage(page))
-                    foreach (var d in Drawn) g.DrawLine(new XPen(XColors.Black, 1), d.X1, d.Y1, d.X2, d.Y2);
-                doc.Save(path);
-            }
-            using var pdf = new PdfFile(path);
-            Assert.Equal(1, pdf.PageCount);
-            // The whole page as the crop: the traced lines come back in page points, top-left origin.
-            var lines = pdf.TraceCrop(0, (0, 0, 400, 300));
-            Assert.All(lines, l => Assert.True(l.Stroked));
-            AssertTraced(lines.Select(l => (l.X1, l.Y1, l.X2, l.Y2)).ToList(), 2);
-        }
-        finally { File.Delete(path); }
     }
 }

@@ -21,7 +21,6 @@ public static class GridClip
     /// </summary>
     public static (int Row0, int Col0, int Row1, int Col1) UValuesBlock(int n)
     {
-        if (n < 1) throw new ArgumentOutOfRangeException(nameof(n), n, "assemblies count from 1");
         var r = 7 + 21 * (n - 1);
         return (r - 1, 12, r + 18, 19);
     }
@@ -95,16 +94,13 @@ public static class GridClip
                 var (c, _) = PhppWriter.Split(cr);
                 if (c < c0 || c > c1) continue;
                 var xf = cell.StyleIndex?.Value is { } si && si < xfs.Count ? xfs[(int)si] : null;
-                var raw = cell.CellValue?.Text;
-                var type = cell.DataType?.Value;
-                (string, bool)? value =
-                    type == CellValues.SharedString ? (int.TryParse(raw, out var i) && i < shared.Length ? shared[i] : "", false)
-                    : type == CellValues.InlineString ? (cell.InlineString?.InnerText ?? "", false)
-                    : type == CellValues.Boolean ? (raw == "1" ? "TRUE" : "FALSE", false)
-                    : type == CellValues.String || type == CellValues.Error ? (raw ?? "", false)
-                    : double.TryParse(raw, NumberStyles.Float, Inv, out var d) ? (d.ToString("R", Inv), true)
-                    : null;
-                if (value is { } v && v.Item1.Length > 0) cells[(r, c)] = (v.Item1, v.Item2, xf);
+                (string Text, bool Number) v = Xlsx.Value(cell, shared) switch
+                {
+                    double d => (d.ToString("R", Inv), true),
+                    bool b => (b ? "TRUE" : "FALSE", false),
+                    var o => (o as string ?? "", false),
+                };
+                if (v.Text.Length > 0) cells[(r, c)] = (v.Text, v.Number, xf);
                 else if (xf != null) cells[(r, c)] = ("", false, xf);
             }
         if (!cells.Values.Any(x => x.Text.Length > 0))

@@ -152,9 +152,9 @@ public static class PhppReader
 
     /// <summary>
     /// Ventilation sheet: M8 the ventilated volume V_V (m³), J32 the ventilation system's average air
-    /// change (1/h, the average airflow over M8), L32 the heat-recovery efficiency, M27 the
-    /// infiltration air change n_V,Res (1/h). Verification sheet: K28 and N28 the interior
-    /// temperatures winter and summer (°C), F30 the number of occupants.
+    /// change (1/h, the average airflow over M8), M27 the infiltration air change n_V,Res (1/h).
+    /// Verification sheet: K28 and N28 the interior temperatures winter and summer (°C), F30 the
+    /// number of occupants.
     /// </summary>
     static PhppVentilation VentilationOf(Dictionary<string, object?> vent, Dictionary<string, object?> ver)
     {
@@ -162,9 +162,6 @@ public static class PhppReader
         // The airflow is the air change times the volume it was taken over; either missing gives null.
         var airflow = Xlsx.Num(vent, "J32") * volume;
         return new PhppVentilation(volume, airflow, Xlsx.Num(vent, "M27"),
-            Xlsx.Num(ver, "K28"), Xlsx.Num(ver, "N28"), Xlsx.Num(ver, "F30"))
-        {
-            EfficiencySupply = Xlsx.Num(vent, "L32")
-        };
+            Xlsx.Num(ver, "K28"), Xlsx.Num(ver, "N28"), Xlsx.Num(ver, "F30"));
     }
 }

@@ -1,8 +1,7 @@
 namespace ThermReport.Core.Phpp;
 
 // Ventilation data: volume, airflow, infiltration air change rate, interior
-// temperatures and occupants (what the moisture runs read), and the ventilation
-// unit's heat recovery.
+// temperatures and occupants.
 public sealed record PhppVentilation(
     double? VolumeM3,
     double? AirflowM3h,
@@ -15,7 +14,4 @@ public sealed record PhppVentilation(
     public double? TotalAirM3s => VolumeM3 is { } volume && (AirflowM3h is not null || InfiltrationAch is not null)
         ? ((AirflowM3h ?? 0) + (InfiltrationAch ?? 0) * volume) / 3600.0
         : null;
-
-    /// <summary>Heat-recovery efficiency of the ventilation unit(s), Ventilation L32 (a fraction, shown as %).</summary>
-    public double? EfficiencySupply { get; init; }
 }

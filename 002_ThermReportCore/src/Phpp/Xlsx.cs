@@ -56,18 +56,18 @@ public sealed class Xlsx : IDisposable
             {
                 var c = (Cell)reader.LoadCurrentElement()!;
                 if (c.CellReference?.Value is { } cell)
-                    result[cell] = Value(c);
+                    result[cell] = Value(c, _shared);
             }
         }
         return result;
     }
 
-    private object? Value(Cell c)
+    internal static object? Value(Cell c, string[] shared)
     {
         var raw = c.CellValue?.Text;
         var type = c.DataType?.Value;
         if (type == CellValues.SharedString)
-            return int.TryParse(raw, out var i) && i < _shared.Length ? _shared[i] : null;
+            return int.TryParse(raw, out var i) && i < shared.Length ? shared[i] : null;
         if (type == CellValues.InlineString)
             return c.InlineString?.InnerText;
         if (type == CellValues.String)

@@ -72,7 +72,7 @@ public sealed class ReportProject
         ("Sill", "KB", "bottom"),
     ];
 
-    /// <summary>THERM writes .THM, the THERM stand-in and other tools .thm: names match in any case.</summary>
+    /// <summary>THERM writes .THM, other tools .thm: names match in any case.</summary>
     static readonly EnumerationOptions ThmAll = new() { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = true },
         ThmTop = new() { MatchCasing = MatchCasing.CaseInsensitive };
 
