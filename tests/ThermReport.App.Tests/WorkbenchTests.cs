@@ -6,8 +6,8 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
-using PdfSharpCore.Drawing;
-using PdfSharpCore.Pdf;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
 using SkiaSharp;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Engine;
@@ -90,6 +90,8 @@ public class WorkbenchTests : IDisposable
         var bytes = File.ReadAllBytes(pdf);
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
         Assert.True(bytes.Length > 30_000, $"{bytes.Length} bytes");    // the pictures and tables, not an empty page
+        int pictures = System.Text.RegularExpressions.Regex.Matches(System.Text.Encoding.Latin1.GetString(bytes), @"/Subtype\s*/Image").Count;
+        Assert.True(pictures >= 3, $"{pictures} picture objects");      // the model, fRsi and flood pictures, not one repeated
         b.Close();
     });
 

@@ -1,9 +1,9 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using MigraDocCore.DocumentObjectModel;
-using MigraDocCore.Rendering;
-using PdfSharpCore.Drawing;
-using PdfSharpCore.Pdf;
+using MigraDoc.DocumentObjectModel;
+using MigraDoc.Rendering;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
 using SkiaSharp;
 
 namespace ThermReport.Core.Drawing;
@@ -150,7 +150,7 @@ public sealed class PdfFile : IDisposable
         page.Width = XUnit.FromPoint(src.Width);
         page.Height = XUnit.FromPoint(src.Height);
         using (var g = XGraphics.FromPdfPage(page))
-        using (var img = XImage.FromStream(() => msIn))
+        using (var img = XImage.FromStream(msIn))
             g.DrawImage(img, 0, 0, src.Width, src.Height);
         doc.Save(pdf);
         return pdf;

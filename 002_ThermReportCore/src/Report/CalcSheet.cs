@@ -1,9 +1,9 @@
-using PdfSharpCore.Drawing;
+using PdfSharp.Drawing;
 
 namespace ThermReport.Core.Report;
 
 /// <summary>Bundled OFL fonts (Liberation Sans ≙ Arial) loaded into PDFs as a font resolver.</summary>
-public sealed class Fonts : PdfSharpCore.Fonts.IFontResolver
+public sealed class Fonts : PdfSharp.Fonts.IFontResolver
 {
     /// <summary>
     /// Only this family is bundled; ResolveTypeface ignores the requested family name and always
@@ -20,15 +20,10 @@ public sealed class Fonts : PdfSharpCore.Fonts.IFontResolver
         lock (Gate)
         {
             if (_installed) return;
-            PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new Fonts();
-            // MigraDocCore reads every picture through this once-set image source.
-            MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.ImageSourceImpl ??=
-                new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+            PdfSharp.Fonts.GlobalFontSettings.FontResolver = new Fonts();
             _installed = true;
         }
     }
-
-    public string DefaultFontName => Family;
 
     public static byte[] Load(string face)
     {
@@ -83,7 +78,7 @@ public sealed class Fonts : PdfSharpCore.Fonts.IFontResolver
     /// <summary>
     /// Face names returned here must match the resource names Load expects.
     /// </summary>
-    public PdfSharpCore.Fonts.FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic) =>
+    public PdfSharp.Fonts.FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic) =>
         new((bold, italic) switch
         {
             (true, true) => "LiberationSans-BoldItalic",

@@ -1,8 +1,8 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using MigraDocCore.DocumentObjectModel;
-using MigraDocCore.DocumentObjectModel.Tables;
-using MigraDocCore.Rendering;
+using MigraDoc.DocumentObjectModel;
+using MigraDoc.DocumentObjectModel.Tables;
+using MigraDoc.Rendering;
 using ThermReport.Core.Calc;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Engine;
@@ -138,7 +138,7 @@ public static void WriteDrawn(DrawingDoc doc, HeatResult r, HeatResult rMould, E
         if (info.Surface is { } sm)
             SurfacePage(sec, sm);
         Working(sec, doc, r, info);
-        var renderer = new PdfDocumentRenderer(true) { Document = doc2 };
+        var renderer = new PdfDocumentRenderer { Document = doc2 };
         renderer.RenderDocument();
         renderer.PdfDocument.Info.Title = d.Heading;
         renderer.PdfDocument.Info.Author = d.CalculatedBy.Length > 0 ? d.CalculatedBy : d.Author;
@@ -331,7 +331,7 @@ public static void WriteEngine(DrawingDoc doc, HeatResult r, EngineReportInfo in
 {
     Fonts.Install();
     var document = BuildEngine(doc, r, info);
-    var renderer = new PdfDocumentRenderer(true) { Document = document };
+    var renderer = new PdfDocumentRenderer { Document = document };
     renderer.RenderDocument();
     renderer.PdfDocument.Info.Title = info.Title;
     renderer.PdfDocument.Info.Author = info.CalculatedBy;
@@ -594,7 +594,7 @@ public static void Write(Detail d, IReadOnlyList<SideResult> sides, string pdfPa
 {
     Fonts.Install();
     var document = Build(d, sides, moisture, ms);
-    var renderer = new PdfDocumentRenderer(true) { Document = document };
+    var renderer = new PdfDocumentRenderer { Document = document };
     renderer.RenderDocument();
     renderer.PdfDocument.Info.Title = d.Heading ?? "";
     renderer.PdfDocument.Info.Author = d.CalculatedBy.Length > 0 ? d.CalculatedBy : d.Author;
@@ -608,7 +608,7 @@ public static void WriteJunctionSolved(Detail d, IReadOnlyList<SideResult> sides
     try
     {
         var document = Build(d, sides, null, null);
-        var renderer = new PdfDocumentRenderer(true) { Document = document };
+        var renderer = new PdfDocumentRenderer { Document = document };
         renderer.RenderDocument();
         renderer.PdfDocument.Info.Title = d.Heading + " (Junction solver)";
         renderer.PdfDocument.Save(pdfPath);
@@ -825,7 +825,7 @@ static void Img(Section sec, byte[] png, double maxWmm, double maxHmm, Paragraph
     }
     var p = into ?? sec.AddParagraph();
     p.Format.Alignment = ParagraphAlignment.Center;
-    var img = p.AddImage(MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.FromBinary("png", () => png));
+    var img = p.AddImage("base64:" + Convert.ToBase64String(png));
     img.Width = Unit.FromMillimeter(wMm);
     img.Height = Unit.FromMillimeter(hMm);
 }
