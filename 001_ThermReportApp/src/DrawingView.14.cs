@@ -330,9 +330,9 @@ public sealed partial class DrawingView : UserControl
         var outZip = Path.Combine(Path.GetDirectoryName(zip)!, Path.GetFileNameWithoutExtension(zip) + "-solved.zip");
         try
         {
-            // Progress messages arrive off the UI thread and are posted to it before they are
-            // shown.
-            var manifest = await ThermPackage.ProcessAsync(zip, outZip, m => Dispatcher.UIThread.Post(() => Toast(m, error: false)), false, default);
+            // Progress messages arrive off the UI thread and are shown on it, in order, before the
+            // summary below.
+            var manifest = await ThermPackage.ProcessAsync(zip, outZip, m => Dispatcher.UIThread.Invoke(() => Toast(m, error: false)), false, default);
             Toast($"THERM package {manifest.Status}: {manifest.Details.Count(d => d.Result == "solved")} of {manifest.Details.Count} solved → {Path.GetFileName(outZip)} (send it back; delete both ZIPs once sent)",
                 error: manifest.Status != "solved");
         }

@@ -19,6 +19,8 @@ public sealed class DrawingWindow : Window
         try { Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://DorteDor/Assets/icon.png"))); }
         catch { }
         Content = view;
+        // A closed window gives its view back, so a project page can show the drawing again.
+        Closed += (_, _) => Content = null;
         view.CloseRequested += Close;
         bool closing = false;
         Closing += async (_, e) =>

@@ -241,7 +241,7 @@ public sealed partial class MainWindow : Window
         try
         {
             var lines = await ThermPackage.SolveProjectAsync(_project!,
-                m => Avalonia.Threading.Dispatcher.UIThread.Post(() => Toast(m, false)),
+                m => Avalonia.Threading.Dispatcher.UIThread.Invoke(() => Toast(m, false)),
                 default);
             Save();
             RefreshList();

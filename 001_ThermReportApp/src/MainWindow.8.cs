@@ -52,6 +52,7 @@ public sealed partial class MainWindow : Window
             // always yields a usable file name; two headings can still map to the same PDF.
             var safe = string.Concat(d.Heading.Replace(" ", "_").Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
             var pdf = Path.Combine(outDir, safe + ".pdf");
+            d.PhppFile = _project.PhppFile;                             // the report shows the 1D build-ups from its U-values sheet
             var ms = _project.Moisture;
             List<MoistureResult>? moisture = null;
             if (ms.WeatherFile is null || !File.Exists(ms.WeatherFile))

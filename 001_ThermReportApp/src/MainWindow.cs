@@ -224,12 +224,14 @@ public sealed partial class MainWindow : Window
         // with") opens straight away.
         var phppArg = args.FirstOrDefault(a =>
             (a.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) || a.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase)) && File.Exists(a));
+        if (phppArg != null) phppArg = Path.GetFullPath(phppArg);        // a name relative to the working folder
         // A PHPP given directly on the command line wins over any .junct also given.
         if (phppArg == null)
         {
             var junct = args.FirstOrDefault(a => a.EndsWith(".junct", StringComparison.OrdinalIgnoreCase) && File.Exists(a));
             if (junct != null)
             {
+                junct = Path.GetFullPath(junct);
                 // A project without a PHPP.
                 ReportProject? own = null;
                 // OpenOwn succeeding marks the file as a standalone project. If it throws, own

@@ -3,10 +3,16 @@ using Avalonia.Headless;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using ThermReport.Core.Drawing;
+using ThermReport.Core.Engine;
 using ThermReport.Core.Licensing;
 using ThermReport.Core.Phpp;
 using ThermReport.Core.Project;
 using ThermReport.Core.Report;
+using ThermReport.Core.Thm;
 using Xunit;
 
 namespace ThermReport.App.Tests;
@@ -216,7 +222,7 @@ public class ProjectPageTests : IDisposable
     });
 
     [Fact]
-    public Task ADetailsDrawingIsLeftMidLineThenUnlinkedAndOpensEmpty() => Headless.Run(async () =>
+    public Task ADetailsDrawingIsLeftMidLineUnlinkedAndReopenedFromItsOwnWindow() => Headless.Run(async () =>
     {
         var phpp = TestData.Phpp(Path.Combine(_dir, "House.xlsx"));
         var w = await Open(phpp);
@@ -260,8 +266,82 @@ public class ProjectPageTests : IDisposable
         Click(All<Button>(w).Single(b => Label(b.Content) == "Open"));
         await Until(() => All<DrawingView>(w).Any(v => v.Doc != null), "the drawing");
         Assert.Empty(All<DrawingView>(w).Single().Doc!.UserSegs);
+        // Moved to its own window and closed there, the drawing opens on the page again.
+        Click(Btn(w, "Open in its own window"));
+        var own = Assert.Single(w.OwnedWindows.OfType<DrawingWindow>());
+        own.Close();
+        await Until(() => !own.IsVisible, "its window closed");
+        Click(All<Button>(w).Single(b => Label(b.Content) == "Open"));
+        await Until(() => TopLevel.GetTopLevel(own.View) == w, "the drawing back on the page");
         w.Close();
     });
+
+    /// <summary>The THERM stand-in (stubs/Therm) behind LANVITOR_THERM_DIR, built once for these tests.</summary>
+    private static readonly Lazy<Task> Therm = new(async () =>
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "stubs", "Therm", "install.sh"))) root = root.Parent!;
+        var dir = Directory.CreateTempSubdirectory("therm-standin").FullName;
+        using var p = System.Diagnostics.Process.Start("sh", [Path.Combine(root.FullName, "stubs", "Therm", "install.sh"), dir]);
+        await p.WaitForExitAsync();
+        Environment.SetEnvironmentVariable("LANVITOR_THERM_DIR", dir);
+    });
+
+    /// <summary>200 mm softwood and 100 mm mineral wool, 600 mm high, exterior on the left and interior on the right.</summary>
+    private string WallText()
+    {
+        var doc = DrawingDoc.FromDxf(WorkbenchTests.WriteDxf(Path.Combine(_dir, "wall.dxf")), _ => { });
+        for (int i = 0; i < doc.Count; i++) doc.Material[i] = doc.InsidePoint(i).X < 200 ? "Softwood" : "Mineral wool";
+        foreach (var (key, a, b) in doc.BoundaryEdges())
+            if (doc.Net.V[a].X == doc.Net.V[b].X && doc.Net.V[a].X is 0 or 300)
+                doc.BcOf[key] = doc.Net.V[a].X == 0 ? Bc.Exterior.Name : Bc.Interior.Name;
+        return doc.ToText();
+    }
+
+    [Fact]
+    public Task EveryDrawingIsSolvedInThermAndTheSummaryStays() => Headless.Run(() => Unlicensed(async () =>
+    {
+        await Therm.Value;
+        var phpp = TestData.Phpp(Path.Combine(_dir, "House.xlsx"));
+        var p = ReportProject.LoadOrNew(phpp);
+        p.Details.Add(new DetailSetup { TbKey = "1 Wall corner", Detail = new() { Title = "1 Wall corner" },
+            Drawings = [new DetailDrawing { Name = "Wall", Text = WallText() }, new DetailDrawing { Name = "Empty" }] });
+        p.Save();
+        var w = await Open(phpp);
+        await Until(() => Items(w).Count == 2, "the bridges listed");
+        Menu(w, "Solve all drawings in THERM (this PC)");
+        for (var i = 0; i < 20 && !Shows(w, "THERM solved"); i++) await Task.Delay(500);
+        Dispatcher.UIThread.RunJobs();                                  // no progress message is left to cover the summary
+        Assert.True(Shows(w, "THERM solved 1 of 2 drawing(s), saved in House.junct"));
+        Assert.True(Shows(w, "Empty: nothing drawn"));
+        Assert.NotNull(ReportProject.LoadOrNew(phpp).Details.Single().Drawings[0].ThermThm);
+        w.Close();
+    }));
+
+    [Fact]
+    public Task AThermDetailsReportShowsThePhppBuildUps() => Headless.Run(() => Unlicensed(async () =>
+    {
+        await Therm.Value;
+        string thmx = Path.Combine(_dir, "wall.thmx"), thm = Path.Combine(_dir, "wall.thm");
+        ThmxWriter.Write(DrawingDoc.FromText(WallText(), _ => { }), thmx, "Wall");
+        await ThermRunner.SolveAsync(thmx, thm);
+        var phpp = TestData.Phpp(Path.Combine(_dir, "House.xlsx"));
+        var p = ReportProject.LoadOrNew(phpp);
+        var side = new Side { Name = "2D model", CalcFile = thm, OneD = [new OneDUse { Name = "01ud Timber wall", U = 0.13, Length = 0.6 }] };
+        p.Details.Add(new DetailSetup { TbKey = "1 Wall corner", Detail = new() { Title = "1 Wall corner", Sides = [side] } });
+        p.Save();
+        var w = await Open(phpp);
+        await Until(() => Items(w).Count == 2, "the bridges listed");
+        All<ListBox>(w).First().SelectedIndex = 0;
+        await Until(() => All<Button>(w).Any(b => Label(b.Content) == "Generate report"), "the detail editor");
+        Click(Btn(w, "Generate report"));
+        for (var i = 0; i < 40 && !Shows(w, "Report written"); i++) await Task.Delay(500);
+        var pdf = ReportProject.LoadOrNew(phpp).Details.Single().LastPdf!;
+        static IEnumerable<string> Titles(PdfOutlineCollection o) => o.SelectMany(x => Titles(x.Outlines).Prepend(x.Title));
+        using (var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
+            Assert.Contains("1D build-ups (PHPP U-values sheet)", Titles(doc.Outlines));
+        w.Close();
+    }));
 
     [Fact]
     public Task PsiIsCopiedAndSentToThePhppWithABackup() => Headless.Run(() => Unlicensed(async () =>

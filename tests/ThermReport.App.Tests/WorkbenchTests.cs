@@ -244,7 +244,7 @@ public class WorkbenchTests : IDisposable
         b.Close();
     });
 
-    static string WriteDxf(string path)
+    internal static string WriteDxf(string path)
     {
         var s = new System.Text.StringBuilder("0\nSECTION\n2\nHEADER\n9\n$INSUNITS\n70\n4\n0\nENDSEC\n0\nSECTION\n2\nENTITIES\n");
         foreach (var (x0, x1) in new[] { (0, 200), (200, 300) })
