@@ -34,9 +34,9 @@ public class ProjectPageTests : IDisposable
     private static List<string> Items(Window w) =>
         All<ListBox>(w).First().Items.Cast<object>().Select(i => i.ToString()!.Split('\n')[0]).ToList();
 
-    private static async Task Until(Func<bool> ok, string what)
+    private static async Task Until(Func<bool> ok, string what, int seconds = 6)
     {
-        for (var i = 0; i < 300 && !ok(); i++) await Task.Delay(20);
+        for (var i = 0; i < seconds * 50 && !ok(); i++) await Task.Delay(20);
         Assert.True(ok(), "waited for: " + what);
     }
 
@@ -310,7 +310,7 @@ public class ProjectPageTests : IDisposable
         var w = await Open(phpp);
         await Until(() => Items(w).Count == 2, "the bridges listed");
         Menu(w, "Solve all drawings in THERM (this PC)");
-        for (var i = 0; i < 20 && !Shows(w, "THERM solved"); i++) await Task.Delay(500);
+        await Until(() => Shows(w, "THERM solved"), "the summary", 10);
         Dispatcher.UIThread.RunJobs();                                  // no progress message is left to cover the summary
         Assert.True(Shows(w, "THERM solved 1 of 2 drawing(s), saved in House.junct"));
         Assert.True(Shows(w, "Empty: nothing drawn"));
@@ -335,7 +335,7 @@ public class ProjectPageTests : IDisposable
         All<ListBox>(w).First().SelectedIndex = 0;
         await Until(() => All<Button>(w).Any(b => Label(b.Content) == "Generate report"), "the detail editor");
         Click(Btn(w, "Generate report"));
-        for (var i = 0; i < 40 && !Shows(w, "Report written"); i++) await Task.Delay(500);
+        await Until(() => Shows(w, "Report written"), "the report", 20);
         var pdf = ReportProject.LoadOrNew(phpp).Details.Single().LastPdf!;
         static IEnumerable<string> Titles(PdfOutlineCollection o) => o.SelectMany(x => Titles(x.Outlines).Prepend(x.Title));
         using (var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
