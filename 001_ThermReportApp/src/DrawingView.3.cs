@@ -353,6 +353,13 @@ public sealed partial class DrawingView : UserControl
         _temps.IsChecked = false;
         _temps.IsEnabled = false;
         _results.Text = "";
+        // Moisture, surface and 1D results and the mould overlay belong to the previous document.
+        _moist = null; _moistStale = false;
+        _surface = null;
+        _oneD = null;
+        _canvas.MouldMap = null;
+        _mould.IsChecked = false;
+        _mould.IsEnabled = false;
         FillMaterials();
         FillBcPick();
         _canvas.Fit();
