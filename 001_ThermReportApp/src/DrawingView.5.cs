@@ -88,8 +88,9 @@ namespace ThermReport.App
             {
                 var cen = at2 + d;
                 // The hit test runs after Commit has rebuilt the regions, so it finds the region
-                // made by the pasted lines. A null material paints nothing.
-                int? i = mat == null ? null : _doc.HitTest(cen);
+                // made by the pasted lines. A null material paints nothing, and neither does a paste
+                // as construction lines, which makes no regions.
+                int? i = mat == null || _constr.IsChecked == true ? null : _doc.HitTest(cen);
                 if (i is not null) { _doc.Material[i.Value] = mat!; _doc.Deleted[i.Value] = false; done++; }
             }
             // This save only happens when regions were painted; the lines alone are saved by
