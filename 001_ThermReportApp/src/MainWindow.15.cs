@@ -185,6 +185,18 @@ public sealed partial class MainWindow : Window
                 .ToList();
             var added = 0;
             var newKeys = new Dictionary<DetailSetup, string>();
+            // Rows going onto an existing bridge are checked for clashes before any new own
+            // detail is added.
+            var early = ticked
+                .Where(r => !own || !IsFirstChoice(r))
+                .GroupBy(r => r.Item3.SelectedIndex)
+                .FirstOrDefault(g => g.Count() > 1);
+            if (early != null)
+            {
+                owner.Toast("Two details are going onto " + owner._tbs[early.Key - off].Name
+                    + ": choose a different thermal bridge for one", true);
+                return;
+            }
             if (own)
             {
                 // With own details shown, combo index 1 means "new own detail" rather than an
