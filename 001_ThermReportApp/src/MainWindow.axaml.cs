@@ -51,6 +51,7 @@ public sealed partial class MainWindow : Window
                     Save();
                     // Rebuilds the whole profiles view for this detail, because the rows below are
                     // created from side.OneD and do not refresh themselves.
+                    ProfilesPanel.Children.Clear();
                     Profiles(setup, d);                    // rebuild this detail's drawing with the selection
                     Toast($"{side.Name}: {side.OneD.Count} 1D element(s) suggested from the interior legs", false);
                 }
@@ -108,7 +109,7 @@ public sealed partial class MainWindow : Window
                 len.LostFocus += (sender, ev) => { if (ParseD(len.Text) is double l) { use.Length = l; Save(); } };
                 var rm = new Button { Content = "✕", Width = 30 };
                 // Removal rebuilds the view so the deleted row and its handlers go away with it.
-                rm.Click += (sender, ev) => { side.OneD.Remove(use); Save(); Profiles(setup, d); Toast($"{side.Name}: removed 1D {use.Name}", false); };
+                rm.Click += (sender, ev) => { side.OneD.Remove(use); Save(); ProfilesPanel.Children.Clear(); Profiles(setup, d); Toast($"{side.Name}: removed 1D {use.Name}", false); };
                 row.Children.AddRange(new Control[] {
                     pick,
                     new TextBlock { Text = "Length m", Width = 70, VerticalAlignment = VerticalAlignment.Center, Opacity = .7 }, len, u3, rm });
