@@ -113,7 +113,9 @@ public static class WeatherLibraryDialog
             folderText.Text = folder ?? "No folder chosen yet";
             // With no folder the list is cleared but the note keeps its earlier text.
             if (folder is null) { all = new(); Apply(); return; }
-            var files = Directory.EnumerateFiles(folder, "*.epw", SearchOption.AllDirectories).ToList();
+            List<string> files;
+            try { files = Directory.EnumerateFiles(folder, "*.epw", SearchOption.AllDirectories).ToList(); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { files = new(); }
             // Headers are read off the UI thread; all files are parsed before the list is
             // replaced.
             var loaded = await Task.Run(() => files.Select(f => Read(f, lat, lon)).OfType<Station>().ToList());
