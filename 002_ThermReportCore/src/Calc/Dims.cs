@@ -17,21 +17,21 @@ public static class Dims
     /// polylines — a greedy union that does not assume the result encloses a closed area.</summary>
     static List<List<Pt>> Chain(IEnumerable<IReadOnlyList<Pt>> segments)
     {
-        // Only each segment's two end points take part in chaining, so any interior vertices of a
-        // segment are lost from the chain.
-        var ends = segments.Select(s => (A: s[0], B: s[s.Count - 1])).ToList();
+        // Only each segment's two end points take part in matching; its interior vertices are
+        // carried along into the chain.
+        var ends = segments.Select(s => (A: s[0], B: s[s.Count - 1], P: s.ToList())).ToList();
         var chains = new List<List<Pt>>();
         while (ends.Count > 0)
         {
             // Seeds a chain from the last remaining segment. Each pass joins one abutting segment
             // onto either end of the chain and then rescans, until nothing is within 0.6 of either
             // end.
-            var (a, b) = ends[^1]; ends.RemoveAt(ends.Count - 1); var poly = new List<Pt> { a, b }; bool grew = true;
-            while (grew) { grew = false; for (int i = 0; i < ends.Count; i++) { var (pa, pb) = ends[i];
+            var (_, _, p) = ends[^1]; ends.RemoveAt(ends.Count - 1); var poly = new List<Pt>(p); bool grew = true;
+            while (grew) { grew = false; for (int i = 0; i < ends.Count; i++) { var (pa, pb, pp) = ends[i];
                 // Order matters: the tail end is tried before the head. A segment touching both
                 // ends (a closed loop) attaches at the tail, so the loop's first point appears
                 // twice.
-                if (Leg.Dist(pa, poly[^1]) < 0.6) { poly.Add(pb); } else if (Leg.Dist(pb, poly[^1]) < 0.6) { poly.Add(pa); } else if (Leg.Dist(pb, poly[0]) < 0.6) { poly.Insert(0, pa); } else if (Leg.Dist(pa, poly[0]) < 0.6) { poly.Insert(0, pb); } else continue;
+                if (Leg.Dist(pa, poly[^1]) < 0.6) { poly.AddRange(pp.Skip(1)); } else if (Leg.Dist(pb, poly[^1]) < 0.6) { poly.AddRange(Enumerable.Reverse(pp).Skip(1)); } else if (Leg.Dist(pb, poly[0]) < 0.6) { poly.InsertRange(0, pp.Take(pp.Count - 1)); } else if (Leg.Dist(pa, poly[0]) < 0.6) { poly.InsertRange(0, Enumerable.Reverse(pp).Take(pp.Count - 1)); } else continue;
                 // Removing at i invalidates the loop index, so the scan breaks and restarts from
                 // zero.
                 ends.RemoveAt(i); grew = true; break; } }
