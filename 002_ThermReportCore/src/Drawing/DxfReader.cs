@@ -82,7 +82,7 @@ public static class DxfReader
         {
             try
             {
-                foreach (var loop in HatchLoops(e, xf))
+                foreach (var loop in HatchLoops(e, EntityXf(e, ref imp).Then(xf)))
                 {
                     imp.Hatches.Add((layer, part, loop));
                     for (int k = 0; k < loop.Count; k++) imp.HatchEdges.Add(new Seg(loop[k], loop[(k + 1) % loop.Count], 0, layer, part));
