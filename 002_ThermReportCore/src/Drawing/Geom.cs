@@ -112,7 +112,7 @@ public static class Geom
             double den = Vec.Cross(d1, d2);
             // Parallel or degenerate lines give no crossing. The test is scaled by both lengths,
             // so it works the same at any drawing scale.
-            if (Math.Abs(den) < 1e-15 * d1.Len * d2.Len) return outList;
+            if (Math.Abs(den) <= 1e-15 * d1.Len * d2.Len) return outList;
             double ta = Vec.Cross(b.A - a.A, d2) / den;
             outList.Add((a.A + d1 * ta, ta));
             return outList;
