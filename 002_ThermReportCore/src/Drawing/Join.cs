@@ -335,7 +335,7 @@ public static class Join
                 if (cur == start || adjF[cur].Count != 2) break;
                 k = adjF[cur][0] == k ? adjF[cur][1] : adjF[cur][0];
             } while (!done[k]);
-            return new Outline(segs, closed);
+            return new Outline(segs, closed && cur == start);
         }
     }
 
