@@ -69,6 +69,7 @@ public static class OneDFromDrawing
 
         var hits = new List<(double t, int? region)>();   // region entered at t = hits[i].t (null = outside)
         var p0 = mid + n * 0.001; var start = Region(p0);
+        if (start == null) { why = "the 1D line's middle isn't on a face of the element: draw it on the face"; return null; }
         // The probe starts 0.001 off the line, so the first slab is measured from there; hits[0]
         // at t = 0 anchors the first thickness.
         var inReg = start; double tIn = 0.001; hits.Add((0, start));
