@@ -634,9 +634,10 @@ public sealed class ReportProject
         var sides = new List<Side>();
         foreach (var (name, words) in SideWords)
         {
-            // The test runs on the whole lowercased path, so a side word in a sub-folder name
-            // counts too.
-            bool named(string f) => words.Any(w => f.ToLowerInvariant().Replace('\\', '/').Contains(w));
+            // The test runs on the lowercased path below the source, so a side word in a
+            // sub-folder name counts too.
+            var root = IsLoose(folder) ? Path.GetDirectoryName(folder) ?? "." : folder;
+            bool named(string f) => words.Any(w => Path.GetRelativePath(root, f).ToLowerInvariant().Replace('\\', '/').Contains(w));
             var calc = files.FirstOrDefault(f => IsCalc(f) && named(f));
             if (calc is null) continue;
             var side = new Side { Name = name, CalcFile = calc, MouldFile = MouldFor(calc, files.Where(named)) };
