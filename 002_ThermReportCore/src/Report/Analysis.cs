@@ -28,10 +28,10 @@ public static class Analysis
         var windowMaterials = side.WindowMaterials != null ? [.. side.WindowMaterials]
             : new HashSet<string>(c.Polygons.Select(p => p.Material).Where(n => n.StartsWith("igu", StringComparison.OrdinalIgnoreCase) ||
                 n.StartsWith("win frame", StringComparison.OrdinalIgnoreCase)));
-        // The first U-factor whose lower-cased tag contains the side's tag wins, so the side's tag
-        // is matched case-sensitively against a lower-cased string; a side with no matching tag
+        // The first U-factor whose lower-cased tag contains the lower-cased side's tag wins, so
+        // the tags are matched regardless of case; a side with no matching tag
         // fails the whole analysis rather than yielding ψ = 0.
-        UFactor? u2d = c.UFactors.FirstOrDefault(u => u.Tag.ToLowerInvariant().Contains(side.Tag))
+        UFactor? u2d = c.UFactors.FirstOrDefault(u => u.Tag.ToLowerInvariant().Contains(side.Tag.ToLowerInvariant()))
             ?? throw new InvalidDataException($"{Path.GetFileName(side.CalcFile)}: no U-factor tag containing '{side.Tag}'");
         // A missing U-total counts as zero. For example, U = 0.25 W/m²K over a tag span of 1200 mm
         // gives ψ start = 0.25 × 1.2 = 0.300 W/mK before any subtraction.
