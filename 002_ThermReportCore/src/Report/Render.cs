@@ -324,6 +324,7 @@ public static class Render
         var v = new View(x0 - ipad, y0 - vpad - ipad, x1 + ipad, y1 + vpad + ipad, widthPx);
         return Png(v.W + BadgeW, v.H, cv =>
         {
+            cv.Save();
             cv.ClipRect(new SKRect(0, 0, v.W, v.H));    // dimension offsets push lines past the image
             Polygons(cv, m, v, 0.8f);
             if (isotherms && m.Mesh is { } mesh)
@@ -357,6 +358,7 @@ public static class Render
             }
             if (dims != null)
                 foreach (var d in dims) Dimension(cv, m, v, d);
+            cv.Restore();
             GravityBadge(cv, v.W, m.GravityDir);
         });
     }
