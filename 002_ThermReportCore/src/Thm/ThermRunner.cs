@@ -87,7 +87,7 @@ public static class ThermRunner
             string sx = Path.Combine(SimDir, stem + "s.thmx");
             try
             {
-                // Only a timeout is swallowed here; a cancel by the caller also surfaces as
+                // Only a timeout or a file still held by THERM is swallowed here; a cancel by the caller also surfaces as
                 // TimeoutException and is swallowed too, so the solved .thm already copied is
                 // still returned.
                 await Run($"-pw {Password} -ini {ini} -thm {t} -writexml {sx} -exit", TimeSpan.FromSeconds(60), cancel);
@@ -97,6 +97,7 @@ public static class ThermRunner
                 if (good != null) File.Copy(good, Path.ChangeExtension(solvedThmPath, ".solved.thmx"), true);
             }
             catch (TimeoutException) { }
+            catch (IOException) { }
             // Integer division: a 1536-byte file reports 1 KB.
             return $"THERM solved it ({after / 1024} KB)";
         }
