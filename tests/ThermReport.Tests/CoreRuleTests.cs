@@ -1,8 +1,10 @@
+using SkiaSharp;
 using ThermReport.Core.Calc;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Engine;
 using ThermReport.Core.Licensing;
 using ThermReport.Core.Moisture;
+using ThermReport.Core.Project;
 using ThermReport.Core.Report;
 using ThermReport.Core.Thm;
 using Xunit;
@@ -108,6 +110,8 @@ public sealed class CoreRuleTests : IDisposable
         Assert.Equal(c.PsiE - 0.05, r.PsiPhpp, 1e-12);
         Assert.Equal(0.70, r.Limits.Limit);
         Assert.Equal(["igu glass"], r.WindowMaterials);                       // the model's own igu polygons
+        side.Tag = "Int";                                                     // the tag is matched whatever its case
+        Assert.Equal("Interior", Analysis.AnalyseSide(d, side).U2D.Tag);
 
         // a Δd neither entered nor measurable, a ground area without Δθ, and a side with no such tag are refused
         side.Conversion.Areas[0].Dd = null;
@@ -116,6 +120,33 @@ public sealed class CoreRuleTests : IDisposable
         Assert.Contains("Δθ for 'Floor'", Assert.Throws<InvalidDataException>(() => Analysis.AnalyseSide(d, side)).Message);
         side.Tag = "ext";
         Assert.Throws<InvalidDataException>(() => Analysis.AnalyseSide(d, side));
+    }
+
+    [Fact]
+    public void Overview_DrawsTheGravityBadgeBesideTheModel()
+    {
+        using var bmp = SKBitmap.Decode(Render.Overview(Sill(), 400));
+        int strip = bmp.Width * 50 / 450;                                     // the 50 px badge strip right of the 400 px model
+        bool ink = false;
+        for (int x = bmp.Width - strip; x < bmp.Width; x++)
+            for (int y = 0; y < bmp.Height; y++) ink |= bmp.GetPixel(x, y).Red < 100;
+        Assert.True(ink, "no gravity badge");
+    }
+
+    [Fact]
+    public void Legs_KeepTheCornersOfABoundaryDrawnAsOnePolyline()
+    {
+        var m = new ThmModel { File = "window.thm" };
+        m.BcSegments.Add(new BcSegment("Interior", "Window", [new(0, 0), new(0, 100), new(50, 100)]));
+        Assert.Equal([100.0, 50.0], Dims.Legs(m, "window").Select(l => l.Length));
+    }
+
+    [Fact]
+    public void DetectSides_ReadsTheSideWordsBelowTheStudyFolderOnly()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "Desktop", "5_Window")).FullName;   // "top" in the path above
+        foreach (var f in new[] { "5_Window_sill.THM", "5_Window_jamb.THM" }) File.WriteAllText(Path.Combine(folder, f), "");
+        Assert.Equal(["Sill", "Jambs"], ReportProject.DetectSides(folder).Select(s => s.Name));
     }
 
     [Fact]
