@@ -96,6 +96,36 @@ public class WorkbenchTests : IDisposable
     });
 
     [Fact]
+    public Task ASurfaceCheckStaysWithItsSection() => Headless.Run(async () =>
+    {
+        var other = WriteDxf(Path.Combine(_dir, "other.dxf"));
+        var b = await Bench.OpenAsync(other);
+        void PaintAndBound()
+        {
+            b.Paint(100, 300, "Softwood");
+            b.Paint(250, 300, "Mineral wool");
+            b.SetBoundary(0, 300, "Exterior");
+            b.SetBoundary(300, 300, "Interior, heat flow horizontal");
+        }
+        PaintAndBound();
+        b.Key(Key.S, RawInputModifiers.Control);                       // a painted section saved beside its DXF
+        await b.View.LoadAsync(WriteDxf(Path.Combine(_dir, "wall.dxf")));
+        PaintAndBound();
+        await b.SolveAsync();
+        b.Doc.MoistureSettings.WeatherFile = TestData.Epw(Path.Combine(_dir, "test.epw"));
+        await b.View.RunSurfaceAsync(false);
+        Assert.StartsWith("Surface check", b.Toast);
+        await b.View.LoadAsync(other);                                  // the other section: its report has no surface check
+        await b.SolveAsync();
+        var pdf = Path.Combine(_dir, "other.pdf");
+        b.View.WriteReport(pdf);
+        static IEnumerable<string> Titles(PdfOutlineCollection o) => o.SelectMany(x => Titles(x.Outlines).Prepend(x.Title));
+        using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+            Assert.DoesNotContain(Titles(doc.Outlines), t => t.StartsWith("Surface check"));
+        b.Close();
+    });
+
+    [Fact]
     public Task DxfImportIsPaintedSavedReopenedAndExportedForTherm() => Headless.Run(async () =>
     {
         var dxf = WriteDxf(Path.Combine(_dir, "wall.dxf"));
