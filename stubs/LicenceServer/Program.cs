@@ -1,6 +1,6 @@
 // Stand-in for the LANVITOR Junction licence server (Licence.BaseUrl, pointed at this with
 // env LANVITOR_LICENCE_URL=http://127.0.0.1:<port>): it answers the routes Licence
-// (002_ThermReportCore/src/Licensing/Licence.cs) and CatalogueSubmit (CatalogueSubmit.cs) call,
+// (ThermReport.Core/src/Licensing/Licence.cs) and CatalogueSubmit (CatalogueSubmit.cs) call,
 // POST /register, /activate, /check, /release, /catalogue, /catalogue/complete and the PUT to
 // an upload_url, and refuses every one of them the way the real server refuses a key it doesn't
 // know: a JSON body {"error": …, "reason": …} with the status code Licence.Apply reads. It knows

@@ -1,5 +1,5 @@
 // Stand-in for NASA POWER's hourly point service (power.larc.nasa.gov/api/temporal/hourly/point),
-// the address WeatherDownload (002_ThermReportCore/src/Moisture/WeatherDownload.cs) asks; point it
+// the address WeatherDownload (ThermReport.Core/src/Moisture/WeatherDownload.cs) asks; point it
 // here with env LANVITOR_WEATHER_URL=http://127.0.0.1:<port>/api/temporal/hourly/point.
 // It answers the same GET (latitude, longitude, start, end as yyyyMMdd, parameters, format=EPW)
 // with an EnergyPlus weather file for every hour from start to end (a whole year: 8760 or 8784
