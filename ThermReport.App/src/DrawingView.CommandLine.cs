@@ -375,13 +375,13 @@ public sealed partial class DrawingView : UserControl
         double a0 = Ang(a);
         for (int i = 0; i < n; i++)
         {
-            double as_ = a0 + sweep * i / n, ae = a0 + sweep * (i + 1) / n;
-            Vec p0 = centre + new Vec(Math.Cos(as_), Math.Sin(as_)) * r;
+            double aStart = a0 + sweep * i / n, aEnd = a0 + sweep * (i + 1) / n;
+            Vec p0 = centre + new Vec(Math.Cos(aStart), Math.Sin(aStart)) * r;
             // The last end is set to the picked c, and the first start to a (below), so the arc
             // ends exactly on the picked points without rounding drift from cos and sin.
-            Vec p1 = i == n - 1 ? c : centre + new Vec(Math.Cos(ae), Math.Sin(ae)) * r;
+            Vec p1 = i == n - 1 ? c : centre + new Vec(Math.Cos(aEnd), Math.Sin(aEnd)) * r;
             if (i == 0) p0 = a;
-            segs.Add(new Seg(p0, p1, Math.Tan((ae - as_) / 4), "DRAWN", ""));
+            segs.Add(new Seg(p0, p1, Math.Tan((aEnd - aStart) / 4), "DRAWN", ""));
         }
         return segs;
     }

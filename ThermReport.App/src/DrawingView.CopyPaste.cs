@@ -128,10 +128,10 @@ namespace ThermReport.App
             w.Content = new StackPanel { Margin = new Avalonia.Thickness(18), Spacing = 10, Children =
             {
                 new TextBlock { TextWrapping = TextWrapping.Wrap, Text = "Ground rules (EN ISO 10211 / 13370, as the PHANZ guide applies them): the building's half width on external dimensions, 0.5·B′ + wall, runs in from the top outer corner of the ground to the centre line (adiabatic); the ground runs out 5 × (0.5·B′ + wall) and down the same, at least 20 m; far side and bottom adiabatic; the ground surface outside is exterior (Rse 0.04). B′ = A / (0.5·P) on internal dimensions, as the PHPP's Ground sheet. Draw the wall and slab first; regions already painted keep their material." },
-                Sc("B′ (m)", bd, ph?.BDash != null ? "from the project" : "A / (0.5·P), internal"),
-                Sc("Wall thickness (mm)", wall, "overall, at ground level"),
-                Sc("Ground", mat, "λ 1.5 / 2.0 / 3.5 (EN ISO 13370)"),
-                Sc("Building side", side, null),
+                LabelledRow("B′ (m)", bd, ph?.BDash != null ? "from the project" : "A / (0.5·P), internal"),
+                LabelledRow("Wall thickness (mm)", wall, "overall, at ground level"),
+                LabelledRow("Ground", mat, "λ 1.5 / 2.0 / 3.5 (EN ISO 13370)"),
+                LabelledRow("Building side", side, null),
                 live,
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancel, pick } },
             } };
@@ -171,10 +171,10 @@ namespace ThermReport.App
         /// Builds one labelled dialog row. The label spans both rows, the control sits above its
         /// hint, and an empty Border takes the hint's place when there is none.
         /// </summary>
-        private static Grid Sc(string k, Control v, string? h) => new Grid
+        private static Grid LabelledRow(string label, Control input, string? hint) => new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("180,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto"),
-            Children = { new TextBlock { Text = k, [Grid.ColumnProperty] = 0, [Grid.RowSpanProperty] = 2, VerticalAlignment = VerticalAlignment.Center }, v.WithGridCell(1, 0), (h != null ? new TextBlock { Text = h, Foreground = Ui.Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap }.WithGridCell(1, 1) : (Control)new Border()) },
+            Children = { new TextBlock { Text = label, [Grid.ColumnProperty] = 0, [Grid.RowSpanProperty] = 2, VerticalAlignment = VerticalAlignment.Center }, input.WithGridCell(1, 0), (hint != null ? new TextBlock { Text = hint, Foreground = Ui.Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap }.WithGridCell(1, 1) : (Control)new Border()) },
         };
 
         private void Commit(List<Seg> segs, string what, bool closedShape = false)

@@ -23,9 +23,9 @@ namespace ThermReport.App;
 
 public sealed partial class DrawingView : UserControl
 {
-    private sealed partial class cg
+    private sealed partial class MaterialDialog
     {
-        public DrawingView ajb;
+        public DrawingView view;
         public JMaterial? existing;
         public TextBox name, lam, eps, colour, source;
         public ComboBox mode, likeBox, cls;
@@ -34,41 +34,41 @@ public sealed partial class DrawingView : UserControl
         public TextBox rho, cap, por, mu, w80, wf, aval, moistSource;
         public CheckBox estimated, libBox;
         public Window w;
-        public System.Func<TextBox, double?> ajm;
-        public System.Action ajn;
+        public System.Func<TextBox, double?> readNum;
+        public System.Action updateCheck;
 
         internal void OnSave(object sender, RoutedEventArgs args)
         {
             string n = (name.Text ?? "").Trim();
-            if (n.Length == 0) { ajb.Toast("Give the material a name", true); return; }
+            if (n.Length == 0) { view.Toast("Give the material a name", true); return; }
             if (Materials.Builtin.Any(b => b.Name == n))
             {
-                ajb.Toast("“" + n + "” is a built-in material: choose another name", true);
+                view.Toast("“" + n + "” is a built-in material: choose another name", true);
                 return;
             }
             // Renaming a material to its own current name is allowed, so an edit that keeps the
             // name doesn't collide with itself.
             if (existing?.Name != n && Materials.Custom.Any(c => c.Name == n))
             {
-                ajb.Toast("You already have a material called “" + n + "”", true);
+                view.Toast("You already have a material called “" + n + "”", true);
                 return;
             }
             // Conductivity must be above 0 and at most 500 W/(m·K); a blank or unparsable entry
             // fails the pattern match and gets the same message.
-            if (ajm(lam) is not double cond || cond <= 0 || cond > 500)
+            if (readNum(lam) is not double cond || cond <= 0 || cond > 500)
             {
-                ajb.Toast("λ: a positive number in W/(m·K), e.g. 0.040", true);
+                view.Toast("λ: a positive number in W/(m·K), e.g. 0.040", true);
                 return;
             }
-            if (ajm(eps) is not double em || em < 0.01 || em > 1)
+            if (readNum(eps) is not double em || em < 0.01 || em > 1)
             {
-                ajb.Toast("Surface emissivity: from 0.01 to 1 (0.9 ordinary, 0.05 foil)", true);
+                view.Toast("Surface emissivity: from 0.01 to 1 (0.9 ordinary, 0.05 foil)", true);
                 return;
             }
             try { Color.Parse(colour.Text ?? ""); }
             catch
             {
-                ajb.Toast("Colour: a hex colour such as #C9B18A, or pick a swatch", true);
+                view.Toast("Colour: a hex colour such as #C9B18A, or pick a swatch", true);
                 return;
             }
             string hygro;
@@ -82,13 +82,13 @@ public sealed partial class DrawingView : UserControl
                 case 2:
                     // Refreshes the check text first, so validation reads the current field values
                     // rather than a stale message.
-                    ajn();
+                    updateCheck();
                     // The moisture properties count as valid only when the check line starts with
                     // this exact phrase; changing that wording elsewhere would block every "own"
                     // save.
                     if (!check.Text.StartsWith("Check: water held"))
                     {
-                        ajb.Toast("The moisture properties need fixing first: " + check.Text.Replace("Check: ", ""), true);
+                        view.Toast("The moisture properties need fixing first: " + check.Text.Replace("Check: ", ""), true);
                         return;
                     }
                     hygro = "own";
@@ -96,8 +96,8 @@ public sealed partial class DrawingView : UserControl
                     // Only the water-absorption field may be blank (treated as 0); the others were
                     // passed by the check above. An out-of-range class selection falls back to
                     // "none".
-                    props = new HygroProps(ajm(rho).Value, ajm(cap).Value, ajm(por).Value, ajm(mu).Value, ajm(w80).Value, ajm(wf).Value,
-                        ajm(aval) ?? 0, classIndex >= 0 && classIndex < ClassKeys.Length ? ClassKeys[classIndex] : "none", "",
+                    props = new HygroProps(readNum(rho).Value, readNum(cap).Value, readNum(por).Value, readNum(mu).Value, readNum(w80).Value, readNum(wf).Value,
+                        readNum(aval) ?? 0, classIndex >= 0 && classIndex < ClassKeys.Length ? ClassKeys[classIndex] : "none", "",
                         (moistSource.Text ?? "").Trim(), estimated.IsChecked == true);
                     break;
                 default:
@@ -113,9 +113,9 @@ public sealed partial class DrawingView : UserControl
             if (existing != null && existing.Name != n)
             {
                 Materials.Custom.RemoveAll(m => m.Name == existing.Name);
-                if (ajb._doc != null)
-                    for (int r = 0; r < ajb._doc.Count; r++)
-                        if (ajb._doc.Material[r] == existing.Name) ajb._doc.Material[r] = n;
+                if (view._doc != null)
+                    for (int r = 0; r < view._doc.Count; r++)
+                        if (view._doc.Material[r] == existing.Name) view._doc.Material[r] = n;
             }
             Materials.Register(new[] { mat });
             var prefs = UserPrefs();
@@ -125,18 +125,18 @@ public sealed partial class DrawingView : UserControl
             if (libBox.IsChecked == true) prefs.Materials.Add(mat);
             // A failed save only warns: the material stays registered for this session.
             try { prefs.Save(); }
-            catch (Exception ex) { ajb.Toast("Couldn't save your library: " + ex.Message, true); }
-            ajb.FillMaterials();
+            catch (Exception ex) { view.Toast("Couldn't save your library: " + ex.Message, true); }
+            view.FillMaterials();
             // Selection is by name after the list refill, since positions can shift.
-            ajb._materials.SelectedIndex = Materials.All.ToList().FindIndex(x => x.Name == n);
+            view._materials.SelectedIndex = Materials.All.ToList().FindIndex(x => x.Name == n);
             string moist = hygro == "own" ? "own moisture properties" : hygro == "tight" ? "vapour-tight"
                 : "moisture like " + like.First(l => l.Item1 == hygro).Item2;
             // Only an edit of an existing material on an open drawing triggers a save and refresh,
             // because regions already using it need solving again.
-            if (ajb._doc != null && existing != null)
-                ajb.SaveAndRefresh($"Updated {n} (λ {cond:0.####}, ε {em:0.##}, {moist}) — solve again for its effect");
+            if (view._doc != null && existing != null)
+                view.SaveAndRefresh($"Updated {n} (λ {cond:0.####}, ε {em:0.##}, {moist}) — solve again for its effect");
             else
-                ajb.Toast($"Added {n} (λ {cond:0.####}, ε {em:0.##}, {moist})" +
+                view.Toast($"Added {n} (λ {cond:0.####}, ε {em:0.##}, {moist})" +
                     (libBox.IsChecked == true ? ", also in your library" : "") + " — it's selected for painting", false);
             w.Close();
         }

@@ -122,11 +122,11 @@ public sealed partial class DrawingView : UserControl
         {
             // Index 2 is "My own properties"; index 1 shows the "Behaves like" picker, and index 0
             // shows neither panel.
-            var big = mode.SelectedIndex == 2;
-            check.IsVisible = big;
+            var ownProps = mode.SelectedIndex == 2;
+            check.IsVisible = ownProps;
             likePanel.IsVisible = mode.SelectedIndex == 1;
-            ownPanel.IsVisible = big;
-            estimated.IsVisible = big;
+            ownPanel.IsVisible = ownProps;
+            estimated.IsVisible = ownProps;
             UpdateCheck();
         }
         mode.SelectionChanged += (_, _) => { Update(); };
@@ -162,10 +162,10 @@ public sealed partial class DrawingView : UserControl
             Content = new ScrollViewer { Content = content },
         };
         // The save: checks what was entered, registers the material and keeps it in the library.
-        var saver = new cg { ajb = this, existing = existing, name = name, lam = lam, eps = eps, colour = colour, source = source,
+        var saver = new MaterialDialog { view = this, existing = existing, name = name, lam = lam, eps = eps, colour = colour, source = source,
             mode = mode, like = like, likeBox = likeBox, check = check, cls = cls, rho = rho, cap = cap, por = por, mu = mu,
             w80 = w80, wf = wf, aval = aval, moistSource = moistSource, estimated = estimated, libBox = libBox, w = w,
-            ajm = t => ReadNum(inv, t), ajn = UpdateCheck };
+            readNum = t => ReadNum(inv, t), updateCheck = UpdateCheck };
         save.Click += saver.OnSave;
         w.Show(Host);
     }

@@ -19,15 +19,15 @@ public sealed partial class DrawingView : UserControl
         /// computation the card was opened for (<paramref name="how"/>).</summary>
         internal async Task RunMoistureFromSettingsAsync(string how)
         {
-            var a = epw.Text?.Trim() ?? "";
-            var b = usePhpp.IsChecked == true && pclim != null;
-            if (!b && !File.Exists(a)) { view.Toast("Choose the site's weather file (.epw) first, or tick the PHPP's climate", true); return; }
-            var c = Num(years);
-            var d = Num(beds);
-            // The non-short-circuit | still works here: when c is null, the lifted comparisons
-            // give false, so the test turns on !c.HasValue.
-            if (!c.HasValue | c < 1 || c > 20) { view.Toast("Years: a whole number from 1 to 20", true); return; }
-            if (!d.HasValue || d < 1) { view.Toast("Bedrooms: 1 or more", true); return; }
+            var epwPath = epw.Text?.Trim() ?? "";
+            var usePhppClimate = usePhpp.IsChecked == true && pclim != null;
+            if (!usePhppClimate && !File.Exists(epwPath)) { view.Toast("Choose the site's weather file (.epw) first, or tick the PHPP's climate", true); return; }
+            var yearCount = Num(years);
+            var bedCount = Num(beds);
+            // The non-short-circuit | still works here: when yearCount is null, the lifted comparisons
+            // give false, so the test turns on !yearCount.HasValue.
+            if (!yearCount.HasValue | yearCount < 1 || yearCount > 20) { view.Toast("Years: a whole number from 1 to 20", true); return; }
+            if (!bedCount.HasValue || bedCount < 1) { view.Toast("Bedrooms: 1 or more", true); return; }
             if (indoor.SelectedIndex == 2)
             {
                 var tMin = Num(this.tMin); var tMax = Num(this.tMax);
@@ -40,7 +40,7 @@ public sealed partial class DrawingView : UserControl
             var snapshot = JsonSerializer.Deserialize<MoistureSettings>(before)!;
             // The weather file and the PHPP monthly climate rule each other out: exactly one of
             // the two is set.
-            s.WeatherFile = b ? null : a; s.Monthly = b ? pclim : null; s.Years = (int)c.Value; s.Bedrooms = (int)d.Value;
+            s.WeatherFile = usePhppClimate ? null : epwPath; s.Monthly = usePhppClimate ? pclim : null; s.Years = (int)yearCount.Value; s.Bedrooms = (int)bedCount.Value;
             s.AirM3h = Num(air);
             // Math.Max guards against SelectedIndex -1 when nothing is chosen.
             s.StepHours = stepItems[Math.Max(0, step.SelectedIndex)];
@@ -51,7 +51,7 @@ public sealed partial class DrawingView : UserControl
             s.Azimuth = Num(az); s.Exposure = expo.SelectedItem as string ?? "medium"; s.HeightM = Num(height) ?? 6;
             // Blank or out-of-range entries fall back to 20 air changes and a 10 mm slot; zero is
             // allowed for air changes but not for the slot width.
-            s.VentAch = Num(ventAch) is { } a1 && a1 >= 0 ? a1 : 20; s.VentSlotMm = Num(ventSlot) is { } a2 && a2 > 0 ? a2 : 10;
+            s.VentAch = Num(ventAch) is { } ach && ach >= 0 ? ach : 20; s.VentSlotMm = Num(ventSlot) is { } slotMm && slotMm > 0 ? slotMm : 10;
             s.Fd = fdItems[Math.Max(0, fd.SelectedIndex)].Item1;
             // Initial condition: the third choice is an existing construction.
             s.Existing = init.SelectedIndex == 2;

@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
         // both are checked before anything is changed.
         folderBox.SelectionChanged += (_, _) => EditorFolderChosen(setup, d, tb, folderBox);
         var linkFolder = new Button { Content = new TextBlock { Text = setup.Folder.Length > 0 ? "Change THERM files…" : "Link THERM files…" } };
-        var therm = new ThermScope { bst = this, tb = tb, setup = setup, d = d };
+        var therm = new ThermScope { owner = this, tb = tb, setup = setup, d = d };
         linkFolder.Click += (_, _) => therm.BrowseThermFiles();
         if (setup.Folder.Length > 0)
         {
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
         BuildDrawingsSection(setup, tb, linkFolder, _folders.Count > 0 ? folderBox : null);
         _editor.Children.Add(H("Reference images (architect / engineer)"));
         var imgs = new StackPanel { Spacing = 4 };
-        therm.bth = () => RefreshImages(d, imgs);
+        therm.refreshImages = () => RefreshImages(d, imgs);
         RefreshImages(d, imgs);
         var paste = new Button { Content = "Paste image" };
         paste.Click += (_, _) => therm.PasteImage();

@@ -190,7 +190,7 @@ public sealed partial class MainWindow : Window
     private void RefreshImages(Detail d, StackPanel imgs)
     {
         imgs.Children.Clear();
-        var scope = new ThermScope { bst = this, d = d, bth = () => RefreshImages(d, imgs) };
+        var scope = new ThermScope { owner = this, d = d, refreshImages = () => RefreshImages(d, imgs) };
         // Iterates a snapshot, so RemoveImage can change ReferenceImages without disturbing this
         // loop.
         foreach (ReferenceImage r in d.ReferenceImages.ToList())

@@ -13,31 +13,31 @@ public sealed partial class MainWindow : Window
     /// <summary>A detail's THERM link and reference images, as its editor shows them.</summary>
     private sealed partial class ThermScope
     {
-        public MainWindow bst = null!;
+        public MainWindow owner = null!;
         public ThermReport.Core.Project.TbGroup tb = null!;
         public ThermReport.Core.Project.DetailSetup setup = null!;
         public ThermReport.Core.Report.Detail d = null!;
         /// <summary>Draws the detail's image list again.</summary>
-        public Action bth = null!;
+        public Action refreshImages = null!;
 
         internal async void UnlinkThermFiles()
         {
             // Nothing changes unless the user confirms.
-            if (!await bst.Confirm("Unlink THERM files",
+            if (!await owner.Confirm("Unlink THERM files",
                 $"Unlink the THERM files from {tb.Name}? The files themselves aren't touched; this detail's THERM " +
                 "sides (and their 1D elements) are removed.", "Send")) return;
             // Clearing the folder and the sides together removes the link. The THERM files on disk
             // are not touched.
             setup.Folder = "";
             d.Sides.Clear();
-            bst.Save();
-            bst.Toast($"Unlinked the THERM files from {tb.Name}");
-            bst.BuildEditor(setup, tb);
+            owner.Save();
+            owner.Toast($"Unlinked the THERM files from {tb.Name}");
+            owner.BuildEditor(setup, tb);
         }
 
         internal async void BrowseThermFiles()
         {
-            var picked = await bst.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            var picked = await owner.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
             {
                 Title = $"THERM files for {tb.Name} (2D, Mould, Ground — pick one or more)",
                 AllowMultiple = true,
@@ -51,25 +51,25 @@ public sealed partial class MainWindow : Window
             var folders = files.Select(p => Path.GetDirectoryName(p)!).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (folders.Count > 1)
             {
-                bst.Toast("Pick THERM files from one folder (a detail's 2D, Mould and Ground files sit together)", true);
+                owner.Toast("Pick THERM files from one folder (a detail's 2D, Mould and Ground files sit together)", true);
                 return;
             }
             try
             {
                 // SetFolder and ApplyPhpp run before Save. If either throws, the catch shows the
                 // error and returns before BuildEditor, so the editor is not rebuilt.
-                bst.SetFolder(setup, folders[0], tb);
-                bst.ApplyPhpp(d, tb);
-                bst.Save();
-                bst.Toast($"Linked {tb.Name} to {Path.GetFileName(folders[0])}: {d.Sides.Count} side(s) found");
+                owner.SetFolder(setup, folders[0], tb);
+                owner.ApplyPhpp(d, tb);
+                owner.Save();
+                owner.Toast($"Linked {tb.Name} to {Path.GetFileName(folders[0])}: {d.Sides.Count} side(s) found");
             }
-            catch (Exception ex) { bst.Toast("Couldn't read those THERM files: " + ex.Message, true); return; }
-            bst.BuildEditor(setup, tb);
+            catch (Exception ex) { owner.Toast("Couldn't read those THERM files: " + ex.Message, true); return; }
+            owner.BuildEditor(setup, tb);
         }
 
         internal async void PasteImage()
         {
-            if (await bst.PasteImageAsync(d)) bth();
+            if (await owner.PasteImageAsync(d)) refreshImages();
         }
     }
 
@@ -82,9 +82,9 @@ public sealed partial class MainWindow : Window
             // The image is removed before the list is rebuilt, and the toast uses the title that
             // the removed item still holds.
             this.scope.d.ReferenceImages.Remove(this.r);
-            this.scope.bst.Save();
-            this.scope.bth();
-            this.scope.bst.Toast("Removed image “" + this.r.Title + "”");
+            this.scope.owner.Save();
+            this.scope.refreshImages();
+            this.scope.owner.Toast("Removed image “" + this.r.Title + "”");
         }
     }
 
@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
         {
             // A null text is stored as an empty title.
             this.image.r.Title = this.t.Text ?? "";
-            this.image.scope.bst.Save();
+            this.image.scope.owner.Save();
         }
     }
 
@@ -394,20 +394,20 @@ public sealed partial class MainWindow : Window
             // handlers exist.
             foreach (var e in s.OneD.ToList())
             {
-                var item = new jm { bva = this, e = e };
-                var c = new jn { bvc = item };
+                var item = new OneDRowScope { scope = this, e = e };
+                var c = new OneDRowControls { item = item };
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
                 // A name that isn't in the list gives index -1, which leaves the combo with no
                 // selection.
                 c.pick = new ComboBox { Width = 380, ItemsSource = names, SelectedIndex = names.IndexOf(e.Name) };
                 c.u = new TextBlock { Text = $"U {e.U:0.000}", Width = 70, VerticalAlignment = VerticalAlignment.Center };
-                c.pick.SelectionChanged += c.bvd;
+                c.pick.SelectionChanged += c.AssemblyPicked;
                 // Lengths are formatted with the invariant culture so they parse back the same
                 // way.
                 c.len = new TextBox { Text = e.Length.ToString("0.000", MainWindow.Inv), Width = 80 };
-                c.len.LostFocus += c.bve;
+                c.len.LostFocus += c.LengthLostFocus;
                 var del = new Button { Content = "✕" };
-                del.Click += item.bvb;
+                del.Click += item.Remove;
                 row.Children.AddRange([c.pick, c.u, new TextBlock { Text = "length m", VerticalAlignment = VerticalAlignment.Center }, c.len, del]);
                 this.rows.Children.Add(row);
             }
@@ -451,43 +451,43 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>One 1D row of a side: its element and the remove button.</summary>
-    private sealed class jm
+    private sealed class OneDRowScope
     {
-        public OneDScope bva = null!;
+        public OneDScope scope = null!;
         public ThermReport.Core.Report.OneDUse e = null!;
-        internal void bvb(object? a, RoutedEventArgs b)
+        internal void Remove(object? a, RoutedEventArgs b)
         {
-            bva.s.OneD.Remove(e);
-            bva.owner.Save();
-            bva.BuildRows();
-            bva.owner.Toast($"{bva.s.Name}: removed 1D {e.Name}");
+            scope.s.OneD.Remove(e);
+            scope.owner.Save();
+            scope.BuildRows();
+            scope.owner.Toast($"{scope.s.Name}: removed 1D {e.Name}");
         }
     }
 
     /// <summary>One 1D row's controls: the assembly picked, its U and the length.</summary>
-    private sealed class jn
+    private sealed class OneDRowControls
     {
-        public jm bvc = null!;
+        public OneDRowScope item = null!;
         public ComboBox pick = null!;
         public TextBlock u = null!;
         public TextBox len = null!;
-        internal void bvd(object? a, SelectionChangedEventArgs b)
+        internal void AssemblyPicked(object? a, SelectionChangedEventArgs b)
         {
             // The choices are the assemblies in order, so the index picks the assembly too.
             if (pick.SelectedIndex < 0) return;
-            var asm = bvc.bva.owner._phpp!.Assemblies[pick.SelectedIndex];
-            bvc.e.Name = bvc.bva.names[pick.SelectedIndex];
-            bvc.e.U = asm.U ?? 0;
-            u.Text = $"U {bvc.e.U:0.000}";
-            bvc.bva.owner.Save();
+            var asm = item.scope.owner._phpp!.Assemblies[pick.SelectedIndex];
+            item.e.Name = item.scope.names[pick.SelectedIndex];
+            item.e.U = asm.U ?? 0;
+            u.Text = $"U {item.e.U:0.000}";
+            item.scope.owner.Save();
         }
-        internal void bve(object? a, FocusChangedEventArgs b)
+        internal void LengthLostFocus(object? a, FocusChangedEventArgs b)
         {
             // Text that doesn't parse leaves the length as it was.
-            if (MainWindow.ParseD(len.Text) is { } l && l != bvc.e.Length)
+            if (MainWindow.ParseD(len.Text) is { } l && l != item.e.Length)
             {
-                bvc.e.Length = l;
-                bvc.bva.owner.Save();
+                item.e.Length = l;
+                item.scope.owner.Save();
             }
         }
     }
