@@ -90,15 +90,14 @@ public static class FrsiPhpp
         // relative humidity of the indoor air at `ti` °C, and the surface temperature at which it reaches 80 %
         double LimitFor(double ti, bool winter)
         {
-            // Despite the name, this is the indoor relative humidity at `ti`, as a fraction of
-            // saturation.
-            var vapour = xi / (0.6222 + xi) * 101300 / Psat(ti);
+            // The indoor relative humidity at `ti`, as a fraction of saturation.
+            var rhIn = xi / (0.6222 + xi) * 101300 / Psat(ti);
             // Winter humidity is held at 35 % or more, and summer humidity at 60 % or less.
-            vapour = winter ? Math.Max(0.35, vapour) : Math.Min(0.6, vapour);
-            var supply = ThetaOf(vapour * Psat(ti) / 0.8);
+            rhIn = winter ? Math.Max(0.35, rhIn) : Math.Min(0.6, rhIn);
+            var thetaSi = ThetaOf(rhIn * Psat(ti) / 0.8);
             // Returns 0 when either temperature is not above the design temperature. This also
             // keeps the divisor positive.
-            return supply > thetaE && ti > thetaE ? Math.Max(0, (supply - thetaE) / (ti - thetaE)) : 0.0;
+            return thetaSi > thetaE && ti > thetaE ? Math.Max(0, (thetaSi - thetaE) / (ti - thetaE)) : 0.0;
         }
 
         var f20 = LimitFor(inputs.InteriorWinter, true);
@@ -110,8 +109,8 @@ public static class FrsiPhpp
         var limit = w * f25 + (1 - w) * f20;
 
         // Only the winter clamp and winter temperature apply here, whatever the summer inputs are.
-        var xi20 = Math.Max(0.35, xi / (0.6222 + xi) * 101300 / Psat(inputs.InteriorWinter));
-        var tsi20 = ThetaOf(xi20 * Psat(inputs.InteriorWinter) / 0.8);
+        var rh20 = Math.Max(0.35, xi / (0.6222 + xi) * 101300 / Psat(inputs.InteriorWinter));
+        var tsi20 = ThetaOf(rh20 * Psat(inputs.InteriorWinter) / 0.8);
 
         // The rounded limit goes to two decimals, and the unrounded value is kept beside it.
         return new Result(Math.Round(limit, 2), limit, thetaE, xe, xi, tsi20, f20, f25, w);

@@ -89,7 +89,7 @@ public static class DrawingChecks
             case "right": F = new Vec(-1, 0); break;
             default: F = new Vec(0, 1); break;
         }
-        var outRegion = new Dictionary<string, (int n, double mm, Vec at, Bc want)>();
+        var mismatches = new Dictionary<string, (int n, double mm, Vec at, Bc want)>();
         // which region's OUTER ring contains a directed edge
         var outerOf = new Dictionary<long, int>();
         for (int i = 0; i < doc.Count; i++) if (!doc.Deleted[i])
@@ -122,22 +122,22 @@ public static class DrawingChecks
             var key = bc0.Name + "→" + want.Name;
             // The first edge of each mismatch kind fixes the position shown in the message; later
             // edges only add count and length.
-            var old = outRegion.GetValueOrDefault(key, (n: 0, mm: 0.0, at: (a + b) * 0.5, want));
-            outRegion[key] = (old.n + 1, old.mm + len, old.at, want);
+            var old = mismatches.GetValueOrDefault(key, (n: 0, mm: 0.0, at: (a + b) * 0.5, want));
+            mismatches[key] = (old.n + 1, old.mm + len, old.at, want);
         }
-        // Cap is true also when there are no interior edges at all, but outRegion is then empty.
-        var Cap = interior.All(e => { var nm = DrawingDoc.BcNamed(doc.BcOf.GetValueOrDefault(e.Key)).Name; return nm == Bc.Interior.Name || nm == Bc.InteriorMould.Name || nm == Bc.InteriorReduced.Name; });
-        if (Cap && outRegion.Count > 0 && doc.Gravity != "into")
+        // allHorizontal is true also when there are no interior edges at all, but mismatches is then empty.
+        var allHorizontal = interior.All(e => { var nm = DrawingDoc.BcNamed(doc.BcOf.GetValueOrDefault(e.Key)).Name; return nm == Bc.Interior.Name || nm == Bc.InteriorMould.Name || nm == Bc.InteriorReduced.Name; });
+        if (allHorizontal && mismatches.Count > 0 && doc.Gravity != "into")
         {
             // Every interior surface is set for horizontal heat flow while the
             // geometry faces up or down: likely a plan section seen from above.
-            double tot0 = outRegion.Values.Sum(w => w.mm);
-            res.Add((false, $"{tot0:0} mm of interior surface faces up or down but every interior surface is set 'heat flow horizontal' — Fix: if this is a plan section " + "(seen from above: a wall corner, a jamb), click ⊗ on the gravity disc, top right (or Draw → Gravity → Into the page; then all is well); if it's a vertical section, set those surfaces to " + $"'{Bc.InteriorUp.Name}' (ceilings) or '{Bc.InteriorDown.Name}' (floors) in Boundaries mode"));
+            double totalMm = mismatches.Values.Sum(w => w.mm);
+            res.Add((false, $"{totalMm:0} mm of interior surface faces up or down but every interior surface is set 'heat flow horizontal' — Fix: if this is a plan section " + "(seen from above: a wall corner, a jamb), click ⊗ on the gravity disc, top right (or Draw → Gravity → Into the page; then all is well); if it's a vertical section, set those surfaces to " + $"'{Bc.InteriorUp.Name}' (ceilings) or '{Bc.InteriorDown.Name}' (floors) in Boundaries mode"));
             // Cleared so the same surfaces are not reported a second time edge group by edge
             // group.
-            outRegion.Clear();
+            mismatches.Clear();
         }
-        foreach (var (key, w) in outRegion)
+        foreach (var (key, w) in mismatches)
         {
             string kind = w.want.Name == Bc.InteriorDown.Name ? "a floor's top surface (heat flows down into it)"
                 : w.want.Name == Bc.InteriorUp.Name ? "a ceiling's underside (heat flows up into it)"

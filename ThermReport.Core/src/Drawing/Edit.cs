@@ -85,7 +85,7 @@ public static class Edit
         why = null;
         if (target.IsArc) return ExtendArc(doc, target, pick, out why);
         bool atB = Vec.Dist(pick, target.B) <= Vec.Dist(pick, target.A);
-        double besT = double.MaxValue;
+        double bestT = double.MaxValue;
         foreach (var other in Edges(doc, target))
             foreach (var (p, tOther) in Geom.CrossInfinite(target, other))
             {
@@ -98,16 +98,16 @@ public static class Edit
                 // The gap is measured in target lengths beyond the picked end. Past B that is
                 // tOther-1; before A it is -tOther.
                 double gap = atB ? tOther - 1 : -tOther;                             // start of target is t = 0
-                if (gap < besT) besT = gap;
+                if (gap < bestT) bestT = gap;
             }
-        if (besT == double.MaxValue) { why = "Nothing to extend to in that direction"; return null; }
+        if (bestT == double.MaxValue) { why = "Nothing to extend to in that direction"; return null; }
         var d = target.B - target.A;
-        // besT is a fraction of the target's own length, so B moves by d * besT. Example: A=(0,0),
-        // B=(10,0), an edge meeting the line at x=14 gives tOther=1.4, besT=0.4, B=(14,0).
-        Seg grown = atB ? target with { B = target.B + d * besT }
-                        : target with { A = target.A - d * besT };
+        // bestT is a fraction of the target's own length, so B moves by d * bestT. Example: A=(0,0),
+        // B=(10,0), an edge meeting the line at x=14 gives tOther=1.4, bestT=0.4, B=(14,0).
+        Seg grown = atB ? target with { B = target.B + d * bestT }
+                        : target with { A = target.A - d * bestT };
         return new(new() { target }, new() { Drawn(grown) },
-            $"Extended by {d.Len * besT:0.##} mm");
+            $"Extended by {d.Len * bestT:0.##} mm");
     }
 
     /// <summary>Fillet: pick a line then another, give a radius. The lines meet

@@ -51,8 +51,8 @@ public static class Geom
         double t = ang / sw;
         if (t <= 1) return Math.Max(0, t);
         // past an end: clamp to the nearer end
-        double gap = 2 * Math.PI / Math.Abs(sw);
-        return (t - 1) < (gap - t) ? 1 : 0;
+        double fullTurn = 2 * Math.PI / Math.Abs(sw);
+        return (t - 1) < (fullTurn - t) ? 1 : 0;
     }
 
     /// Unclamped arc parameter of p (for infinite-extension intersections).

@@ -47,7 +47,7 @@ public static class GroundModel
         // drawing into cells.
         doc.Rebuild();
         double x0 = Math.Min(g.CentreX, g.FarX), x1 = Math.Max(g.CentreX, g.FarX);
-        int material = 0;
+        int filled = 0;
         for (int ci = 0; ci < doc.Count; ci++)
         {
             Vec c = doc.InsidePoint(ci);
@@ -56,12 +56,12 @@ public static class GroundModel
             if (c.X > x0 && c.X < x1 && c.Y > g.BottomY && c.Y < g.CornerY && doc.Material[ci] is null && !doc.Deleted[ci])
             {
                 doc.Material[ci] = g.Material;
-                material++;
+                filled++;
             }
         }
         SetBoundaries(doc, g);
         doc.Ground = g;
-        return material;
+        return filled;
     }
 
     /// Ground surface outside the building gets the exterior boundary; centre,

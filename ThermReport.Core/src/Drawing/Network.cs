@@ -466,10 +466,10 @@ public static class Network
             }
             if (folded > 0)
             {
-                var ning = ApplySplits(edges, extra)
+                var foldedEdges = ApplySplits(edges, extra)
                     .Select(e => (moveTo.GetValueOrDefault(e.Item1, e.Item1),
                                   moveTo.GetValueOrDefault(e.Item2, e.Item2))).ToList();
-                (pos, edges) = Rebuild(pos, ning, 1e-9, r);
+                (pos, edges) = Rebuild(pos, foldedEdges, 1e-9, r);
                 r.WedgesFolded += folded;
             }
 

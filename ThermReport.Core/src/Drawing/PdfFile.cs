@@ -63,12 +63,12 @@ public sealed class PdfFile : IDisposable
     /// FPDF_PageToDevice puts it onto the screen), in path order.</summary>
     public List<Line> Lines(int page)
     {
-        var freedraw = new List<Line>();
+        var lines = new List<Line>();
         lock (Native.Sync)
         {
             nint p = Native.FPDF_LoadPage(_doc, page);
             // A page PDFium can't load gives an empty list rather than an exception.
-            if (p == IntPtr.Zero) return freedraw;
+            if (p == IntPtr.Zero) return lines;
             try
             {
                 // PageSize takes Native.Sync again. That is fine because a C# lock can be
@@ -79,11 +79,11 @@ public sealed class PdfFile : IDisposable
                 int n = Native.FPDFPage_CountObjects(p);
                 // Each top-level object starts from the identity matrix. Only the page-to-view map
                 // is shared.
-                for (int i = 0; i < n; i++) Walk(Native.FPDFPage_GetObject(p, i), Mat.Id, toView, freedraw, 0);
+                for (int i = 0; i < n; i++) Walk(Native.FPDFPage_GetObject(p, i), Mat.Id, toView, lines, 0);
             }
             finally { Native.FPDF_ClosePage(p); }
         }
-        return freedraw;
+        return lines;
     }
 
     /// <summary>Renders a page to BGRA memory at a given scale.</summary>

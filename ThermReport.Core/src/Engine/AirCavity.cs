@@ -54,7 +54,7 @@ public static class AirLayerPhpp
 {
     /// <summary>The (convective coefficient, radiative coefficient, equivalent conductivity) for the heat-flow
     /// direction "up", "down" or "horizontal".</summary>
-    public static (double LambdaC, double LambdaR, double Conductance) Parts(double dMm, string direction,
+    public static (double Hc, double Hr, double Lambda) Parts(double dMm, string direction,
                                                                              double eps1, double eps2)
     {
         double c = direction switch
@@ -74,7 +74,7 @@ public static class AirLayerPhpp
     public static string Direction(Vec extToInt, string gravity = "down")
     {
         // The vector is reversed so that "up" means heat flowing from interior to exterior against
-        // the gravity vector; g is in screen coordinates, where +Y points down.
+        // gravity; g points against gravity in drawing coordinates, where +Y points up.
         Vec t = extToInt * -1, g = gravity switch
         { "up" => new Vec(0, -1), "left" => new Vec(1, 0), "right" => new Vec(-1, 0), _ => new Vec(0, 1) },
             h = new Vec(-g.Y, g.X);                                // across gravity

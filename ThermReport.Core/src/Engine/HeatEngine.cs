@@ -105,9 +105,9 @@ public static class HeatEngine
     /// interior edge times the squared edge length, shared between the two triangles.</summary>
     static double[] Indicator(TriMesh mesh, double[] T, HeatInput input)
     {
-        int T3 = mesh.Tri.Count;
-        var flux = new Vec[T3];
-        for (int t = 0; t < T3; t++)
+        int triCount = mesh.Tri.Count;
+        var flux = new Vec[triCount];
+        for (int t = 0; t < triCount; t++)
         {
             var tri = mesh.Tri[t]; var p1 = mesh.P[tri[0]]; var p2 = mesh.P[tri[1]]; var p3 = mesh.P[tri[2]];
             // a is twice the signed area; triangles that are degenerate or clockwise keep a zero
@@ -120,11 +120,11 @@ public static class HeatEngine
             flux[t] = new Vec(-lam * dTdx, -lam * dTdy);
         }
         // Edge flux jump, squared, times the squared edge length, split between the two sides.
-        var eta = new double[T3];
+        var eta = new double[triCount];
         // Maps each edge key to the first triangle seen on it; the second triangle on the same
         // edge forms the pair, and boundary edges are never paired, so they add nothing.
         var opp = new Dictionary<long, int>();
-        for (int t = 0; t < T3; t++)
+        for (int t = 0; t < triCount; t++)
         {
             var tri = mesh.Tri[t];
             for (int i = 0; i < 3; i++)
@@ -254,15 +254,12 @@ public static class HeatEngine
             // Each end's residual is split among its exposed edges by h·length; an end on two
             // edges with equal h and length gives half to each.
             double qEdge = kv[a] * half / nodalArea[a] + kv[b] * half / nodalArea[b];
-            var fTag = result.FlowByBc;
-            fTag[bc.Name] = fTag.GetValueOrDefault(bc.Name) + qEdge;
+            result.FlowByBc[bc.Name] = result.FlowByBc.GetValueOrDefault(bc.Name) + qEdge;
             if (tag.Length > 0)
             {
-                var fByTag = result.FlowByTag;
-                fByTag[tag] = fByTag.GetValueOrDefault(tag) + qEdge;
-                var lByTag = result.LengthByTag;
+                result.FlowByTag[tag] = result.FlowByTag.GetValueOrDefault(tag) + qEdge;
                 // len is in m, so it is turned back into mm.
-                lByTag[tag] = lByTag.GetValueOrDefault(tag) + len * 1000;
+                result.LengthByTag[tag] = result.LengthByTag.GetValueOrDefault(tag) + len * 1000;
             }
             // Counts as interior by name or by an air temperature above 10 °C; only mesh points on
             // exposed, non-adiabatic edges are checked.

@@ -113,14 +113,14 @@ public static class CavitySuggest
                 // Moisture-sensitive faces come first; the worst face of any class is used only
                 // when none is sensitive. With no scored face at all, the peak is 0 and Where is
                 // empty.
-                var faces = scored.Where(x => x.SensitivityClass is "very_sensitive" or "sensitive")
+                var worst = scored.Where(x => x.SensitivityClass is "very_sensitive" or "sensitive")
                     .OrderByDescending(x => x.MaxMould).FirstOrDefault()
                     ?? scored.OrderByDescending(x => x.MaxMould).FirstOrDefault();
                 // With no weather face found, DefaultIfEmpty gives 0, so Max can't throw.
                 var cladding = res.Faces.Where(x => WeatherFace(x, outer)).Select(x => x.MaxMould)
                     .DefaultIfEmpty(0).Max();
-                cells[k] = new Cell(name, az, depth, faces?.MaxMould ?? 0,
-                    faces == null ? "" : $"{faces.Layer}, {faces.Side} face", cladding);
+                cells[k] = new Cell(name, az, depth, worst?.MaxMould ?? 0,
+                    worst == null ? "" : $"{worst.Layer}, {worst.Side} face", cladding);
                 // Interlocked keeps the count exact across threads, though progress messages may
                 // arrive out of order.
                 var c = Interlocked.Increment(ref done);

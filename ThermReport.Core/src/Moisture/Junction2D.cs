@@ -196,7 +196,7 @@ public static class Junction2D
         var ventPts = new int[0];
         var ventG = new double[0];
         double ventD = 0;
-        var ventced = new List<double>(); // air changes per hour, last year (note after the run)
+        var achLastYear = new List<double>(); // air changes per hour, last year (note after the run)
         double vCp = 1206, vRt = 132981.22499999998;
         var ventRegion = regions.Select(r => doc.Material[r]?.StartsWith("Air cavity, ventilated (to outside)", StringComparison.Ordinal) == true).ToArray();
         if (ventRegion.Any(v => v))
@@ -385,7 +385,7 @@ public static class Junction2D
                 {
                     var (vWind, vDir) = CavityVentilation.MeanWind(epw.Hours, hd, stepHours);
                     double ventFlow = CavityVentilation.Ach(vWind, vDir, res.Azimuth, ventD, s.VentSlotMm) / 3600;
-                    if (year == s.Years - 1) ventced.Add(ventFlow * 3600);
+                    if (year == s.Years - 1) achLastYear.Add(ventFlow * 3600);
                     for (int j = 0; j < ventPts.Length; j++)
                         vent[ventPts[j]] = (vCp * ventFlow * ventG[j], ventFlow * ventG[j] / vRt);
                 }
@@ -453,12 +453,12 @@ public static class Junction2D
         res.BuildUp = result.MaterialMap.Select(x => x.Item1 + " → " + x.Item2 + (x.Item3 ? " (mould: " + x.Item4.Replace('_', ' ') + ")" : ""))
             .Concat(doc.MembraneOf.Values.Distinct().Select(n => "Membrane on a joint: " + n)).ToList();
         res.SecondsTaken = timer.Elapsed.TotalSeconds;
-        if (ventced.Count > 0)
+        if (achLastYear.Count > 0)
         {
             // Sorted so that the index ratios give the median and the 10 % / 90 % points.
-            ventced.Sort();
-            res.Notes.Add($"Ventilated cavity (wall facing {res.Azimuth:0}°): air changes per hour from the wind, last year — median {ventced[ventced.Count / 2]:0}, " +
-                $"calmest 10 % below {ventced[ventced.Count / 10]:0}, windiest 10 % above {ventced[ventced.Count * 9 / 10]:0}");
+            achLastYear.Sort();
+            res.Notes.Add($"Ventilated cavity (wall facing {res.Azimuth:0}°): air changes per hour from the wind, last year — median {achLastYear[achLastYear.Count / 2]:0}, " +
+                $"calmest 10 % below {achLastYear[achLastYear.Count / 10]:0}, windiest 10 % above {achLastYear[achLastYear.Count * 9 / 10]:0}");
         }
         if (vent == null && res.HighestMould >= 3 && res.Faces.Any(f => f.MaxMould >= 3 && f.SensitivityClass == "very_sensitive"))
             res.Notes.Add("Remedy to try: a ventilated cavity behind the cladding (vents top and bottom). In our 1D wall tests (Melbourne, Launceston, Perth, Auckland) it brought the timber's drying-out peak from about 4–5 down to under 1 at 20–50 air changes an hour; a closed (unvented) gap did nothing. Add it and run again to see what it does for this detail.".Replace("Add it and run",

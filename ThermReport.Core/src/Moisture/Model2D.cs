@@ -286,7 +286,7 @@ public sealed class Model2D
 
     /// per-edge exposure: independent boundary rows, needs neither slab
     /// ownership nor wall-matched nodes.
-    private (Csr h, Csr l) EdgeMatrices(IEnumerable<(int a, int b, double han, char kind)> edges)
+    private (Csr h, Csr l) EdgeMatrices(IEnumerable<(int a, int b, double hSurface, char kind)> edges)
     {
         var h = _pattern.CloneEmpty();
         var l = _pattern.CloneEmpty();
@@ -300,7 +300,7 @@ public sealed class Model2D
             foreach (var (i, j, f) in ns)
             {
                 int s = h.Index(i, j);
-                h.Val[s] += e.han * len * f;
+                h.Val[s] += e.hSurface * len * f;
                 l.Val[s] += len * f;
             }
         }
@@ -617,7 +617,7 @@ public sealed class Model2D
         // A node counts as ponded at the start of the step only if it is already near saturation,
         // has an exposed exterior length, and rain is falling.
         for (int i = 0; i < N; i++) ponded[i] = p0[i] >= 0.999 && span[i] > 0 && bc.Rain > 0;
-        var cache = _pattern.CloneEmpty();   // heat conduction
+        var conduction = _pattern.CloneEmpty();   // heat conduction
         var sw = _pattern.CloneEmpty();      // vapour permeability
         var fc = _pattern.CloneEmpty();      // liquid conduction
         var histF = new List<double[]>();
@@ -646,7 +646,7 @@ public sealed class Model2D
                 dphi[e] = m.DPhi(pm, tm);
                 cap[e] = m.HeatCapacity(pm);
             });
-            Assemble(cache, lam);
+            Assemble(conduction, lam);
             Assemble(sw, dp);
             Assemble(fc, dphi);
 
@@ -676,7 +676,7 @@ public sealed class Model2D
             var vapE = new double[N]; _Le.Mul(Enumerable.Repeat(bc.BetaE * bc.PE, N).ToArray(), vapE);
 
             var heat = _pattern.CloneEmpty();
-            AddScaled(heat, cache, 1.0);
+            AddScaled(heat, conduction, 1.0);
             AddScaled(heat, _Hi, 1.0);
             AddScaled(heat, _He, 1.0);
             if (_Hm is not null) AddScaled(heat, _Hm, 1.0);

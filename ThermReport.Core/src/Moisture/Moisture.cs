@@ -175,8 +175,8 @@ public sealed class Model1D
         int n = Dx.Length;
 
         // Liquid film on the outside surface: what is left from the last step plus this step's deposit, kg/m².
-        var rate = Film + bc.Deposit * dt;
-        bool wet = rate > 0;
+        var film = Film + bc.Deposit * dt;
+        bool wet = film > 0;
         double dep = 0;                              // film given as a flux once it cannot cover the take-up
 
         var t1 = (double[])T.Clone();
@@ -213,12 +213,12 @@ public sealed class Model1D
             double bE = 1 / (1 / bc.BetaE + Dx[^1] / 2 / dp[^1]);
 
             // 1. Heat, with the latent heat of the vapour flow linearised in temperature.
-            var shift = new double[n]; for (int i = 0; i < n; i++) shift[i] = Psychro.Psat(t[i]);
+            var psat = new double[n]; for (int i = 0; i < n; i++) psat[i] = Psychro.Psat(t[i]);
             var pSf = new double[n];
             var dpSf = new double[n];
             // dpSf is zero when Latent is off, which removes the temperature coupling of the
             // vapour term.
-            for (int i = 0; i < n; i++) { pSf[i] = f[i] * shift[i]; dpSf[i] = Latent ? f[i] * Psychro.DPsat(t[i]) : 0; }
+            for (int i = 0; i < n; i++) { pSf[i] = f[i] * psat[i]; dpSf[i] = Latent ? f[i] * Psychro.DPsat(t[i]) : 0; }
             var sub = new double[n]; var dia = new double[n]; var sup = new double[n];
             var rhs = new double[n];
             for (int i = 0; i < n; i++)
@@ -303,9 +303,9 @@ public sealed class Model1D
             {
                 water = Math.Max(Pen * (1 - fP[^1]), 0);
                 // If the take-up over the step would exceed the available film, the film becomes a
-                // steady flux rate/dt and the pass is repeated. On the last pass the film is kept
+                // steady flux film/dt and the pass is repeated. On the last pass the film is kept
                 // instead.
-                if (water * dt > rate && it < maxIter - 1) { wet = false; dep = rate / dt; continue; }
+                if (water * dt > film && it < maxIter - 1) { wet = false; dep = film / dt; continue; }
                 excess = 0;
             }
             else if (bc.Rain > 0)
@@ -332,8 +332,8 @@ public sealed class Model1D
             // The clamp keeps φ within [1e-4, 1], so material functions never see zero, negative
             // or supersaturated values. Convergence is measured on the clamped values.
             var fOut = fP.Select(v => Math.Clamp(v, 1e-4, 1.0)).ToArray();
-            double dr = 0, dh = 0;
-            for (int i = 0; i < n; i++) { dr = Math.Max(dr, Math.Abs(tN[i] - t[i])); dh = Math.Max(dh, Math.Abs(fOut[i] - f[i])); }
+            double dT = 0, dPhi = 0;
+            for (int i = 0; i < n; i++) { dT = Math.Max(dT, Math.Abs(tN[i] - t[i])); dPhi = Math.Max(dPhi, Math.Abs(fOut[i] - f[i])); }
             if (Debug)
             {
                 int wr = 0, ws = 0;
@@ -341,17 +341,17 @@ public sealed class Model1D
                 {
                     // Ties resolve to the last cell with the largest change, and the trace reports
                     // that cell.
-                    if (Math.Abs(tN[i] - t[i]) >= dr) wr = i;
-                    if (Math.Abs(fOut[i] - f[i]) >= dh) ws = i;
+                    if (Math.Abs(tN[i] - t[i]) >= dT) wr = i;
+                    if (Math.Abs(fOut[i] - f[i]) >= dPhi) ws = i;
                 }
-                Console.WriteLine($"   it {it,2} dt {dt,6:0} dT {dr:0.0e+0} @{wr} dF {dh:0.0e+0} @{ws} φ {fOut[ws]:0.00000} (was {f[ws]:0.00000}) layer {Cells[ws].L} film {rate:0.0e+0} on {wet} wet {wetEnd}");
+                Console.WriteLine($"   it {it,2} dt {dt,6:0} dT {dT:0.0e+0} @{wr} dF {dPhi:0.0e+0} @{ws} φ {fOut[ws]:0.00000} (was {f[ws]:0.00000}) layer {Cells[ws].L} film {film:0.0e+0} on {wet} wet {wetEnd}");
             }
             t = tN; f = fOut;
-            if (dr < tolT && dh < tolPhi)
+            if (dT < tolT && dPhi < tolPhi)
             {
                 // If the film was converted to a flux it is spent completely. Otherwise the
                 // take-up drawn from it is removed, and the film never goes below zero.
-                T = t; Phi = f; Film = wet ? Math.Max(rate - water * dt, 0) : (dep > 0 ? 0 : rate);
+                T = t; Phi = f; Film = wet ? Math.Max(film - water * dt, 0) : (dep > 0 ? 0 : film);
 
                 var pS = t.Select(Psychro.Psat).ToArray();
                 double dwI = _mat[0].DeltaP(f[0], t[0]);

@@ -59,8 +59,8 @@ public static class MoistureRun
 
         var lib = HygroMaterial.LoadLibrary();
         var notes = new List<string>();
-        bool ground = (asm.Rse ?? 0.04) >= 0.1;
-        var (layers, liquidBreaks) = Ncc.BuildUp(asm, lib, notes, stud, s.Assemblies.TryGetValue(asm.Id, out var spec) ? spec : null, ground);
+        bool ventilated = (asm.Rse ?? 0.04) >= 0.1;
+        var (layers, liquidBreaks) = Ncc.BuildUp(asm, lib, notes, stud, s.Assemblies.TryGetValue(asm.Id, out var spec) ? spec : null, ventilated);
 
         // A missing Rsi defaults to 0.13 and a missing Rse to 0.04.
         return RunLayers(asm.Id, asm.Name, path, layers, liquidBreaks, asm.Rsi ?? 0.13, asm.Rse ?? 0.04, s, p?.Ventilation, cacheFile, notes, progress);
@@ -144,7 +144,7 @@ public static class MoistureRun
         // about 0.0167 m³/s.
         double qSys = s.AirM3h / 3600.0 ?? v?.TotalAirM3s ?? (0.2 * 300.0 / 3600.0);
         double gen = Ncc.MoistureGeneration(s.Bedrooms);
-        var (thi, phii) = s.IndoorTemp == "custom"
+        var (thetaIn, pIn) = s.IndoorTemp == "custom"
             ? Ncc.Interior(epw, gen, qSys, true, 20, 25, s.IndoorMinC, s.IndoorMaxC)
             : Ncc.Interior(epw, gen, qSys, s.IndoorTemp == "ncc", v?.InteriorWinter ?? 20, v?.InteriorSummer ?? 25, 21.1, 23.9);
         res.Indoor = (s.IndoorTemp == "custom" ? $"24 h mean outdoor + 2.8 °C, held to {s.IndoorMinC:0.#}–{s.IndoorMaxC:0.#} °C (user band)"
@@ -186,7 +186,7 @@ public static class MoistureRun
             stations.Add((li, "outer", members[^1]));
         }
 
-        Dictionary<int, (double rho, double de)>? vent = null;
+        Dictionary<int, (double h, double vdot)>? vent = null;
         var ventCells = Enumerable.Range(0, model.Cells.Count).Where(i =>
         {
             string nm = layers[model.Cells[i].L].PhppName;
@@ -201,8 +201,8 @@ public static class MoistureRun
                 : $"Ventilated cavity: {s.VentAch:0.#} air changes per hour with the outdoor air (no wind in this weather)");
         }
 
-        // The slot width comes from the first ventilated cavity's thickness; 50 mm gives 50 here.
-        double ventSlotMm = ventCells.Count > 0 ? layers[model.Cells[ventCells[0]].L].D * 1000 : 0;
+        // The cavity depth comes from the first ventilated cavity's thickness; 50 mm gives 50 here.
+        double cavityDepthMm = ventCells.Count > 0 ? layers[model.Cells[ventCells[0]].L].D * 1000 : 0;
         var trace = stations.Select(_ => new List<double>()).ToList(); // per station, hourly
         var phiTrace = stations.Select(_ => new List<double>()).ToList();
         if (s.Existing) res.Notes.Add("Existing materials: a settling year in this climate was run first and isn't counted");
@@ -218,7 +218,7 @@ public static class MoistureRun
                 var h = epw.Hours[i];
                 if (vent != null && hasWind)
                 {
-                    double ach = CavityVentilation.Ach(h.Wind, h.WindDir, res.Azimuth, ventSlotMm, s.VentSlotMm) / 3600.0;
+                    double ach = CavityVentilation.Ach(h.Wind, h.WindDir, res.Azimuth, cavityDepthMm, s.VentSlotMm) / 3600.0;
                     // Only the final year's rates are kept for the note, so qs holds at most one
                     // weather year of hours.
                     if (year == s.Years - 1) qs.Add(ach * 3600);
@@ -227,7 +227,7 @@ public static class MoistureRun
                 }
                 model.Step(new StepBc
                 {
-                    ThetaI = thi[i], PI = phii[i], ThetaE = h.Theta, PE = h.Rh * Psychro.Psat(h.Theta),
+                    ThetaI = thetaIn[i], PI = pIn[i], ThetaE = h.Theta, PE = h.Rh * Psychro.Psat(h.Theta),
                     HI = hi, HE = he, BetaI = 7e-9 * hi, BetaE = 7e-9 * he,
                     Deposit = 0.01 * Ncc.DrivingRain(h, res.Azimuth, fe, s.Fd) / 3600.0, Vent = vent
                 }, 3600);
@@ -246,11 +246,11 @@ public static class MoistureRun
             var mi = Mould.Index(trace[si], phiTrace[si], cls);
             // This takes the final weather year: with 8760 hours a year and three years, it skips
             // the first 17520 values. The settling year is never in the trace.
-            var last14 = phiTrace[si].Skip(phiTrace[si].Count - epw.Hours.Count).ToList();
+            var lastYear = phiTrace[si].Skip(phiTrace[si].Count - epw.Hours.Count).ToList();
             res.Faces.Add(new FaceResult(
                 layers.Count(l => l.Mat.Name == layers[li].Mat.Name) <= 1 ? layers[li].Mat.Name
                     : $"{layers[li].Mat.Name} (layer {layers.Count - li} from outside)", face, cls,
-                mi.Max(), last14.Average(), last14.Max(), last14.Count(x => x > 0.8)));
+                mi.Max(), lastYear.Average(), lastYear.Max(), lastYear.Count(x => x > 0.8)));
             // Because the test is >=, a later face wins a tie, so the daily plots follow the last
             // face that reaches the highest value.
             if (res.Faces[^1].MaxMould >= res.HighestMould)
@@ -269,7 +269,7 @@ public static class MoistureRun
             qs.Sort();
             // These percentiles are read by index after sorting. With 8760 hours, the median is at
             // index 4380 and the calmest 10 % ends at index 876.
-            res.Notes.Add($"Ventilated cavity ({ventSlotMm:0} mm, wall facing {res.Azimuth:0}°): air changes per hour from the wind, last year — median {qs[qs.Count / 2]:0}, " +
+            res.Notes.Add($"Ventilated cavity ({cavityDepthMm:0} mm, wall facing {res.Azimuth:0}°): air changes per hour from the wind, last year — median {qs[qs.Count / 2]:0}, " +
                           $"calmest 10 % below {qs[qs.Count / 10]:0}, windiest 10 % above {qs[qs.Count * 9 / 10]:0}");
         }
         if (vent == null && res.HighestMould >= 3 && res.Faces.Any(f => f.MaxMould >= 3 && f.SensitivityClass == "very_sensitive"))

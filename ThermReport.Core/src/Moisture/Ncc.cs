@@ -114,7 +114,7 @@ public static class Ncc
 
     // PHPP layers → inside-first layer list with the spec's membranes and joints, plus the
     // inside-first indices of the layers bounding an unbonded joint or air gap.
-    public static (List<Layer> Outside, List<int> AirIdx) BuildUp(
+    public static (List<Layer> Layers, List<int> LiquidBreaks) BuildUp(
         PhppAssembly asm, Dictionary<string, HygroMaterial> lib, List<string> notes, bool stud,
         AssemblySpec spec, bool autoWrap)
     {

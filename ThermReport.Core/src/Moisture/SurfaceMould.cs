@@ -56,7 +56,7 @@ public static class SurfaceMould
         var r = doc.Solve(1d, b => !b.Adiabatic && b.TempC > 10 ? Bc.InteriorMould : b);
 
         // Temperature factor range: 20 °C inside, the coldest exterior boundary (0 °C if none) outside.
-        double memin = 20, tmin = doc.BoundaryEdges()
+        double tInside = 20, tmin = doc.BoundaryEdges()
             .Select(e => DrawingDoc.BcNamed(doc.BcOf.GetValueOrDefault(e.Item1)))
             .Where(b => b is not null && !b.Adiabatic && b.TempC <= 10)
             .Select(b => b!.TempC)
@@ -104,14 +104,13 @@ public static class SurfaceMould
         string[] order = ["very_sensitive", "sensitive", "medium_resistant", "resistant"];
         var regions = doc.LastRegions;
 
-        var airPerH = s.AirM3h;
         // Air change defaults to 60 m³/h when unset, converted to per second.
-        double airAh = (airPerH ?? 60) / 3600, moist = Ncc.MoistureGeneration(s.Bedrooms);
-        var (idb, rh) = s.IndoorTemp switch
+        double airM3s = (s.AirM3h ?? 60) / 3600, moist = Ncc.MoistureGeneration(s.Bedrooms);
+        var (thetaIn, pIn) = s.IndoorTemp switch
         {
-            "custom" => Ncc.Interior(weather, moist, airAh, ncc: true, 20, 25, s.IndoorMinC, s.IndoorMaxC),
-            "phpp" => Ncc.Interior(weather, moist, airAh, ncc: false, s.IndoorMinC, s.IndoorMaxC, 21.1, 23.9),
-            _ => Ncc.Interior(weather, moist, airAh, ncc: true, 20, 25, 21.1, 23.9),
+            "custom" => Ncc.Interior(weather, moist, airM3s, ncc: true, 20, 25, s.IndoorMinC, s.IndoorMaxC),
+            "phpp" => Ncc.Interior(weather, moist, airM3s, ncc: false, s.IndoorMinC, s.IndoorMaxC, 21.1, 23.9),
+            _ => Ncc.Interior(weather, moist, airM3s, ncc: true, 20, 25, 21.1, 23.9),
         };
         result.Indoor = $"{s.IndoorTemp switch { "custom" => "own band", "phpp" => "PHPP comfort band", _ => "DA07 (NCC)" }}, {s.Bedrooms} bedrooms";
 
@@ -124,19 +123,19 @@ public static class SurfaceMould
             if (cls is null) continue;
             // Temperature factor f = (Tsurface − Tmin)/(20 − Tmin) from the steady solve; for Tmin
             // 0 and 17 °C at the node, f = 0.85.
-            double f = (r.T[node] - tmin) / (memin - tmin);
+            double f = (r.T[node] - tmin) / (tInside - tmin);
             var st = new Mould.State(cls);
             double maxS = 0; int h80 = 0;
             for (int year = 0; year < result.Years; year++)
                 for (int i = 0; i < H; i++)
                 {
-                    double room = weather.Hours[i].Theta;
+                    double outdoor = weather.Hours[i].Theta;
                     // Scales the steady factor to each hour: 5 °C outside, 21 °C inside, f 0.85
                     // gives 18.6 °C.
-                    double ts = room + f * (idb[i] - room);       // estimate of the surface temperature
+                    double ts = outdoor + f * (thetaIn[i] - outdoor);       // estimate of the surface temperature
                     // The vapour pressure is capped at saturation, so surface RH never exceeds 100
                     // %.
-                    double phi = Math.Min(1.0, rh[i] / Psychro.Psat(ts));
+                    double phi = Math.Min(1.0, pIn[i] / Psychro.Psat(ts));
                     st.Step(ts, phi * 100);
                     // Earlier years only warm up the mould state; peak RH and hours over 80 % come
                     // from the last year alone.
@@ -164,21 +163,21 @@ public static class SurfaceMould
         if (worst is not null)
         {
             var sum = new double[result.HoursPerBand.Length];
-            var sumRh = new double[result.HoursPerBand.Length];
+            var sumP = new double[result.HoursPerBand.Length];
             for (int i = 0; i < H; i++)
             {
                 int k = Math.Min(result.HoursPerBand.Length - 1, (int)Math.Floor((weather.Hours[i].Theta - band0) * 10 + 1e-9));
-                sum[k] += idb[i]; sumRh[k] += rh[i];
+                sum[k] += thetaIn[i]; sumP[k] += pIn[i];
             }
             for (int k = 0; k < result.HoursPerBand.Length; k++)
             {
                 int n = result.HoursPerBand[k];
                 // Empty bands are left out of the table.
                 if (n == 0) continue;
-                double lo = band0 + k * 0.1, ti = sum[k] / n, rhk = sumRh[k] / n;
+                double lo = band0 + k * 0.1, ti = sum[k] / n, pk = sumP[k] / n;
                 // Uses the band's lower edge as the outdoor temperature and the worst point's f.
                 double ts = lo + worst.F * (ti - lo);
-                result.Table.Add((lo, n, ti, rhk, ts, Math.Min(1, rhk / Psychro.Psat(ts))));
+                result.Table.Add((lo, n, ti, pk, ts, Math.Min(1, pk / Psychro.Psat(ts))));
             }
         }
         result.Seconds = sw.Elapsed.TotalSeconds;

@@ -46,11 +46,11 @@ public static class PhppReader
         // empty or non-digit flag gives null.
         int? pos = !string.IsNullOrEmpty(posFlag) && char.IsDigit(posFlag![0]) ? posFlag![0] - '0' : null;
 
-        double? qh50 = null;
+        double? ftFsBc = null;
         // When several rows carry group FsBcGroup, the last row with a numeric BK value wins.
         for (var r = 9; r <= 27; r++)
             if (Xlsx.Num(area, $"BJ{r}") == FsBcGroup)
-                if (Xlsx.Num(area, $"BK{r}") is { } v) qh50 = v;
+                if (Xlsx.Num(area, $"BK{r}") is { } v) ftFsBc = v;
 
         var tb = new List<PhppThermalBridge>();
         for (var r = 145; r <= 280; r++)
@@ -93,13 +93,13 @@ public static class PhppReader
             {
                 var j = r + i;
                 var mat = Xlsx.Str(uvalues, $"L{j}");
-                var th = Xlsx.Num(uvalues, $"M{j}");
-                var comp = Xlsx.Str(uvalues, $"N{j}");
-                var len = Xlsx.Num(uvalues, $"R{j}");
-                // Layer rows 6 to 13 of the block; rows with no thickness, length or component are
+                var lambda = Xlsx.Num(uvalues, $"M{j}");
+                var material2 = Xlsx.Str(uvalues, $"N{j}");
+                var thicknessMm = Xlsx.Num(uvalues, $"R{j}");
+                // Layer rows 6 to 13 of the block; rows with no λ, thickness or second material are
                 // skipped.
-                if (th == null && len == null && string.IsNullOrEmpty(comp)) continue;
-                layers.Add(new PhppLayer(mat, th, comp, Xlsx.Num(uvalues, $"O{j}"), len));
+                if (lambda == null && thicknessMm == null && string.IsNullOrEmpty(material2)) continue;
+                layers.Add(new PhppLayer(mat, lambda, material2, Xlsx.Num(uvalues, $"O{j}"), thicknessMm));
             }
             var u0 = Xlsx.Num(uvalues, $"R{r + 16}");
             asm.Add(new PhppAssembly(n, $"{n:00}ud", name ?? $"{n:00}ud", u,
@@ -143,7 +143,7 @@ public static class PhppReader
             Ventilation = VentilationOf(ventSheet, ver),
             File = path, Building = Xlsx.Str(ver, "K5"), Street = Xlsx.Str(ver, "K6"), City = Xlsx.Str(ver, "L7"),
             Client = Xlsx.Str(ver, "K13"),
-            Climate = new PhppClimate(pos, posFlag, Xlsx.Num(ver, "K46"), qh50, Xlsx.Str(ver, "K10")),
+            Climate = new PhppClimate(pos, posFlag, Xlsx.Num(ver, "K46"), ftFsBc, Xlsx.Str(ver, "K10")),
             Ground = new PhppGround(Xlsx.Num(gro, "H18"), Xlsx.Num(gro, "H19"), Xlsx.Num(gro, "H20"),
                 Xlsx.Num(gro, "P18"), Xlsx.Num(gro, "J114")),
             ThermalBridges = tb, Assemblies = asm

@@ -42,8 +42,8 @@ public sealed class OwnSetup
     /// </summary>
     public ThermReport.Core.Calc.FrsiPhpp.Result CalculateFrsi(string epwPath)
     {
-        var (data, zeta) = FrsiPhpp.Monthly(Epw.Read(epwPath));
-        var r = FrsiPhpp.Calculate(new FrsiPhpp.Inputs(data, zeta, AirChange, MoistureRecovery, MoistureLoad, 20, 25));
+        var (theta, x) = FrsiPhpp.Monthly(Epw.Read(epwPath));
+        var r = FrsiPhpp.Calculate(new FrsiPhpp.Inputs(theta, x, AirChange, MoistureRecovery, MoistureLoad, 20, 25));
         FrsiCalculated = r.Limit;
         FrsiNote = $"PHPP method (Climate!AZ42) from {Path.GetFileName(epwPath)}: θe {r.ThetaE:0.0} °C (coldest months extrapolated), interior humidity {r.Xi * 1000:0.0} g/kg (air change {AirChange:0.##}/h, moisture load {MoistureLoad:0.##} g/(m²h)), θsi,min {r.ThetaSi20:0.0} °C → fRsi {r.Limit:0.00}";
         return r;

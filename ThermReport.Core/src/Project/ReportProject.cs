@@ -80,7 +80,7 @@ public sealed class ReportProject
         ["the", "and", "with", "to", "mm", "of", "thm", "calc", "2d", "b"];
 
     /// <summary>Words in a file name that mark each side.</summary>
-    static readonly (string Cell, string[] Words)[] SideWords =
+    static readonly (string Side, string[] Words)[] SideWords =
     [
         ("Sill", ["sill", "bottom"]),
         ("Head", ["top", "head"]),

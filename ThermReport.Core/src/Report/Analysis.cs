@@ -182,14 +182,14 @@ public static class Analysis
         // ground λ; a missing material leaves it null.
         var big = m.Polygons.MaxBy(p => Area(p.Points));
         var lambda = big is not null ? m.Materials.FirstOrDefault(x => x.Name == big.Material)?.Conductivity : null;
-        double out_ = 0.0;
+        double outFromWallM = 0.0;
         var slabPts = m.BcSegments.Where(s => slab is not null && s.UFactorTag == slab.Tag).SelectMany(s => s.Points).ToList();
         if (slabPts.Count > 0)
         {
             var xmin = slabPts.Min(p => p.X); var xmax = slabPts.Max(p => p.X);
             // The distance out from the wall is the larger gap between the slab edge and either
             // side of the model's extent, in metres.
-            out_ = Math.Max(xmin - x0, x1 - xmax) / 1000.0;
+            outFromWallM = Math.Max(xmin - x0, x1 - xmax) / 1000.0;
         }
         var sideArea = g.Area; var per = g.Perimeter;
         // B′ = A / (0.5 P); for example 120 m² over 44 m gives 5.45 m. It stays null without both
@@ -199,7 +199,7 @@ public static class Analysis
         // The required block is 5 × (0.5 B′ + wall): 5 × (2.73 + 0.30) = 15.1 m for the numbers
         // above.
         var required = bDash is { } bd && wallM is { } wm ? 5 * (0.5 * bd + wm) : (double?)null;
-        return new GroundResult(slab, ground, bDash, wallM, required, (x1 - x0) / 1000.0, (y1 - y0) / 1000.0, out_, lambda, m);
+        return new GroundResult(slab, ground, bDash, wallM, required, (x1 - x0) / 1000.0, (y1 - y0) / 1000.0, outFromWallM, lambda, m);
     }
 
     static double Area(IReadOnlyList<Pt> pts)

@@ -273,9 +273,9 @@ public static class Render
         // Each end gets an architectural tick running along the diagonal between the line
         // direction and the inward normal, 6 px each way from the end.
         float s = (ux - nx) * 0.7071f * 6, t = (uy - ny) * 0.7071f * 6;   // oblique stroke, dim unit dir 45deg
-        using var stroke17 = Stroke(d.Colour, 1.8f);
+        using var tick = Stroke(d.Colour, 1.8f);
         foreach (var e in new[] { oa, ob })
-            cv.DrawLine(e.X - s, e.Y - t, e.X + s, e.Y + t, stroke17);
+            cv.DrawLine(e.X - s, e.Y - t, e.X + s, e.Y + t, tick);
         float ang = MathF.Atan2(uy, ux) * 180f / MathF.PI;
         // Keeps the text upright; a line pointing leftwards is turned half a turn so the label
         // never reads upside down.

@@ -328,21 +328,21 @@ public static class ThmReader
     private static void BoundaryEdges(byte[] d, int start, int end, Mesh mesh)
     {
         // search for a u32 1 whose count (8 B before) fits: the next record is numbered 2 and the last one the count
-        int p = Find(d, One, start), cou = 0;
+        int p = Find(d, One, start), count = 0;
         while (p >= 0 && p < end)
         {
             if (p >= 8)
             {
-                cou = (int)U32(d, p - 8);
+                count = (int)U32(d, p - 8);
                 // A count over 3 and the same numbering checks as the node table reject a stray
                 // u32 1; the long product keeps the bound test from overflowing.
-                if (cou > 3 && cou < 1_000_000 && p + 44L * cou <= d.Length && U32(d, p + 44) == 2 && (int)U32(d, p + 44 * (cou - 1)) == cou)
+                if (count > 3 && count < 1_000_000 && p + 44L * count <= d.Length && U32(d, p + 44) == 2 && (int)U32(d, p + 44 * (count - 1)) == count)
                     break;
             }
             p = Find(d, One, p + 1);
         }
         if (p < 0 || p >= end) return;
-        for (int i = 0; i < cou; i++)
+        for (int i = 0; i < count; i++)
         {
             int o = p + 44 * i;
             mesh.BoundaryEdges.Add(new BoundaryEdge((int)U32(d, o + 4), (int)U32(d, o + 8),

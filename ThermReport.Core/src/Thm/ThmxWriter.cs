@@ -67,9 +67,9 @@ public static class ThmxWriter
                 // A material with no fixed lambda takes the lambda from the solve, or 0.025 if the
                 // region wasn't solved. The value goes into the name with four decimals, so "Foam
                 // 0.0312" and "Foam 0.0350" become separate materials.
-                double len = lambdaOf.TryGetValue(i, out double l) ? l : 0.025;
-                name = m.Name + " " + len.ToString("0.0000", Inv);
-                if (!mats.Any(x => x.name == name)) mats.Add((name, SolidXml(name, mats.Count + 1, len, m.Eps1, m.Eps2, m.Colour)));
+                double lambda = lambdaOf.TryGetValue(i, out double l) ? l : 0.025;
+                name = m.Name + " " + lambda.ToString("0.0000", Inv);
+                if (!mats.Any(x => x.name == name)) mats.Add((name, SolidXml(name, mats.Count + 1, lambda, m.Eps1, m.Eps2, m.Colour)));
             }
             else
             {
