@@ -19,7 +19,7 @@ public static class Join
 
         var parent = Enumerable.Range(0, P.Count).ToArray();
 
-        // ——— 1. weld endpoints (union-find over a grid) ———
+        // ——— weld endpoints (union-find over a grid) ———
         var grid0 = new Dictionary<(long, long), List<int>>();
         // The cell size equals weld, so any point within weld lies in the same or a neighbouring
         // cell, and the 3x3 scan finds it. Welding is transitive, so a chain of close points can
@@ -72,7 +72,7 @@ public static class Join
 
         var adj0 = Adjacency();
 
-        // ——— 4. close gaps between open ends ———
+        // ——— close gaps between open ends ———
         var ends = Enumerable.Range(0, V.Count).Where(v => adj0[v].Count == 1).ToList();
         var pairs = new List<(double, int, int)>();
         var gridE = new Dictionary<(long, long), List<int>>();
@@ -130,7 +130,7 @@ public static class Join
         }
         var adj1 = Adjacency();
 
-        // ——— 5. unmatched end to nearby edge ———
+        // ——— unmatched end to nearby edge ———
         var bmax = Math.Max(gap * 4, 2.0);
         var grid = new Dictionary<(long, long), List<int>>();
         for (var k = 0; k < E.Count; k++)
@@ -223,7 +223,7 @@ public static class Join
             }
         }
 
-        // ——— 6. conservative chain merge (degree‑2 joins) ———
+        // ——— conservative chain merge (degree‑2 joins) ———
         var changed = true;
         while (changed)
         {
@@ -256,7 +256,7 @@ public static class Join
             }
         }
 
-        // ——— 7. dead‑end overhang (degree counting peel) ———
+        // ——— dead‑end overhang (degree counting peel) ———
         var adjF = Adjacency();
         var deg = adjF.Select(a => a.Count).ToArray();
         var peeled = new bool[E.Count];
@@ -273,7 +273,7 @@ public static class Join
             if (--deg[o] == 1) st.Push(o);
         }
 
-        // ——— 8. emit traced outlines ———
+        // ——— emit traced outlines ———
         r.Overhangs = Enumerable.Range(0, E.Count).Where(k => E[k].Alive && peeled[k])
             .Select(k => new Seg(V[E[k].A], V[E[k].B], E[k].Bulge, E[k].Layer, E[k].Part)).ToList();
         var done = new bool[E.Count];

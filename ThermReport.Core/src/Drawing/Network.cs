@@ -64,7 +64,7 @@ public static class Network
         return r;
     }
 
-    // ---------- шаг 1. усреднение ----------
+    // ---------- усреднение ----------
 
     private static (List<Vec>, List<(int a, int b)>) Average(
         List<Vec> pos, List<(int a, int b)> edges, double tol, double snap,
@@ -149,7 +149,7 @@ public static class Network
         return Rebuild(newPos.ToList(), ne, snap, r);
     }
 
-    // ---------- шаг 4. слияние слоёв у выступов ----------
+    // ---------- слияние слоёв у выступов ----------
 
     /// <summary>Если у мелкой грани откольная сторона длиннее грани — накладку не сделать.
     /// Сдвигаем ребро до соседа, объединяя слой с полосой.</summary>
@@ -202,7 +202,7 @@ public static class Network
         return (edges, faces);
     }
 
-    // ---------- шаг 5. дыры ----------
+    // ---------- дыры ----------
 
     private static (List<Vec>, List<(int, int)>, List<Region>) CutHoles(
         List<Vec> pos, List<(int a, int b)> edges, List<Region> faces,
@@ -314,7 +314,7 @@ public static class Network
         }
         return best;
     }
-    /// <summary>Набор правил 2.4.3 на графе. Фиксированные точки (тройники) состав не меняют,
+    /// <summary>Набор правил на графе. Фиксированные точки (тройники) состав не меняют,
     /// через них пересчитываем в обратную сторону.</summary>
     public static NetworkResult Simplify(NetworkResult net, double minEdge = 0.1,
         double tol = 0.02, double spikeDeg = 15)
