@@ -1051,9 +1051,8 @@ internal sealed partial class DrawingCanvas : Control {
                 if (dd < bd) { bd = dd; best = k; }
             }
             if (!shift) SelectedJoints.Clear();
-            // NavR, 30, is also passed as the run argument here; the run of joints is selected as
-            // one.
-            if (best is { } bk) foreach (long k in Doc.InternalRun(bk, NavR)) SelectedJoints.Add(k);   // a straight run reads as one joint
+            // The run of joints up to a 30° corner is selected as one.
+            if (best is { } bk) foreach (long k in Doc.InternalRun(bk)) SelectedJoints.Add(k);   // a straight run reads as one joint
             InvalidateVisual(); SelectionChanged?.Invoke(); return;
         }
         if (BoundaryMode) {
@@ -1068,7 +1067,7 @@ internal sealed partial class DrawingCanvas : Control {
             bool to = shift && _edgeAnchor is { } anchor && SelectedEdges.Contains(anchor) && hit != null;
             if (!shift && !ctrl) SelectedEdges.Clear();
             if (hit is { } h) {
-                var run = to ? Doc.BoundaryPath(_edgeAnchor.Value, h).Concat(Doc.BoundaryRun(h, NavR)) : Doc.BoundaryRun(h, NavR);
+                var run = to ? Doc.BoundaryPath(_edgeAnchor.Value, h).Concat(Doc.BoundaryRun(h)) : Doc.BoundaryRun(h);
                 foreach (long k in run) SelectedEdges.Add(k);
                 _edgeAnchor = h;                                // the next shift extends from here
             }

@@ -52,7 +52,7 @@ public sealed partial class DrawingView : UserControl
 
         var phppNote = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 640,
             Foreground = new Avalonia.Media.SolidColorBrush(Ui.C("#B35900", "#F0A64A")), FontSize = 12,
-            Text = "PHPP climate: hours rebuilt from the PHPP's monthly means (daily swing of its ΔT summer, dew point lifted 0.6 K, day-to-day weather fitted to hourly files); no rain, no sun. Use it to screen; run the site's hourly weather file (EPW) for the result you rely on." +
+            Text = MonthlyClimate.Caveat +
                 (pclim == null ? "" : Environment.NewLine + pclim.BandText) };
         // The screening note is shown only while the PHPP climate is chosen.
         usePhpp.IsCheckedChanged += (_, __) => phppNote.IsVisible = usePhpp.IsChecked == true;

@@ -199,7 +199,7 @@ public sealed partial class MainWindow : Window
         int firstRow = _phpp.ThermalBridges.Min(b => b.Row);
         // The frame hint appears only when there are frame rows to paste as well.
         Toast($"Copied ψ for the Areas thermal bridges · paste at PHPP Areas!V{firstRow}; rows without a report stay blank"
-            + (_project.FrameRowsForPhpp(_phpp).Item2 > 0 ? " · then use “Copy install ψ” for the window/door frames" : ""), error: false);
+            + (_project.FrameRowsForPhpp(_phpp).FirstRow > 0 ? " · then use “Copy install ψ” for the window/door frames" : ""), error: false);
     }
 
     /// <summary>Copies the window/door installation ψ values (sides, top, bottom) to the clipboard.</summary>

@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
             else
             {
                 // Doors are put in group 17; windows get no group.
-                detail.Group = kind == "door" ? 17 : null;
+                detail.Group = kind == "door" ? ThermReport.Core.Calc.FrsiLimits.FsBcGroup : null;
                 detail.SidesLength = ParseD(Sides.Text).GetValueOrDefault();
                 detail.TopLength = ParseD(Top.Text).GetValueOrDefault();
                 detail.BottomLength = ParseD(Bottom.Text).GetValueOrDefault();

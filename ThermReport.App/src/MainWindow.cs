@@ -10,6 +10,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using System.Linq;
+using ThermReport.Core.Moisture;
 using ThermReport.Core.Phpp;
 using ThermReport.Core.Project;
 
@@ -122,7 +123,7 @@ public sealed partial class MainWindow : Window
             M("Weather file…", async () => await ChooseWeatherAsync()),
             M("Weather from my weather files…", async () => await LibraryWeatherAsync()),
             M("Weather from NASA POWER (anywhere)…", async () => await DownloadWeatherAsync()),
-            M("Open climate.onebuilding.org (download a TMYx, then Weather file…)", () => OpenUrl("https://climate.onebuilding.org/"))));
+            M("Open climate.onebuilding.org (download a TMYx, then Weather file…)", () => OpenUrl(WeatherFiles.OneBuilding))));
         _phppMenu = SubMenu("P_HPP",
             M("Send to PHPP…", ShowSendToPhpp),
             new Separator(),

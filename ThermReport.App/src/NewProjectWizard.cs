@@ -228,7 +228,7 @@ public sealed class NewProjectWizard : Window
                 var web = new Button { Content = new TextBlock { Text = "climate.onebuilding.org ↗" } };
                 ToolTip.SetTip(web, "Opens the site: find the nearest station (TMYx), download its zip, then Choose weather file… (the zip is fine)");
                 web.Click += (_, _) =>
-                { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://climate.onebuilding.org/") { UseShellExecute = true }); } catch (Exception x) { _error.Text = x.Message; } };
+                { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(WeatherFiles.OneBuilding) { UseShellExecute = true }); } catch (Exception x) { _error.Text = x.Message; } };
                 var dl = new Button { Content = new TextBlock { Text = "Download (NASA POWER, anywhere)…" } };
                 dl.Click += async (_, _) =>
                 {

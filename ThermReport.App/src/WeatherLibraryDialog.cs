@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
+using ThermReport.Core.Moisture;
 using ThermReport.Core.Project;
 
 namespace ThermReport.App;
@@ -82,9 +83,9 @@ public static class WeatherLibraryDialog
         var change = new Button { Content = new TextBlock { Text = "Folder…" } };
 
         var csiro = LinkButton("Get CSIRO's Australian TMY set (free) ↗",
-            "https://agdatashop.csiro.au/future-climate-typical-meteorological-year");
+            WeatherFiles.Csiro);
         ToolTip.SetTip(csiro, "CSIRO Data Shop: 83 Australian typical-year EPW files in one zip. Unzip it, then choose that folder here with Folder…");
-        var onebuilding = LinkButton("climate.onebuilding.org ↗", "https://climate.onebuilding.org/");
+        var onebuilding = LinkButton("climate.onebuilding.org ↗", WeatherFiles.OneBuilding);
 
         var use = new Button { Content = new TextBlock { Text = "Use this weather file" },
                                 Background = new SolidColorBrush(Color.Parse("#12324A")), Foreground = Brushes.White };

@@ -632,7 +632,7 @@ public sealed class DrawingDoc
                         Materials.Register(new[]
                         {
                             new JMaterial(tm.Name, tm.Conductivity, tm.Colour, "THERM file " + Path.GetFileName(m.File), "",
-                                0.9, 0.9, Moisture.Ncc.MatchMaterial(tm.Name) ?? "tight", false, (HygroProps?)null)
+                                0.9, 0.9, Moisture.Ncc.MatchMaterial(tm.Name) ?? "tight", false, null)
                         });
                         added.Add($"{tm.Name} (λ {tm.Conductivity:0.###})");
                     }

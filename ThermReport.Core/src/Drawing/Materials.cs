@@ -61,11 +61,9 @@ public static class Materials
     }
 
     /// <summary>
-    /// Order is significant: All and Find walk this list from the top. The VentilatedCavity
-    /// constant must stay character-for-character equal to the ventilated cavity entry's name, or
-    /// Find on it returns null. The air cavity and air layer entries carry 0.0 as their
-    /// conductivity, and the fifth argument ("iso10077" or "phpp") names how λ is obtained when
-    /// solved, as their source text says. A zero in that slot is therefore a marker for those
+    /// Order is significant: All and Find walk this list from the top. The air cavity and air
+    /// layer entries carry 0.0 as their conductivity, and the fifth argument ("iso10077" or
+    /// "phpp") names how λ is obtained when solved, as their source text says. A zero in that slot is therefore a marker for those
     /// entries, not a conductivity. Entries without a sorption argument take the constructor's
     /// default.
     /// </summary>
@@ -146,7 +144,7 @@ public static class Materials
         new("Mineral wool", 0.035, "#F2D45C", "EN ISO 10456 (typical)", Eps1: 0.9, Eps2: 0.9),
         new("EPS", 0.035, "#F4F4F4", "EN ISO 10456 (typical)", Eps1: 0.9, Eps2: 0.9),
         new("Air cavity", 0.0, "#DDEEFF", "EN ISO 10077-2 unventilated frame cavity: λ from the cavity's size when solved", "iso10077", Eps1: 0.9, Eps2: 0.9),
-        new("Air cavity, ventilated (to outside)", 0.0, "#CFE9F7", "Ventilated cavity behind cladding: heat as an EN ISO 10077-2 cavity; moisture: air exchanged with the outdoor air (set the rate in the moisture settings)", "iso10077", Eps1: 0.9, Eps2: 0.9),
+        new(VentilatedCavity, 0.0, "#CFE9F7", "Ventilated cavity behind cladding: heat as an EN ISO 10077-2 cavity; moisture: air exchanged with the outdoor air (set the rate in the moisture settings)", "iso10077", Eps1: 0.9, Eps2: 0.9),
         new("Air layer (PHPP, ε 0.9 both faces)", 0.0, "#E6F3FF", "PHPP 10.6 still air layer = EN ISO 6946 Annex D: λ from thickness and emissivity", "phpp", Eps1: 0.9, Eps2: 0.9),
         new("Air layer (PHPP, one face reflective ε 0.05)", 0.0, "#F2F7FF", "PHPP 10.6 still air layer = EN ISO 6946 Annex D, foil one side", "phpp", Eps1: 0.05, Eps2: 0.9),
         new("Air layer (PHPP, both faces reflective ε 0.05)", 0.0, "#F7FAFF", "PHPP 10.6 still air layer = EN ISO 6946 Annex D, foil both sides", "phpp", Eps1: 0.05, Eps2: 0.05),

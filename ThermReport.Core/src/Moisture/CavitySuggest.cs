@@ -150,7 +150,7 @@ public static class CavitySuggest
     static CutResult Insert(CutResult cut, double mm)
     {
         var layers = cut.Layers.ToList();
-        var gap = new CutLayer("Air cavity, ventilated (to outside)", mm, mm / 1000.0 / Ncc.AirLayerR(mm));
+        var gap = new CutLayer(Materials.VentilatedCavity, mm, mm / 1000.0 / Ncc.AirLayerR(mm));
         if (cut.OutsideFirst)
             layers.Insert(1, gap);
         else

@@ -65,7 +65,7 @@ public class HygroMaterial
     {
         phi = Math.Clamp(phi, 0, 1);
         // vapour-air capacity 
-        double xiVap = Math.Max(Porosity, 0.01) * Psychro.Psat(theta) / (461.5 * (theta + 273.15));
+        double xiVap = Math.Max(Porosity, 0.01) * Psychro.Psat(theta) / (Psychro.Rv * (theta + 273.15));
         if (SorpPhi != null)
         {
             int i = 0;
@@ -105,7 +105,7 @@ public class HygroMaterial
         Rho > 0 ? Lambda * (1 + LamB * W(phi) / Rho) : Lambda;
 
     /// J/(m3K), cp of water = 4185
-    public virtual double HeatCapacity(double phi) => Rho * C + 4185 * W(phi);
+    public virtual double HeatCapacity(double phi) => Rho * C + Psychro.Cw * W(phi);
 
     public HygroMaterial WithLambda(double lambda)
     {

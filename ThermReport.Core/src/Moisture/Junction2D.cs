@@ -197,8 +197,8 @@ public static class Junction2D
         var ventG = new double[0];
         double ventD = 0;
         var achLastYear = new List<double>(); // air changes per hour, last year (note after the run)
-        double vCp = 1206, vRt = 132981.22499999998;
-        var ventRegion = regions.Select(r => doc.Material[r]?.StartsWith("Air cavity, ventilated (to outside)", StringComparison.Ordinal) == true).ToArray();
+        double vCp = 1206, vRt = Psychro.Rv * 288.15;
+        var ventRegion = regions.Select(r => doc.Material[r]?.StartsWith(Materials.VentilatedCavity, StringComparison.Ordinal) == true).ToArray();
         if (ventRegion.Any(v => v))
         {
             // cavity area per node: the cross-section (shoelace) of the cavity's elements, split among
@@ -289,7 +289,7 @@ public static class Junction2D
         res.AnnualDrivingRain = epw.Hours.Sum(h => Ncc.DrivingRain(h, res.Azimuth, fe, s.Fd));
         if (epw.Monthly)
         {
-            res.Notes.Add("PHPP climate: hours rebuilt from the PHPP's monthly means (daily swing of its ΔT summer, dew point lifted 0.6 K, day-to-day weather fitted to hourly files); no rain, no sun. Use it to screen; run the site's hourly weather file (EPW) for the result you rely on.");
+            res.Notes.Add(MonthlyClimate.Caveat);
             if (s.Monthly is { } m)
             {
                 res.Notes.Add(m.BandText);
@@ -390,7 +390,7 @@ public static class Junction2D
                         vent[ventPts[j]] = (vCp * ventFlow * ventG[j], ventFlow * ventG[j] / vRt);
                 }
                 model.Step(new StepBc { ThetaI = tIn / stepHours, PI = p / stepHours, ThetaE = te / stepHours, PE = pe / stepHours,
-                    HI = 7.692307692307692, HE = 25, BetaI = 7e-9 * 7.692307692307692, BetaE = 7e-9 * 25, Rain = rain / stepHours, Vent = vent }, 3600 * stepHours);
+                    HI = Bc.Interior.H, HE = Bc.Exterior.H, BetaI = 7e-9 * Bc.Interior.H, BetaE = 7e-9 * Bc.Exterior.H, Rain = rain / stepHours, Vent = vent }, 3600 * stepHours);
                 // The settling year (year −1) is stepped but never recorded. Within a 3-hour step,
                 // f runs 1/3, 2/3, 1, ending on the solved state.
                 for (int si = 1; year >= 0 && si <= stepHours; si++)
@@ -461,7 +461,7 @@ public static class Junction2D
                 $"calmest 10 % below {achLastYear[achLastYear.Count / 10]:0}, windiest 10 % above {achLastYear[achLastYear.Count * 9 / 10]:0}");
         }
         if (vent == null && res.HighestMould >= 3 && res.Faces.Any(f => f.MaxMould >= 3 && f.SensitivityClass == "very_sensitive"))
-            res.Notes.Add("Remedy to try: a ventilated cavity behind the cladding (vents top and bottom). In our 1D wall tests (Melbourne, Launceston, Perth, Auckland) it brought the timber's drying-out peak from about 4–5 down to under 1 at 20–50 air changes an hour; a closed (unvented) gap did nothing. Add it and run again to see what it does for this detail.".Replace("Add it and run",
+            res.Notes.Add(MoistureSettings.VentRemedy.Replace("Add it and run",
                     "Analyse → Suggest a cavity… tries 20–45 mm on each façade; then paint the cavity \"Air cavity, ventilated (to outside)\" and run"));
         result.Points = Enumerable.Range(0, N).Select(i => new Vec(model.Xs[i] * 1000, model.Ys[i] * 1000)).ToList();
         result.Triangles = model.Elements.Select(t => t.ToArray()).ToList();

@@ -682,7 +682,7 @@ public sealed class Model2D
             if (_Hm is not null) AddScaled(heat, _Hm, 1.0);
             // The latent term uses the vapour conductance times dPsat/dθ·φ, with 2.501e6 J/kg as
             // the latent heat of evaporation.
-            AddScaled(heat, kM, 2.501e6, dPv);
+            AddScaled(heat, kM, Psychro.Hv, dPv);
             var heatI = new double[N]; _Hi.Mul(Enumerable.Repeat(bc.ThetaI, N).ToArray(), heatI);
             var heatE = new double[N]; _He.Mul(Enumerable.Repeat(bc.ThetaE, N).ToArray(), heatE);
 
@@ -692,7 +692,7 @@ public sealed class Model2D
                 // The lumped capacity over dt gives an implicit Euler time step.
                 heat.Val[heat.DiagIdx[i]] += cN[i] / dt;
                 rhs[i] = cN[i] / dt * t0[i] + heatI[i] + heatE[i] + span[i] * bc.QSolar
-                       + 2.501e6 * (-latent[i] + vapI[i] + vapE[i]);
+                       + Psychro.Hv * (-latent[i] + vapI[i] + vapE[i]);
                 if (bc.Vent is not null && bc.Vent.TryGetValue(i, out var vent))
                 {
                     heat.Val[heat.DiagIdx[i]] += vent.Item1;

@@ -232,8 +232,7 @@ public sealed class Model1D
                 sup[i] -= kF[i]; sub[i + 1] -= kF[i];
                 if (Latent)
                 {
-                    const double evapEnthalpy = 2.501e6;
-                    double dpkFi = evapEnthalpy * dpF[i];
+                    double dpkFi = Psychro.Hv * dpF[i];
                     // ei and ej come from linearising the saturation pressure as Psat(t) +
                     // dPsat·(Tnew − t). The part that does not depend on Tnew moves to the
                     // right-hand side.
@@ -255,10 +254,10 @@ public sealed class Model1D
             if (bc.Vent != null) foreach (var (i, (ven, _)) in bc.Vent) { dia[i] += ven; rhs[i] += ven * bc.ThetaE; }
             if (Latent)
             {
-                dia[0] += 2.501e6 * bI * dpSf[0];
-                rhs[0] += 2.501e6 * bI * (bc.PI - pSf[0] + dpSf[0] * t[0]);
-                dia[^1] += 2.501e6 * bE * dpSf[^1];
-                rhs[^1] += 2.501e6 * bE * (bc.PE - pSf[^1] + dpSf[^1] * t[^1]);
+                dia[0] += Psychro.Hv * bI * dpSf[0];
+                rhs[0] += Psychro.Hv * bI * (bc.PI - pSf[0] + dpSf[0] * t[0]);
+                dia[^1] += Psychro.Hv * bE * dpSf[^1];
+                rhs[^1] += Psychro.Hv * bE * (bc.PE - pSf[^1] + dpSf[^1] * t[^1]);
             }
             // The tridiagonal solve has no pivoting, so it relies on the diagonal being dominant.
             // The storage term and the positive conductances keep it so.

@@ -123,8 +123,7 @@ public static class MoistureRun
         res.BuildUp = layers.AsEnumerable().Reverse().Select(l => $"{l.Mat.Name} {l.D * 1000:0.##} mm").ToList();
         if (epw.Monthly)
         {
-            res.Notes.Add("PHPP climate: hours rebuilt from the PHPP's monthly means (daily swing of its ΔT summer, dew point lifted 0.6 K, " +
-                "day-to-day weather fitted to hourly files); no rain, no sun. Use it to screen; run the site's hourly weather file (EPW) for the result you rely on.");
+            res.Notes.Add(MonthlyClimate.Caveat);
             if (s.Monthly is { } cm)
             {
                 res.Notes.Add(cm.BandText);
@@ -190,7 +189,7 @@ public static class MoistureRun
         var ventCells = Enumerable.Range(0, model.Cells.Count).Where(i =>
         {
             string nm = layers[model.Cells[i].L].PhppName;
-            return nm.Contains("ventilated cavity") || nm == "Air cavity, ventilated (to outside)";
+            return nm.Contains("ventilated cavity") || nm == Materials.VentilatedCavity;
         }).ToList();
         bool hasWind = MoistureSettings.HasWind(epw);
         var qs = new List<double>();
@@ -223,7 +222,7 @@ public static class MoistureRun
                     // weather year of hours.
                     if (year == s.Years - 1) qs.Add(ach * 3600);
                     // Heat carried by the air, and the vapour it carries at 15 °C.
-                    foreach (int ci in ventCells) vent[ci] = (1206.0 * ach * model.Dx[ci], ach * model.Dx[ci] / (461.5 * 288.15));
+                    foreach (int ci in ventCells) vent[ci] = (1206.0 * ach * model.Dx[ci], ach * model.Dx[ci] / (Psychro.Rv * 288.15));
                 }
                 model.Step(new StepBc
                 {
@@ -274,9 +273,7 @@ public static class MoistureRun
         }
         if (vent == null && res.HighestMould >= 3 && res.Faces.Any(f => f.MaxMould >= 3 && f.SensitivityClass == "very_sensitive"))
         {
-            res.Notes.Add("Remedy to try: a ventilated cavity behind the cladding (vents top and bottom). In our 1D wall tests " +
-                          "(Melbourne, Launceston, Perth, Auckland) it brought the timber's drying-out peak from about 4–5 down to under 1 at 20–50 air changes an hour; a closed (unvented) gap did nothing. " +
-                          "Add it and run again to see what it does for this detail.");
+            res.Notes.Add(MoistureSettings.VentRemedy);
         }
         // The cache directory is created on demand, and the result is written only after the full
         // run.

@@ -47,7 +47,7 @@ public static class SurfaceMould
         if (weather.Monthly)
         {
             // The note text goes into the report as it stands.
-            result.Notes.Add("PHPP climate: hours rebuilt from the PHPP's monthly means (daily swing of its ΔT summer, dew point lifted 0.6 K, day-to-day weather fitted to hourly files); no rain, no sun. Use it to screen; run the site's hourly weather file (EPW) for the result you rely on.");
+            result.Notes.Add(MonthlyClimate.Caveat);
             if (s.Monthly is { } sm) result.Notes.Add(sm.BandText);
         }
 

@@ -107,7 +107,7 @@ public sealed class OwnSetup
     /// First throws when a frame has no match.
     /// </summary>
     public List<TbGroup> Groups(ThermReport.Core.Phpp.PhppProject p) => Details.Select(d => d.Kind != "tb"
-        ? new TbGroup(d.Key, d.Name, d.Kind == "door" ? 17 : null,
+        ? new TbGroup(d.Key, d.Name, d.Kind == "door" ? FrsiLimits.FsBcGroup : null,
             d.Kind == "door" ? "Door installation" : "Window installation",
             d.SidesLength + d.TopLength + d.BottomLength, 1, null, null, Array.Empty<int>(), true,
             Frame: p.Frames.First(f => "frame:" + f.Id == d.Key))

@@ -495,8 +495,8 @@ public sealed class ReportProject
         {
             // Group 17 applies to a single-sided detail or the sill of a group-17 row, and to a
             // door's sill. All other sides get null.
-            s.PhppGroup = tb.Group == 17 && (d.Sides.Count == 1 || s.Name == "Sill") || tb.IsDoor && s.Name == "Sill"
-                ? 17 : null;
+            s.PhppGroup = tb.Group == FrsiLimits.FsBcGroup && (d.Sides.Count == 1 || s.Name == "Sill") || tb.IsDoor && s.Name == "Sill"
+                ? FrsiLimits.FsBcGroup : null;
             (s.PhppPsi, s.PhppWhere) = tb.PhppFor(s.Name);
             if (s.Ground is { } g) // climate and slab come from the project, never the calc
             {
@@ -859,7 +859,7 @@ public sealed class ReportProject
 
     /// <summary>The frames' jamb, head and sill ψ as tab-separated rows, from
     /// the first frame row with a result to the last, and that first row.</summary>
-    public System.ValueTuple<string, int> FrameRowsForPhpp(Phpp.PhppProject p)
+    public (string Rows, int FirstRow) FrameRowsForPhpp(Phpp.PhppProject p)
     {
         var rows = p.Frames.Select(f => (Frame: f, Setup: Details.FirstOrDefault(d => d.TbKey == "frame:" + f.Id && d.LastSidePsi.Count > 0)))
             .Where(x => x.Setup is not null).ToList();

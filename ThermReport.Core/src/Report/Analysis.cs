@@ -5,18 +5,18 @@ using ThermReport.Core.Thm;
 namespace ThermReport.Core.Report;
 
 /// <summary>What PHPP sees for a 2D detail: heat flow over (dT × L) for U_total plus windows and
-/// the subtracted 1D elements — all engine-computed (no external *.u / *.ld2 parsing: D1).</summary>
+/// the subtracted 1D elements — all engine-computed (no external *.u / *.ld2 parsing).</summary>
 public static class Analysis
 {
     /// <summary>Analyse every modelled side of a detail (each its own THERM file and PHPP ψ).</summary>
     public static List<SideResult> Analyse(Detail d) => [.. d.Sides.Select(s => AnalyseSide(d, s))];
 
-    /// <summary>What PHPP sees for one side: Q = dT ∫q dl over L = the THERM tag's own span (D3),
+    /// <summary>What PHPP sees for one side: Q = dT ∫q dl over L = the THERM tag's own span,
     /// window & 1D subtracted; the ground loss is subtracted from the THERM Ground file's slab tag,
     /// else from an entered 1D ground element.</summary>
     public static SideResult AnalyseSide(Detail d, Side side)
     {
-        // PHPP thresholds from the protocol requirements (Rust: `frsi_limit`), else the project's.
+        // PHPP thresholds from the protocol requirements, else the project's.
         FrsiLimits.Result limits = FrsiLimits.For(d.Climate.PhppLimit, d.Climate.Zone, d.Climate.FtFsBc, side.PhppGroup,
             side.FrsiLimit ?? d.FrsiLimit, d.Climate.PhppLimitSource);
         // The 2D model is always needed: an in-memory model wins, else the file is read; the Mould
@@ -70,7 +70,7 @@ public static class Analysis
 
         // Without a mould limit the check receives NaN, so any comparison against it is false
         // rather than passing by default.
-        MouldCheck? mould = m == null ? null : Calcs.Mould(m, limits.Limit ?? double.NaN, windowMaterials); // RSa = 0.25 (D4)
+        MouldCheck? mould = m == null ? null : Calcs.Mould(m, limits.Limit ?? double.NaN, windowMaterials); // RSa = 0.25
 
         // Window pass: a leg is a 'win' leg when the materials at its midpoint are all window
         // materials; a leg is flanking when it ends at a cut plane.
@@ -114,7 +114,7 @@ public static class Analysis
                 lg.DdMeasured = open?.Thickness / 1000.0; lg.DdKind = "ground";
             }
         }
-        // the ‰P_e temp-diff conversion (Rust: conversion::convert); input = the Ground!J114
+        // the ‰P_e temp-diff conversion; input = the Ground!J114
         // transmission ΔT (protocol) else the file's; Δd entered or measured, Δθ entered (J114)
         ConversionResult? conversion = null;
         if (side.Conversion is { } cv)
@@ -249,7 +249,7 @@ public static class Analysis
             Add(!offMould, s.Name + ": every interior surface in the Mould file uses the mould BC (h = 4 W/m²K, Rsi 0.25)");
         }
         foreach (var s in sides.Where(s => !s.SlabModelled))
-        { // 11. heat balance — only meaningful with no ground leg (the false-green trap)
+        { // heat balance — only meaningful with no ground leg (the false-green trap)
             // Absolute heat flows are summed, so the sign convention of each tag does not matter;
             // a tag holding both "int" and "ext" counts on both sides.
             double i = s.Calc.UFactors.Where(u => u.Tag.Contains("int", StringComparison.OrdinalIgnoreCase)).Sum(u => Math.Abs(u.HeatFlow));
@@ -265,7 +265,7 @@ public static class Analysis
                     (d > 0.01 ? $" ({100 * d:0}% apart: part of the outside surface isn't tagged; ψ here uses the interior tag)" : ""));
             }
         }
-        // 12. the model's window frame vs the PHPP window's frame width
+        // the model's window frame vs the PHPP window's frame width
         foreach (var s in sides.Where(s => s.Input.FrameWidthMm != null))
             if (ReportProject.ModelFrameWidthMm(s.Calc) is { } w)
             {
@@ -275,14 +275,14 @@ public static class Analysis
                     (ok ? "" : " — a different frame from the one modelled? The window component (and so ψ) depends on it"));
             }
         foreach (var (name, kind, model) in models)
-        { // 7. constant BCs
+        { // constant BCs
             // Temperatures are rounded to 0.01 °C and deduplicated; the list must be exactly -1
             // and 20, so an extra or missing level fails.
             var t = model.BoundaryConditions.Where(b => b.Name != "" && b.FilmCoefficient > 0).Select(b => Math.Round(b.Temperature, 2)).Distinct().OrderBy(x => x).ToList();
             Add(t.SequenceEqual([-1.0, 20.0]), $"{name} {kind}: boundary temperatures [{string.Join(", ", t.Select(x => x.ToString("0.0")))}] (expected −1 / 20 °C)");
         }
         var bcs = new SortedDictionary<(string, double), BoundaryCondition>(); // the light/dark duplicates
-        foreach (var (name, kind, m) in models)   // 2. PHPP Rsi names — one of each per model, by design
+        foreach (var (name, kind, m) in models)   // PHPP Rsi names — one of each per model, by design
             foreach (var b in m.BoundaryConditions)
                 if (b.Name != "" && b.FilmCoefficient > 0 && b.FilmCoefficient < 1000) bcs[(b.Name, Math.Round(b.FilmCoefficient, 3))] = b;
         foreach (var ((name, h), bc) in bcs)
@@ -295,7 +295,7 @@ public static class Analysis
             Add(eq, $"BC '{name}': h = {h:0.###} W/m²K → Rs = {rs:0.0000} m²K/W {(eq ? "= PHPP" : "vs PHPP")} {phpp.Key} Rs {phpp.Value} (h = {1 / phpp.Value:0.000})"
                 + (eq ? "" : ". Effect on ψ: measured by the Junction solver (later)"));
         }
-        // 1/2. one λ per material across the detail's files (set it in the materials file — we keep it)
+        // one λ per material across the detail's files (set it in the materials file — we keep it)
         var lambda = new SortedDictionary<string, SortedSet<double>>(StringComparer.Ordinal); // ordinal: "Airspace.." before " 1"
         foreach (var (_, _, m) in models)
             foreach (var mat in m.Materials)
@@ -311,7 +311,7 @@ public static class Analysis
         // 1D dims vs the section files' minimums
         foreach (var s in sides)
         {
-            foreach (var c in s.IntLegs.Where(l => l.Flanking)) // D3/talk_therm: 1 m min; window legs exempt (PHPP allows less)
+            foreach (var c in s.IntLegs.Where(l => l.Flanking)) // 1 m min; window legs exempt (PHPP allows less)
                 if (c.Window) Add(true, $"{s.Name}: interior leg {c.Length:0} mm is the window component (1D by definition, no minimum)");
                 else Add(c.Length >= 999.5, c.Thickness is { } thk
                 ? $"{s.Name}: 1D interior leg {c.Length:0.0} mm (element {thk:0} mm thick) — minimum 1000 mm"
@@ -338,8 +338,8 @@ public static class Analysis
             Add(m, $"{s.Name}: ψ for the PHPP {s.PsiPhpp:0.000} W/mK vs {s.Input.PhppPsi!.Value:0.000} in the PHPP ({s.Input.PhppWhere})" +
                 (m ? "" : $" — update the PHPP (Δ {s.PsiPhpp - s.Input.PhppPsi!.Value:+0.000;-0.000})"));
         }
-        foreach (var s in sides.Where(x => x.Input.PhppGroup == 17 || x.Name == "Sill"))
-            if (s.SlabModelled) // D3: a sill detail with a modelled slab must subtract the ground 1D + link a Ground file
+        foreach (var s in sides.Where(x => x.Input.PhppGroup == FrsiLimits.FsBcGroup || x.Name == "Sill"))
+            if (s.SlabModelled) // a sill detail with a modelled slab must subtract the ground 1D + link a Ground file
             {
                 Add(s.Ground != null || s.Input.Ground != null, $"{s.Name}: slab modelled under the sill — ground 1D " +
                     (s.Input.Ground != null ? "subtracted" : "not subtracted (link the slab edge's Ground file)"));

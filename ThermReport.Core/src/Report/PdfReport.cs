@@ -112,7 +112,7 @@ public static void WriteDrawn(DrawingDoc doc, HeatResult r, HeatResult rMould, E
         // a 1D element's longest drawn segment carries its label
         OneDLines = info.OneD.Where(f => f.Segs is { Count: > 0 })
             .Select(f => { var s = f.Segs!.MaxBy(x => Math.Abs(x[2] - x[0]) + Math.Abs(x[3] - x[1]))!;
-                return ((Pt)new Pt(s[0], s[1]), (Pt)new Pt(s[2], s[3]), $"1D {f.Name}: {f.LengthMm:0}"); }).ToList()
+                return (new Pt(s[0], s[1]), new Pt(s[2], s[3]), $"1D {f.Name}: {f.LengthMm:0}"); }).ToList()
     });
 
     var sides = Analysis.Analyse(d);

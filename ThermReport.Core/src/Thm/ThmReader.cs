@@ -371,7 +371,6 @@ public static class ThmReader
     private static int FindLast(byte[] d, byte[] pat, int before)
     {
         // The span ends before the given index, so a match must lie wholly before it.
-        int i = d.AsSpan(0, before).LastIndexOf((ReadOnlySpan<byte>)pat);
-        return i;
+        return d.AsSpan(0, before).LastIndexOf((ReadOnlySpan<byte>)pat);
     }
 }

@@ -59,7 +59,7 @@ public static class ThmxWriter
                 // Material indices are 1-based, taken before the add, so they follow list order.
                 mats.Add((name, $"<Material Name=\"{X(name)}\" Index=\"{mats.Count + 1}\" Type=\"1\" Conductivity=\"0.024000\" Tir=\"1.000000\" Absorptivity=\"0.500000\" " +
                                  $"EmissivityFront=\"{F(m.Eps1)}\" EmissivityBack=\"{F(m.Eps2)}\" RGBColor=\"0xB3FFB3\" CavityModel=\"1\" />"));
-                if (m.Name == "Air cavity, ventilated (to outside)" && !notes.Contains("ventilated cavities written as unventilated frame cavities (THERM's CEN simplified model)"))
+                if (m.Name == Materials.VentilatedCavity && !notes.Contains("ventilated cavities written as unventilated frame cavities (THERM's CEN simplified model)"))
                     notes.Add("ventilated cavities written as unventilated frame cavities (THERM's CEN simplified model)");
             }
             else if (m.Lambda <= 0)
