@@ -319,7 +319,7 @@ public sealed partial class DrawingView
         StopLiveGuides();
     }
 
-    /// we end the tool in use and its live guide and preview, finishing nothing
+    /// <summary>Ends the tool in use with its live guide and preview, finishing nothing.</summary>
     private void StopLiveGuides()
     {
         _canvas.Tool = "";

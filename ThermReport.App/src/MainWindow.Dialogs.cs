@@ -185,8 +185,9 @@ public sealed partial class MainWindow : Window
                 .ToList();
             var added = 0;
             var newKeys = new Dictionary<DetailSetup, string>();
-            // Rows going onto an existing bridge are checked for clashes before any new own
-            // detail is added.
+            // Two details on one bridge would overwrite each other, so the import stops before
+            // anything is changed, a new own detail included. New own details each get a bridge
+            // of their own, so only the rows going onto an existing bridge can clash.
             var early = ticked
                 .Where(r => !own || !IsFirstChoice(r))
                 .GroupBy(r => r.Item3.SelectedIndex)
@@ -243,17 +244,6 @@ public sealed partial class MainWindow : Window
             if (picks.Count == 0)
             {
                 owner.Toast("Tick at least one detail and choose its thermal bridge", true);
-                return;
-            }
-            // Two details on one bridge would overwrite each other, so the import stops before
-            // anything is changed.
-            var clash = picks
-                .GroupBy(p => p.Item2.Key)
-                .FirstOrDefault(g => g.Count() > 1);
-            if (clash != null)
-            {
-                owner.Toast("Two details are going onto " + clash.First().Item2.Name
-                    + ": choose a different thermal bridge for one", true);
                 return;
             }
             // Counted before importing, since afterwards every picked bridge has a detail.

@@ -32,6 +32,8 @@ public sealed partial class MainWindow : Window
 
     private void Profiles(DetailSetup setup, Detail d)
     {
+        // The panel holds one detail's cards: a rebuild starts from an empty panel.
+        ProfilesPanel.Children.Clear();
         // Ensure each profile side has a 1D entry (suggest from the 2D calc file)
         foreach (var s in d.Sides.Where(s => s.Ground == null))
             if (s.OneD.Count == 0) s.OneD = ReportProject.SuggestOneD(ThmReader.Read(s.CalcFile), _phpp.Assemblies);
@@ -51,7 +53,6 @@ public sealed partial class MainWindow : Window
                     Save();
                     // Rebuilds the whole profiles view for this detail, because the rows below are
                     // created from side.OneD and do not refresh themselves.
-                    ProfilesPanel.Children.Clear();
                     Profiles(setup, d);                    // rebuild this detail's drawing with the selection
                     Toast($"{side.Name}: {side.OneD.Count} 1D element(s) suggested from the interior legs", false);
                 }
@@ -109,7 +110,7 @@ public sealed partial class MainWindow : Window
                 len.LostFocus += (sender, ev) => { if (ParseD(len.Text) is double l) { use.Length = l; Save(); } };
                 var rm = new Button { Content = "✕", Width = 30 };
                 // Removal rebuilds the view so the deleted row and its handlers go away with it.
-                rm.Click += (sender, ev) => { side.OneD.Remove(use); Save(); ProfilesPanel.Children.Clear(); Profiles(setup, d); Toast($"{side.Name}: removed 1D {use.Name}", false); };
+                rm.Click += (sender, ev) => { side.OneD.Remove(use); Save(); Profiles(setup, d); Toast($"{side.Name}: removed 1D {use.Name}", false); };
                 row.Children.AddRange(new Control[] {
                     pick,
                     new TextBlock { Text = "Length m", Width = 70, VerticalAlignment = VerticalAlignment.Center, Opacity = .7 }, len, u3, rm });

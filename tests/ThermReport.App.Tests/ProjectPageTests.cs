@@ -4,8 +4,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
 using ThermReport.Core.Drawing;
 using ThermReport.Core.Engine;
 using ThermReport.Core.Licensing;
@@ -337,9 +335,7 @@ public class ProjectPageTests : IDisposable
         Click(Btn(w, "Generate report"));
         await Until(() => Shows(w, "Report written"), "the report", 20);
         var pdf = ReportProject.LoadOrNew(phpp).Details.Single().LastPdf!;
-        static IEnumerable<string> Titles(PdfOutlineCollection o) => o.SelectMany(x => Titles(x.Outlines).Prepend(x.Title));
-        using (var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
-            Assert.Contains("1D build-ups (PHPP U-values sheet)", Titles(doc.Outlines));
+        Assert.Contains("1D build-ups (PHPP U-values sheet)", WorkbenchTests.OutlineTitles(pdf));
         w.Close();
     }));
 

@@ -119,9 +119,7 @@ public class WorkbenchTests : IDisposable
         await b.SolveAsync();
         var pdf = Path.Combine(_dir, "other.pdf");
         b.View.WriteReport(pdf);
-        static IEnumerable<string> Titles(PdfOutlineCollection o) => o.SelectMany(x => Titles(x.Outlines).Prepend(x.Title));
-        using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
-            Assert.DoesNotContain(Titles(doc.Outlines), t => t.StartsWith("Surface check"));
+        Assert.DoesNotContain(OutlineTitles(pdf), t => t.StartsWith("Surface check"));
         b.Close();
     });
 
@@ -273,6 +271,14 @@ public class WorkbenchTests : IDisposable
         Assert.DoesNotContain("Settled", b.Box("3 · Solve"));
         b.Close();
     });
+
+    /// <summary>Every heading in a PDF's outline, the nested ones too.</summary>
+    internal static List<string> OutlineTitles(string pdf)
+    {
+        static IEnumerable<string> Titles(PdfOutlineCollection o) => o.SelectMany(x => Titles(x.Outlines).Prepend(x.Title));
+        using var doc = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        return Titles(doc.Outlines).ToList();
+    }
 
     internal static string WriteDxf(string path)
     {

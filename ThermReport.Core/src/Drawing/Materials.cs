@@ -63,9 +63,9 @@ public static class Materials
     /// <summary>
     /// Order is significant: All and Find walk this list from the top. The air cavity and air
     /// layer entries carry 0.0 as their conductivity, and the fifth argument ("iso10077" or
-    /// "phpp") names how λ is obtained when solved, as their source text says. A zero in that slot is therefore a marker for those
-    /// entries, not a conductivity. Entries without a sorption argument take the constructor's
-    /// default.
+    /// "phpp") names how λ is obtained when solved, as their source text says. A zero in that
+    /// slot is therefore a marker for those entries, not a conductivity. Entries without a
+    /// sorption argument take the constructor's default.
     /// </summary>
     public static readonly List<JMaterial> Builtin = new()
     {

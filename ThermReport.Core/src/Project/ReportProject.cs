@@ -632,11 +632,11 @@ public sealed class ReportProject
         // side.
         var files = ThmFiles(folder).OrderBy(f => f.Length).ToList();
         var sides = new List<Side>();
+        var root = IsLoose(folder) ? Path.GetDirectoryName(folder) ?? "." : folder;
         foreach (var (name, words) in SideWords)
         {
             // The test runs on the lowercased path below the source, so a side word in a
             // sub-folder name counts too.
-            var root = IsLoose(folder) ? Path.GetDirectoryName(folder) ?? "." : folder;
             bool named(string f) => words.Any(w => Path.GetRelativePath(root, f).ToLowerInvariant().Replace('\\', '/').Contains(w));
             var calc = files.FirstOrDefault(f => IsCalc(f) && named(f));
             if (calc is null) continue;

@@ -87,9 +87,9 @@ public static class ThermRunner
             string sx = Path.Combine(SimDir, stem + "s.thmx");
             try
             {
-                // Only a timeout or a file still held by THERM is swallowed here; a cancel by the caller also surfaces as
-                // TimeoutException and is swallowed too, so the solved .thm already copied is
-                // still returned.
+                // Only a timeout or a file still held by THERM is swallowed here; a cancel by the
+                // caller also surfaces as TimeoutException and is swallowed too, so the solved .thm
+                // already copied is still returned.
                 await Run($"-pw {Password} -ini {ini} -thm {t} -writexml {sx} -exit", TimeSpan.FromSeconds(60), cancel);
                 // THERM may write the results into the new file or back into the input .thmx, so
                 // both are checked for a Results element, the new one first.
