@@ -88,12 +88,13 @@ public sealed partial class DrawingView : UserControl
         // Rebuild renumbers the regions, so no stale index survives.
         _canvas.Selected.Clear();
         _canvas.SelectedSegs.Clear();
-        // With no lines to remove the net is unchanged, so only the Deleted flags move. Here no
-        // Checkpoint is taken before the flags change. If gone is also empty, this still reports 0
-        // regions.
+        // With no lines to remove the net is unchanged, so only the Deleted flags move; the
+        // checkpoint before they change lets Undo bring the regions back. If gone is also empty,
+        // no checkpoint is taken and this still reports 0 regions.
         if (remove.Count == 0)
         {
             // No lines to remove: just mark the regions as left out.
+            if (gone.Count > 0) Checkpoint();
             foreach (int i in gone) doc.Deleted[i] = true;
             SaveAndRefresh($"Left {gone.Count} region{(gone.Count == 1 ? "" : "s")} out of the section (its lines are shared with its neighbours; select it and Restore to bring it back)");
             return;

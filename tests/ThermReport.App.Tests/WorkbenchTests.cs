@@ -52,6 +52,16 @@ public class WorkbenchTests : IDisposable
         b.Type("XL", "0,0", "H", "XL", "0,0", "V");                    // construction lines through one point
         Assert.Equal(new[] { (0.0, 0.0, 1.0, 0.0), (0, 0, 0, 1) },
             b.Doc.XLines.Select(x => (x.A.X, x.A.Y, Math.Round(x.B.X, 9), Math.Round(x.B.Y, 9))));
+        b.Type("REC", "0,700", "@300,300", "L", "100,700", "@0,300", "", "L", "200,700", "@0,300", "",
+            "L", "0,800", "@300,0", "", "L", "0,900", "@300,0", "", "Z");  // a 3 × 3 grid beside the wall
+        b.Key(Key.Escape);
+        int mid = b.Doc.HitTest(new Vec(150, 850))!.Value;
+        b.Click(150, 850);
+        b.Key(Key.Delete);                                              // every line shared: left out, not erased
+        Assert.True(b.Doc.Deleted[mid]);
+        b.Type("U");                                                    // the region is back, the grid's last line kept
+        Assert.False(b.Doc.Deleted[mid]);
+        Assert.True(b.Line(0, 900, 300, 900));
         b.Menu("Crosshair: always / only while drawing");              // kept for the next opening
         Assert.True(ThermReport.Core.Project.UserPrefs.Load().CrosshairAlways);
         b.Menu("Crosshair: always / only while drawing");
